@@ -1,0 +1,393 @@
+namespace GiantsDeep
+{
+    internal sealed partial class DeepTerrain : System.IDisposable
+    {
+        private void BakeGround(DeepTerrain.GroundSurface ground)
+        {
+            int num = ground.Size;
+            int seed = ground.Seed;
+            UnityEngine.Vector2 size = ground.Bounds;
+            UnityEngine.Color32[] array = new UnityEngine.Color32[num * num];
+            DeepTerrain.GroundShapeField field = new DeepTerrain.GroundShapeField(ground.Shape, size);
+            byte[] array2 = ground.Rasterize(ground.Trees);
+            byte[] array3 = ground.Rasterize(ground.Roots);
+            byte[] array4 = ground.Rasterize(ground.Stones);
+            // An empty list gives a null mask. Contacts and verge are only read inside the trail
+            // branch, so they have no effect unless the trail has entries.
+            byte[] array5 = (ground.RepairTrail.Count == 0) ? null : ground.Rasterize(ground.RepairTrail);
+            byte[] array6 = (ground.RepairContacts.Count == 0) ? null : ground.Rasterize(ground.RepairContacts);
+            byte[] array7 = (ground.RepairVerge.Count == 0) ? null : ground.Rasterize(ground.RepairVerge);
+            UnityEngine.Vector3[] shore = ground.Shore;
+            float[] array8 = new float[shore.Length];
+            // This stores each shore point's distance in ellipse units, where 1 lies on the
+            // ellipse with semi-axes Radius. The pixel loop interpolates between these by angle.
+            for (int i = 0; i < shore.Length; i++)
+            {
+                array8[i] = new UnityEngine.Vector2(shore[i].x / ground.Radius.x, shore[i].z / ground.Radius.y).magnitude;
+            }
+            UnityEngine.Color color = new UnityEngine.Color(0.027f, 0.034f, 0.022f);
+            UnityEngine.Color color2 = new UnityEngine.Color(0.074f, 0.065f, 0.044f);
+            UnityEngine.Color color3 = new UnityEngine.Color(0.081f, 0.052f, 0.03f);
+            UnityEngine.Color color4 = new UnityEngine.Color(0.099f, 0.077f, 0.047f);
+            UnityEngine.Color color5 = new UnityEngine.Color(0.073f, 0.072f, 0.058f);
+            UnityEngine.Color color6 = new UnityEngine.Color(0.073f, 0.083f, 0.061f);
+            UnityEngine.Color color7 = new UnityEngine.Color(0.085f, 0.092f, 0.076f);
+            UnityEngine.Color color8 = new UnityEngine.Color(0.106f, 0.11f, 0.079f);
+            UnityEngine.Color color9 = new UnityEngine.Color(0.028f, 0.054f, 0.019f);
+            UnityEngine.Color color10 = new UnityEngine.Color(0.065f, 0.098f, 0.032f);
+            UnityEngine.Color color11 = new UnityEngine.Color(0.043f, 0.071f, 0.021f);
+            UnityEngine.Color color12 = new UnityEngine.Color(0.085f, 0.117f, 0.037f);
+            UnityEngine.Color color13 = new UnityEngine.Color(0.029f, 0.031f, 0.016f);
+            UnityEngine.Color color14 = new UnityEngine.Color(0.091f, 0.055f, 0.024f);
+            UnityEngine.Color color15 = new UnityEngine.Color(0.046f, 0.044f, 0.035f);
+            UnityEngine.Color color16 = new UnityEngine.Color(0.063f, 0.054f, 0.039f);
+            float num2 = UnityEngine.Mathf.Min(ground.Radius.x, ground.Radius.y);
+            // Noise cell counts grow with the ground's size so that features keep about the same
+            // size in world units. The floors of 4 and 12 stop the coarse layers from collapsing
+            // on small grounds. The caps at num/3 and num/2 stop the fine layers from dropping
+            // below about three and two pixels per cell. Example: size.x 40 gives 12, 42, 150 and
+            // 284 cells before the caps.
+            int a = UnityEngine.Mathf.Max(4, UnityEngine.Mathf.RoundToInt(size.x * 0.29f));
+            int a2 = UnityEngine.Mathf.Max(4, UnityEngine.Mathf.RoundToInt(size.y * 0.29f));
+            int a3 = UnityEngine.Mathf.Max(12, UnityEngine.Mathf.RoundToInt(size.x * 1.05f));
+            int a4 = UnityEngine.Mathf.Max(12, UnityEngine.Mathf.RoundToInt(size.y * 1.05f));
+            int a5 = UnityEngine.Mathf.Min(num / 3, UnityEngine.Mathf.RoundToInt(size.x * 3.75f));
+            int a6 = UnityEngine.Mathf.Min(num / 3, UnityEngine.Mathf.RoundToInt(size.y * 3.75f));
+            int num3 = UnityEngine.Mathf.Min(num / 2, UnityEngine.Mathf.RoundToInt(size.x * 7.1f));
+            int a7 = UnityEngine.Mathf.Min(num / 2, UnityEngine.Mathf.RoundToInt(size.y * 7.1f));
+            for (int j = 0; j < num; j++)
+            {
+                for (int k = 0; k < num; k++)
+                {
+                    // This is a row-major index, so every rasterized mask must have num·num
+                    // entries in the same layout.
+                    int num4 = j * num + k;
+                    // Sampling at pixel centres means uv never reaches exactly 0 or 1.
+                    UnityEngine.Vector2 uv = new UnityEngine.Vector2(((float)k + 0.5f) / (float)num, ((float)j + 0.5f) / (float)num);
+                    // uv is moved to -1..1, scaled by Bounds and divided by Radius, which matches
+                    // the units of array8. Example: uv.x 0.75, Bounds.x 50 and Radius.x 40 give
+                    // 0.5 · 50 / 40 = 0.625.
+                    UnityEngine.Vector2 ellipseUv = new UnityEngine.Vector2((uv.x * 2f - 1f) * size.x / ground.Radius.x, (uv.y * 2f - 1f) * size.y / ground.Radius.y);
+                    // This maps the pixel's angle to a fractional shore index, treating point i as
+                    // lying at angle i·2π/n from the +x axis. Atan2 returns -π..π, and Repeat
+                    // folds the negative half into 0..n. With 64 points, an angle of π/2 gives 16.
+                    float num5 = UnityEngine.Mathf.Repeat(UnityEngine.Mathf.Atan2(ellipseUv.y, ellipseUv.x) * ((float)shore.Length / 6.2831855f), (float)shore.Length);
+                    int num6 = UnityEngine.Mathf.FloorToInt(num5);
+                    // Wrapping with % joins the last shore point to the first. Shore must hold at
+                    // least one point, because its length is the divisor here.
+                    float b = UnityEngine.Mathf.Lerp(array8[num6 % shore.Length], array8[(num6 + 1) % shore.Length], num5 - (float)num6);
+                    float num7 = ellipseUv.magnitude;
+                    // The seed offsets keep the noise layers from repeating one another.
+                    float num8 = DeepTerrain.TileNoise(uv.x, uv.y, a, a2, seed);
+                    float num9 = DeepTerrain.TileNoise(uv.x, uv.y, a3, a4, seed + 71);
+                    float value = DeepTerrain.TileNoise(uv.x, uv.y, a5, a6, seed + 197);
+                    // This is the finest layer, at num/2 cells or two pixels per cell, and is used
+                    // as grain.
+                    float num10 = DeepTerrain.TileNoise(uv.x, uv.y, num / 2, num / 2, seed + 109);
+                    float num12;
+                    UnityEngine.Vector4 vector = field.Sample(uv, out num12);
+                    float num13 = DeepTerrain.Ramp(0.25f, DeepTerrain.BridgeWidth, vector.x);
+                    float num14 = DeepTerrain.Ramp(0.22f, 0.92f, vector.y);
+                    float x = DeepTerrain.Ramp(0.025f, 0.38f, vector.z + (num8 - 0.5f) * 0.18f);
+                    float num15 = 1f - DeepTerrain.Ramp(0.12f, 0.64f, vector.w + 0.29f * (num9 - 0.5f));
+                    float num17 = (0.46f * (1f - num13) + 0.77f * x) * (1f - 0.56f * num15) + 0.33f * (num8 - 0.5f);
+                    float num16 = UnityEngine.Mathf.Clamp01(num17);
+                    // Each Lerp below paints over the result of the previous one, so moving a
+                    // layer changes which one wins.
+                    UnityEngine.Color color17 = UnityEngine.Color.Lerp(color2, color, num16);
+                    float t = DeepTerrain.Ramp(0.37f, 0.64f, 0.42f * num8 + 0.42f * num9 + 0.16f * value);
+                    color17 = UnityEngine.Color.Lerp(color17, color3, t * (0.75f - 0.45f * num16));
+                    float t2 = DeepTerrain.Ramp(0.43f, 0.8f, num14 * 0.48f + num13 * 0.19f + num9 * 0.3f + value * 0.23f - x * 0.16f);
+                    color17 = UnityEngine.Color.Lerp(color17, color6, t2 * (1f - 0.75f * num15));
+                    float t3 = DeepTerrain.Ramp(0.43f, 0.57f, num8 * 0.28f + num9 * 0.42f + value * 0.3f + x * 0.21f - num14 * 0.12f);
+                    UnityEngine.Color b2 = UnityEngine.Color.Lerp(color9, color10, DeepTerrain.Ramp(0.26f, 0.72f, num9 * 0.5f + value * 0.4f + num10 * 0.1f));
+                    color17 = UnityEngine.Color.Lerp(color17, b2, t3 * (1f - num15) * 0.83f);
+                    float num18 = DeepTerrain.Ramp(0.32f, DeepTerrain.RockGroundOverlap, 0.46f * value + 0.54f * num10);
+                    UnityEngine.Color b3 = UnityEngine.Color.Lerp(color2 * 0.64f, color4, 0.19f + 0.57f * t + 0.24f * num18);
+                    UnityEngine.Color b4 = UnityEngine.Color.Lerp(color * 1.16f, color5, 0.28f + 0.65f * t);
+                    float t4 = DeepTerrain.Ramp(0.13f, 0.87f, num12 + 0.26f * (value - 0.5f));
+                    color17 = UnityEngine.Color.Lerp(color17, UnityEngine.Color.Lerp(b4, b3, t4), num15 * 0.93f);
+                    float t5 = DeepTerrain.Ramp(0.62f, 0.76f, num9 * 0.28f + value * 0.52f + num10 * 0.2f);
+                    color17 = UnityEngine.Color.Lerp(color17, UnityEngine.Color.Lerp(color6, color8, num10 * 0.49f), t5 * (0.24f + 0.33f * num14) * (1f - t4 * 0.65f));
+                    if (array5 != null)
+                    {
+                        float num19 = (float)array5[num4] / 255f;
+                        float b5 = 0.31f * (value - 0.5f) + 0.15f * (num9 - 0.5f);
+                        float num20 = DeepTerrain.Ramp(0.16f, 0.74f, num19 + b5);
+                        UnityEngine.Color color18 = UnityEngine.Color.Lerp(color15, color16, 0.21f + 0.51f * num9 + 0.18f * num10);
+                        float t6 = DeepTerrain.Ramp(0.57f, 0.78f, value * 0.62f + num10 * 0.38f);
+                        color18 = UnityEngine.Color.Lerp(color18, color4, 0.36f * t6 * (1f - 0.55f * num20));
+                        color17 = UnityEngine.Color.Lerp(color17, color18, num20 * 0.93f);
+                        float num21 = (array6 == null) ? 0f : ((float)array6[num4] / 255f);
+                        float num22 = (array7 == null) ? 0f : ((float)array7[num4] / 255f);
+                        float t7 = DeepTerrain.Ramp(0.13f, 0.79f, num21 + b5) * (1f - 0.6f * num20);
+                        float t8 = DeepTerrain.Ramp(0.24f, 0.71f, num22 * 0.65f + 0.47f * value + 0.18f * num9 - 0.36f * num20);
+                        color17 = UnityEngine.Color.Lerp(color17, UnityEngine.Color.Lerp(color, color6, 0.2f + 0.37f * num9), t7 * 0.8f);
+                        color17 = UnityEngine.Color.Lerp(color17, UnityEngine.Color.Lerp(color9, color10, num10 * 0.65f), t8 * num22 * 0.76f);
+                        // Contacts darken the colour by up to 22%.
+                        color17 *= 1f - 0.22f * DeepTerrain.Ramp(0.25f, 0.88f, num21);
+                    }
+                    if (array2[num4] != 0 || array3[num4] != 0)
+                    {
+                        float num23 = (float)array2[num4] / 255f;
+                        float num24 = (float)array3[num4] / 255f;
+                        float num25 = DeepTerrain.TileNoise(uv.x, uv.y, num3, a7, seed + 283);
+                        float b6 = 0.25f * (num9 - 0.5f) + 0.57f * (value - 0.5f) + 0.32f * (num25 - 0.5f);
+                        float num26 = DeepTerrain.Ramp(0.25f, 0.77f, UnityEngine.Mathf.Max(num23 * 0.66f, num24 * 0.98f) + b6);
+                        float t9 = DeepTerrain.Ramp(0.51f, 0.7f, num9 * 0.18f + value * 0.37f + num25 * 0.45f + num24 * 0.27f - num23 * 0.13f);
+                        float t10 = DeepTerrain.Ramp(0.4f, 0.72f, num9 * 0.36f + value * 0.33f + num10 * 0.31f);
+                        UnityEngine.Color color18 = UnityEngine.Color.Lerp(color13, color14, t10 * 0.82f);
+                        UnityEngine.Color b7 = UnityEngine.Color.Lerp(color11, color12, DeepTerrain.Ramp(0.43f, 0.77f, value * 0.28f + num25 * 0.47f + num10 * 0.25f));
+                        color17 = UnityEngine.Color.Lerp(color17, UnityEngine.Color.Lerp(color18, b7, t9), num26 * 0.94f);
+                        // The tree mask darkens by up to 22% and the root mask by up to 13%; the
+                        // larger of the two wins.
+                        float num27 = UnityEngine.Mathf.Max(0.22f * DeepTerrain.Ramp(0.64f, 1f, num23), 0.13f * DeepTerrain.Ramp(0.66f, 1f, num24));
+                        color17 *= 1f - num27;
+                    }
+                    // This ratio is 1 on the shore at this pixel's angle and below 1 inside it.
+                    // Example: 0.95 falls within the 0.925–1.025 band on the next line.
+                    float num28 = num7 / b;
+                    float t11 = DeepTerrain.Ramp(0.925f, 1.025f, num28 + 0.044f * (num8 - 0.5f) + 0.027f * (num9 - 0.5f));
+                    UnityEngine.Color b8 = color7 * (0.66f + 0.39f * num9 + 0.28f * num10);
+                    UnityEngine.Color color19 = UnityEngine.Color.Lerp(color17, b8, t11) * (0.79f + 0.17f * num10 + 0.12f * value + 0.09f * DeepTerrain.Hash(k, j, seed));
+                    // This is the distance inside the shore, scaled back to world units by the
+                    // smaller radius. Example: b 1.0, num7 0.9 and num2 30 give 3 units.
+                    float num29 = (b - num7) * num2;
+                    float t12 = 1f - DeepTerrain.Ramp(0.15f, 1.35f, num29 + DeepTerrain.RockGroundOverlap * (num9 - 0.5f) + 0.36f * (num8 - 0.5f));
+                    // Stones darken the final colour by at most 19%.
+                    float num30 = 0.19f * DeepTerrain.Ramp(0.08f, 0.84f, (float)array4[num4] / 255f);
+                    // The colour constants are linear values and are converted to gamma here. The
+                    // texture is created without the linear flag, so it is sRGB, and Color32 data
+                    // is stored as given.
+                    array[num4] = (UnityEngine.Color.Lerp(color19, color8 * (0.86f + 0.2f * num10), t12) * (1f - num30)).gamma;
+                }
+            }
+            UnityEngine.Texture2D mainTexture = new UnityEngine.Texture2D(num, num, UnityEngine.TextureFormat.RGBA32, true)
+            {
+                name = "Giant's Deep · 潮湿土层与树根苔藓"
+            };
+            mainTexture.wrapMode = UnityEngine.TextureWrapMode.Clamp;
+            mainTexture.filterMode = UnityEngine.FilterMode.Trilinear;
+            mainTexture.anisoLevel = 8;
+            mainTexture.SetPixels32(array);
+            // The second argument makes the texture non-readable after upload, so its pixels
+            // cannot be read or set again. Re-baking needs a new texture.
+            mainTexture.Apply(true, true);
+            this.textures.Add(mainTexture);
+            // HDRP Lit materials take _BaseColorMap, and other shaders fall back to _MainTex.
+            string name = ground.Material.HasProperty("_BaseColorMap") ? "_BaseColorMap" : "_MainTex";
+            ground.Material.SetTexture(name, mainTexture);
+            // Baking consumes the shape lists. A second call on the same ground rasterizes empty
+            // lists, and its repair masks come out null. These clears must stay after the
+            // Rasterize calls above.
+            ground.Trees.Clear();
+            ground.Roots.Clear();
+            ground.Stones.Clear();
+            ground.RepairTrail.Clear();
+            ground.RepairContacts.Clear();
+            ground.RepairVerge.Clear();
+        }
+
+        private void MakeNomaiStructures(System.Func<string, UnityEngine.Texture2D> textureSource)
+        {
+            // With a null textureSource, every texture here is null and the materials get no map.
+            UnityEngine.Texture2D mainTexture = (textureSource != null) ? textureSource("NomaiStone") : null;
+            UnityEngine.Texture2D mainTexture2 = (textureSource != null) ? textureSource("NomaiInlay") : null;
+            UnityEngine.Material[] array = new UnityEngine.Material[]
+            {
+                DeepTerrain.Paint("挪麦 · 风化浅石", new UnityEngine.Color(0.75f, 0.67f, 0.54f), 0.2f, 0f, 0f, mainTexture),
+                DeepTerrain.Paint("挪麦 · 阴湿石", new UnityEngine.Color(0.61f, 0.55f, 0.43f), 0.17f, 0f, 0f, mainTexture),
+                DeepTerrain.Paint("挪麦 · 深色基石", new UnityEngine.Color(0.44f, 0.42f, 0.34f), 0.2f, 0f, 0f, mainTexture),
+                DeepTerrain.Paint("挪麦 · 彩绘几何镶板", new UnityEngine.Color(0.66f, 0.58f, 0.46f), 0.14f, 0f, 0f, mainTexture2),
+                DeepTerrain.Paint("挪麦 · 青铜绿釉", new UnityEngine.Color(0.24f, 0.43f, 0.36f), 0.29f, 0.08f, 0f, mainTexture),
+                DeepTerrain.Paint("挪麦 · 琥珀灯", new UnityEngine.Color(1f, 0.58f, 0.23f), 0.3f, 0f, 3.4f, null),
+                DeepTerrain.Paint("挪麦 · 蓝色装置", new UnityEngine.Color(0.28f, 0.65f, 1f), 0.28f, 0f, 2.9f, null),
+                DeepTerrain.Paint("挪麦 · 褪色刻纹", new UnityEngine.Color(0.68f, 0.65f, 0.49f), 0.19f, 0f, 0f, mainTexture),
+                DeepTerrain.Paint("挪麦 · 磨蚀赭金", new UnityEngine.Color(0.67f, 0.48f, 0.26f), 0.22f, 0f, 0f, mainTexture),
+                DeepTerrain.Paint("挪麦 · 暗色砂浆", new UnityEngine.Color(0.32f, 0.3f, 0.24f), 0.14f, 0f, 0f, mainTexture),
+                DeepTerrain.Paint("挪麦 · 雨水苔痕", new UnityEngine.Color(0.33f, 0.38f, 0.22f), 0.14f, 0f, 0f, mainTexture)
+            };
+            foreach (UnityEngine.Material material in new UnityEngine.Material[]
+            {
+                array[5],
+                array[6]
+            })
+            {
+                // Only the two emissive materials, slots 5 and 6, are touched here. The
+                // HasProperty check skips shaders that lack this HDRP property.
+                if (material.HasProperty("_EmissiveExposureWeight"))
+                {
+                    material.SetFloat("_EmissiveExposureWeight", 0f);
+                }
+            }
+            UnityEngine.Texture2D detailTexture = (textureSource != null) ? textureSource("NomaiStoneNormal") : null;
+            foreach (DeepTerrain.Ruin ruin in new DeepTerrain.Ruin[]
+            {
+                DeepTerrain.Ruin.Limestone,
+                DeepTerrain.Ruin.Weathered,
+                DeepTerrain.Ruin.Bedstone,
+                DeepTerrain.Ruin.Mortar,
+                DeepTerrain.Ruin.Moss,
+                DeepTerrain.Ruin.Gold
+            })
+            {
+                // Materials are looked up by (int)Ruin, so the order of array must follow the
+                // numeric values of the Ruin enum.
+                this.ApplyDetailNormal(array[(int)ruin], detailTexture, 0.49f);
+            }
+            this.ApplyDetailNormal(array[3], (textureSource != null) ? textureSource("NomaiInlayNormal") : null, 0.37f);
+            // This falls back to the plain stone texture when no workshop stone is supplied.
+            UnityEngine.Texture2D texture = ((textureSource != null) ? textureSource("NomaiWorkshopStone") : null) ?? mainTexture;
+            UnityEngine.Texture2D mainTexture3 = (textureSource != null) ? textureSource("NomaiWorkshopBronze") : null;
+            UnityEngine.Material[] array2 = new UnityEngine.Material[13];
+            // Array.Copy and the Clone below copy references only. Slots not replaced afterwards
+            // are the same Material instances as in array, so they keep the 0.49 detail normal
+            // from the first loop. Changing one of them changes it in every palette.
+            System.Array.Copy(array, array2, array.Length);
+            array2[0] = DeepTerrain.Paint("挪麦建筑 · 浅黄整石", new UnityEngine.Color(0.83f, 0.79f, 0.74f), 0.17f, 0f, 0f, texture);
+            array2[1] = DeepTerrain.Paint("挪麦建筑 · 蜜黄石面", new UnityEngine.Color(0.78f, 0.73f, 0.66f), 0.16f, 0f, 0f, texture);
+            array2[2] = DeepTerrain.Paint("挪麦建筑 · 深赭石边", new UnityEngine.Color(0.64f, 0.53f, 0.44f), 0.16f, 0f, 0f, texture);
+            array2[11] = DeepTerrain.Paint("挪麦建筑 · 深赭铜边", new UnityEngine.Color(0.92f, 0.91f, 0.85f), 0.38f, 0.29f, 0f, mainTexture3);
+            array2[12] = DeepTerrain.Paint("挪麦建筑 · 磨亮铜折边", new UnityEngine.Color(1f, 0.96f, 0.87f), 0.48f, 0.31f, 0f, mainTexture3);
+            foreach (DeepTerrain.Ruin ruin2 in new DeepTerrain.Ruin[]
+            {
+                DeepTerrain.Ruin.Limestone,
+                DeepTerrain.Ruin.Weathered,
+                DeepTerrain.Ruin.Bedstone
+            })
+            {
+                // The replaced stone slots are new materials and got no detail normal from the
+                // first loop. They need their own call here, at a lower weight than 0.49.
+                this.ApplyDetailNormal(array2[(int)ruin2], detailTexture, 0.21f);
+            }
+            // This starts from array2, so slots 11 and 12 and all shared slots are the same
+            // instances as in the main palette.
+            UnityEngine.Material[] array3 = (UnityEngine.Material[])array2.Clone();
+            array3[0] = DeepTerrain.Paint("工坊 · 浅黄整石", new UnityEngine.Color(1f, 0.98f, 0.91f), 0.17f, 0f, 0f, texture);
+            array3[1] = DeepTerrain.Paint("工坊 · 蜜黄石面", new UnityEngine.Color(0.96f, 0.91f, 0.78f), 0.16f, 0f, 0f, texture);
+            array3[2] = DeepTerrain.Paint("工坊 · 深赭石边", new UnityEngine.Color(0.76f, 0.62f, 0.45f), 0.16f, 0f, 0f, texture);
+            array3[7] = DeepTerrain.Paint("工坊 · 刻板浅纹", new UnityEngine.Color(0.84f, 0.68f, 0.43f), 0.16f, 0f, 0f, null);
+            array3[8] = DeepTerrain.Paint("工坊 · 风化赭色嵌条", new UnityEngine.Color(0.62f, 0.39f, 0.2f), 0.2f, 0f, 0f, texture);
+            foreach (DeepTerrain.Ruin ruin3 in new DeepTerrain.Ruin[]
+            {
+                DeepTerrain.Ruin.Limestone,
+                DeepTerrain.Ruin.Weathered,
+                DeepTerrain.Ruin.Bedstone
+            })
+            {
+                this.ApplyDetailNormal(array3[(int)ruin3], detailTexture, 0.12f);
+            }
+            // Main and observatory share array2, and the workshop gets array3. The landing relics
+            // get the original 11-entry array, which has no slots 11 or 12.
+            this.MakeNomaiMain(array2);
+            this.MakeNomaiWorkshop(array3);
+            this.MakeNomaiObservatory(array2);
+            this.MakeNomaiLandingRelics(array);
+        }
+
+        private void MakeNomaiMain(UnityEngine.Material[] palette)
+        {
+            UnityEngine.Transform transform = DeepTerrain.Child(this.MainDoor, "挪麦正门 · 石造遗迹", UnityEngine.Vector3.zero);
+            DeepTerrain.Facets facets = new DeepTerrain.Facets(palette.Length);
+            DeepTerrain.Facets facets2 = new DeepTerrain.Facets(palette.Length);
+            // The loop runs once for num = -1 and once for 1, mirroring each part across x = 0.
+            // Seeds such as 421 + num give 420 and 422, so the two sides differ.
+            for (int num = -1; num <= 1; num += 2)
+            {
+                float num2 = (float)num * 3.86f;
+                this.Masonry(facets, new UnityEngine.Vector3(num2, 1.72f, -0.96f), 4.42f, 3.94f, 2.64f, 4, 1, 421 + num, null);
+                this.Masonry(facets, new UnityEngine.Vector3((float)num * 5.9f, 1.82f, -3.97f), 7.4f, 4.04f, 1.33f, 4, 3, 297 + num, new UnityEngine.Quaternion?(UnityEngine.Quaternion.Euler(0f, (float)num * 90f, 0f)));
+                this.Masonry(facets, new UnityEngine.Vector3((float)num * 6.34f, 0.66f, -0.8f), 1.58f, 1.64f, 2.1f, 3, 1, 311 + num, null);
+                this.TaperBlock(facets, new UnityEngine.Vector3((float)num * 1.86f, 1.52f, 0.35f), 0.64f, 0.61f, 3.27f, 0.78f, DeepTerrain.Ruin.Limestone);
+                this.TaperBlock(facets, new UnityEngine.Vector3((float)num * 2.25f, 0.12f, 0.54f), 0.72f, 0.63f, 0.43f, 0.76f, DeepTerrain.Ruin.Bedstone);
+                this.TaperBlock(facets, new UnityEngine.Vector3((float)num * 2.25f, 2.89f, 0.5f), 0.84f, 0.72f, 0.3f, 0.71f, DeepTerrain.Ruin.Limestone);
+                this.NomaiBox(facets, new UnityEngine.Vector3((float)num * 1.66f, 1.32f, 0.72f), new UnityEngine.Vector3(0.22f, 2.91f, 0.23f), DeepTerrain.Ruin.Bronze);
+                this.NomaiBox(facets2, new UnityEngine.Vector3((float)num * 1.58f, 1.33f, 0.843f), new UnityEngine.Vector3(0.031f, 2.89f, 0.025f), DeepTerrain.Ruin.BronzeEdge);
+                this.TaperBlock(facets, new UnityEngine.Vector3((float)num * 2.22f, 1.54f, 0.56f), 0.42f, 0.35f, DeepTerrain.RingLaneOffset, 0.26f, DeepTerrain.Ruin.Oxide);
+                foreach (float b in new float[]
+                {
+                    -0.25f,
+                    0.25f
+                })
+                {
+                    this.TaperBlock(facets, new UnityEngine.Vector3((float)num * 2.22f + b, 1.54f, 0.63f), 0.13f, 0.1f, 2.56f, 0.18f, DeepTerrain.Ruin.Weathered);
+                }
+                for (int i = 0; i < 5; i++)
+                {
+                    float num3 = 0.62f + (float)i * 0.42f;
+                    // Five diamonds run from y 0.62 to 2.3 in 0.42 steps, and the middle one, at
+                    // 1.46, is amber.
+                    this.Diamond(facets2, new UnityEngine.Vector3((float)num * 2.22f, num3, 0.697f), 0.14f, 0.038f, (i == 2) ? DeepTerrain.Ruin.Amber : DeepTerrain.Ruin.Gold);
+                }
+                this.Masonry(facets, new UnityEngine.Vector3((float)num * 4.64f, 0.42f, 0.47f), 0.88f, 1.17f, 0.7f, 2, 1, 617 + num, null);
+                this.TaperBlock(facets, new UnityEngine.Vector3((float)num * 4.64f, 1.06f, 0.56f), 0.99f, 0.73f, 0.19f, 0.61f, DeepTerrain.Ruin.Limestone);
+                this.TaperBlock(facets, new UnityEngine.Vector3((float)num * 4.64f, 1.45f, 0.48f), 0.69f, 0.55f, 0.63f, 0.34f, DeepTerrain.Ruin.Bedstone);
+                this.Diamond(facets2, new UnityEngine.Vector3((float)num * 4.64f, 1.48f, 0.66f), 0.23f, 0.035f, DeepTerrain.Ruin.Gold);
+                // Stacked inlays sit slightly apart in z, here 0.66 and 0.667. This keeps the
+                // smaller piece in front of the larger one instead of sharing its face.
+                this.Diamond(facets2, new UnityEngine.Vector3((float)num * 4.64f, 1.48f, 0.667f), 0.105f, 0.03f, DeepTerrain.Ruin.Amber);
+                this.RainMoss(facets2, new UnityEngine.Vector3((float)num * 3.52f, -0.03f, 0.373f), 1.17f, 0.23f, 619 + num);
+                this.RainMoss(facets2, new UnityEngine.Vector3((float)num * 5.47f, 0.75f, 0.367f), 0.53f, 0.15f, 721 + num);
+                this.TaperBlock(facets2, new UnityEngine.Vector3((float)num * 5.33f, 0.095f, 0.795f), 1.39f, 0.87f, 0.26f, 0.81f, DeepTerrain.Ruin.Bedstone);
+                this.TaperBlock(facets2, new UnityEngine.Vector3((float)num * 3.41f, 0.015f, 0.98f), 1.14f, 0.92f, 0.21f, 0.7f, DeepTerrain.Ruin.Weathered);
+            }
+            this.Masonry(facets, new UnityEngine.Vector3(0f, 1.76f, -7.39f), 12.1f, 3.99f, 1.03f, 4, 4, 629, new UnityEngine.Quaternion?(UnityEngine.Quaternion.Euler(0f, 180f, 0f)));
+            this.TaperBlock(facets, new UnityEngine.Vector3(0f, 3.74f, -3.42f), 12.95f, 13.17f, 0.22f, 8.54f, DeepTerrain.Ruin.Bronze);
+            this.TaperBlock(facets, new UnityEngine.Vector3(0f, 3.865f, -3.42f), 13.17f, 13.11f, 0.042f, 8.53f, DeepTerrain.Ruin.BronzeEdge);
+            this.TaperBlock(facets, new UnityEngine.Vector3(0f, 3.98f, -3.45f), 12.78f, 12.69f, 0.2f, 8.43f, DeepTerrain.Ruin.Oxide);
+            this.TaperBlock(facets, new UnityEngine.Vector3(0f, 4.2f, -3.43f), 13.12f, 12.82f, 0.3f, 8.49f, DeepTerrain.Ruin.Limestone);
+            this.Masonry(facets, new UnityEngine.Vector3(0f, 4.46f, -3.54f), 11.78f, 0.31f, 7.94f, 1, 4, 819, null);
+            this.Masonry(facets, new UnityEngine.Vector3(-0.12f, 4.73f, -3.57f), 10.52f, 0.28f, 7.1f, 1, 4, 820, null);
+            this.TaperBlock(facets, new UnityEngine.Vector3(0f, 3.155f, 0.37f), 4.43f, 4.16f, 0.39f, 0.88f, DeepTerrain.Ruin.Limestone);
+            this.NomaiBox(facets, new UnityEngine.Vector3(0f, 2.84f, 0.72f), new UnityEngine.Vector3(3.53f, 0.22f, 0.23f), DeepTerrain.Ruin.Bronze);
+            this.NomaiBox(facets2, new UnityEngine.Vector3(0f, 2.875f, 0.843f), new UnityEngine.Vector3(3.34f, 0.029f, 0.025f), DeepTerrain.Ruin.BronzeEdge);
+            foreach (float num4 in new float[]
+            {
+                -0.38f,
+                0f,
+                0.38f
+            })
+            {
+                // This uses palette slot 4 directly instead of a Ruin value, so it must be kept in
+                // step if the palette order changes.
+                facets2.Triangle(new UnityEngine.Vector3(num4 - 0.14f, 3.115f, 0.817f), new UnityEngine.Vector3(num4 + 0.14f, 3.115f, 0.817f), new UnityEngine.Vector3(num4, 3.245f, 0.817f), 4);
+            }
+            this.TaperBlock(facets, new UnityEngine.Vector3(0f, 4.49f, 0.33f), 1.51f, 1.22f, 0.63f, 0.42f, DeepTerrain.Ruin.Bedstone);
+            this.Diamond(facets2, new UnityEngine.Vector3(0f, 4.52f, 0.557f), 0.32f, 0.045f, DeepTerrain.Ruin.Gold);
+            this.Diamond(facets2, new UnityEngine.Vector3(0f, 4.52f, 0.567f), 0.16f, 0.032f, DeepTerrain.Ruin.Amber);
+            this.MasonryArc(facets, new UnityEngine.Vector3(0f, 4.89f, -2.4f), 1.33f, 1.85f, -4f, 185f, 0.59f, 12, UnityEngine.Quaternion.identity);
+            this.BandXY(facets2, new UnityEngine.Vector3(0f, 4.89f, -2.09f), 1.57f, 1.66f, 3f, 179f, 0.033f, 15, DeepTerrain.Ruin.Gold, null);
+            this.TaperBlock(facets, new UnityEngine.Vector3(0f, 5.17f, -2.27f), 0.83f, 0.53f, 0.66f, 0.47f, DeepTerrain.Ruin.Bedstone);
+            this.Diamond(facets2, new UnityEngine.Vector3(0f, 5.33f, -2.026f), 0.16f, 0.033f, DeepTerrain.Ruin.Gold);
+            this.NomaiBox(facets2, new UnityEngine.Vector3(-0.93f, -0.115f, 1.2f), new UnityEngine.Vector3(0.4f, 0.025f, 2.15f), DeepTerrain.Ruin.Inlay);
+            this.NomaiBox(facets2, new UnityEngine.Vector3(0.93f, -0.113f, 1.2f), new UnityEngine.Vector3(0.4f, 0.025f, 2.15f), DeepTerrain.Ruin.Inlay);
+            for (int j = 0; j < 5; j++)
+            {
+                // A step near π makes the sideways offset alternate in sign and grow slowly. For
+                // example, j=1 gives about -0.007, j=3 about -0.022 and j=4 about 0.029.
+                float num5 = 0.19f * UnityEngine.Mathf.Sin((float)j * 3.18f);
+                // The stepping stones run from z 2.72 to 5.2.
+                float z = 2.72f + (float)j * 0.62f;
+                this.TaperBlock(facets2, new UnityEngine.Vector3(num5 - 0.62f, -0.123f, z), 1.06f, 0.94f, 0.027f, 0.42f, DeepTerrain.Ruin.Weathered);
+                this.TaperBlock(facets2, new UnityEngine.Vector3(num5 + 0.62f, -0.121f, z + 0.1f), 1.12f, 1.03f, 0.027f, 0.39f, DeepTerrain.Ruin.Bedstone);
+            }
+            this.AddRuinMesh(transform, "正门 · 石墙与阶梯屋顶", facets, palette, true);
+            this.AddRuinMesh(transform, "正门 · 刻石与发光件", facets2, palette, false);
+            foreach (int num6 in new int[]
+            {
+                -1,
+                1
+            })
+            {
+                // Colliders are simple boxes placed close to the visible stonework, not derived
+                // from the meshes, so moving a wall means moving its box too. Example: the front
+                // wall masonry sits at x ±3.86 and its box at ±3.82.
+                this.RuinCollision(transform, "正门石壁", new UnityEngine.Vector3((float)num6 * 3.82f, 1.5f, -1.1f), new UnityEngine.Vector3(4f, 3.7f, 2.7f));
+                this.RuinCollision(transform, "侧墙", new UnityEngine.Vector3((float)num6 * 5.87f, 1.53f, -4.8f), new UnityEngine.Vector3(1.15f, 3.6f, 5.1f));
+                this.OutdoorBox(transform, "正门侧柱基", new UnityEngine.Vector3((float)num6 * 4.64f, 0.49f, 0.47f), new UnityEngine.Vector3(0.66f, 1.08f, 0.52f), null);
+            }
+            this.RuinCollision(transform, "后墙", new UnityEngine.Vector3(0f, 1.53f, -7.39f), new UnityEngine.Vector3(11.5f, 3.6f, 0.94f));
+            this.RuinCollision(transform, "完整石顶", new UnityEngine.Vector3(0f, 3.96f, -3.6f), new UnityEngine.Vector3(12.1f, 0.46f, 7.9f));
+        }
+    }
+}
