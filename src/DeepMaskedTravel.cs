@@ -421,17 +421,17 @@ internal sealed class DeepMaskedTravel
     private void TickThrow(MaskedPlayerEnemy enemy, Movement state)
     {
         var motion = state.Throw.Tick(Time.deltaTime);
-        Move(enemy, state, motion.Position, true);
+        Move(enemy, state, motion.position, true);
         if (!state.Throw.Finished) return;
         var landedOnWater = state.Throw.LandedOnWater;
         state.Throw = null;
         // On a fatal landing, the final position is forced out and activity is cleared with that
         // point before the kill. If the enemy survives the kill call, it is marked carried again
         // and then recovers.
-        if (motion.Schedule)
+        if (motion.landed)
         {
             Sync(enemy, state, true);
-            SetActivity(state.Id, false, motion.Position);
+            SetActivity(state.Id, false, motion.position);
             enemy.KillEnemyOnOwnerClient();
             DeepPlugin.Log?.LogInfo($"水龙卷 · 假人 {state.Id} {(landedOnWater ? "落水" : "摔地")} · 死亡 {enemy.isEnemyDead}。");
             if (enemy == null || enemy.isEnemyDead) return;

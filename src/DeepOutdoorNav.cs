@@ -45,9 +45,9 @@ internal static class DeepOutdoorNav
                 var geometry = terrain.BridgeLane(bridge, lane == 1);
                 // The key must be built before the two Adds, because it names the indices those
                 // anchors are about to get.
-                activeBridgeEdges.Add((points.Count, points.Count + 1), Vector3.Distance(geometry.UpAnchor, geometry.DownAnchor));
-                points.Add(geometry.UpAnchor);
-                points.Add(geometry.DownAnchor);
+                activeBridgeEdges.Add((points.Count, points.Count + 1), Vector3.Distance(geometry.Up, geometry.Side));
+                points.Add(geometry.Up);
+                points.Add(geometry.Side);
             }
         }
 

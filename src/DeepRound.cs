@@ -113,12 +113,12 @@ public sealed class DeepRound : MonoBehaviour {
             var forward = terrain.BridgeLane(bridge, false);
             var reverse = terrain.BridgeLane(bridge, true);
             var longest = Mathf.Max(
-                Vector3.Distance(forward.Start, forward.End),
-                Vector3.Distance(reverse.Start, reverse.End));
+                Vector3.Distance(forward.StartCenter, forward.EndCenter),
+                Vector3.Distance(reverse.StartCenter, reverse.EndCenter));
             // Each bridge's close lead comes from its longer lane.
             boardingCloseLead[bridge] = DeepTornadoMotion.BoardingCloseLead(DeepRingPath.LongestCrossingSeconds(longest));
         }
-        atmosphere = new DeepAtmosphere(transform, Sea, 650f, DeepPlugin.DetailedWeather, art.Find, usageHidden: true);
+        atmosphere = new DeepAtmosphere(transform, Sea, 650f, DeepPlugin.DetailedWeather, art.Find, showOffshoreWaterspouts: true);
         DeepLevel.ReplaceStockSurface(gameObject.scene);
         var lightingRoot = gameObject.scene.GetRootGameObjects().First(root => root.name == "Environment");
         lighting = new DeepStormLighting(transform, lightingRoot.transform.Find("Lighting"),
@@ -343,10 +343,10 @@ public sealed class DeepRound : MonoBehaviour {
         island = null;
         if (!controllerReady || !DeepLevel.IsActive || door.entranceId <= 0) return false;
         // The search starts at index 1, so only the two fire doors count, and only while their
-        // island stands at least 0.8 m high.
+        // island's cloud weight is at least 0.8, above the clouds.
         var candidate = Array.FindIndex(outsideDoors, 1, outdoor =>
             outdoor != null && outdoor.enabled && outdoor.isEntranceToBuilding && outdoor.entranceId == door.entranceId);
-        if (candidate < 1 || DeepLift.Flight(LiftElapsed(flights[candidate])).Height < 0.8f) return false;
+        if (candidate < 1 || DeepLift.Flight(LiftElapsed(flights[candidate])).cloud < 0.8f) return false;
         outside = outsideDoors[candidate];
         island = terrain.FlightIsland(candidate);
         return island != null;
@@ -460,7 +460,7 @@ public sealed class DeepRound : MonoBehaviour {
                 DeepPlugin.Log.LogWarning(ex.Message);
             }
         }
-        var movementDirection = transform.TransformDirection(new Vector3(current.Direction.X, 0f, current.Direction.Y));
+        var movementDirection = transform.TransformDirection(new Vector3(current.Heading.X, 0f, current.Heading.Y));
         storm.Visual?.Render(
             point,
             new Vector2(movementDirection.x, movementDirection.z),
@@ -611,7 +611,7 @@ public sealed class DeepRound : MonoBehaviour {
             // A rider whose landing is pending is ticked even off the island, so the landing still
             // resolves.
             if ((local || flight.Rider.HasPendingLanding) &&
-                flight.Rider.Tick(player, terrain.FlightIsland(flight.Island), local && !IsShipOccupant(player), visual.Height, elapsed)) {
+                flight.Rider.Tick(player, terrain.FlightIsland(flight.Island), local && !IsShipOccupant(player), visual.cloud, elapsed)) {
                 ApplyRiderLanding(player, TouchdownDamage, flight.Name);
             } else if (!local && !flight.Rider.HasPendingLanding) {
                 flight.Rider.Cancel(false);
@@ -622,10 +622,10 @@ public sealed class DeepRound : MonoBehaviour {
         var supportElapsed = supportFlight == null ? -1d : LiftElapsed(supportFlight);
         var supportVisual = DeepLift.Flight(supportElapsed);
         var aboardShip = IsShipOccupant(player);
-        var liftWind = supportFlight == null ? 0f : FlightWind(supportElapsed, supportVisual.OrbitBlend);
+        var liftWind = supportFlight == null ? 0f : FlightWind(supportElapsed, supportVisual.cloud);
         var standingOutdoors = player != null && !player.isInsideFactory && !aboardShip;
         soundscape.Tick(StartOfRound.Instance, player != null, standingOutdoors,
-            supportVisual.OrbitBlend, liftWind * (aboardShip ? 0.38f : 1f));
+            supportVisual.cloud, liftWind * (aboardShip ? 0.38f : 1f));
         UpdateOutdoorView(player);
     }
 
@@ -639,12 +639,12 @@ public sealed class DeepRound : MonoBehaviour {
             foreach (var flight in flights) {
                 if (!flight.Busy || !terrain.BridgeTouchesIsland(bridge, flight.Island)) continue;
                 var elapsed = LiftElapsed(flight);
-                factor = Mathf.Min(factor, DeepLift.Sample(elapsed).Factor);
+                factor = Mathf.Min(factor, DeepLift.Sample(elapsed).weightless);
                 if (flight.WeatherDrain && flight.Clear) {
                     // While a weather drain is clear but not yet committed, the signal dims as if
                     // Start were ContactAt − 4, which is where the commit will put it.
                     var withheldAge = Clock - (flight.ContactAt - 4d);
-                    factor = Mathf.Min(factor, DeepLift.Sample(withheldAge).Factor);
+                    factor = Mathf.Min(factor, DeepLift.Sample(withheldAge).weightless);
                 }
                 closed |= BoardingClosed(flight, bridge);
                 alert |= flight.WeatherDrain
@@ -680,9 +680,9 @@ public sealed class DeepRound : MonoBehaviour {
             // Route bridge*2 is the forward lane and bridge*2+1 the reverse; route/2+1 gives the
             // ring number in logs.
             transitRoutes[bridge * 2] = new DeepRingTransit.Route(
-                bridge, forward.Start, forward.FirstWaypoint, forward.SecondWaypoint, forward.End, open);
+                bridge, forward.StartCenter, forward.EndCenter, forward.Up, forward.Side, open);
             transitRoutes[bridge * 2 + 1] = new DeepRingTransit.Route(
-                bridge, reverse.Start, reverse.FirstWaypoint, reverse.SecondWaypoint, reverse.End, open);
+                bridge, reverse.StartCenter, reverse.EndCenter, reverse.Up, reverse.Side, open);
         }
         var boardedRoute = transit.Tick(player, transitRoutes);
         if (boardedRoute < 0) return;
@@ -814,7 +814,7 @@ public sealed class DeepRound : MonoBehaviour {
                 StateChanged();
                 return;
             }
-            if (decision == DeepLift.DrainAction.WaitForClear) {
+            if (decision == DeepLift.DrainAction.Wait) {
                 if (!flight.WaitingAfterContact) {
                     flight.WaitingAfterContact = true;
                     var waiting = ship ? "通道清空" : "飞船舱体就绪";
@@ -976,9 +976,9 @@ public sealed class DeepRound : MonoBehaviour {
         var impactRider = crossedTouchdown && IsImpactRider(flight, player);
         if (impactRider) flight.Rider.BeginLanding(player);
         var visual = DeepLift.Sample(elapsed);
-        ApplyPose(flight, visual.Height, player, impactRider);
+        ApplyPose(flight, visual.motion, player, impactRider);
         var landedOnIsland = flight.Island == 0 && liftShip.Apply(
-            StartOfRound.Instance, player, visual.Height, elapsed, crossedTouchdown);
+            StartOfRound.Instance, player, visual.motion, elapsed, crossedTouchdown);
         if (crossedTouchdown) {
             var contact = terrain.FlightIslandHome(flight.Island);
             var sea = transform.TransformPoint(new Vector3(contact.x, Sea, contact.z));

@@ -459,10 +459,10 @@ internal sealed partial class DeepTerrain : IDisposable {
             // All rings of one terrain share these assets, so only the first ring's textureSource
             // is ever used.
             assets = terrain.ringVisualAssets ??= new RingVisualAssets(terrain, textureSource);
-            root = Child(parent, name + " · 挪麦牵引环");
-            span = Child(root, "蓝色牵引通道");
-            startAnchor = Child(root, "起点石环");
-            endAnchor = Child(root, "对岸石环");
+            root = Child(parent, name + " · 挪麦牵引环", Vector3.zero);
+            span = Child(root, "蓝色牵引通道", Vector3.zero);
+            startAnchor = Child(root, "起点石环", Vector3.zero);
+            endAnchor = Child(root, "对岸石环", Vector3.zero);
             Render(startAnchor, "连续铜褐纹环", assets.Arch, assets.Stone, true);
             Render(endAnchor, "连续铜褐纹环", assets.Arch, assets.Stone, true);
             startLamp = Render(startAnchor, "去程冰蓝内缘", assets.Lamp, assets.Departure);

@@ -50,7 +50,7 @@ internal sealed partial class DeepTerrain : IDisposable
             materials[(int)Ruin.Gold] = terrain.Paint(
                 "牵引环 · 铜褐色环体", new Color(0.62f, .41f, .26f),
                 .28f, .20f, 0, ancientStone);
-            materials[(int)Ruin.Dark] = terrain.Paint(
+            materials[(int)Ruin.Weathered] = terrain.Paint(
                 "牵引环 · 深褐三角", new Color(0.34f, .24f, .18f),
                 .28f, .12f, 0, null);
             materials[(int)Ruin.Oxide] = terrain.Paint(

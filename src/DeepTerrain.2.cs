@@ -195,17 +195,17 @@ namespace GiantsDeep
             UnityEngine.Texture2D mainTexture2 = (textureSource != null) ? textureSource("NomaiInlay") : null;
             UnityEngine.Material[] array = new UnityEngine.Material[]
             {
-                DeepTerrain.Paint("挪麦 · 风化浅石", new UnityEngine.Color(0.75f, 0.67f, 0.54f), 0.2f, 0f, 0f, mainTexture),
-                DeepTerrain.Paint("挪麦 · 阴湿石", new UnityEngine.Color(0.61f, 0.55f, 0.43f), 0.17f, 0f, 0f, mainTexture),
-                DeepTerrain.Paint("挪麦 · 深色基石", new UnityEngine.Color(0.44f, 0.42f, 0.34f), 0.2f, 0f, 0f, mainTexture),
-                DeepTerrain.Paint("挪麦 · 彩绘几何镶板", new UnityEngine.Color(0.66f, 0.58f, 0.46f), 0.14f, 0f, 0f, mainTexture2),
-                DeepTerrain.Paint("挪麦 · 青铜绿釉", new UnityEngine.Color(0.24f, 0.43f, 0.36f), 0.29f, 0.08f, 0f, mainTexture),
-                DeepTerrain.Paint("挪麦 · 琥珀灯", new UnityEngine.Color(1f, 0.58f, 0.23f), 0.3f, 0f, 3.4f, null),
-                DeepTerrain.Paint("挪麦 · 蓝色装置", new UnityEngine.Color(0.28f, 0.65f, 1f), 0.28f, 0f, 2.9f, null),
-                DeepTerrain.Paint("挪麦 · 褪色刻纹", new UnityEngine.Color(0.68f, 0.65f, 0.49f), 0.19f, 0f, 0f, mainTexture),
-                DeepTerrain.Paint("挪麦 · 磨蚀赭金", new UnityEngine.Color(0.67f, 0.48f, 0.26f), 0.22f, 0f, 0f, mainTexture),
-                DeepTerrain.Paint("挪麦 · 暗色砂浆", new UnityEngine.Color(0.32f, 0.3f, 0.24f), 0.14f, 0f, 0f, mainTexture),
-                DeepTerrain.Paint("挪麦 · 雨水苔痕", new UnityEngine.Color(0.33f, 0.38f, 0.22f), 0.14f, 0f, 0f, mainTexture)
+                this.Paint("挪麦 · 风化浅石", new UnityEngine.Color(0.75f, 0.67f, 0.54f), 0.2f, 0f, 0f, mainTexture),
+                this.Paint("挪麦 · 阴湿石", new UnityEngine.Color(0.61f, 0.55f, 0.43f), 0.17f, 0f, 0f, mainTexture),
+                this.Paint("挪麦 · 深色基石", new UnityEngine.Color(0.44f, 0.42f, 0.34f), 0.2f, 0f, 0f, mainTexture),
+                this.Paint("挪麦 · 彩绘几何镶板", new UnityEngine.Color(0.66f, 0.58f, 0.46f), 0.14f, 0f, 0f, mainTexture2),
+                this.Paint("挪麦 · 青铜绿釉", new UnityEngine.Color(0.24f, 0.43f, 0.36f), 0.29f, 0.08f, 0f, mainTexture),
+                this.Paint("挪麦 · 琥珀灯", new UnityEngine.Color(1f, 0.58f, 0.23f), 0.3f, 0f, 3.4f, null),
+                this.Paint("挪麦 · 蓝色装置", new UnityEngine.Color(0.28f, 0.65f, 1f), 0.28f, 0f, 2.9f, null),
+                this.Paint("挪麦 · 褪色刻纹", new UnityEngine.Color(0.68f, 0.65f, 0.49f), 0.19f, 0f, 0f, mainTexture),
+                this.Paint("挪麦 · 磨蚀赭金", new UnityEngine.Color(0.67f, 0.48f, 0.26f), 0.22f, 0f, 0f, mainTexture),
+                this.Paint("挪麦 · 暗色砂浆", new UnityEngine.Color(0.32f, 0.3f, 0.24f), 0.14f, 0f, 0f, mainTexture),
+                this.Paint("挪麦 · 雨水苔痕", new UnityEngine.Color(0.33f, 0.38f, 0.22f), 0.14f, 0f, 0f, mainTexture)
             };
             foreach (UnityEngine.Material material in new UnityEngine.Material[]
             {
@@ -233,9 +233,9 @@ namespace GiantsDeep
             {
                 // Materials are looked up by (int)Ruin, so the order of array must follow the
                 // numeric values of the Ruin enum.
-                this.ApplyDetailNormal(array[(int)ruin], detailTexture, 0.49f);
+                DeepTerrain.ApplyDetailNormal(array[(int)ruin], detailTexture, 0.49f);
             }
-            this.ApplyDetailNormal(array[3], (textureSource != null) ? textureSource("NomaiInlayNormal") : null, 0.37f);
+            DeepTerrain.ApplyDetailNormal(array[3], (textureSource != null) ? textureSource("NomaiInlayNormal") : null, 0.37f);
             // This falls back to the plain stone texture when no workshop stone is supplied.
             UnityEngine.Texture2D texture = ((textureSource != null) ? textureSource("NomaiWorkshopStone") : null) ?? mainTexture;
             UnityEngine.Texture2D mainTexture3 = (textureSource != null) ? textureSource("NomaiWorkshopBronze") : null;
@@ -244,11 +244,11 @@ namespace GiantsDeep
             // are the same Material instances as in array, so they keep the 0.49 detail normal
             // from the first loop. Changing one of them changes it in every palette.
             System.Array.Copy(array, array2, array.Length);
-            array2[0] = DeepTerrain.Paint("挪麦建筑 · 浅黄整石", new UnityEngine.Color(0.83f, 0.79f, 0.74f), 0.17f, 0f, 0f, texture);
-            array2[1] = DeepTerrain.Paint("挪麦建筑 · 蜜黄石面", new UnityEngine.Color(0.78f, 0.73f, 0.66f), 0.16f, 0f, 0f, texture);
-            array2[2] = DeepTerrain.Paint("挪麦建筑 · 深赭石边", new UnityEngine.Color(0.64f, 0.53f, 0.44f), 0.16f, 0f, 0f, texture);
-            array2[11] = DeepTerrain.Paint("挪麦建筑 · 深赭铜边", new UnityEngine.Color(0.92f, 0.91f, 0.85f), 0.38f, 0.29f, 0f, mainTexture3);
-            array2[12] = DeepTerrain.Paint("挪麦建筑 · 磨亮铜折边", new UnityEngine.Color(1f, 0.96f, 0.87f), 0.48f, 0.31f, 0f, mainTexture3);
+            array2[0] = this.Paint("挪麦建筑 · 浅黄整石", new UnityEngine.Color(0.83f, 0.79f, 0.74f), 0.17f, 0f, 0f, texture);
+            array2[1] = this.Paint("挪麦建筑 · 蜜黄石面", new UnityEngine.Color(0.78f, 0.73f, 0.66f), 0.16f, 0f, 0f, texture);
+            array2[2] = this.Paint("挪麦建筑 · 深赭石边", new UnityEngine.Color(0.64f, 0.53f, 0.44f), 0.16f, 0f, 0f, texture);
+            array2[11] = this.Paint("挪麦建筑 · 深赭铜边", new UnityEngine.Color(0.92f, 0.91f, 0.85f), 0.38f, 0.29f, 0f, mainTexture3);
+            array2[12] = this.Paint("挪麦建筑 · 磨亮铜折边", new UnityEngine.Color(1f, 0.96f, 0.87f), 0.48f, 0.31f, 0f, mainTexture3);
             foreach (DeepTerrain.Ruin ruin2 in new DeepTerrain.Ruin[]
             {
                 DeepTerrain.Ruin.Limestone,
@@ -258,16 +258,16 @@ namespace GiantsDeep
             {
                 // The replaced stone slots are new materials and got no detail normal from the
                 // first loop. They need their own call here, at a lower weight than 0.49.
-                this.ApplyDetailNormal(array2[(int)ruin2], detailTexture, 0.21f);
+                DeepTerrain.ApplyDetailNormal(array2[(int)ruin2], detailTexture, 0.21f);
             }
             // This starts from array2, so slots 11 and 12 and all shared slots are the same
             // instances as in the main palette.
             UnityEngine.Material[] array3 = (UnityEngine.Material[])array2.Clone();
-            array3[0] = DeepTerrain.Paint("工坊 · 浅黄整石", new UnityEngine.Color(1f, 0.98f, 0.91f), 0.17f, 0f, 0f, texture);
-            array3[1] = DeepTerrain.Paint("工坊 · 蜜黄石面", new UnityEngine.Color(0.96f, 0.91f, 0.78f), 0.16f, 0f, 0f, texture);
-            array3[2] = DeepTerrain.Paint("工坊 · 深赭石边", new UnityEngine.Color(0.76f, 0.62f, 0.45f), 0.16f, 0f, 0f, texture);
-            array3[7] = DeepTerrain.Paint("工坊 · 刻板浅纹", new UnityEngine.Color(0.84f, 0.68f, 0.43f), 0.16f, 0f, 0f, null);
-            array3[8] = DeepTerrain.Paint("工坊 · 风化赭色嵌条", new UnityEngine.Color(0.62f, 0.39f, 0.2f), 0.2f, 0f, 0f, texture);
+            array3[0] = this.Paint("工坊 · 浅黄整石", new UnityEngine.Color(1f, 0.98f, 0.91f), 0.17f, 0f, 0f, texture);
+            array3[1] = this.Paint("工坊 · 蜜黄石面", new UnityEngine.Color(0.96f, 0.91f, 0.78f), 0.16f, 0f, 0f, texture);
+            array3[2] = this.Paint("工坊 · 深赭石边", new UnityEngine.Color(0.76f, 0.62f, 0.45f), 0.16f, 0f, 0f, texture);
+            array3[7] = this.Paint("工坊 · 刻板浅纹", new UnityEngine.Color(0.84f, 0.68f, 0.43f), 0.16f, 0f, 0f, null);
+            array3[8] = this.Paint("工坊 · 风化赭色嵌条", new UnityEngine.Color(0.62f, 0.39f, 0.2f), 0.2f, 0f, 0f, texture);
             foreach (DeepTerrain.Ruin ruin3 in new DeepTerrain.Ruin[]
             {
                 DeepTerrain.Ruin.Limestone,
@@ -275,7 +275,7 @@ namespace GiantsDeep
                 DeepTerrain.Ruin.Bedstone
             })
             {
-                this.ApplyDetailNormal(array3[(int)ruin3], detailTexture, 0.12f);
+                DeepTerrain.ApplyDetailNormal(array3[(int)ruin3], detailTexture, 0.12f);
             }
             // Main and observatory share array2, and the workshop gets array3. The landing relics
             // get the original 11-entry array, which has no slots 11 or 12.
@@ -295,52 +295,52 @@ namespace GiantsDeep
             for (int num = -1; num <= 1; num += 2)
             {
                 float num2 = (float)num * 3.86f;
-                this.Masonry(facets, new UnityEngine.Vector3(num2, 1.72f, -0.96f), 4.42f, 3.94f, 2.64f, 4, 1, 421 + num, null);
-                this.Masonry(facets, new UnityEngine.Vector3((float)num * 5.9f, 1.82f, -3.97f), 7.4f, 4.04f, 1.33f, 4, 3, 297 + num, new UnityEngine.Quaternion?(UnityEngine.Quaternion.Euler(0f, (float)num * 90f, 0f)));
-                this.Masonry(facets, new UnityEngine.Vector3((float)num * 6.34f, 0.66f, -0.8f), 1.58f, 1.64f, 2.1f, 3, 1, 311 + num, null);
-                this.TaperBlock(facets, new UnityEngine.Vector3((float)num * 1.86f, 1.52f, 0.35f), 0.64f, 0.61f, 3.27f, 0.78f, DeepTerrain.Ruin.Limestone);
-                this.TaperBlock(facets, new UnityEngine.Vector3((float)num * 2.25f, 0.12f, 0.54f), 0.72f, 0.63f, 0.43f, 0.76f, DeepTerrain.Ruin.Bedstone);
-                this.TaperBlock(facets, new UnityEngine.Vector3((float)num * 2.25f, 2.89f, 0.5f), 0.84f, 0.72f, 0.3f, 0.71f, DeepTerrain.Ruin.Limestone);
-                this.NomaiBox(facets, new UnityEngine.Vector3((float)num * 1.66f, 1.32f, 0.72f), new UnityEngine.Vector3(0.22f, 2.91f, 0.23f), DeepTerrain.Ruin.Bronze);
-                this.NomaiBox(facets2, new UnityEngine.Vector3((float)num * 1.58f, 1.33f, 0.843f), new UnityEngine.Vector3(0.031f, 2.89f, 0.025f), DeepTerrain.Ruin.BronzeEdge);
-                this.TaperBlock(facets, new UnityEngine.Vector3((float)num * 2.22f, 1.54f, 0.56f), 0.42f, 0.35f, DeepTerrain.RingLaneOffset, 0.26f, DeepTerrain.Ruin.Oxide);
+                DeepTerrain.Masonry(facets, new UnityEngine.Vector3(num2, 1.72f, -0.96f), 4.42f, 3.94f, 2.64f, 4, 1, 421 + num, null);
+                DeepTerrain.Masonry(facets, new UnityEngine.Vector3((float)num * 5.9f, 1.82f, -3.97f), 7.4f, 4.04f, 1.33f, 4, 3, 297 + num, new UnityEngine.Quaternion?(UnityEngine.Quaternion.Euler(0f, (float)num * 90f, 0f)));
+                DeepTerrain.Masonry(facets, new UnityEngine.Vector3((float)num * 6.34f, 0.66f, -0.8f), 1.58f, 1.64f, 2.1f, 3, 1, 311 + num, null);
+                DeepTerrain.TaperBlock(facets, new UnityEngine.Vector3((float)num * 1.86f, 1.52f, 0.35f), 0.64f, 0.61f, 3.27f, 0.78f, DeepTerrain.Ruin.Limestone);
+                DeepTerrain.TaperBlock(facets, new UnityEngine.Vector3((float)num * 2.25f, 0.12f, 0.54f), 0.72f, 0.63f, 0.43f, 0.76f, DeepTerrain.Ruin.Bedstone);
+                DeepTerrain.TaperBlock(facets, new UnityEngine.Vector3((float)num * 2.25f, 2.89f, 0.5f), 0.84f, 0.72f, 0.3f, 0.71f, DeepTerrain.Ruin.Limestone);
+                DeepTerrain.NomaiBox(facets, new UnityEngine.Vector3((float)num * 1.66f, 1.32f, 0.72f), new UnityEngine.Vector3(0.22f, 2.91f, 0.23f), DeepTerrain.Ruin.Bronze);
+                DeepTerrain.NomaiBox(facets2, new UnityEngine.Vector3((float)num * 1.58f, 1.33f, 0.843f), new UnityEngine.Vector3(0.031f, 2.89f, 0.025f), DeepTerrain.Ruin.BronzeEdge);
+                DeepTerrain.TaperBlock(facets, new UnityEngine.Vector3((float)num * 2.22f, 1.54f, 0.56f), 0.42f, 0.35f, DeepTerrain.RingLaneOffset, 0.26f, DeepTerrain.Ruin.Oxide);
                 foreach (float b in new float[]
                 {
                     -0.25f,
                     0.25f
                 })
                 {
-                    this.TaperBlock(facets, new UnityEngine.Vector3((float)num * 2.22f + b, 1.54f, 0.63f), 0.13f, 0.1f, 2.56f, 0.18f, DeepTerrain.Ruin.Weathered);
+                    DeepTerrain.TaperBlock(facets, new UnityEngine.Vector3((float)num * 2.22f + b, 1.54f, 0.63f), 0.13f, 0.1f, 2.56f, 0.18f, DeepTerrain.Ruin.Weathered);
                 }
                 for (int i = 0; i < 5; i++)
                 {
                     float num3 = 0.62f + (float)i * 0.42f;
                     // Five diamonds run from y 0.62 to 2.3 in 0.42 steps, and the middle one, at
                     // 1.46, is amber.
-                    this.Diamond(facets2, new UnityEngine.Vector3((float)num * 2.22f, num3, 0.697f), 0.14f, 0.038f, (i == 2) ? DeepTerrain.Ruin.Amber : DeepTerrain.Ruin.Gold);
+                    DeepTerrain.Diamond(facets2, new UnityEngine.Vector3((float)num * 2.22f, num3, 0.697f), 0.14f, 0.038f, (i == 2) ? DeepTerrain.Ruin.Amber : DeepTerrain.Ruin.Gold);
                 }
-                this.Masonry(facets, new UnityEngine.Vector3((float)num * 4.64f, 0.42f, 0.47f), 0.88f, 1.17f, 0.7f, 2, 1, 617 + num, null);
-                this.TaperBlock(facets, new UnityEngine.Vector3((float)num * 4.64f, 1.06f, 0.56f), 0.99f, 0.73f, 0.19f, 0.61f, DeepTerrain.Ruin.Limestone);
-                this.TaperBlock(facets, new UnityEngine.Vector3((float)num * 4.64f, 1.45f, 0.48f), 0.69f, 0.55f, 0.63f, 0.34f, DeepTerrain.Ruin.Bedstone);
-                this.Diamond(facets2, new UnityEngine.Vector3((float)num * 4.64f, 1.48f, 0.66f), 0.23f, 0.035f, DeepTerrain.Ruin.Gold);
+                DeepTerrain.Masonry(facets, new UnityEngine.Vector3((float)num * 4.64f, 0.42f, 0.47f), 0.88f, 1.17f, 0.7f, 2, 1, 617 + num, null);
+                DeepTerrain.TaperBlock(facets, new UnityEngine.Vector3((float)num * 4.64f, 1.06f, 0.56f), 0.99f, 0.73f, 0.19f, 0.61f, DeepTerrain.Ruin.Limestone);
+                DeepTerrain.TaperBlock(facets, new UnityEngine.Vector3((float)num * 4.64f, 1.45f, 0.48f), 0.69f, 0.55f, 0.63f, 0.34f, DeepTerrain.Ruin.Bedstone);
+                DeepTerrain.Diamond(facets2, new UnityEngine.Vector3((float)num * 4.64f, 1.48f, 0.66f), 0.23f, 0.035f, DeepTerrain.Ruin.Gold);
                 // Stacked inlays sit slightly apart in z, here 0.66 and 0.667. This keeps the
                 // smaller piece in front of the larger one instead of sharing its face.
-                this.Diamond(facets2, new UnityEngine.Vector3((float)num * 4.64f, 1.48f, 0.667f), 0.105f, 0.03f, DeepTerrain.Ruin.Amber);
-                this.RainMoss(facets2, new UnityEngine.Vector3((float)num * 3.52f, -0.03f, 0.373f), 1.17f, 0.23f, 619 + num);
-                this.RainMoss(facets2, new UnityEngine.Vector3((float)num * 5.47f, 0.75f, 0.367f), 0.53f, 0.15f, 721 + num);
-                this.TaperBlock(facets2, new UnityEngine.Vector3((float)num * 5.33f, 0.095f, 0.795f), 1.39f, 0.87f, 0.26f, 0.81f, DeepTerrain.Ruin.Bedstone);
-                this.TaperBlock(facets2, new UnityEngine.Vector3((float)num * 3.41f, 0.015f, 0.98f), 1.14f, 0.92f, 0.21f, 0.7f, DeepTerrain.Ruin.Weathered);
+                DeepTerrain.Diamond(facets2, new UnityEngine.Vector3((float)num * 4.64f, 1.48f, 0.667f), 0.105f, 0.03f, DeepTerrain.Ruin.Amber);
+                DeepTerrain.RainMoss(facets2, new UnityEngine.Vector3((float)num * 3.52f, -0.03f, 0.373f), 1.17f, 0.23f, 619 + num);
+                DeepTerrain.RainMoss(facets2, new UnityEngine.Vector3((float)num * 5.47f, 0.75f, 0.367f), 0.53f, 0.15f, 721 + num);
+                DeepTerrain.TaperBlock(facets2, new UnityEngine.Vector3((float)num * 5.33f, 0.095f, 0.795f), 1.39f, 0.87f, 0.26f, 0.81f, DeepTerrain.Ruin.Bedstone);
+                DeepTerrain.TaperBlock(facets2, new UnityEngine.Vector3((float)num * 3.41f, 0.015f, 0.98f), 1.14f, 0.92f, 0.21f, 0.7f, DeepTerrain.Ruin.Weathered);
             }
-            this.Masonry(facets, new UnityEngine.Vector3(0f, 1.76f, -7.39f), 12.1f, 3.99f, 1.03f, 4, 4, 629, new UnityEngine.Quaternion?(UnityEngine.Quaternion.Euler(0f, 180f, 0f)));
-            this.TaperBlock(facets, new UnityEngine.Vector3(0f, 3.74f, -3.42f), 12.95f, 13.17f, 0.22f, 8.54f, DeepTerrain.Ruin.Bronze);
-            this.TaperBlock(facets, new UnityEngine.Vector3(0f, 3.865f, -3.42f), 13.17f, 13.11f, 0.042f, 8.53f, DeepTerrain.Ruin.BronzeEdge);
-            this.TaperBlock(facets, new UnityEngine.Vector3(0f, 3.98f, -3.45f), 12.78f, 12.69f, 0.2f, 8.43f, DeepTerrain.Ruin.Oxide);
-            this.TaperBlock(facets, new UnityEngine.Vector3(0f, 4.2f, -3.43f), 13.12f, 12.82f, 0.3f, 8.49f, DeepTerrain.Ruin.Limestone);
-            this.Masonry(facets, new UnityEngine.Vector3(0f, 4.46f, -3.54f), 11.78f, 0.31f, 7.94f, 1, 4, 819, null);
-            this.Masonry(facets, new UnityEngine.Vector3(-0.12f, 4.73f, -3.57f), 10.52f, 0.28f, 7.1f, 1, 4, 820, null);
-            this.TaperBlock(facets, new UnityEngine.Vector3(0f, 3.155f, 0.37f), 4.43f, 4.16f, 0.39f, 0.88f, DeepTerrain.Ruin.Limestone);
-            this.NomaiBox(facets, new UnityEngine.Vector3(0f, 2.84f, 0.72f), new UnityEngine.Vector3(3.53f, 0.22f, 0.23f), DeepTerrain.Ruin.Bronze);
-            this.NomaiBox(facets2, new UnityEngine.Vector3(0f, 2.875f, 0.843f), new UnityEngine.Vector3(3.34f, 0.029f, 0.025f), DeepTerrain.Ruin.BronzeEdge);
+            DeepTerrain.Masonry(facets, new UnityEngine.Vector3(0f, 1.76f, -7.39f), 12.1f, 3.99f, 1.03f, 4, 4, 629, new UnityEngine.Quaternion?(UnityEngine.Quaternion.Euler(0f, 180f, 0f)));
+            DeepTerrain.TaperBlock(facets, new UnityEngine.Vector3(0f, 3.74f, -3.42f), 12.95f, 13.17f, 0.22f, 8.54f, DeepTerrain.Ruin.Bronze);
+            DeepTerrain.TaperBlock(facets, new UnityEngine.Vector3(0f, 3.865f, -3.42f), 13.17f, 13.11f, 0.042f, 8.53f, DeepTerrain.Ruin.BronzeEdge);
+            DeepTerrain.TaperBlock(facets, new UnityEngine.Vector3(0f, 3.98f, -3.45f), 12.78f, 12.69f, 0.2f, 8.43f, DeepTerrain.Ruin.Oxide);
+            DeepTerrain.TaperBlock(facets, new UnityEngine.Vector3(0f, 4.2f, -3.43f), 13.12f, 12.82f, 0.3f, 8.49f, DeepTerrain.Ruin.Limestone);
+            DeepTerrain.Masonry(facets, new UnityEngine.Vector3(0f, 4.46f, -3.54f), 11.78f, 0.31f, 7.94f, 1, 4, 819, null);
+            DeepTerrain.Masonry(facets, new UnityEngine.Vector3(-0.12f, 4.73f, -3.57f), 10.52f, 0.28f, 7.1f, 1, 4, 820, null);
+            DeepTerrain.TaperBlock(facets, new UnityEngine.Vector3(0f, 3.155f, 0.37f), 4.43f, 4.16f, 0.39f, 0.88f, DeepTerrain.Ruin.Limestone);
+            DeepTerrain.NomaiBox(facets, new UnityEngine.Vector3(0f, 2.84f, 0.72f), new UnityEngine.Vector3(3.53f, 0.22f, 0.23f), DeepTerrain.Ruin.Bronze);
+            DeepTerrain.NomaiBox(facets2, new UnityEngine.Vector3(0f, 2.875f, 0.843f), new UnityEngine.Vector3(3.34f, 0.029f, 0.025f), DeepTerrain.Ruin.BronzeEdge);
             foreach (float num4 in new float[]
             {
                 -0.38f,
@@ -352,15 +352,15 @@ namespace GiantsDeep
                 // step if the palette order changes.
                 facets2.Triangle(new UnityEngine.Vector3(num4 - 0.14f, 3.115f, 0.817f), new UnityEngine.Vector3(num4 + 0.14f, 3.115f, 0.817f), new UnityEngine.Vector3(num4, 3.245f, 0.817f), 4);
             }
-            this.TaperBlock(facets, new UnityEngine.Vector3(0f, 4.49f, 0.33f), 1.51f, 1.22f, 0.63f, 0.42f, DeepTerrain.Ruin.Bedstone);
-            this.Diamond(facets2, new UnityEngine.Vector3(0f, 4.52f, 0.557f), 0.32f, 0.045f, DeepTerrain.Ruin.Gold);
-            this.Diamond(facets2, new UnityEngine.Vector3(0f, 4.52f, 0.567f), 0.16f, 0.032f, DeepTerrain.Ruin.Amber);
-            this.MasonryArc(facets, new UnityEngine.Vector3(0f, 4.89f, -2.4f), 1.33f, 1.85f, -4f, 185f, 0.59f, 12, UnityEngine.Quaternion.identity);
-            this.BandXY(facets2, new UnityEngine.Vector3(0f, 4.89f, -2.09f), 1.57f, 1.66f, 3f, 179f, 0.033f, 15, DeepTerrain.Ruin.Gold, null);
-            this.TaperBlock(facets, new UnityEngine.Vector3(0f, 5.17f, -2.27f), 0.83f, 0.53f, 0.66f, 0.47f, DeepTerrain.Ruin.Bedstone);
-            this.Diamond(facets2, new UnityEngine.Vector3(0f, 5.33f, -2.026f), 0.16f, 0.033f, DeepTerrain.Ruin.Gold);
-            this.NomaiBox(facets2, new UnityEngine.Vector3(-0.93f, -0.115f, 1.2f), new UnityEngine.Vector3(0.4f, 0.025f, 2.15f), DeepTerrain.Ruin.Inlay);
-            this.NomaiBox(facets2, new UnityEngine.Vector3(0.93f, -0.113f, 1.2f), new UnityEngine.Vector3(0.4f, 0.025f, 2.15f), DeepTerrain.Ruin.Inlay);
+            DeepTerrain.TaperBlock(facets, new UnityEngine.Vector3(0f, 4.49f, 0.33f), 1.51f, 1.22f, 0.63f, 0.42f, DeepTerrain.Ruin.Bedstone);
+            DeepTerrain.Diamond(facets2, new UnityEngine.Vector3(0f, 4.52f, 0.557f), 0.32f, 0.045f, DeepTerrain.Ruin.Gold);
+            DeepTerrain.Diamond(facets2, new UnityEngine.Vector3(0f, 4.52f, 0.567f), 0.16f, 0.032f, DeepTerrain.Ruin.Amber);
+            DeepTerrain.MasonryArc(facets, new UnityEngine.Vector3(0f, 4.89f, -2.4f), 1.33f, 1.85f, -4f, 185f, 0.59f, 12, UnityEngine.Quaternion.identity);
+            DeepTerrain.BandXY(facets2, new UnityEngine.Vector3(0f, 4.89f, -2.09f), 1.57f, 1.66f, 3f, 179f, 0.033f, 15, DeepTerrain.Ruin.Gold, null);
+            DeepTerrain.TaperBlock(facets, new UnityEngine.Vector3(0f, 5.17f, -2.27f), 0.83f, 0.53f, 0.66f, 0.47f, DeepTerrain.Ruin.Bedstone);
+            DeepTerrain.Diamond(facets2, new UnityEngine.Vector3(0f, 5.33f, -2.026f), 0.16f, 0.033f, DeepTerrain.Ruin.Gold);
+            DeepTerrain.NomaiBox(facets2, new UnityEngine.Vector3(-0.93f, -0.115f, 1.2f), new UnityEngine.Vector3(0.4f, 0.025f, 2.15f), DeepTerrain.Ruin.Inlay);
+            DeepTerrain.NomaiBox(facets2, new UnityEngine.Vector3(0.93f, -0.113f, 1.2f), new UnityEngine.Vector3(0.4f, 0.025f, 2.15f), DeepTerrain.Ruin.Inlay);
             for (int j = 0; j < 5; j++)
             {
                 // A step near π makes the sideways offset alternate in sign and grow slowly. For
@@ -368,8 +368,8 @@ namespace GiantsDeep
                 float num5 = 0.19f * UnityEngine.Mathf.Sin((float)j * 3.18f);
                 // The stepping stones run from z 2.72 to 5.2.
                 float z = 2.72f + (float)j * 0.62f;
-                this.TaperBlock(facets2, new UnityEngine.Vector3(num5 - 0.62f, -0.123f, z), 1.06f, 0.94f, 0.027f, 0.42f, DeepTerrain.Ruin.Weathered);
-                this.TaperBlock(facets2, new UnityEngine.Vector3(num5 + 0.62f, -0.121f, z + 0.1f), 1.12f, 1.03f, 0.027f, 0.39f, DeepTerrain.Ruin.Bedstone);
+                DeepTerrain.TaperBlock(facets2, new UnityEngine.Vector3(num5 - 0.62f, -0.123f, z), 1.06f, 0.94f, 0.027f, 0.42f, DeepTerrain.Ruin.Weathered);
+                DeepTerrain.TaperBlock(facets2, new UnityEngine.Vector3(num5 + 0.62f, -0.121f, z + 0.1f), 1.12f, 1.03f, 0.027f, 0.39f, DeepTerrain.Ruin.Bedstone);
             }
             this.AddRuinMesh(transform, "正门 · 石墙与阶梯屋顶", facets, palette, true);
             this.AddRuinMesh(transform, "正门 · 刻石与发光件", facets2, palette, false);
@@ -382,12 +382,12 @@ namespace GiantsDeep
                 // Colliders are simple boxes placed close to the visible stonework, not derived
                 // from the meshes, so moving a wall means moving its box too. Example: the front
                 // wall masonry sits at x ±3.86 and its box at ±3.82.
-                this.RuinCollision(transform, "正门石壁", new UnityEngine.Vector3((float)num6 * 3.82f, 1.5f, -1.1f), new UnityEngine.Vector3(4f, 3.7f, 2.7f));
-                this.RuinCollision(transform, "侧墙", new UnityEngine.Vector3((float)num6 * 5.87f, 1.53f, -4.8f), new UnityEngine.Vector3(1.15f, 3.6f, 5.1f));
+                DeepTerrain.RuinCollision(transform, "正门石壁", new UnityEngine.Vector3((float)num6 * 3.82f, 1.5f, -1.1f), new UnityEngine.Vector3(4f, 3.7f, 2.7f));
+                DeepTerrain.RuinCollision(transform, "侧墙", new UnityEngine.Vector3((float)num6 * 5.87f, 1.53f, -4.8f), new UnityEngine.Vector3(1.15f, 3.6f, 5.1f));
                 this.OutdoorBox(transform, "正门侧柱基", new UnityEngine.Vector3((float)num6 * 4.64f, 0.49f, 0.47f), new UnityEngine.Vector3(0.66f, 1.08f, 0.52f), null);
             }
-            this.RuinCollision(transform, "后墙", new UnityEngine.Vector3(0f, 1.53f, -7.39f), new UnityEngine.Vector3(11.5f, 3.6f, 0.94f));
-            this.RuinCollision(transform, "完整石顶", new UnityEngine.Vector3(0f, 3.96f, -3.6f), new UnityEngine.Vector3(12.1f, 0.46f, 7.9f));
+            DeepTerrain.RuinCollision(transform, "后墙", new UnityEngine.Vector3(0f, 1.53f, -7.39f), new UnityEngine.Vector3(11.5f, 3.6f, 0.94f));
+            DeepTerrain.RuinCollision(transform, "完整石顶", new UnityEngine.Vector3(0f, 3.96f, -3.6f), new UnityEngine.Vector3(12.1f, 0.46f, 7.9f));
         }
     }
 }

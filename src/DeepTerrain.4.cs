@@ -9,13 +9,6 @@ namespace GiantsDeep
 {
     internal sealed partial class DeepTerrain : IDisposable
     {
-        internal const string OutdoorSolidPrefix = "户外实体 · ";
-        const float RingLandingInset = 1.65f;
-        readonly Material[] shoreRock;
-        const float RockGroundOverlap = 0.68f;
-        List<OutdoorSolid> outdoorSolids;
-        readonly List<Material> materials = new List<Material>();
-
         static void CarvedStone(Facets facets, Vector3 origin, float inset, float x, float y, float width, float height,
             float depth, float chip, Ruin material, Quaternion rotation)
         {
@@ -58,7 +51,7 @@ namespace GiantsDeep
                 float x = (i - (tiles - 1) * 0.5f) * pitch;
                 var at = center + new Vector3(x, 0f, 0.037f);
                 TaperBlock(shell, at - Vector3.forward * 0.022f, pitch - 0.022f, pitch - 0.037f, height * 0.79f,
-                    0.064f, i % 4 == 3 ? Ruin.TileDark : Ruin.Tile);
+                    0.064f, i % 4 == 3 ? Ruin.Bedstone : Ruin.Inlay);
                 var h = height * 0.24f;
                 float lean = pitch * 0.34f;
                 var from = new Vector2(-lean, -h);
@@ -98,7 +91,7 @@ namespace GiantsDeep
                 var points = new[] { outA * inner - cut, outA * edge - cut, outB * edge - cut, outB * inner - cut };
                 // Depth steps down in a cycle of four: full depth, then -0.013, -0.026 and -0.039.
                 ExtrudeXY(shell, center + rotation * (Vector3)cut, points, depth - i % 4 * 0.013f,
-                    i % 4 == 1 ? Ruin.StoneDark : Ruin.Stone, rotation, 0.032f);
+                    i % 4 == 1 ? Ruin.Weathered : Ruin.Limestone, rotation, 0.032f);
             }
         }
 
@@ -133,7 +126,7 @@ namespace GiantsDeep
 
         void AddRuinMesh(Transform root, string name, Facets facets, Material[] palette, bool shadows = false)
         {
-            AddMesh(root, name, facets, palette);
+            AddMesh(root, name, facets, palette, false);
             // This relies on AddMesh having appended its object as the last child of root.
             if (shadows)
                 root.GetChild(root.childCount - 1).GetComponent<MeshRenderer>().shadowCastingMode =
@@ -353,7 +346,7 @@ namespace GiantsDeep
                 foot.Triangle(left, b[0], a[0], 0); foot.Triangle(right, a[2], b[2], 1);
                 previous = we;
             }
-            AddMesh(mouth, "维修岛南西岸台 · 湿岩收脚", foot, new[] { shoreRock[2], shoreRock[3] });
+            AddMesh(mouth, "维修岛南西岸台 · 湿岩收脚", foot, new[] { shoreRock[2], shoreRock[3] }, false);
         }
 
         /// <summary>
@@ -423,63 +416,13 @@ namespace GiantsDeep
             float[] distance, float water, int bedrock)
         {
             bool liftable = bedrock >= 0;
-            (Vector3, Vector3, Vector3[], bool) Form(int point, bool region, float unit, Vector3 middle, Vector3 sand, Vector3 upper, Vector3 rim)
-            {
-                // Every random choice here is a hash of point and seed, so the same inputs always
-                // give the same rock. region is false at shore points and true for the extra
-                // section placed between each pair.
-                var crest = rim + Vector3.up * Mathf.Lerp(1.36f, 2.62f, Hash(point, unit > 0.25f ? 67 : 15, seed))
-                    + new Vector3(
-                        Mathf.Lerp(-0.45f, 0.63f, Hash(point, 16, seed)) + shape.BehindLean(rim) * 1.38f,
-                        0f, 0f);
-                var shelf = Vector3.Lerp(sand, crest, Mathf.Lerp(0.63f, 0.82f, Hash(point, 39, seed)))
-                    + Vector3.up * (0.58f - 0.16f * Hash(point, 40, seed));
-                var point0 = region
-                    ? middle.Along(shelf - upper, -0.36f - 0.29f * Hash(point, 6, seed))
-                    : sand - Vector3.up * (2.45f + 0.95f * Hash(point, 6, seed));
-                var cave = region
-                    ? middle.Along(shelf - upper, -0.78f - 0.38f * Hash(point, 17, seed))
-                    : new Vector3(middle.x + Mathf.Lerp(-0.20f, 0.10f, Hash(point, 18, seed)),
-                        Mathf.Lerp(-4.95f, -3.85f, Hash(point, 12, seed)),
-                        middle.z + Mathf.Lerp(-0.12f, 0.10f, Hash(point, 13, seed)));
-                var low = middle.Along(cave - point0, 0.21f + 0.39f * Hash(point, 19, seed));
-                var pool = upper.Along(low - rim, 0.58f + 0.30f * Hash(point, 20, seed));
-                float height = Mathf.Lerp(unit > 0.25f ? 3.42f : 2.85f, unit > 0.25f ? 5.05f : 4.12f, Hash(point, 21, seed));
-                var ride = Vector3.Lerp(upper, pool, Mathf.Lerp(0.03f, 0.17f, Hash(point, 22, seed)))
-                    + Vector3.up * Mathf.Lerp(0.12f, 0.36f, Hash(point, 23, seed));
-                var peak = Vector3.Lerp(rim, upper, Mathf.Lerp(0.70f, 0.92f, Hash(point, 24, seed)))
-                    + Vector3.up * height;
-                var top = Wall(Vector3.Lerp(Vector3.Lerp(rim, ride, 0.5f), shelf, 0.48f)
-                    + Vector3.up * (1.30f + 0.58f * Hash(point, 36, seed)), rim, upper, radius, bounds,
-                    Mathf.Lerp(0.14f, 0.38f, Hash(point, 25, seed)));
-                // Shore points get eight cap targets; in-between sections get five.
-                var cap = region ? new[] { top, peak, ride, shelf, cave }
-                    : new[] { top, peak, ride, CoastWall(ride, shelf, upper, radius, bounds, 0.13f), shelf, cave, low,
-                        Wall(CoastWall(Vector3.Lerp(low, pool, Mathf.Lerp(0.18f, 0.42f, Hash(point, 26, seed))),
-                            Vector3.Lerp(low, pool, Mathf.Lerp(0.50f, 0.78f, Hash(point, 27, seed))), upper, radius,
-                            bounds, Mathf.Lerp(0.04f, 0.24f, Hash(point, 28, seed))), rim, upper, radius, bounds,
-                            Mathf.Lerp(0.02f, 0.18f, Hash(point, 29, seed))) };
-                var layers = new Vector3[7];
-                for (int index = 0; index < 7; index++)
-                {
-                    if (index == 0) { layers[0] = rim; continue; }
-                    // Spreads the six upper layers across cap. With 5 entries k is 0,0,1,2,3,4;
-                    // with 8 entries it is 0,1,2,4,5,6. Layer 0 is always the rim.
-                    int k = Mathf.Min((index - 1) * cap.Length / 6, cap.Length - 1);
-                    var t = Mathf.Lerp(0.10f, 0.90f, (index - 1) / 5f);
-                    layers[index] = Wall(Vector3.Lerp(rim, cap[k],
-                        Mathf.Lerp(0.07f, 0.32f, Hash(point, 37 + index * 23, seed))), rim, upper, radius, bounds,
-                        (0.50f - t) * shape.BehindLean(rim) * 1.42f
-                        + Mathf.Lerp(-0.30f, 0.20f, Hash(point, 41 + index * 19, seed)));
-                }
-                return (point0, cave, layers, region && unit > 0.12f && unit < 0.88f
-                    && Hash(point, 38, seed) < 0.13f + (unit > 0.25f ? 0.13f : 0f));
-            }
+            var shore = new au { seed = seed, beach = beach, island = island, shape = shape, radius = radius,
+                liftable = liftable, mesh = mesh, ground = ground, bounds = bounds, first = first, bedrock = bedrock, water = water };
             // All shore-point sections are built first, so each span below can reach the next
             // point's section.
             var sides = new ValueTuple<Vector3, Vector3, Vector3[], bool>[beach.Length];
             for (int point = 0; point < sides.Length; point++)
-                sides[point] = Form(point, false, point, inner[point], beach[point], tide[point], ledge[point]);
+                sides[point] = ShoreSection(point, false, point, inner[point], beach[point], tide[point], ledge[point], ref shore);
             for (int point = 0; point < sides.Length; point++)
             {
                 int next = (point + 1) % sides.Length;
@@ -487,15 +430,15 @@ namespace GiantsDeep
                 // interpolates the U coordinate to match.
                 float unit = 0.35f + 0.44f * Hash(point, 31, seed);
                 float mid = Mathf.Lerp(distance[point], distance[point + 1], unit);
-                var center = Form(point, true, point + unit, Vector3.Lerp(inner[point], inner[next], unit),
+                var center = ShoreSection(point, true, point + unit, Vector3.Lerp(inner[point], inner[next], unit),
                     Vector3.Lerp(beach[point], beach[next], unit), Vector3.Lerp(tide[point], tide[next], unit),
-                    Vector3.Lerp(ledge[point], ledge[next], unit));
+                    Vector3.Lerp(ledge[point], ledge[next], unit), ref shore);
                 // point / 2 makes neighbouring pairs of points share one seam choice. The second
                 // span of a gap is then overridden to 3 with 17% odds.
                 int seam = Hash(point / 2, 14, seed) < 0.12f ? 1 : 0;
-                ColumnSpan(sides[point], center, distance[point], mid, seam);
-                ColumnSpan(center, sides[next], mid, distance[point + 1],
-                    Hash(point, 22, seed) < 0.17f ? 3 : seam);
+                ShoreSegment(sides[point], center, distance[point], mid, seam, ref shore);
+                ShoreSegment(center, sides[next], mid, distance[point + 1],
+                    Hash(point, 22, seed) < 0.17f ? 3 : seam, ref shore);
             }
         }
 

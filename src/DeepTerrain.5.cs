@@ -12,7 +12,7 @@ internal sealed partial class DeepTerrain : IDisposable
 {
     internal DeepTerrain(Transform root, Func<string, Texture2D> textureSource = null)
     {
-        surface = Child(root, "Giant's Deep · terrain");
+        surface = Child(root, "Giant's Deep · terrain", Vector3.zero);
         // HDRP/Lit comes first, with Standard as the fallback. Construction stops if neither
         // shader exists.
         shader = Shader.Find("HDRP/Lit") ?? Shader.Find("Standard");
@@ -28,40 +28,40 @@ internal sealed partial class DeepTerrain : IDisposable
         groundDetail = CreateGroundDetail(soilDetail);
         var canopy = textureSource?.Invoke("WindCanopy");
         if (canopy != null) windCanopy = MakeCanopyMaterial(canopy);
-        treeBark = Paint("海风松 · 湿树皮", new Color(0.81f, 0.72f, 0.6f), 0.18f, texture: textureSource?.Invoke("TreeBark")
+        treeBark = Paint("海风松 · 湿树皮", new Color(0.81f, 0.72f, 0.6f), 0.18f, grain: textureSource?.Invoke("TreeBark")
                                                                                           ?? rockGrain);
         ApplyDetailNormal(treeBark, textureSource?.Invoke("TreeBarkNormal"), 0.49f);
         geology =
         [
-            Paint("苔覆岩面", new Color(0.296f, 0.348f, 0.232f), 0.2f, texture: reliefGrain),
-            Paint("草根与潮湿表土", new Color(0.252f, 0.302f, 0.177f), 0.15f, texture: rockGrain),
-            Paint("灰绿层叠玄武岩", new Color(0.383f, 0.437f, 0.412f), 0.24f, texture: reliefGrain),
-            Paint("深层片岩", new Color(0.27f, 0.31f, 0.302f), 0.26f, texture: reliefGrain),
-            Paint("裸露断层", new Color(0.429f, 0.448f, 0.378f), 0.21f, texture: reliefGrain),
-            Paint("雨湿节理", new Color(0.247f, 0.294f, 0.295f), 0.25f, texture: reliefGrain),
-            Paint("海岸裸土", new Color(0.288f, 0.292f, 0.223f), 0.17f, texture: rockGrain),
-            Paint("风压灌木冠", new Color(0.13f, 0.202f, 0.088f), 0.14f, texture: rockGrain)
+            Paint("苔覆岩面", new Color(0.296f, 0.348f, 0.232f), 0.2f, grain: reliefGrain),
+            Paint("草根与潮湿表土", new Color(0.252f, 0.302f, 0.177f), 0.15f, grain: rockGrain),
+            Paint("灰绿层叠玄武岩", new Color(0.383f, 0.437f, 0.412f), 0.24f, grain: reliefGrain),
+            Paint("深层片岩", new Color(0.27f, 0.31f, 0.302f), 0.26f, grain: reliefGrain),
+            Paint("裸露断层", new Color(0.429f, 0.448f, 0.378f), 0.21f, grain: reliefGrain),
+            Paint("雨湿节理", new Color(0.247f, 0.294f, 0.295f), 0.25f, grain: reliefGrain),
+            Paint("海岸裸土", new Color(0.288f, 0.292f, 0.223f), 0.17f, grain: rockGrain),
+            Paint("风压灌木冠", new Color(0.13f, 0.202f, 0.088f), 0.14f, grain: rockGrain)
         ];
         if (reliefNormal != null)
             foreach (var index in new[] { 0, 2, 3, 4, 5 }) ApplyDetailNormal(geology[index], reliefNormal, 0.66f);
         shoreRock = MakeShorePalette(textureSource, reliefGrain, reliefNormal);
         flightBedrock = MakeFlightBedrock(shoreRock[0]);
-        frame = Paint("深灰钢结构", new Color(0.222f, 0.258f, 0.248f), 0.29f, 0.22f, texture: steelGrain);
-        deck = Paint("防滑格纹钢板", new Color(0.316f, 0.349f, 0.321f), 0.27f, 0.18f, texture: deckGrain);
+        frame = Paint("深灰钢结构", new Color(0.222f, 0.258f, 0.248f), 0.29f, 0.22f, grain: steelGrain);
+        deck = Paint("防滑格纹钢板", new Color(0.316f, 0.349f, 0.321f), 0.27f, 0.18f, grain: deckGrain);
         if (deckNormal != null) ApplyDetailNormal(deck, deckNormal, 0.42f);
-        rail = Paint("老黄护栏", new Color(0.585f, 0.429f, 0.208f), 0.26f, 0.16f, texture: steelGrain);
+        rail = Paint("老黄护栏", new Color(0.585f, 0.429f, 0.208f), 0.26f, 0.16f, grain: steelGrain);
         var rockPad = textureSource?.Invoke("RingPadStone");
         // Without a pad texture the ring pad shares geology[2] rather than owning its own
         // material.
         ringPad = rockPad == null
-            ? geology[2] : Paint("牵引环 · 雨湿岸台石板", new Color(0.85f, 0.87f, 0.86f), 0.32f, texture: rockPad);
+            ? geology[2] : Paint("牵引环 · 雨湿岸台石板", new Color(0.85f, 0.87f, 0.86f), 0.32f, grain: rockPad);
         if (rockPad != null) ApplyDetailNormal(ringPad, reliefNormal, 0.24f);
-        ringDepartureMark = Paint("牵引环 · 去程蓝箭头", new Color(0.21f, 0.62f, 0.98f), 0.27f, emission: 0.31f);
-        ringArrivalMark = Paint("牵引环 · 到达蓝箭头", new Color(0.31f, 0.39f, 0.70f), 0.27f, emission: 0.15f);
-        wall = Paint("海蚀防水板", new Color(0.355f, 0.403f, 0.37f), 0.24f, 0.06f, texture: steelGrain);
+        ringDepartureMark = Paint("牵引环 · 去程蓝箭头", new Color(0.21f, 0.62f, 0.98f), 0.27f, glow: 0.31f);
+        ringArrivalMark = Paint("牵引环 · 到达蓝箭头", new Color(0.31f, 0.39f, 0.70f), 0.27f, glow: 0.15f);
+        wall = Paint("海蚀防水板", new Color(0.355f, 0.403f, 0.37f), 0.24f, 0.06f, grain: steelGrain);
         wornPaint = Paint("褪色黄铜标线", new Color(0.67f, 0.509f, 0.257f), 0.24f);
-        warmLamp = Paint("暖黄运行灯", new Color(0.96f, 0.65f, 0.24f), 0.3f, emission: 2.5f);
-        coldLamp = Paint("蓝白引导灯", new Color(0.32f, 0.79f, 0.78f), 0.3f, emission: 2.5f);
+        warmLamp = Paint("暖黄运行灯", new Color(0.96f, 0.65f, 0.24f), 0.3f, glow: 2.5f);
+        coldLamp = Paint("蓝白引导灯", new Color(0.32f, 0.79f, 0.78f), 0.3f, glow: 2.5f);
         detailPalette = [frame, deck, rail, wall, wornPaint, warmLamp, coldLamp, geology[3]];
         // Array order is fixed: 0 landing, 1 main, 2 Island 1, 3 observation. The properties,
         // flight indices, bridges and shore tables all index by this position.

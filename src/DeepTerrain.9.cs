@@ -54,7 +54,7 @@ namespace GiantsDeep
                     float broad = TileNoise(u, v, 5, 4, 5), seam = TileNoise(u, v, 19, 17, 11);
                     float fine = Hash(x, y, 17);
                     Color linear;
-                    if (kind == Grain.Stone)
+                    if (kind == Grain.Slate)
                     {
                         float vein = 0.5f + 0.5f * Mathf.Sin((v * 6f + u + broad * 0.22f) * 2f * Mathf.PI);
                         float value = 0.56f + 0.22f * broad + 0.19f * seam + 0.1f * fine - 0.09f * Ramp(0.8f, 1f, vein);
@@ -312,6 +312,12 @@ namespace GiantsDeep
             new ValueTuple<int, float>[] { (12, 13.2f), (7, 10.9f), (17, 14.7f), (8, 11.1f), (14, 15f), (13, 12.8f), (6, 10.7f), (11, 14f) }
         };
 
+        // The spotting scope's axis, handed by reference to AlongTube.
+        private struct aq
+        {
+            internal Vector3 tubeOrigin, directionToSky;
+        }
+
         private static Vector3 AlongTube(float length, ref aq tube)
         {
             return tube.tubeOrigin + tube.directionToSky * length;
@@ -348,6 +354,19 @@ namespace GiantsDeep
             rig.mesh.Tube(brace - toward * 0.026f, brace + toward * 0.04f, 0.032f, rig.brass, 7);
             // Three stays run to the left edge, middle and right edge of the cloth.
             for (var ray = -1; ray <= 1; ray++) rig.mesh.Tube(brace, ClothPoint(endOfCloth, ray, ref rig), 0.012f, rig.rope, 5);
+        }
+
+        // The shore builder's state, handed by reference from AddShoreSkin to ShoreSection and
+        // ShoreSegment.
+        private struct au
+        {
+            internal int seed, island, ground, first, bedrock;
+            internal Vector3[] beach;
+            internal Landscape shape;
+            internal Vector2 radius, bounds;
+            internal bool liftable;
+            internal Facets mesh;
+            internal float water;
         }
 
         private static ValueTuple<Vector3, Vector3, Vector3[], bool> ShoreSection(int index, bool recess, float sample,

@@ -35,7 +35,6 @@ namespace GiantsDeep
         private bool disposed;
         private const int GroundDetailSize = 512;
         private const float RockGroundOverlap = 0.68f;
-        private readonly System.Collections.Generic.List<UnityEngine.Texture2D> textures;
         private readonly UnityEngine.Texture2D groundDetail;
 
         internal const string OutdoorSolidPrefix = "户外实体 · ";
@@ -413,6 +412,14 @@ namespace GiantsDeep
             return weave;
         }
 
+        // The hammock's rig, shared by reference with ClothPoint and LashCloth.
+        private struct ax
+        {
+            internal DeepTerrain.Facets mesh;
+            internal int rope, brass;
+            internal UnityEngine.Vector3 side, start, end;
+        }
+
         private static void AddHammock(DeepTerrain.Facets mesh, (UnityEngine.Vector3, float) first, (UnityEngine.Vector3, float) second, int canvas, int rope, int brass)
         {
             DeepTerrain.ax hammock;
@@ -434,10 +441,10 @@ namespace GiantsDeep
                     float along1 = (float)(i + 1) / 14f;
                     float across0 = (float)j / 6f;
                     float across1 = (float)(j + 1) / 6f;
-                    UnityEngine.Vector3 nearLeft = cs(along0, 2f * across0 - 1f, ref hammock);
-                    UnityEngine.Vector3 nearRight = cs(along0, 2f * across1 - 1f, ref hammock);
-                    UnityEngine.Vector3 farRight = cs(along1, 2f * across1 - 1f, ref hammock);
-                    UnityEngine.Vector3 farLeft = cs(along1, 2f * across0 - 1f, ref hammock);
+                    UnityEngine.Vector3 nearLeft = ClothPoint(along0, 2f * across0 - 1f, ref hammock);
+                    UnityEngine.Vector3 nearRight = ClothPoint(along0, 2f * across1 - 1f, ref hammock);
+                    UnityEngine.Vector3 farRight = ClothPoint(along1, 2f * across1 - 1f, ref hammock);
+                    UnityEngine.Vector3 farLeft = ClothPoint(along1, 2f * across0 - 1f, ref hammock);
                     UnityEngine.Vector2 uvNearLeft = new UnityEngine.Vector2(along0 * 5f, across0 * 2f);
                     UnityEngine.Vector2 uvNearRight = new UnityEngine.Vector2(along0 * 5f, across1 * 2f);
                     UnityEngine.Vector2 uvFarRight = new UnityEngine.Vector2(along1 * 5f, across1 * 2f);
@@ -459,15 +466,15 @@ namespace GiantsDeep
                 float[] radii = new float[15];
                 for (int n = 0; n <= 14; n++)
                 {
-                    points[n] = cs((float)n / 14f, edge, ref hammock);
+                    points[n] = ClothPoint((float)n / 14f, edge, ref hammock);
                     radii[n] = 0.017f;
                 }
 
                 hammock.mesh.Wood(points, radii, hammock.rope, 2.2f, 5);
             }
 
-            ct(first, direction, 0f, ref hammock);
-            ct(second, -direction, 1f, ref hammock);
+            LashCloth(first, direction, 0f, ref hammock);
+            LashCloth(second, -direction, 1f, ref hammock);
         }
 
         /// <summary>

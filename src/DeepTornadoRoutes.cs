@@ -1348,7 +1348,7 @@ internal static class DeepTornadoRoutes
         /// <summary>
         /// Returns (position, unit heading) at the given age in seconds.
         /// </summary>
-        internal (Vector2, Vector2) Sample(double age)
+        internal (Vector2 Position, Vector2 Heading) Sample(double age)
         {
             // Written as a negated comparison so that zero, negative and NaN ages all return the
             // start.

@@ -527,3 +527,13 @@ namespace GiantsDeep
 		}
 	}
 }
+namespace System.Runtime.CompilerServices
+{
+	[AttributeUsage(AttributeTargets.Assembly, AllowMultiple = true)]
+	internal sealed class IgnoresAccessChecksToAttribute : Attribute
+	{
+		public IgnoresAccessChecksToAttribute(string assemblyName)
+		{
+		}
+	}
+}

@@ -1,0 +1,55 @@
+// Stand-in for the text package's TMPro types: font assets (CreateFontAsset from a font file, fallback tables) and text
+// components that keep their text, font and material; an input field with its text component.
+using System.Collections.Generic;
+using System.IO;
+using UnityEngine;
+
+namespace TMPro;
+
+public abstract class TMP_Asset : ScriptableObject
+{
+    public Material material;
+}
+
+public class TMP_FontAsset : TMP_Asset
+{
+    public List<TMP_FontAsset> fallbackFontAssetTable = new();
+    public Font sourceFontFile;
+
+    /// <summary>Null (as when the font face cannot be loaded) unless the font names a readable OpenType/TrueType file.</summary>
+    public static TMP_FontAsset CreateFontAsset(Font font)
+    {
+        if (font == null || !File.Exists(font.name)) return null;
+        var head = new byte[4];
+        using (var file = File.OpenRead(font.name)) if (file.Read(head, 0, 4) < 4) return null;
+        string tag = System.Text.Encoding.ASCII.GetString(head);
+        if (tag != "OTTO" && tag != "true" && tag != "ttcf" && !(head[0] == 0 && head[1] == 1 && head[2] == 0 && head[3] == 0)) return null;
+        var asset = CreateInstance<TMP_FontAsset>();
+        asset.name = Path.GetFileNameWithoutExtension(font.name) + " SDF";
+        asset.sourceFontFile = font;
+        asset.material = new Material(Shader.Find("TextMeshPro/Distance Field")) { name = asset.name + " Material" };
+        return asset;
+    }
+}
+
+public abstract class TMP_Text : MonoBehaviour
+{
+    TMP_FontAsset fontAsset;
+    public virtual string text { get; set; } = "";
+    // Assigning a font resets the shared material to the font's own, as the engine does.
+    public TMP_FontAsset font { get => fontAsset; set { fontAsset = value; fontSharedMaterial = value?.material; } }
+    public virtual Material fontSharedMaterial { get; set; }
+    public float fontSize { get; set; } = 36f;
+    public Color color { get; set; } = Color.white;
+    public bool richText { get; set; } = true;
+    public void SetText(string sourceText) => text = sourceText;
+}
+
+public class TextMeshProUGUI : TMP_Text { }
+public class TextMeshPro : TMP_Text { }
+
+public class TMP_InputField : MonoBehaviour
+{
+    public string text { get; set; } = "";
+    public TMP_Text textComponent { get; set; }
+}

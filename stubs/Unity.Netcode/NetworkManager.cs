@@ -1,0 +1,270 @@
+// Stand-in for the netcode library's NetworkManager (host or client over LoopbackTransport), NetworkClient,
+// NetworkTime, NetworkDelivery and NetworkSpawnManager.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+
+namespace Unity.Netcode;
+
+public enum NetworkDelivery { Unreliable, UnreliableSequenced, Reliable, ReliableSequenced, ReliableFragmentedSequenced }
+
+public class NetworkClient
+{
+    public ulong ClientId;
+    public NetworkObject PlayerObject;
+}
+
+public readonly struct NetworkTime
+{
+    public NetworkTime(double time) { Time = time; }
+    public double Time { get; }
+    public float TimeAsFloat => (float)Time;
+}
+
+public class NetworkSpawnManager
+{
+    public readonly Dictionary<ulong, NetworkObject> SpawnedObjects = new();
+    internal ulong LastId;
+}
+
+public class NetworkManager : MonoBehaviour
+{
+    public const ulong ServerClientId = 0;
+    public static NetworkManager Singleton { get; private set; }
+
+    public bool IsServer { get; private set; }
+    public bool IsClient { get; private set; }
+    public bool IsHost => IsServer && IsClient;
+    public bool IsListening { get; private set; }
+    public bool IsConnectedClient { get; private set; }
+    public bool ShutdownInProgress { get; private set; }
+    public ulong LocalClientId { get; private set; }
+    /// On the host every connected client (itself as 0 included); on a client itself and the host.
+    public Dictionary<ulong, NetworkClient> ConnectedClients { get; } = new();
+    public IReadOnlyList<ulong> ConnectedClientsIds => ConnectedClients.Keys.OrderBy(id => id).ToList();
+    public CustomMessagingManager CustomMessagingManager { get; private set; }
+    public NetworkSpawnManager SpawnManager { get; private set; } = new();
+    /// Host: seconds since StartHost. Client: the host's time as last received plus the local time since.
+    public NetworkTime ServerTime => new(IsListening ? Time.timeAsDouble + timeOffset : 0d);
+
+    public event Action<ulong> OnClientConnectedCallback;
+    public event Action<ulong> OnClientDisconnectCallback;
+
+    /// Stand-in hook: on a client, gives the object to bind to a spawn notice (network id, prefab key), or null
+    /// to fall back to a live unspawned object with that key, then a prefab added with AddNetworkPrefab.
+    public Func<ulong, string, NetworkObject> SpawnHandler;
+    private readonly List<GameObject> prefabs = new();
+    private readonly List<(ulong Id, ulong Owner, string Key)> pendingSpawns = new();
+
+    private double timeOffset;
+    private LoopbackTransport transport;
+
+    private void Awake() => Singleton = this;
+
+    private void OnDestroy()
+    {
+        Shutdown();
+        if (Singleton == this) Singleton = null;
+    }
+
+    public void AddNetworkPrefab(GameObject prefab) { if (prefab != null && !prefabs.Contains(prefab)) prefabs.Add(prefab); }
+
+    /// Starts as host (client 0). Opens the loopback socket only when LoopbackTransport.Listen is set;
+    /// otherwise the host plays alone in this process.
+    public bool StartHost()
+    {
+        if (IsListening) return false;
+        if (LoopbackTransport.Listen)
+        {
+            transport = new LoopbackTransport(this);
+            if (!transport.StartListening()) { transport = null; return false; }
+        }
+        Begin(server: true, ServerClientId);
+        timeOffset = -Time.timeAsDouble;
+        ConnectedClients[ServerClientId] = new NetworkClient { ClientId = ServerClientId };
+        OnClientConnectedCallback?.Invoke(ServerClientId);
+        return true;
+    }
+
+    /// Starts as a client of the host at LoopbackTransport.Address:Port; connected once the host's hello arrives
+    /// (IsConnectedClient, OnClientConnectedCallback with the id the host gave).
+    public bool StartClient()
+    {
+        if (IsListening) return false;
+        transport = new LoopbackTransport(this);
+        transport.Connect();
+        Begin(server: false, 0);
+        return true;
+    }
+
+    private void Begin(bool server, ulong localId)
+    {
+        IsServer = server;
+        IsClient = true;
+        IsListening = true;
+        IsConnectedClient = server;
+        LocalClientId = localId;
+        CustomMessagingManager = new CustomMessagingManager(this);
+        SpawnManager = new NetworkSpawnManager();
+        EngineLoop.BeforeFrame += Poll;
+    }
+
+    public void Shutdown(bool discardMessageQueue = false)
+    {
+        if (!IsListening || ShutdownInProgress) return;
+        ShutdownInProgress = true;
+        EngineLoop.BeforeFrame -= Poll;
+        transport?.Close();
+        transport = null;
+        foreach (var obj in SpawnManager.SpawnedObjects.Values.ToList()) if (obj != null) obj.Unspawn();
+        SpawnManager.SpawnedObjects.Clear();
+        pendingSpawns.Clear();
+        ConnectedClients.Clear();
+        CustomMessagingManager = null;
+        IsServer = IsClient = IsListening = IsConnectedClient = false;
+        LocalClientId = 0;
+        timeOffset = 0;
+        ShutdownInProgress = false;
+    }
+
+    private void Poll()
+    {
+        transport?.Poll();
+        if (IsListening && !IsServer) ResolvePendingSpawns();
+    }
+
+    // ---- sending (host: to a client id; client: only to the host) ----
+
+    internal void SendFrame(ulong clientId, Frame kind, FastBufferWriter body)
+    {
+        if (transport == null || IsServer && clientId == LocalClientId) return;
+        if (!IsServer && clientId != ServerClientId) { Debug.LogWarning($"[Netcode] A client can only send to the host, not to {clientId}."); return; }
+        transport.Send(IsServer ? clientId : ServerClientId, kind, body);
+    }
+
+    internal void SendToClients(Frame kind, FastBufferWriter body)
+    {
+        if (!IsServer) return;
+        foreach (var id in ConnectedClients.Keys.ToList()) SendFrame(id, kind, body);
+    }
+
+    internal static FastBufferWriter NewBody() => new(64, Unity.Collections.Allocator.Temp, int.MaxValue);
+
+    // ---- transport events ----
+
+    internal void ClientJoined(ulong id)
+    {
+        ConnectedClients[id] = new NetworkClient { ClientId = id };
+        var hello = NewBody();
+        hello.WriteValueSafe(id);
+        hello.WriteValueSafe(ServerTime.Time);
+        SendFrame(id, Frame.Hello, hello);
+        foreach (var obj in SpawnManager.SpawnedObjects.Values) SendFrame(id, Frame.Spawn, obj.SpawnNotice());
+        OnClientConnectedCallback?.Invoke(id);
+    }
+
+    internal void ClientLeft(ulong id)
+    {
+        if (!ConnectedClients.Remove(id)) return;
+        foreach (var obj in SpawnManager.SpawnedObjects.Values.ToList())
+            if (obj.OwnerClientId == id) obj.ChangeOwnership(ServerClientId);
+        OnClientDisconnectCallback?.Invoke(id);
+    }
+
+    /// Client side: the host closed the connection or could not be reached.
+    internal void HostLost()
+    {
+        var id = LocalClientId;
+        IsConnectedClient = false;
+        OnClientDisconnectCallback?.Invoke(id);
+        Shutdown();
+    }
+
+    internal void SendTimeSync()
+    {
+        var sync = NewBody();
+        sync.WriteValueSafe(ServerTime.Time);
+        SendToClients(Frame.Time, sync);
+    }
+
+    internal void Receive(ulong sender, Frame kind, FastBufferReader body)
+    {
+        switch (kind)
+        {
+            case Frame.Hello when !IsServer:
+                body.ReadValueSafe(out ulong id);
+                body.ReadValueSafe(out double hostTime);
+                LocalClientId = id;
+                timeOffset = hostTime - Time.timeAsDouble;
+                IsConnectedClient = true;
+                ConnectedClients[ServerClientId] = new NetworkClient { ClientId = ServerClientId };
+                ConnectedClients[id] = new NetworkClient { ClientId = id };
+                OnClientConnectedCallback?.Invoke(id);
+                break;
+            case Frame.Time when !IsServer:
+                body.ReadValueSafe(out double time);
+                timeOffset = time - Time.timeAsDouble;
+                break;
+            case Frame.Named:
+                body.ReadValueSafe(out string name);
+                CustomMessagingManager?.Deliver(name, sender, body);
+                break;
+            case Frame.Rpc:
+                NetworkBehaviour.Dispatch(this, sender, body);
+                break;
+            case Frame.Spawn when !IsServer:
+                body.ReadValueSafe(out ulong spawnId);
+                body.ReadValueSafe(out ulong owner);
+                body.ReadValueSafe(out string key);
+                if (SpawnManager.SpawnedObjects.TryGetValue(spawnId, out var known)) known.OwnerClientId = owner;
+                else pendingSpawns.Add((spawnId, owner, key));
+                ResolvePendingSpawns();
+                break;
+            case Frame.Despawn when !IsServer:
+                body.ReadValueSafe(out ulong goneId);
+                body.ReadValueSafe(out bool destroy);
+                pendingSpawns.RemoveAll(p => p.Id == goneId);
+                if (SpawnManager.SpawnedObjects.TryGetValue(goneId, out var gone))
+                {
+                    gone.Unspawn();
+                    if (destroy) Destroy(gone.gameObject);
+                }
+                break;
+            case Frame.Owner when !IsServer:
+                body.ReadValueSafe(out ulong ownedId);
+                body.ReadValueSafe(out ulong newOwner);
+                if (SpawnManager.SpawnedObjects.TryGetValue(ownedId, out var owned)) owned.OwnerClientId = newOwner;
+                else for (int i = 0; i < pendingSpawns.Count; i++)
+                    if (pendingSpawns[i].Id == ownedId) pendingSpawns[i] = (ownedId, newOwner, pendingSpawns[i].Key);
+                break;
+        }
+    }
+
+    /// Binds each spawn notice from the host to a local object: SpawnHandler, then a live unspawned object with
+    /// the same key, then a copy of the added prefab with that key. Unmatched notices wait for later frames.
+    private void ResolvePendingSpawns()
+    {
+        if (pendingSpawns.Count == 0) return;
+        List<NetworkObject> live = null;
+        for (int i = 0; i < pendingSpawns.Count; i++)
+        {
+            var (id, owner, key) = pendingSpawns[i];
+            var obj = SpawnHandler?.Invoke(id, key);
+            if (obj == null)
+            {
+                live ??= FindObjectsOfType<NetworkObject>().Where(o => !o.IsSpawned && !prefabs.Contains(o.gameObject)).ToList();
+                obj = live.FirstOrDefault(o => !o.IsSpawned && o.PrefabKey == key);
+            }
+            if (obj == null && prefabs.FirstOrDefault(p => p != null && p.GetComponentInChildren<NetworkObject>(true)?.PrefabKey == key) is { } prefab)
+            {
+                var copy = Instantiate(prefab);
+                copy.SetActive(true);
+                obj = copy.GetComponentInChildren<NetworkObject>(true);
+            }
+            if (obj == null) continue;
+            pendingSpawns.RemoveAt(i--);
+            obj.SpawnLocally(id, owner);
+        }
+    }
+}

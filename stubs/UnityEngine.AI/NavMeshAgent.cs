@@ -1,0 +1,181 @@
+// Stand-in for the engine's NavMeshAgent: keeps its settings, plans paths on the added navigation data and moves
+// along them by speed each frame (ticked after each frame by the frame driver), following the walkable surface.
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine.AI;
+
+public enum ObstacleAvoidanceType { NoObstacleAvoidance, LowQualityObstacleAvoidance, MedQualityObstacleAvoidance, GoodQualityObstacleAvoidance, HighQualityObstacleAvoidance }
+
+public class NavMeshAgent : Behaviour
+{
+    static readonly List<NavMeshAgent> agents = new();
+    static NavMeshAgent() { EngineLoop.AfterFrame += TickAll; }
+
+    public NavMeshAgent() { agents.Add(this); }
+
+    public float speed { get; set; } = 3.5f;
+    public float acceleration { get; set; } = 8f;
+    public float angularSpeed { get; set; } = 120f;
+    public float stoppingDistance { get; set; }
+    public bool autoBraking { get; set; } = true;
+    public bool autoRepath { get; set; } = true;
+    public bool autoTraverseOffMeshLink { get; set; } = true;
+    public float radius { get; set; } = 0.5f;
+    public float height { get; set; } = 2f;
+    public float baseOffset { get; set; }
+    public int areaMask { get; set; } = NavMesh.AllAreas;
+    public int agentTypeID { get; set; }
+    public int avoidancePriority { get; set; } = 50;
+    public ObstacleAvoidanceType obstacleAvoidanceType { get; set; } = ObstacleAvoidanceType.HighQualityObstacleAvoidance;
+    public bool updatePosition { get; set; } = true;
+    public bool updateRotation { get; set; } = true;
+    public bool updateUpAxis { get; set; } = true;
+    public bool isStopped { get; set; }
+    public bool pathPending => false;
+    public bool isOnOffMeshLink => false;
+    public bool isPathStale => false;
+    public Vector3 velocity { get; set; }
+
+    [NonSerialized] Vector3[] corners = Array.Empty<Vector3>();
+    [NonSerialized] int next;
+    [NonSerialized] NavMeshPathStatus status = NavMeshPathStatus.PathInvalid;
+    [NonSerialized] Vector3 target, sim;
+    [NonSerialized] bool simSet;
+
+    Vector3 Offset => Vector3.up * baseOffset;
+    Vector3 Current => updatePosition || !simSet ? transform.position - Offset : sim;
+
+    public bool hasPath => corners.Length > 0;
+    public NavMeshPathStatus pathStatus => status;
+    public Vector3 destination { get => hasPath ? target : transform.position; set => SetDestination(value); }
+    public Vector3 steeringTarget => next < corners.Length ? corners[next] : Current;
+    public Vector3 desiredVelocity => isStopped || next >= corners.Length ? Vector3.zero : (corners[next] - Current).normalized * speed;
+    public Vector3 nextPosition
+    {
+        get => Current;
+        set { sim = value; simSet = true; if (updatePosition) transform.position = value + Offset; }
+    }
+    public float remainingDistance
+    {
+        get
+        {
+            if (!hasPath) return 0f;
+            float sum = 0f; var at = Current;
+            for (int i = next; i < corners.Length; i++) { sum += (corners[i] - at).magnitude; at = corners[i]; }
+            return sum;
+        }
+    }
+    public NavMeshPath path
+    {
+        get
+        {
+            var p = new NavMeshPath { status = status };
+            var list = new List<Vector3> { Current };
+            for (int i = next; i < corners.Length; i++) list.Add(corners[i]);
+            p.cornerList = hasPath ? list.ToArray() : Array.Empty<Vector3>();
+            return p;
+        }
+        set => SetPath(value);
+    }
+
+    public bool isOnNavMesh => isActiveAndEnabled && NavMesh.Locate(Current, Math.Max(1f, height * 0.5f), areaMask, out _, out _, out _, out _);
+
+    public bool SetDestination(Vector3 target)
+    {
+        if (!isOnNavMesh) return false;
+        if (hasPath && (target - this.target).sqrMagnitude < 0.01f) return true;
+        if (!NavMesh.Plan(Current, target, areaMask, 5f, out var found, out var st)) return false;
+        Adopt(found, st);
+        this.target = target;
+        return true;
+    }
+
+    public bool SetPath(NavMeshPath path)
+    {
+        if (path == null || path.status == NavMeshPathStatus.PathInvalid || path.cornerList.Length == 0) { ResetPath(); return false; }
+        Adopt(path.cornerList, path.status);
+        target = path.cornerList[path.cornerList.Length - 1];
+        return true;
+    }
+
+    void Adopt(Vector3[] found, NavMeshPathStatus st)
+    {
+        corners = (Vector3[])found.Clone();
+        next = corners.Length > 1 ? 1 : 0;
+        status = st;
+    }
+
+    public bool CalculatePath(Vector3 targetPosition, NavMeshPath path)
+    {
+        path.ClearCorners();
+        if (!isOnNavMesh) return false;
+        return NavMesh.CalculatePath(Current, targetPosition, areaMask, path) && path.status != NavMeshPathStatus.PathInvalid;
+    }
+
+    public void ResetPath() { corners = Array.Empty<Vector3>(); next = 0; status = NavMeshPathStatus.PathInvalid; velocity = Vector3.zero; }
+
+    /// <summary>Places the agent on the walkable surface nearest newPosition.</summary>
+    public bool Warp(Vector3 newPosition)
+    {
+        if (!NavMesh.Locate(newPosition, 2f, areaMask, out _, out _, out var at, out _)) return false;
+        ResetPath();
+        sim = at; simSet = true;
+        transform.position = at + Offset;
+        return true;
+    }
+
+    /// <summary>Relative move that stays on the walkable surface.</summary>
+    public void Move(Vector3 offset)
+    {
+        var from = Current;
+        if (!NavMesh.Locate(from, 1f, areaMask, out var g, out int node, out var on, out _)) return;
+        g.Walk(node, on, from + offset, out _, out var at);
+        Place(at);
+    }
+
+    public bool Raycast(Vector3 targetPosition, out NavMeshHit hit) => NavMesh.Raycast(Current, targetPosition, out hit, areaMask);
+    public bool SamplePathPosition(int areaMask, float maxDistance, out NavMeshHit hit) => NavMesh.SamplePosition(Current, out hit, maxDistance, areaMask);
+    public bool FindClosestEdge(out NavMeshHit hit) => NavMesh.FindClosestEdge(Current, out hit, areaMask);
+
+    void Place(Vector3 at)
+    {
+        sim = at; simSet = true;
+        if (updatePosition) transform.position = at + Offset;
+    }
+
+    static void TickAll()
+    {
+        float dt = Time.deltaTime;
+        for (int i = 0; i < agents.Count; i++)
+        {
+            var a = agents[i];
+            if (a.destroyed) { agents.RemoveAt(i--); continue; }
+            if (a.gameObject is not null && a.isActiveAndEnabled) a.Tick(dt);
+        }
+    }
+
+    void Tick(float dt)
+    {
+        if (dt <= 0f) return;
+        if (!hasPath || isStopped || next >= corners.Length) { velocity = Vector3.zero; return; }
+        var pos = Current;
+        float left = remainingDistance - stoppingDistance;
+        if (left <= 1e-4f) { velocity = Vector3.zero; return; }
+        float step = Math.Min(speed * dt, left);
+        var start = pos;
+        while (step > 1e-6f && next < corners.Length)
+        {
+            var to = corners[next] - pos;
+            float d = to.magnitude;
+            if (d <= step) { pos = corners[next]; step -= d; next++; }
+            else { pos += to / d * step; step = 0f; }
+        }
+        if (NavMesh.Locate(pos, 1.5f, areaMask, out _, out _, out var ground, out _)) pos.y = ground.y;
+        velocity = (pos - start) / dt;
+        Place(pos);
+        var flat = new Vector3(velocity.x, 0f, velocity.z);
+        if (updateRotation && flat.sqrMagnitude > 1e-6f)
+            transform.rotation = Quaternion.RotateTowards(transform.rotation, Quaternion.LookRotation(flat), angularSpeed * dt);
+    }
+}

@@ -1,0 +1,97 @@
+// Stand-in for the engine's Renderer family (Renderer, MeshRenderer) and Graphics.DrawMesh: holders that keep the
+// materials, flags and property block set on them; bounds come from the MeshFilter's mesh in world space.
+using UnityEngine.Rendering;
+
+namespace UnityEngine;
+
+public enum MotionVectorGenerationMode { Camera, Object, ForceNoMotion }
+
+public class Renderer : Component
+{
+    Material[] materials_ = new Material[0];
+    bool[] instanced = new bool[0];
+    MaterialPropertyBlock block;
+
+    public bool enabled { get; set; } = true;
+    public bool forceRenderingOff { get; set; }
+    public bool isVisible => enabled && !forceRenderingOff && gameObject != null && gameObject.activeInHierarchy;
+    public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
+    public bool receiveShadows { get; set; } = true;
+    public LightProbeUsage lightProbeUsage { get; set; } = LightProbeUsage.BlendProbes;
+    public ReflectionProbeUsage reflectionProbeUsage { get; set; } = ReflectionProbeUsage.BlendProbes;
+    public MotionVectorGenerationMode motionVectorGenerationMode { get; set; } = MotionVectorGenerationMode.Object;
+    public bool allowOcclusionWhenDynamic { get; set; } = true;
+    public uint renderingLayerMask { get; set; } = 1;
+    public int sortingOrder { get; set; }
+
+    public Material sharedMaterial { get => materials_.Length > 0 ? materials_[0] : null; set => sharedMaterials = new[] { value }; }
+    public Material[] sharedMaterials
+    {
+        get => (Material[])materials_.Clone();
+        set { materials_ = value == null ? new Material[0] : (Material[])value.Clone(); instanced = new bool[materials_.Length]; }
+    }
+    // Reading material(s) gives this renderer its own copies, as the engine does.
+    public Material material { get => materials.Length > 0 ? materials_[0] : null; set => sharedMaterial = value; }
+    public Material[] materials
+    {
+        get
+        {
+            for (int i = 0; i < materials_.Length; i++)
+                if (!instanced[i] && materials_[i] != null) { materials_[i] = new Material(materials_[i]) { name = materials_[i].name + " (Instance)" }; instanced[i] = true; }
+            return (Material[])materials_.Clone();
+        }
+        set => sharedMaterials = value;
+    }
+
+    public void SetPropertyBlock(MaterialPropertyBlock properties)
+    {
+        if (properties == null) { block = null; return; }
+        block = new MaterialPropertyBlock();
+        foreach (var p in properties.values) block.values[p.Key] = p.Value;
+    }
+    public void GetPropertyBlock(MaterialPropertyBlock dest)
+    {
+        dest.Clear();
+        if (block != null) foreach (var p in block.values) dest.values[p.Key] = p.Value;
+    }
+    public bool HasPropertyBlock() => block != null;
+
+    public Matrix4x4 localToWorldMatrix => transform.localToWorldMatrix;
+    public Matrix4x4 worldToLocalMatrix => transform.worldToLocalMatrix;
+
+    internal virtual Bounds? LocalBounds => null;
+    public Bounds localBounds => LocalBounds ?? default;
+    public Bounds bounds
+    {
+        get
+        {
+            if (LocalBounds is not Bounds local) return new Bounds(transform.position, Vector3.zero);
+            Vector3 c = local.center, e = local.extents;
+            var world = new Bounds(transform.TransformPoint(c - e), Vector3.zero);
+            for (int i = 1; i < 8; i++)
+                world.Encapsulate(transform.TransformPoint(c + new Vector3((i & 1) != 0 ? e.x : -e.x, (i & 2) != 0 ? e.y : -e.y, (i & 4) != 0 ? e.z : -e.z)));
+            return world;
+        }
+    }
+}
+
+public class MeshRenderer : Renderer
+{
+    internal override Bounds? LocalBounds => GetComponent<MeshFilter>()?.sharedMesh is Mesh mesh && mesh != null ? mesh.bounds : null;
+}
+
+public static class Graphics
+{
+    /// <summary>Stand-in record of the meshes drawn since the last rendered frame (the render pass clears it).</summary>
+    public static readonly System.Collections.Generic.List<(Mesh mesh, Matrix4x4 matrix, Material material, Camera camera)> drawnMeshes = new();
+
+    public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer, Camera camera = null, int submeshIndex = 0,
+        MaterialPropertyBlock properties = null, ShadowCastingMode castShadows = ShadowCastingMode.On, bool receiveShadows = true,
+        Transform probeAnchor = null, LightProbeUsage lightProbeUsage = LightProbeUsage.BlendProbes, LightProbeProxyVolume lightProbeProxyVolume = null)
+    {
+        if (mesh == null || material == null) return;
+        drawnMeshes.Add((mesh, matrix, material, camera));
+    }
+}
+
+public sealed class LightProbeProxyVolume : Behaviour { }
