@@ -170,9 +170,6 @@ public class StartOfRound : NetworkBehaviour
         hangarDoorsClosed = false;
         if (TimeOfDay.Instance != null) TimeOfDay.Instance.currentDayTimeStarted = true;
         Debug.Log($"[Game] Landed on {currentLevel?.PlanetName} (seed {randomMapSeed}).");
-        yield return new WaitForSeconds(3f);
-        if (hud?.planetInfoHeaderText != null) hud.planetInfoHeaderText.text = "";
-        if (hud?.planetInfoSummaryText != null) hud.planetInfoSummaryText.text = "";
     }
 
     /// <summary>Moves the hull to a pose; the players aboard keep their place in it.</summary>

@@ -227,6 +227,7 @@ internal sealed class NavGrid
     public bool[] Alive;
     public float[] EdgeDist;
     int[] seen; float[] cost; int[] from; int stamp;
+    struct Sample { public int Col; public float Y; public Vector3 N; public byte Flags; }
 
     public int Count => Y.Length;
     public Vector3 Center(int n) => new(X0 + (Col[n] % NX + 0.5f) * Cell, Y[n], Z0 + (Col[n] / NX + 0.5f) * Cell);
@@ -412,51 +413,92 @@ internal sealed class NavGrid
         float top = bounds.max.y + 0.5f, depth = size.y + 1f, bottom = bounds.min.y;
         float cosSlope = (float)Math.Cos(Math.Min(89.9f, slope) * Math.PI / 180.0);
 
-        // Surface crossings per column: (column, height, normal, walkable area).
-        var samples = new List<(int col, float y, Vector3 n, bool walk, bool solid)>();
+        // Surface crossings per column: meshes rasterise their triangles at the cell centres, other shapes cast a ray per cell.
+        var samples = new List<Sample>();
         var hits = new List<(float t, Vector3 n)>();
+        float low = bottom - height;
         foreach (var (shape, walk) in shapes)
         {
-            if (shape == null) continue;
-            int x0 = Math.Max(0, (int)Math.Floor((shape.Min.x - g.X0) / cell)), x1 = Math.Min(g.NX - 1, (int)Math.Floor((shape.Max.x - g.X0) / cell));
-            int z0 = Math.Max(0, (int)Math.Floor((shape.Min.z - g.Z0) / cell)), z1 = Math.Min(g.NZ - 1, (int)Math.Floor((shape.Max.z - g.Z0) / cell));
-            if (shape.Max.y < bottom - height || shape.Min.y > top) continue;
-            bool solid = shape.Closed;
-            for (int z = z0; z <= z1; z++)
-                for (int x = x0; x <= x1; x++)
+            if (shape == null || shape.Max.y < low || shape.Min.y > top) continue;
+            byte flags = (byte)((walk ? 1 : 0) | (shape.Closed ? 2 : 0));
+            if (shape is MeshShape mesh)
+            {
+                for (int i = 0; i < mesh.TriangleCount; i++)
+                {
+                    mesh.WorldTriangle(i, out var a, out var b, out var c);
+                    float area = (b.x - a.x) * (c.z - a.z) - (c.x - a.x) * (b.z - a.z);
+                    if (Math.Abs(area) < 1e-9f) continue;
+                    var n = Vector3.Cross(b - a, c - a).normalized;
+                    int x0 = Math.Max(0, (int)Math.Ceiling((Math.Min(a.x, Math.Min(b.x, c.x)) - g.X0) / cell - 0.5f));
+                    int x1 = Math.Min(g.NX - 1, (int)Math.Floor((Math.Max(a.x, Math.Max(b.x, c.x)) - g.X0) / cell - 0.5f));
+                    int z0 = Math.Max(0, (int)Math.Ceiling((Math.Min(a.z, Math.Min(b.z, c.z)) - g.Z0) / cell - 0.5f));
+                    int z1 = Math.Min(g.NZ - 1, (int)Math.Floor((Math.Max(a.z, Math.Max(b.z, c.z)) - g.Z0) / cell - 0.5f));
+                    for (int z = z0; z <= z1; z++)
+                        for (int x = x0; x <= x1; x++)
+                        {
+                            float px = g.X0 + (x + 0.5f) * cell, pz = g.Z0 + (z + 0.5f) * cell;
+                            float w1 = ((px - a.x) * (c.z - a.z) - (c.x - a.x) * (pz - a.z)) / area;
+                            float w2 = ((b.x - a.x) * (pz - a.z) - (px - a.x) * (b.z - a.z)) / area;
+                            if (w1 < 0f || w2 < 0f || w1 + w2 > 1f) continue;
+                            float y = a.y + (b.y - a.y) * w1 + (c.y - a.y) * w2;
+                            if (y >= low && y <= top) samples.Add(new Sample { Col = z * g.NX + x, Y = y, N = n, Flags = flags });
+                        }
+                }
+                continue;
+            }
+            int cx0 = Math.Max(0, (int)Math.Floor((shape.Min.x - g.X0) / cell)), cx1 = Math.Min(g.NX - 1, (int)Math.Floor((shape.Max.x - g.X0) / cell));
+            int cz0 = Math.Max(0, (int)Math.Floor((shape.Min.z - g.Z0) / cell)), cz1 = Math.Min(g.NZ - 1, (int)Math.Floor((shape.Max.z - g.Z0) / cell));
+            for (int z = cz0; z <= cz1; z++)
+                for (int x = cx0; x <= cx1; x++)
                 {
                     hits.Clear();
                     var o = new Vector3(g.X0 + (x + 0.5f) * cell, top, g.Z0 + (z + 0.5f) * cell);
                     shape.RayAll(o, Vector3.down, depth + height, hits);
-                    foreach (var (t, n) in hits) samples.Add((z * g.NX + x, top - t, n, walk, solid));
+                    foreach (var (t, n) in hits) samples.Add(new Sample { Col = z * g.NX + x, Y = top - t, N = n, Flags = flags });
                 }
         }
-        samples.Sort((p, q) => p.col != q.col ? p.col.CompareTo(q.col) : q.y.CompareTo(p.y));
+
+        // Bucket by column, highest first within a column.
+        int columns = g.NX * g.NZ;
+        var start = new int[columns + 1];
+        foreach (var sm in samples) start[sm.Col + 1]++;
+        for (int c = 0; c < columns; c++) start[c + 1] += start[c];
+        var sorted = new Sample[samples.Count];
+        var fill = (int[])start.Clone();
+        foreach (var sm in samples) sorted[fill[sm.Col]++] = sm;
+        for (int c = 0; c < columns; c++)
+            for (int i = start[c] + 1; i < start[c + 1]; i++)
+            {
+                var v = sorted[i]; int j = i - 1;
+                while (j >= start[c] && sorted[j].Y < v.Y) { sorted[j + 1] = sorted[j]; j--; }
+                sorted[j + 1] = v;
+            }
 
         // Walkable nodes: up-facing, gentle, in the bounds, not inside a closed solid, with headroom to the next surface above.
         var ys = new List<float>(); var ns = new List<Vector3>(); var cols = new List<int>();
-        g.ColStart = new int[g.NX * g.NZ + 1];
-        int si = 0;
-        for (int c = 0; c < g.NX * g.NZ; c++)
+        g.ColStart = new int[columns + 1];
+        for (int c = 0; c < columns; c++)
         {
             g.ColStart[c] = ys.Count;
-            int first = si;
-            while (si < samples.Count && samples[si].col == c) si++;
-            for (int i = first; i < si; i++)
+            for (int i = start[c]; i < start[c + 1]; i++)
             {
-                var (_, y, n, walk, _) = samples[i];
-                if (!walk || n.y < cosSlope || y < bottom || y > bounds.max.y) continue;
+                var sm = sorted[i];
+                float y = sm.Y;
+                if ((sm.Flags & 1) == 0 || sm.N.y < cosSlope || y < bottom || y > bounds.max.y) continue;
                 bool blocked = false;
                 int inside = 0;
-                for (int j = i - 1; j >= first; j--)
+                for (int j = i - 1; j >= start[c]; j--)
                 {
-                    if (samples[j].y <= y + 0.05f) continue;
-                    if (samples[j].y - y < height) blocked = true;
-                    if (samples[j].solid) inside += samples[j].n.y > 0f ? 1 : -1;
+                    var above = sorted[j];
+                    if (above.Y <= y + 0.05f) continue;
+                    if (above.Y - y < height) blocked = true;
+                    // A crossing repeated at the same height (a cell centre on a shared edge) counts once.
+                    if ((above.Flags & 2) != 0 && !(j > start[c] && Math.Abs(sorted[j - 1].Y - above.Y) < 1e-3f && (sorted[j - 1].N.y > 0f) == (above.N.y > 0f)))
+                        inside += above.N.y > 0f ? 1 : -1;
                 }
                 if (blocked || inside > 0) continue;
                 if (ys.Count > g.ColStart[c] && Math.Abs(ys[ys.Count - 1] - y) < 0.05f) continue;
-                ys.Add(y); ns.Add(n.normalized); cols.Add(c);
+                ys.Add(y); ns.Add(sm.N.normalized); cols.Add(c);
             }
         }
         g.ColStart[g.NX * g.NZ] = ys.Count;
