@@ -27,7 +27,7 @@ public class Plugin : BaseUnityPlugin
     {
         var levels = (__instance.levels ?? new SelectableLevel[0]).ToList();
         var vanillaMod = PatchedContent.ExtendedMods.FirstOrDefault(mod => mod.ModName == "Vanilla");
-        if (vanillaMod == null) PatchedContent.ExtendedMods.Add(vanillaMod = ExtendedMod.Create("Vanilla", "Zeekerss"));
+        if (vanillaMod == null) PatchedContent.ExtendedMods.Add(vanillaMod = ExtendedMod.Create("Vanilla", "the host game"));
         foreach (var level in levels.Where(level => level != null && PatchedContent.Find(level) == null))
         {
             var extended = ScriptableObject.CreateInstance<ExtendedLevel>();

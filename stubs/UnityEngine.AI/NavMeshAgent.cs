@@ -84,7 +84,7 @@ public class NavMeshAgent : Behaviour
     public bool SetDestination(Vector3 target)
     {
         if (!isOnNavMesh) return false;
-        if (hasPath && (target - this.target).sqrMagnitude < 0.01f) return true;
+        if (hasPath && (target - this.target).sqrMagnitude < 0.01f && OnTrack()) return true;
         if (!NavMesh.Plan(Current, target, areaMask, 5f, out var found, out var st)) return false;
         Adopt(found, st);
         this.target = target;
@@ -97,6 +97,18 @@ public class NavMeshAgent : Behaviour
         Adopt(path.cornerList, path.status);
         target = path.cornerList[path.cornerList.Length - 1];
         return true;
+    }
+
+    /// <summary>Still within a metre of the current path leg (not carried or teleported away from it).</summary>
+    bool OnTrack()
+    {
+        var at = Current;
+        if (next >= corners.Length) return (at - corners[corners.Length - 1]).sqrMagnitude < 1f;
+        var a = next > 0 ? corners[next - 1] : at;
+        var b = corners[next];
+        var ab = b - a;
+        float t = ab.sqrMagnitude > 1e-8f ? Mathf.Clamp01(Vector3.Dot(at - a, ab) / ab.sqrMagnitude) : 0f;
+        return (a + ab * t - at).sqrMagnitude < 1f;
     }
 
     void Adopt(Vector3[] found, NavMeshPathStatus st)
@@ -158,8 +170,9 @@ public class NavMeshAgent : Behaviour
     void Tick(float dt)
     {
         if (dt <= 0f) return;
-        if (!hasPath || isStopped || next >= corners.Length) { velocity = Vector3.zero; return; }
         var pos = Current;
+        if (!hasPath || isStopped || next >= corners.Length || !NavMesh.Locate(pos, Math.Max(1f, height * 0.5f), areaMask, out _, out _, out _, out _))
+        { velocity = Vector3.zero; return; }
         float left = remainingDistance - stoppingDistance;
         if (left <= 1e-4f) { velocity = Vector3.zero; return; }
         float step = Math.Min(speed * dt, left);
