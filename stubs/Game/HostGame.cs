@@ -145,7 +145,21 @@ public static class HostGame
         return child;
     }
 
-    private static TextMeshProUGUI Text(string name) => new GameObject(name).AddComponent<TextMeshProUGUI>();
+    private static TMP_FontAsset uiFont;
+
+    // The game's screens and HUD texts all use its stock font asset.
+    private static TextMeshProUGUI Text(string name)
+    {
+        if (uiFont == null)
+        {
+            uiFont = ScriptableObject.CreateInstance<TMP_FontAsset>();
+            uiFont.name = "LiberationSans SDF";
+            uiFont.material = new Material(Shader.Find("TextMeshPro/Distance Field")) { name = "LiberationSans SDF Material" };
+        }
+        var text = new GameObject(name).AddComponent<TextMeshProUGUI>();
+        text.font = uiFont;
+        return text;
+    }
 
     private static AudioClip Clip(string name) => AudioClip.Create(name, 4410, 1, 44100, false);
 }

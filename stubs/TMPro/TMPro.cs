@@ -16,14 +16,19 @@ public class TMP_FontAsset : TMP_Asset
     public List<TMP_FontAsset> fallbackFontAssetTable = new();
     public Font sourceFontFile;
 
-    /// <summary>Null (as when the font face cannot be loaded) unless the font names a readable OpenType/TrueType file.</summary>
+    /// <summary>Null, with a warning (as when the font face cannot be loaded), unless the font names a readable OpenType/TrueType file.</summary>
     public static TMP_FontAsset CreateFontAsset(Font font)
     {
-        if (font == null || !File.Exists(font.name)) return null;
+        if (font == null) return null;
         var head = new byte[4];
-        using (var file = File.OpenRead(font.name)) if (file.Read(head, 0, 4) < 4) return null;
+        if (File.Exists(font.name)) using (var file = File.OpenRead(font.name)) file.Read(head, 0, 4);
         string tag = System.Text.Encoding.ASCII.GetString(head);
-        if (tag != "OTTO" && tag != "true" && tag != "ttcf" && !(head[0] == 0 && head[1] == 1 && head[2] == 0 && head[3] == 0)) return null;
+        if (tag != "OTTO" && tag != "true" && tag != "ttcf" && !(head[0] == 0 && head[1] == 1 && head[2] == 0 && head[3] == 0))
+        {
+            // The text package warns, and gives no asset, when the face cannot be loaded.
+            Debug.LogWarning($"Unable to load font face for [{font.name}].");
+            return null;
+        }
         var asset = CreateInstance<TMP_FontAsset>();
         asset.name = Path.GetFileNameWithoutExtension(font.name) + " SDF";
         asset.sourceFontFile = font;
