@@ -44,6 +44,7 @@ public static class Program
                 "enter" => Host.Door(true),
                 "exit" => Host.Door(false),
                 "noise" => Host.Noise(),
+                "screens" => Host.Screens(),
                 "lift" => DeepRound.Current?.StartDebugLift((int)Number()),
                 "tornado" => DeepRound.Current?.StartDebugTornado((int)Number()),
                 "cancel" => DeepRound.Current?.CancelDebugLift(),
@@ -153,6 +154,10 @@ public static class Host
         door.GetComponent<InteractTrigger>().Interact(Player.transform);
         return $"door {door.entranceId} {(enter ? "in" : "out")}";
     }
+
+    /// <summary>The orbit screen's heading, the landing header (with their fonts) and the terminal's simulate page.</summary>
+    public static string Screens() => $"orbit '{StartOfRound.Instance.screenLevelDescription.text.Split('\n')[0]}' · landing '{HUDManager.Instance.planetInfoHeaderText.text}' · font {HUDManager.Instance.planetInfoHeaderText.font?.name}\n" +
+        LethalLevelLoader.TerminalManager.GetSimulationResultsText(LethalLevelLoader.LevelManager.CurrentExtendedLevel).TrimEnd();
 
     public static string Noise()
     {
