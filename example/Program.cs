@@ -13,7 +13,7 @@ using UnityEngine.SceneManagement;
 public static class Program
 {
     const string Usage = "usage: dotnet run --project example -- [--host|--client] [--port N] [--seed N] [step ...]\n" +
-        "steps: wait S | walk X Y Z | warp X Y Z | jump | grab | drop | enter | exit | noise | lift ISLAND | tornado ROUTE |\n" +
+        "steps: wait S | walk X Y Z | warp X Y Z | jump | grab | drop | enter | exit | noise | screens | lift ISLAND | tornado ROUTE |\n" +
         "       cancel | auto | routes | facility | dog | dogring BRIDGE | status | leave | land";
 
     public static int Main(string[] args)
@@ -148,7 +148,7 @@ public static class Host
     /// <summary>Goes through the nearest door on the player's side, as its trigger does.</summary>
     public static string Door(bool enter)
     {
-        var door = UnityEngine.Object.FindObjectsOfType<EntranceTeleport>().Where(found => found.isEntranceToBuilding == enter)
+        var door = UnityEngine.Object.FindObjectsOfType<EntranceTeleport>().Where(found => found.isEntranceToBuilding == enter && found.enabled)
             .OrderBy(found => (found.transform.position - Player.transform.position).sqrMagnitude).FirstOrDefault();
         if (door == null) return "no door";
         door.GetComponent<InteractTrigger>().Interact(Player.transform);
