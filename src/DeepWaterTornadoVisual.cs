@@ -25,14 +25,14 @@ internal sealed class DeepWaterTornadoVisual : IDisposable
 
     /// <summary>
     /// The outer shell is 16 m wide at the foot and flares to about 63 m under the clouds; it is
-    /// the suction reach. With lift it is the rising column instead, the 4 m core widening 0.05 m
-    /// a metre, so at the throw apex (24 m over ground about 1.5 m above sea) it is about 5.3 m and
-    /// a throw of 3–8 m clears it.
+    /// the suction reach. With lift it is the rising column instead, the 4 m core that catches,
+    /// so at the throw apex the plan's circle is 4 + EscapeMargin = 4.45 m and a throw of 3–8 m
+    /// clears it.
     /// </summary>
     internal static float OuterShellRadius(float height, bool lift = false)
     {
         float h = Mathf.Clamp(height, 0f, FunnelHeight);
-        return lift ? DeepTornadoMotion.CoreRadius + 0.05f * h
+        return lift ? DeepTornadoMotion.CoreRadius
             : 16f + 0.2f * h + 28f * Mathf.Pow(h / FunnelHeight, 2.5f);
     }
 
