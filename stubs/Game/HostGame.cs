@@ -117,6 +117,9 @@ public static class HostGame
         eyes.transform.SetParent(obj.transform, false);
         eyes.transform.localPosition = new Vector3(0f, 2.2f, 0f);
         var camera = eyes.AddComponent<Camera>();
+        // The game's player camera: a short far plane, and its high definition camera settings.
+        camera.farClipPlane = 400f;
+        eyes.AddComponent<UnityEngine.Rendering.HighDefinition.HDAdditionalCameraData>();
         var visor = Child(obj.transform, "LocalVisor", new Vector3(0f, 2.2f, 0.1f));
         var visorTarget = Child(eyes.transform, "VisorTargetPoint", new Vector3(0f, 0f, 0.1f));
         var localHolder = Child(eyes.transform, "LocalItemHolder", new Vector3(0.3f, -0.5f, 0.6f));
