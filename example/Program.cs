@@ -14,7 +14,7 @@ public static class Program
 {
     const string Usage = "usage: dotnet run --project example -- [--host|--client] [--port N] [--seed N] [step ...]\n" +
         "steps: wait S | walk X Y Z | warp X Y Z | jump | grab | drop | enter | exit | noise | lift ISLAND | tornado ROUTE |\n" +
-        "       cancel | auto | routes | facility | dog | dogring BRIDGE | status | leave | land";
+        "       cancel | auto | routes | facility | dog | dogring BRIDGE | status | leave | land | hd";
 
     public static int Main(string[] args)
     {
@@ -55,6 +55,7 @@ public static class Program
                 "status" => DeepRound.Current?.GetDebugStatus(),
                 "leave" => Host.Leave(),
                 "land" => Host.LandAgain(),
+                "hd" => Host.HighDefinition(),
                 _ => throw new ArgumentException($"unknown step '{word}'\n{Usage}")
             };
             i += word switch { "wait" or "lift" or "tornado" or "dogring" => 1, "walk" or "warp" => 3, _ => 0 };
@@ -110,6 +111,9 @@ public static class Host
     public static StartOfRound Land() { StartOfRound.Instance.StartGame(); EngineLoop.Run(3f); return StartOfRound.Instance; }
 
     public static string LandAgain() { Land(); return DeepRound.Current == null ? "landed, no round" : "landed again, round built"; }
+
+    /// <summary>The engine runs the high definition pipeline; the round picks it up when it is built at the next landing.</summary>
+    public static string HighDefinition() { UnityEngine.Rendering.GraphicsSettings.defaultRenderPipeline = ScriptableObject.CreateInstance<UnityEngine.Rendering.HighDefinition.HDRenderPipelineAsset>(); return "high definition pipeline"; }
 
     public static string Wait(float seconds) { EngineLoop.Run(seconds); return $"waited {seconds}s"; }
 
