@@ -24,10 +24,10 @@ internal sealed class DeepWaterTornadoVisual : IDisposable
     private readonly Vector3[] vertices = new Vector3[(Columns + 1) * (Rows + 1)];
 
     /// <summary>
-    /// The outer shell is 16 m wide at the foot and flares to about 63 m under the clouds; it is
+    /// The outer shell is 16 m in radius at the foot and flares to about 63 m under the clouds; it is
     /// the suction reach. With lift it is the rising column instead, the 4 m core widening 0.05 m
-    /// a metre, so at the throw apex (24 m over ground about 1.5 m above sea) it is about 5.3 m and
-    /// a throw of 3–8 m clears it.
+    /// a metre, so at the throw apex (24 m over ground about 1 m above sea) it is about 5.3 m and
+    /// the throw plan's escape from its centre, about 5.8 m with the margin, stays within 3–8 m.
     /// </summary>
     internal static float OuterShellRadius(float height, bool lift = false)
     {
