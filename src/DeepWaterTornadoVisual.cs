@@ -24,7 +24,7 @@ internal sealed class DeepWaterTornadoVisual : IDisposable
     private readonly Vector3[] vertices = new Vector3[(Columns + 1) * (Rows + 1)];
 
     /// <summary>
-    /// The outer shell is 16 m wide at the foot and flares to about 63 m under the clouds; it is
+    /// The outer shell is 16 m in radius at the foot and flares to about 63 m under the clouds; it is
     /// the suction reach. With lift it is the rising column instead, the 4 m core that catches,
     /// so at the throw apex the plan's circle is 4 + EscapeMargin = 4.45 m and a throw of 3–8 m
     /// clears it.
