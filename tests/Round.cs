@@ -55,6 +55,7 @@ public static class Round
         if (Current == null) Host.LandAgain();
         if (Current.CanCancelDebugLift) Current.CancelDebugLift();
         if (Player.isPlayerDead) Player.RevivePlayer(Start.playerSpawnPositions[0].position);
+        Player.health = 100;
         Player.isInsideFactory = false;
         Player.TeleportPlayer(Start.playerSpawnPositions[0].position);
         Run(0.5f);

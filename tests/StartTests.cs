@@ -10,7 +10,9 @@ public sealed class StartTests
     [Fact]
     public void LoaderStartsThePluginWhichPatchesEveryTargetAndBuildsTheRound()
     {
-        var lines = BepInEx.Logging.Logger.Lines;
+        // The start's own lines: up to the ship's landing.
+        var all = BepInEx.Logging.Logger.Lines;
+        var lines = all.Take(all.ToList().FindIndex(line => line.Contains("三门室内配对")) + 1).ToList();
         Assert.Contains(lines, line => line.Contains("深巨星 0.3.50 初始化"));
         Assert.Contains(lines, line => line.Contains("重力补丁匹配 3/3"));
         Assert.Contains(lines, line => line.Contains("已接入 FindExitPoint 的旧门排除"));
