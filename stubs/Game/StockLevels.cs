@@ -112,7 +112,7 @@ public static class StockLevels
         agent.height = height;
         agent.speed = speed;
         agent.enabled = false;
-        obj.AddComponent<Animator>();
+        var animator = obj.AddComponent<Animator>();
         var body = obj.AddComponent<CapsuleCollider>();
         body.isTrigger = true;
         body.radius = radius;
@@ -121,6 +121,9 @@ public static class StockLevels
         body.enabled = false;
         var enemy = obj.AddComponent<T>();
         enemy.enemyType = type;
+        // The prefab holds its agent and animator, so a copy has them before its Start runs.
+        enemy.agent = agent;
+        enemy.creatureAnimator = animator;
         enemy.enabled = false;
         return obj;
     }
