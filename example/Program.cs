@@ -14,7 +14,7 @@ public static class Program
 {
     const string Usage = "usage: dotnet run --project example -- [--host|--client] [--port N] [--seed N] [step ...]\n" +
         "steps: wait S | walk X Y Z | warp X Y Z | jump | grab | drop | enter | exit | noise | lift ISLAND | tornado ROUTE |\n" +
-        "       cancel | auto | routes | facility | dog | dogring BRIDGE | status | leave | land";
+        "       cancel | auto | routes | facility | dog | dogring BRIDGE | masked X Y Z | status | leave | land";
 
     public static int Main(string[] args)
     {
@@ -52,12 +52,13 @@ public static class Program
                 "facility" => DeepRound.Current?.CheckDebugFacility(),
                 "dog" => DeepRound.Current == null ? null : DeepRound.Current.TrySpawnDog(out var feedback) + " " + feedback,
                 "dogring" => DeepRound.Current == null ? null : DeepRound.Current.TryTestDogRing((int)Number(), out var ring) + " " + ring,
+                "masked" => Host.Masked(new Vector3(Number(1), Number(2), Number(3))),
                 "status" => DeepRound.Current?.GetDebugStatus(),
                 "leave" => Host.Leave(),
                 "land" => Host.LandAgain(),
                 _ => throw new ArgumentException($"unknown step '{word}'\n{Usage}")
             };
-            i += word switch { "wait" or "lift" or "tornado" or "dogring" => 1, "walk" or "warp" => 3, _ => 0 };
+            i += word switch { "wait" or "lift" or "tornado" or "dogring" => 1, "walk" or "warp" or "masked" => 3, _ => 0 };
             EngineLoop.Run(0.1f);
             Report($"{word}: {said ?? "(no round)"}");
         }
@@ -75,7 +76,8 @@ public static class Program
         string islands = surface == null ? "no round" : string.Join(" ", surface.GetComponentsInChildren<Transform>(true)
             .Where(child => IslandNames.Contains(child.name)).Select(child => $"{child.name}={child.position.y:F1}"));
         Console.WriteLine($"> {what}\n  t={Time.time:F1}s player {player.transform.position} health {player.health}" +
-            $"{(player.isPlayerDead ? " dead" : "")}{(player.isInsideFactory ? " inside" : "")} · islands {islands}");
+            $"{(player.isPlayerDead ? " dead" : "")}{(player.isInsideFactory ? " inside" : "")} · islands {islands}" +
+            string.Concat(RoundManager.Instance.SpawnedEnemies.Where(enemy => enemy != null && enemy.isOutside).Select(enemy => $"\n  {enemy.enemyType.enemyName} {enemy.NetworkObjectId} {enemy.transform.position}{(enemy.isEnemyDead ? " dead" : "")}")));
     }
 }
 
@@ -130,6 +132,9 @@ public static class Host
     }
 
     public static string Warp(Vector3 point) { Player.TeleportPlayer(point); return $"warped to {point}"; }
+
+    /// <summary>Spawns a masked enemy there (host only), facing the player, as the round manager spawns enemies.</summary>
+    public static string Masked(Vector3 at) => RoundManager.Instance.SpawnEnemyGameObject(at, Quaternion.LookRotation(Player.transform.position - at).eulerAngles.y, -1, StockLevels.Masked).TryGet(out var spawned) ? $"masked {spawned.NetworkObjectId} at {at}" : "no masked (host only)";
 
     public static string Jump() { Player.Jump_performed(default); return "jumped"; }
 
