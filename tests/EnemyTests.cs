@@ -1,6 +1,5 @@
 // J10 eyeless dogs and J11 masked enemies, through the plug-in in the shared round.
 using System.Linq;
-using GameNetcodeStuff;
 using Unity.Netcode;
 using UnityEngine;
 using Xunit;
