@@ -74,7 +74,8 @@ public static class Program
         var surface = DeepRound.Current?.transform;
         string islands = surface == null ? "no round" : string.Join(" ", surface.GetComponentsInChildren<Transform>(true)
             .Where(child => IslandNames.Contains(child.name)).Select(child => $"{child.name}={child.position.y:F1}"));
-        Console.WriteLine($"> {what}\n  t={Time.time:F1}s player {player.transform.position} health {player.health}" +
+        string clock = NetworkManager.Singleton is { IsListening: true } network ? $" (server {network.ServerTime.Time:F1}s)" : "";
+        Console.WriteLine($"> {what}\n  t={Time.time:F1}s{clock} player {player.transform.position} health {player.health}" +
             $"{(player.isPlayerDead ? " dead" : "")}{(player.isInsideFactory ? " inside" : "")} · islands {islands}");
     }
 }
@@ -99,9 +100,17 @@ public static class Host
         if (client)
         {
             network.StartClient();
-            for (int i = 0; i < 1000 && (Player == null || !start.shipHasLanded); i++) EngineLoop.Step(0.02f);
+            // Frames count once joined (the host's clock then paces them); until then the transport's timeout bounds it.
+            for (int i = 0; i < 1000 && network.IsListening && (Player == null || !start.shipHasLanded); i += network.IsConnectedClient ? 1 : 0)
+            {
+                EngineLoop.Step(0.02f);
+                if (!network.IsConnectedClient) System.Threading.Thread.Sleep(10);
+            }
             return Player == null ? null : start;
         }
+        // With the socket open the host waits in orbit for a client (at most the connect timeout) before it lands.
+        for (var joining = System.Diagnostics.Stopwatch.StartNew(); LoopbackTransport.Listen && network.ConnectedClients.Count < 2
+             && joining.Elapsed.TotalSeconds < LoopbackTransport.ConnectTimeout; System.Threading.Thread.Sleep(10)) EngineLoop.Step(0.02f);
         if (seed is int fixedSeed) { start.overrideRandomSeed = true; start.overrideSeedNumber = fixedSeed; }
         start.ChangeLevel(Array.IndexOf(start.levels, moon.SelectableLevel));
         return Land();

@@ -110,7 +110,9 @@ internal static class FactoryInterior
         var point = new GameObject("entrancePoint");
         point.transform.SetParent(door.transform, false);
         point.transform.localPosition = new Vector3(0f, 0f, 1.5f);
-        door.AddComponent<NetworkObject>();
+        // Keyed apart from the moon's outside doors (both main doors are "EntranceTeleportA"), so a client binds each
+        // host notice to the right door.
+        door.AddComponent<NetworkObject>().PrefabKey = name + " (inside)";
         var teleport = door.AddComponent<EntranceTeleport>();
         teleport.isEntranceToBuilding = false;
         teleport.entranceId = id;

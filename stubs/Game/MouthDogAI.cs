@@ -116,6 +116,7 @@ public class MouthDogAI : EnemyAI
         int mask = StartOfRound.Instance != null ? StartOfRound.Instance.collidersAndRoomMaskAndDefault : Physics.DefaultRaycastLayers;
         if (Physics.Linecast(transform.position + Vector3.up, noisePosition + Vector3.up, mask, QueryTriggerInteraction.Ignore)) noiseLoudness *= 0.5f;
         if (noiseLoudness / Mathf.Max(distance, 1f) < 0.01f) return;
+        Debug.Log($"[Game] Dog {NetworkObjectId} heard noise {noiseID} {distance:F1} m away.");
         if (currentBehaviourStateIndex >= 2 || distance < 8f || suspicionLevel >= 2f)
         {
             if (!IsOwner && GameNetworkManager.Instance?.localPlayerController is { } local) ChangeOwnershipOfEnemy(local.actualClientId);

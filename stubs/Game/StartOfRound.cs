@@ -104,7 +104,9 @@ public class StartOfRound : NetworkBehaviour
     public void OnClientDisconnect(ulong clientId)
     {
         if (!IsServer) return;
-        if (ClientPlayerList.TryGetValue(clientId, out int index)) OnPlayerDCClientRpc(index);
+        if (!ClientPlayerList.TryGetValue(clientId, out int index)) return;
+        Debug.Log($"[Game] Client {clientId} left; player {index} is free.");
+        OnPlayerDCClientRpc(index);
     }
 
     [ClientRpc]

@@ -21,6 +21,11 @@ public sealed class LoopbackTransport
     public static bool Listen;
     /// How long StartClient keeps trying to reach the host before it gives up (seconds of wall time).
     public static float ConnectTimeout = 20f;
+    /// Host and clients keep one clock: a peer more than this many seconds ahead of the other's last reported
+    /// time waits for it (the frame loops of two processes otherwise run at their own speeds)...
+    public static float StepLead = 0.25f;
+    /// ...for at most this long (seconds of wall time), in case the other is busy or stuck.
+    public static float StepTimeout = 10f;
 
     private sealed class Link
     {
@@ -103,7 +108,6 @@ public sealed class LoopbackTransport
                 manager.ClientJoined(link.ClientId);
             }
             if (!manager.IsListening) return;
-            manager.SendTimeSync();
         }
         else if (connecting != null && connectTask.IsCompleted)
         {

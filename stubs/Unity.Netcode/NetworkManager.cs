@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using UnityEngine;
 
 namespace Unity.Netcode;
@@ -45,7 +46,7 @@ public class NetworkManager : MonoBehaviour
     public IReadOnlyList<ulong> ConnectedClientsIds => ConnectedClients.Keys.OrderBy(id => id).ToList();
     public CustomMessagingManager CustomMessagingManager { get; private set; }
     public NetworkSpawnManager SpawnManager { get; private set; } = new();
-    /// Host: seconds since StartHost. Client: the host's time as last received plus the local time since.
+    /// Host: seconds since StartHost. Client: the host's time in its hello plus the local time since (kept in step).
     public NetworkTime ServerTime => new(IsListening ? Time.timeAsDouble + timeOffset : 0d);
 
     public event Action<ulong> OnClientConnectedCallback;
@@ -55,10 +56,13 @@ public class NetworkManager : MonoBehaviour
     /// to fall back to a live unspawned object with that key, then a prefab added with AddNetworkPrefab.
     public Func<ulong, string, NetworkObject> SpawnHandler;
     private readonly List<GameObject> prefabs = new();
-    private readonly List<(ulong Id, ulong Owner, string Key)> pendingSpawns = new();
+    private readonly List<(ulong Id, ulong Owner, string Key, Vector3 Position, Quaternion Rotation)> pendingSpawns = new();
 
     private double timeOffset;
     private LoopbackTransport transport;
+    /// The host's time as last received (client), and each client's as last reported (host).
+    private double lastHostTime;
+    private readonly Dictionary<ulong, double> clientTimes = new();
 
     private void Awake() => Singleton = this;
 
@@ -120,6 +124,7 @@ public class NetworkManager : MonoBehaviour
         foreach (var obj in SpawnManager.SpawnedObjects.Values.ToList()) if (obj != null) obj.Unspawn();
         SpawnManager.SpawnedObjects.Clear();
         pendingSpawns.Clear();
+        clientTimes.Clear();
         ConnectedClients.Clear();
         CustomMessagingManager = null;
         IsServer = IsClient = IsListening = IsConnectedClient = false;
@@ -132,7 +137,31 @@ public class NetworkManager : MonoBehaviour
     {
         transport?.Poll();
         if (IsListening && !IsServer) ResolvePendingSpawns();
+        KeepInStep();
     }
+
+    /// Host: sends its time, then waits while it is ahead of a client's last reported time. Client: waits while it
+    /// is ahead of the host's last time, then reports its own. Messages that arrive meanwhile are handled as usual.
+    /// Each may run StepLead ahead of the other, so the two never wait on each other at once (frames up to 2 StepLead long).
+    private void KeepInStep()
+    {
+        if (transport == null) return;
+        if (IsServer) SendTimeSync();
+        var clock = System.Diagnostics.Stopwatch.StartNew();
+        while (transport != null && Ahead() && clock.Elapsed.TotalSeconds < LoopbackTransport.StepTimeout)
+        {
+            Thread.Sleep(1);
+            transport.Poll();
+        }
+        if (transport == null || IsServer || !IsConnectedClient) return;
+        var report = NewBody();
+        report.WriteValueSafe(ServerTime.Time);
+        SendFrame(ServerClientId, Frame.Time, report);
+    }
+
+    private bool Ahead() => IsServer
+        ? clientTimes.Count > 0 && ServerTime.Time > clientTimes.Values.Min() + LoopbackTransport.StepLead
+        : IsConnectedClient && ServerTime.Time > lastHostTime + LoopbackTransport.StepLead;
 
     // ---- sending (host: to a client id; client: only to the host) ----
 
@@ -166,6 +195,7 @@ public class NetworkManager : MonoBehaviour
 
     internal void ClientLeft(ulong id)
     {
+        clientTimes.Remove(id);
         if (!ConnectedClients.Remove(id)) return;
         foreach (var obj in SpawnManager.SpawnedObjects.Values.ToList())
             if (obj.OwnerClientId == id) obj.ChangeOwnership(ServerClientId);
@@ -196,6 +226,7 @@ public class NetworkManager : MonoBehaviour
                 body.ReadValueSafe(out ulong id);
                 body.ReadValueSafe(out double hostTime);
                 LocalClientId = id;
+                lastHostTime = hostTime;
                 timeOffset = hostTime - Time.timeAsDouble;
                 IsConnectedClient = true;
                 ConnectedClients[ServerClientId] = new NetworkClient { ClientId = ServerClientId };
@@ -204,7 +235,11 @@ public class NetworkManager : MonoBehaviour
                 break;
             case Frame.Time when !IsServer:
                 body.ReadValueSafe(out double time);
-                timeOffset = time - Time.timeAsDouble;
+                lastHostTime = time;
+                break;
+            case Frame.Time when ConnectedClients.ContainsKey(sender):
+                body.ReadValueSafe(out double clientTime);
+                clientTimes[sender] = clientTime;
                 break;
             case Frame.Named:
                 body.ReadValueSafe(out string name);
@@ -217,8 +252,10 @@ public class NetworkManager : MonoBehaviour
                 body.ReadValueSafe(out ulong spawnId);
                 body.ReadValueSafe(out ulong owner);
                 body.ReadValueSafe(out string key);
+                body.ReadValueSafe(out Vector3 position);
+                body.ReadValueSafe(out Quaternion rotation);
                 if (SpawnManager.SpawnedObjects.TryGetValue(spawnId, out var known)) known.OwnerClientId = owner;
-                else pendingSpawns.Add((spawnId, owner, key));
+                else pendingSpawns.Add((spawnId, owner, key, position, rotation));
                 ResolvePendingSpawns();
                 break;
             case Frame.Despawn when !IsServer:
@@ -236,20 +273,21 @@ public class NetworkManager : MonoBehaviour
                 body.ReadValueSafe(out ulong newOwner);
                 if (SpawnManager.SpawnedObjects.TryGetValue(ownedId, out var owned)) owned.OwnerClientId = newOwner;
                 else for (int i = 0; i < pendingSpawns.Count; i++)
-                    if (pendingSpawns[i].Id == ownedId) pendingSpawns[i] = (ownedId, newOwner, pendingSpawns[i].Key);
+                    if (pendingSpawns[i].Id == ownedId) pendingSpawns[i] = pendingSpawns[i] with { Owner = newOwner };
                 break;
         }
     }
 
     /// Binds each spawn notice from the host to a local object: SpawnHandler, then a live unspawned object with
-    /// the same key, then a copy of the added prefab with that key. Unmatched notices wait for later frames.
+    /// the same key, then a copy of the added prefab with that key; it takes the pose the host's object had.
+    /// Unmatched notices wait for later frames.
     private void ResolvePendingSpawns()
     {
         if (pendingSpawns.Count == 0) return;
         List<NetworkObject> live = null;
         for (int i = 0; i < pendingSpawns.Count; i++)
         {
-            var (id, owner, key) = pendingSpawns[i];
+            var (id, owner, key, position, rotation) = pendingSpawns[i];
             var obj = SpawnHandler?.Invoke(id, key);
             if (obj == null)
             {
@@ -264,6 +302,7 @@ public class NetworkManager : MonoBehaviour
             }
             if (obj == null) continue;
             pendingSpawns.RemoveAt(i--);
+            obj.transform.SetPositionAndRotation(position, rotation);
             obj.SpawnLocally(id, owner);
         }
     }

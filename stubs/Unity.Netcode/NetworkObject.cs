@@ -71,6 +71,8 @@ public sealed class NetworkObject : MonoBehaviour
         notice.WriteValueSafe(NetworkObjectId);
         notice.WriteValueSafe(OwnerClientId);
         notice.WriteValueSafe(PrefabKey);
+        notice.WriteValueSafe(transform.position);
+        notice.WriteValueSafe(transform.rotation);
         return notice;
     }
 
