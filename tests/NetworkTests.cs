@@ -49,6 +49,69 @@ public sealed class NetworkTests
         Assert.Contains("[Game] Client 1 left; player 1 is free.", hostOutput);
     }
 
+    [Fact]
+    public void HandshakeNeedsTheHostsSessionEchoedAndBoardingSerialsMustRise()
+    {
+        var round = Round.Current;
+        var net = Unity.Netcode.NetworkManager.Singleton;
+        ulong id = net.LocalClientId, session = round.Session;
+        void Request(ulong nonce, ulong claimed) => Send("com.selsarel.giantsdeep.lift.request.v33", writer =>
+        {
+            writer.WriteValueSafe(nonce);
+            writer.WriteValueSafe(claimed);
+        });
+        void Board(ulong claimed, int serial) => Send("com.selsarel.giantsdeep.ring.board.v3", writer =>
+        {
+            writer.WriteValueSafe(claimed);
+            writer.WriteValueSafe(serial);
+            writer.WriteValueSafe((byte)0);
+        });
+        bool Reviewed(int serial)
+        {
+            int mark = Round.Mark;
+            Round.Run(1.4f);
+            return Round.Logged(mark, $"客机 {id} 第 {serial} 次登乘");
+        }
+
+        // A first request only gets state; another session or a zero nonce gets nothing; the echo makes it ready.
+        Request(41, 0);
+        Request(41, session + 1);
+        Request(0, session);
+        Assert.False(round.IsReady(id));
+        Board(session, 1);
+        Assert.False(Reviewed(1));
+        int ready = Round.Mark;
+        Request(41, session);
+        Assert.True(round.IsReady(id));
+        Assert.True(Round.Logged(ready, $"客机 {id} 地图握手通过"));
+
+        // A ready player's boarding goes to the host's review once per rising serial, in this session only.
+        Board(session, 1);
+        Assert.True(Reviewed(1));
+        Board(session, 1);
+        Assert.False(Reviewed(1));
+        Board(session + 1, 2);
+        Board(session, 0);
+        Assert.False(Reviewed(2));
+        Board(session, 2);
+        Assert.True(Reviewed(2));
+
+        // A new nonce starts the player over: its old serials are forgotten.
+        Request(42, session);
+        Board(session, 1);
+        Assert.True(Reviewed(1));
+        Request(43, session);
+        Round.Reset();
+    }
+
+    static void Send(string message, Action<Unity.Netcode.FastBufferWriter> write)
+    {
+        using var writer = new Unity.Netcode.FastBufferWriter(16, Unity.Collections.Allocator.Temp);
+        write(writer);
+        var net = Unity.Netcode.NetworkManager.Singleton;
+        net.CustomMessagingManager.SendNamedMessage(message, net.LocalClientId, writer);
+    }
+
     static List<string> Phases(string output) =>
         output.Split('\n').Select(line => line.Trim()).Where(line => line.StartsWith("[Info   :深巨星] 岛 1 · "))
             .Select(line => line["[Info   :深巨星] ".Length..]).Where(line => !line.Contains("DEBUG")).ToList();
