@@ -26,7 +26,8 @@ public sealed class NetworkTests
         string Ticks(int count) => string.Join(" ", Enumerable.Repeat("wait 1", count));
         using var host = Example($"--host --port {port} auto wait 1 lift 1 {Ticks(30)}");
         using var client = Example($"--client --port {port} {Ticks(24)}");
-        string clientOutput = client.Finish(), hostOutput = host.Finish();
+        var deadline = DateTime.UtcNow.AddSeconds(60);
+        string clientOutput = client.Finish(deadline), hostOutput = host.Finish(deadline);
 
         Assert.True(host.ExitCode == 0, hostOutput);
         Assert.True(client.ExitCode == 0, clientOutput);
@@ -125,7 +126,7 @@ public sealed class NetworkTests
 
     static Peer Example(string arguments) => new(arguments);
 
-    /// <summary>One example process, its output gathered as it runs; it must end by itself within a minute.</summary>
+    /// <summary>One example process, its output gathered as it runs; it must end by itself before the deadline.</summary>
     sealed class Peer : IDisposable
     {
         readonly Process process;
@@ -150,9 +151,9 @@ public sealed class NetworkTests
 
         public int ExitCode => process.ExitCode;
 
-        public string Finish()
+        public string Finish(DateTime deadline)
         {
-            if (!process.WaitForExit(60_000)) process.Kill(true);
+            if (!process.WaitForExit(TimeSpan.FromTicks(Math.Max(0, (deadline - DateTime.UtcNow).Ticks)))) process.Kill(true);
             process.WaitForExit();
             lock (output) return output.ToString();
         }

@@ -1,5 +1,6 @@
 // Stand-in for the netcode library's transport: length-framed messages over TCP on the loopback address,
-// polled once a frame (EngineLoop.BeforeFrame) so that every handler runs on the frame thread.
+// polled each frame (EngineLoop.BeforeFrame, again while a peer waits to keep in step) so that every handler runs on
+// the frame thread.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -24,8 +25,8 @@ public sealed class LoopbackTransport
     /// Host and clients keep one clock: a peer more than this many seconds ahead of the other's last reported
     /// time waits for it (the frame loops of two processes otherwise run at their own speeds)...
     public static float StepLead = 0.25f;
-    /// ...for at most this long (seconds of wall time), in case the other is busy or stuck.
-    public static float StepTimeout = 10f;
+    /// ...for at most this long (seconds of wall time) at a time; past it, frames are no longer kept in step.
+    public static float StepTimeout = 15f;
 
     private sealed class Link
     {

@@ -63,6 +63,7 @@ public class NetworkManager : MonoBehaviour
     /// The host's time as last received (client), and each client's as last reported (host).
     private double lastHostTime;
     private readonly Dictionary<ulong, double> clientTimes = new();
+    private bool stepGivenUp;
 
     private void Awake() => Singleton = this;
 
@@ -125,6 +126,7 @@ public class NetworkManager : MonoBehaviour
         SpawnManager.SpawnedObjects.Clear();
         pendingSpawns.Clear();
         clientTimes.Clear();
+        stepGivenUp = false;
         ConnectedClients.Clear();
         CustomMessagingManager = null;
         IsServer = IsClient = IsListening = IsConnectedClient = false;
@@ -143,13 +145,20 @@ public class NetworkManager : MonoBehaviour
     /// Host: sends its time, then waits while it is ahead of a client's last reported time. Client: waits while it
     /// is ahead of the host's last time, then reports its own. Messages that arrive meanwhile are handled as usual.
     /// Each may run StepLead ahead of the other, so the two never wait on each other at once (frames up to 2 StepLead long).
+    /// A wait past StepTimeout ends keeping in step for this session, so a stuck peer cannot hold this one for long.
     private void KeepInStep()
     {
         if (transport == null) return;
         if (IsServer) SendTimeSync();
         var clock = System.Diagnostics.Stopwatch.StartNew();
-        while (transport != null && Ahead() && clock.Elapsed.TotalSeconds < LoopbackTransport.StepTimeout)
+        while (transport != null && !stepGivenUp && Ahead())
         {
+            if (clock.Elapsed.TotalSeconds >= LoopbackTransport.StepTimeout)
+            {
+                stepGivenUp = true;
+                Debug.LogWarning($"[Netcode] No word from the other side for {LoopbackTransport.StepTimeout}s; frames no longer kept in step.");
+                break;
+            }
             Thread.Sleep(1);
             transport.Poll();
         }
