@@ -25,7 +25,7 @@ public sealed class NetworkTests
 
         string Ticks(int count) => string.Join(" ", Enumerable.Repeat("wait 1", count));
         using var host = Example($"--host --port {port} auto wait 1 lift 1 {Ticks(30)}");
-        using var client = Example($"--client --port {port} {Ticks(24)}");
+        using var client = Example($"--client --port {port} {Ticks(3)} lift 1 auto cancel dog dogring 0 {Ticks(21)}");
         var deadline = DateTime.UtcNow.AddSeconds(60);
         string clientOutput = client.Finish(deadline), hostOutput = host.Finish(deadline);
 
@@ -33,6 +33,12 @@ public sealed class NetworkTests
         Assert.True(client.ExitCode == 0, clientOutput);
         Assert.Contains("深巨星联机 · 客机 1 地图握手通过", hostOutput);
         Assert.Contains("深巨星联机 · 已收到房主地图状态并确认本局", clientOutput);
+        // The debug calls are the host's: a client is refused.
+        Assert.Contains("> lift: 请等飞船停稳、三扇门配对完成。", clientOutput);
+        Assert.Contains("> auto: 自动刷新由房主管理。", clientOutput);
+        Assert.Contains("> cancel: 当前没有可取消的测试。", clientOutput);
+        Assert.Contains("> dog: False 无眼狗生成需要房主在深巨星地表。", clientOutput);
+        Assert.Contains("> dogring: False 仅房主在深巨星落地后可测试狗的牵引环。", clientOutput);
         Assert.Contains("岛 1牵引通道已清空", hostOutput);
         // The client goes through the host's lift phase by phase.
         var hostPhases = Phases(hostOutput);
