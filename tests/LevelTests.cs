@@ -18,6 +18,8 @@ namespace GiantsDeep.Tests;
 public sealed class LevelTests
 {
     static ExtendedLevel Moon => PatchedContent.ExtendedLevels.Single(level => level.RouteNoun == "giantsdeep");
+    // The moon's name as the plug-in registers it.
+    static readonly string Planet = (string)typeof(DeepLevel).GetField("Planet", BindingFlags.NonPublic | BindingFlags.Static)!.GetRawConstantValue()!;
     static Transform Surface => Round.Current.transform;
     static Transform Named(Transform root, string name) => root.GetComponentsInChildren<Transform>(true).Single(child => child.name == name);
     static GameObject SceneRoot(string name) => SceneManager.GetSceneByName("Level4March").GetRootGameObjects().Single(root => root.name == name);
@@ -124,7 +126,7 @@ public sealed class LevelTests
             harmony.Unpatch(register, HarmonyPatchType.All, harmony.Id);
             mark = Round.Mark;
             Awake();
-            Assert.True(Round.Logged(mark, "已登记 Giant's Deep，航线 $700"));
+            Assert.True(Round.Logged(mark, $"已登记 {Planet}，航线 $700"));
             again = (ExtendedLevel)extendedField.GetValue(null);
             Assert.NotNull(again);
             Assert.NotSame(refused, again);
@@ -188,15 +190,15 @@ public sealed class LevelTests
         Assert.StartsWith(DeepText.OrbitLabel + "\n" + DeepText.MoonSummary, Round.Start.screenLevelDescription.text);
         Assert.Equal(DeepText.LandingLabel, hud.planetInfoHeaderText.text);
         string list = terminal.TextPostProcess(TerminalManager.GetMoonsCatalogueText(), null);
-        Assert.Contains("\n* Giant's Deep / 深巨星 $700", list);
+        Assert.Contains($"\n* {Planet} / 深巨星 $700", list);
         Assert.Contains("\n* Titan $", list);
         string simulation = TerminalManager.GetSimulationResultsText(Moon);
-        Assert.StartsWith("Simulating arrival / 模拟抵达: Giant's Deep / 深巨星\nAnalyzing surface remnants. / 正在分析地表遗迹。\n" +
+        Assert.StartsWith($"Simulating arrival / 模拟抵达: {Planet} / 深巨星\nAnalyzing surface remnants. / 正在分析地表遗迹。\n" +
             "Estimated probabilities follow. / 下方为估算概率。", simulation);
         Assert.Contains("Possible structures / 可能的设施:\n* Facility  //  Chance / 概率: 100%  //  Weight / 权重: 300", simulation);
         // Each text that shows the moon's Chinese carries the bundled font as a fallback.
         foreach (var text in new TMP_Text[] { Round.Start.screenLevelDescription, hud.planetInfoHeaderText, hud.planetInfoSummaryText, terminal.screenText.textComponent, terminal.inputFieldText })
-            Assert.Contains(text.font.fallbackFontAssetTable, font => font.name == "Giant's Deep Chinese");
+            Assert.Contains(text.font.fallbackFontAssetTable, font => font.name == Planet + " Chinese");
     }
 
     [Fact]
@@ -204,7 +206,7 @@ public sealed class LevelTests
     {
         var terminal = UnityEngine.Object.FindObjectOfType<Terminal>();
         // A leading list entry, and other moons' pages left as they are.
-        Assert.Equal("* Giant's Deep / 深巨星 $700", terminal.TextPostProcess("* Giant's Deep $700", null));
+        Assert.Equal($"* {Planet} / 深巨星 $700", terminal.TextPostProcess($"* {Planet} $700", null));
         string titan = TerminalManager.GetSimulationResultsText(PatchedContent.ExtendedLevels.Single(level => level.SelectableLevel == StockLevels.Titan));
         Assert.StartsWith("Simulating arrival to Titan\n", titan);
         Assert.Contains("Chance: 100%", titan);
@@ -227,10 +229,10 @@ public sealed class LevelTests
             DeepText.ApplyFont(text);
             DeepText.ApplyFont(text);
             DeepText.ApplyFont(second);
-            Assert.Equal("Other SDF (Giant's Deep)", text.font.name);
+            Assert.Equal($"Other SDF ({Planet})", text.font.name);
             Assert.Same(text.font, second.font);
             Assert.Same(material, text.fontSharedMaterial);
-            Assert.Equal("Giant's Deep Chinese", Assert.Single(text.font.fallbackFontAssetTable).name);
+            Assert.Equal(Planet + " Chinese", Assert.Single(text.font.fallbackFontAssetTable).name);
             Assert.Empty(font.fallbackFontAssetTable);
             UnityEngine.Object.Destroy(text.gameObject);
             UnityEngine.Object.Destroy(second.gameObject);
@@ -276,7 +278,7 @@ public sealed class LevelTests
         // The loader counts three doors, main entrance last, and makes two fire exits.
         var counted = LethalLevelLoader.DungeonLoader.GetEntranceTeleports(SceneManager.GetSceneByName("Level4March"));
         Assert.Equal(new[] { 2, 1, 0 }, counted.Select(door => door.entranceId));
-        Assert.Contains(BepInEx.Logging.Logger.Lines, line => line.Contains("Interior Facility for Giant's Deep with 2 fire exits"));
+        Assert.Contains(BepInEx.Logging.Logger.Lines, line => line.Contains($"Interior Facility for {Planet} with 2 fire exits"));
         Assert.Contains(BepInEx.Logging.Logger.Lines, line => line.Contains("已接入 FindExitPoint 的旧门排除"));
         // The kept doors pair with their inside doors; an inside door of the retired id never pairs with it.
         foreach (var door in doors.Take(3))
