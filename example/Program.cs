@@ -138,11 +138,12 @@ public static class Host
         var item = UnityEngine.Object.FindObjectsOfType<GrabbableObject>().Where(found => !found.isHeld)
             .OrderBy(found => (found.transform.position - Player.transform.position).sqrMagnitude).FirstOrDefault();
         if (item == null) return "nothing to grab";
+        var at = item.transform.position;
         Player.BeginGrabObject(item);
-        return $"grabbed {item.name}";
+        return $"grabbed {item.name} at {at}";
     }
 
-    public static string Drop() { var held = Player.currentlyHeldObjectServer; Player.DiscardHeldObject(); return held == null ? "nothing held" : $"dropped {held.name}"; }
+    public static string Drop() { var held = Player.currentlyHeldObjectServer; Player.DiscardHeldObject(); return held == null ? "nothing held" : $"dropped {held.name} to {held.transform.parent.TransformPoint(held.targetFloorPosition)}"; }
 
     /// <summary>Goes through the nearest door on the player's side, as its trigger does.</summary>
     public static string Door(bool enter)

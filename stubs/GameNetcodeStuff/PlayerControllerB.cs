@@ -313,6 +313,7 @@ public class PlayerControllerB : NetworkBehaviour
     public void RevivePlayer(Vector3 position)
     {
         isPlayerDead = false;
+        isPlayerControlled = true;
         health = 100;
         causeOfDeath = CauseOfDeath.Unknown;
         isInsideFactory = false;
