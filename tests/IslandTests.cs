@@ -40,16 +40,27 @@ public sealed class IslandTests
         return item;
     }
 
-    /// <summary>Runs the steps with the automatic storms paused, and puts the round back after.</summary>
+    /// <summary>Dogs and masked enemies on the surface are killed and taken away.</summary>
+    static void ClearOutdoorEnemies()
+    {
+        foreach (var enemy in RoundManager.Instance.SpawnedEnemies.ToArray())
+            if (enemy != null && enemy.isOutside && !enemy.isEnemyDead) enemy.KillEnemyOnOwnerClient(true);
+        Round.Run(0.1f);
+        RoundManager.Instance.SpawnedEnemies.RemoveAll(enemy => enemy == null);
+    }
+
+    /// <summary>Runs the steps with the automatic storms paused and no enemies about, and puts the round back after.</summary>
     static void Quiet(Action steps)
     {
         Round.Reset();
         bool paused = Round.Current.AutomaticTornadoPaused;
         if (!paused) Round.Current.ToggleAutomaticTornado();
+        ClearOutdoorEnemies();
         try { steps(); }
         finally
         {
             if (Player.currentlyHeldObjectServer != null) Player.DiscardHeldObject();
+            ClearOutdoorEnemies();
             Round.Reset();
             if (Round.Current.AutomaticTornadoPaused != paused) Round.Current.ToggleAutomaticTornado();
         }
@@ -108,6 +119,9 @@ public sealed class IslandTests
     [Fact]
     public void LiftsFromTheStormScheduleAndOnDemandCarryEverythingOnTheIslandAndLandWithOneImpact()
     {
+        // A fresh round, so the plug-in's dog cap has room for one.
+        Host.Leave();
+        Host.LandAgain();
         Quiet(() =>
         {
             // The schedule: a storm that visits island 2 lifts it at contact; cancelling puts it back.
@@ -125,10 +139,9 @@ public sealed class IslandTests
             Player.health = 100;
             Player.TeleportPlayer(Ground(10f, -12f) + Vector3.up * 0.2f);
             var item = LooseItemAt(Ground(12f, -10f));
-            // A dog of the plug-in's own (this one, or one the round spawned before when the cap is reached).
-            Round.Current.TrySpawnDog(out _);
+            Assert.True(Round.Current.TrySpawnDog(out _));
             Round.Run(0.1f);
-            var dog = RoundManager.Instance.SpawnedEnemies.OfType<MouthDogAI>().Last(found => !found.isEnemyDead && DeepDogSpawn.SlotOf(found) >= 0);
+            var dog = RoundManager.Instance.SpawnedEnemies.OfType<MouthDogAI>().Last();
             dog.agent.Warp(Ground(22f, 8f));
             Round.Run(0.5f);
             mark = Round.Mark;
@@ -141,7 +154,7 @@ public sealed class IslandTests
             Round.Run(0.1f);
             var masked = RoundManager.Instance.SpawnedEnemies.OfType<MaskedPlayerEnemy>().Last();
             var before = new[] { Player.transform.position.y, item.transform.position.y, dog.transform.position.y, masked.transform.position.y, start.elevatorTransform.position.y };
-            Assert.Equal(0f, Lifted(0), 3);
+            Assert.Equal(0f, Lifted(0), 0.001f);
 
             // At the top: everything rose with the island, the ship a little above its pad, the player floating.
             Assert.True(Round.RunUntil(() => Round.Logged(mark, "降落岛 · 云上回落"), 8f));
@@ -172,11 +185,8 @@ public sealed class IslandTests
             Assert.Equal(before[2], dog.transform.position.y, 1.5f);
             Assert.Equal(before[3], masked.transform.position.y, 1.5f);
             Assert.False(Round.AnyError(mark));
+            Player.health = 100;
         });
-        // The dog slot and the masked enemy go with the round; a fresh one is landed for the next test.
-        Host.Leave();
-        Host.LandAgain();
-        Player.health = 100;
     }
 
     [Fact]
@@ -203,17 +213,17 @@ public sealed class IslandTests
 
             // Dropped by another peer when the island stood 30 m lower: the drop frame moves it up by that much.
             float height = Lifted(1);
-            var floor = props.InverseTransformPoint(peerDropped.transform.position + Vector3.down * 30f);
+            var spot = peerDropped.transform.position;
+            var floor = props.InverseTransformPoint(spot + Vector3.down * 30f);
             Player.SetObjectAsNoLongerHeld(false, false, floor, peerDropped, DeepCargoDropFrame.Encode(90, 1, height - 30f));
             Assert.Equal(90, peerDropped.floorYRot);
-            Assert.True((props.TransformPoint(peerDropped.targetFloorPosition) - peerDropped.transform.position).magnitude < 0.6f);
+            Assert.True((props.TransformPoint(peerDropped.targetFloorPosition) - spot).magnitude < 0.01f);
             var peerResting = island.InverseTransformPoint(peerDropped.transform.position);
 
             Assert.True(Round.RunUntil(() => Round.Logged(mark, "岛 1 · 完成"), 18f));
             Assert.Equal(0f, Lifted(1), 0.001f);
             Assert.True((island.InverseTransformPoint(item.transform.position) - resting).magnitude < 0.2f, $"{item.transform.position}");
             Assert.True((island.InverseTransformPoint(peerDropped.transform.position) - peerResting).magnitude < 0.6f, $"{peerDropped.transform.position}");
-
         });
     }
 
