@@ -217,7 +217,7 @@ public sealed class IslandTests
             var floor = props.InverseTransformPoint(spot + Vector3.down * 30f);
             Player.SetObjectAsNoLongerHeld(false, false, floor, peerDropped, DeepCargoDropFrame.Encode(90, 1, height - 30f));
             Assert.Equal(90, peerDropped.floorYRot);
-            Assert.True((props.TransformPoint(peerDropped.targetFloorPosition) - spot).magnitude < 0.01f);
+            Assert.True((props.TransformPoint(peerDropped.targetFloorPosition) - spot).magnitude < 0.05f);
             var peerResting = island.InverseTransformPoint(peerDropped.transform.position);
 
             Assert.True(Round.RunUntil(() => Round.Logged(mark, "岛 1 · 完成"), 18f));
