@@ -21,7 +21,7 @@ public sealed class EnemyTests
     public void DogsSpawnToTheCapPatrolFollowANoiseThroughARingWithoutBitingAndRideALiftingIsland()
     {
         // The cap counts every dog of the round, so the test needs a round that has had none yet.
-        if (DeepDogSpawn.DogAt(0) is not null) FreshRound();
+        if (DeepDogSpawn.DogAt(0) is not null) Round.Fresh();
         else Round.Reset();
         PauseStorms();
         int mark = Round.Mark;
@@ -87,7 +87,7 @@ public sealed class EnemyTests
         finally
         {
             // A new landing frees the round's dog cap for whoever comes next.
-            FreshRound();
+            Round.Fresh();
         }
     }
 
@@ -177,13 +177,6 @@ public sealed class EnemyTests
         bool paused = Round.Current.AutomaticTornadoPaused;
         if (!paused) Round.Current.ToggleAutomaticTornado();
         return paused;
-    }
-
-    static void FreshRound()
-    {
-        Host.Leave();
-        Host.LandAgain();
-        Round.Reset();
     }
 
     /// <summary>Takes the round's dogs away, so they don't hunt the player in a masked test.</summary>

@@ -252,7 +252,8 @@ namespace GiantsDeep.Tests
         [Fact]
         public void DogDebugCallsSpawnUpToTheCapAndSendADogToARing()
         {
-            Round.Reset();
+            // The round's own draw may have spawned dogs already.
+            Round.Fresh();
             var round = Round.Current;
             try
             {
@@ -269,9 +270,7 @@ namespace GiantsDeep.Tests
             finally
             {
                 // A fresh round: the dogs gone and the cap back for the other tests.
-                Host.Leave();
-                Host.LandAgain();
-                Round.Reset();
+                Round.Fresh();
             }
         }
     }

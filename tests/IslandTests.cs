@@ -120,8 +120,7 @@ public sealed class IslandTests
     public void LiftsFromTheStormScheduleAndOnDemandCarryEverythingOnTheIslandAndLandWithOneImpact()
     {
         // A fresh round, so the plug-in's dog cap has room for one.
-        Host.Leave();
-        Host.LandAgain();
+        Round.Fresh();
         Quiet(() =>
         {
             // The schedule: a storm that visits island 2 lifts it at contact; cancelling puts it back.

@@ -49,6 +49,14 @@ public static class Round
         return condition();
     }
 
+    /// <summary>A new round: the ship leaves and lands again (dogs gone, the cap back).</summary>
+    public static void Fresh()
+    {
+        Host.Leave();
+        Host.LandAgain();
+        Reset();
+    }
+
     /// <summary>Puts the local player back aboard, alive and outside, with nothing running.</summary>
     public static void Reset()
     {
