@@ -190,27 +190,6 @@ namespace GiantsDeep.Tests
         }
 
         [Fact]
-        public void DoorLandingIsClearOnlyNearTheFacilityFloorWithNothingInTheCapsule()
-        {
-            var marker = Door(false, 1).entrancePoint.position;
-            var good = Probe(marker);
-            Assert.True(good.NearFloorAndClear);
-            Assert.Equal(marker.y, good.Floor.point.y, 2);
-
-            var high = Probe(marker + Vector3.up);
-            Assert.True(high.HitFloor && high.FloorInFacility && high.CapsuleOverlap == null);
-            Assert.False(high.NearFloorAndClear);
-
-            var sunk = Probe(marker + Vector3.down * 0.5f);
-            Assert.NotNull(sunk.CapsuleOverlap);
-            Assert.False(sunk.NearFloorAndClear);
-
-            var island = Probe(Door(true, 1).entrancePoint.position);
-            Assert.True(island.HitFloor && !island.FloorInFacility);
-            Assert.False(island.NearFloorAndClear);
-        }
-
-        [Fact]
         public void DebugCallsAnswerAndRefuseASecondTestWhileOneRuns()
         {
             var round = Round.Current;

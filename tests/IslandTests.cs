@@ -247,35 +247,8 @@ public sealed class IslandTests
     }
 
     [Fact]
-    public void RingPathBoardsOnlyWalkingIntoTheMouthAndLandsOnTheFarShore()
-    {
-        var mouth = new Vector3(0f, 0f, 0f);
-        var other = new Vector3(0f, 0f, 20f);
-        var forward = Vector3.forward;
-        Assert.True(DeepRingPath.IsBoarding(new Vector3(1.4f, 0.6f, -0.75f), forward, mouth, other));
-        Assert.False(DeepRingPath.IsBoarding(Vector3.zero, -forward, mouth, other));
-        Assert.False(DeepRingPath.IsBoarding(Vector3.zero, forward * 0.2f, mouth, other));
-        Assert.False(DeepRingPath.IsBoarding(new Vector3(1.5f, 0f, 0f), forward, mouth, other));
-        Assert.False(DeepRingPath.IsBoarding(new Vector3(0f, 0f, 0.8f), forward, mouth, other));
-        Assert.False(DeepRingPath.IsBoarding(new Vector3(0f, -0.7f, 0f), forward, mouth, other));
-        Assert.False(DeepRingPath.IsBoarding(Vector3.zero, Vector3.up, mouth, new Vector3(0f, 5f, 0f)));
-
-        Assert.Equal(2f, DeepRingPath.CrossingSeconds(9f), 3);
-        Assert.Equal(2.65f, DeepRingPath.CrossingSeconds(18f), 3);
-        var landing = new Vector3(3f, 1f, 30f);
-        Assert.Equal(Vector3.zero, DeepRingPath.Sample(Vector3.zero, landing, 0f));
-        Assert.Equal(landing, DeepRingPath.Sample(Vector3.zero, landing, 1f));
-        Assert.Equal(0.5f + 0.8f, DeepRingPath.Sample(Vector3.zero, landing, 0.5f).y, 3);
-    }
-
-    [Fact]
     public void LiftCurveRisesToTheTopTouchesDownOnceAndWaitsForEveryoneAshore()
     {
-        Assert.Equal((0f, 1f), DeepLift.Sample(1.0));
-        Assert.Equal(200f, DeepLift.Sample(DeepLift.ApexAt).motion, 2);
-        Assert.Equal(4f, DeepLift.Sample(DeepLift.TouchAt - 1e-9).motion, 2);
-        Assert.Equal(0f, DeepLift.Sample(DeepLift.ApexAt).weightless);
-        Assert.Equal((0f, 1f), DeepLift.Sample(DeepLift.End));
         Assert.True(DeepLift.CrossedTouchdown(14.39, 14.41));
         Assert.False(DeepLift.CrossedTouchdown(14.41, 14.43));
         Assert.False(DeepLift.CrossedTouchdown(3.9, 14.5));

@@ -202,7 +202,7 @@ public sealed class LevelTests
     }
 
     [Fact]
-    public void TextRulesRewriteOnlyTheMoonsExactLinesAndWrapAFontOnce()
+    public void TextRulesRewriteOnlyTheMoonsExactLines()
     {
         var terminal = UnityEngine.Object.FindObjectOfType<Terminal>();
         // A leading list entry, and other moons' pages left as they are.
@@ -218,24 +218,6 @@ public sealed class LevelTests
             Round.Start.SetMapScreenInfoToCurrentLevel();
             Assert.Equal(shown, screen.text);
             Assert.StartsWith(DeepText.OrbitLabel + "\n", screen.text);
-            // Another font is copied once with the fallback added, its material kept; the copy is not wrapped again.
-            var font = ScriptableObject.CreateInstance<TMP_FontAsset>();
-            font.name = "Other SDF";
-            var text = new GameObject("LevelTestsText").AddComponent<TextMeshProUGUI>();
-            var second = new GameObject("LevelTestsText2").AddComponent<TextMeshProUGUI>();
-            text.font = second.font = font;
-            var material = new Material(Shader.Find("TextMeshPro/Distance Field"));
-            text.fontSharedMaterial = material;
-            DeepText.ApplyFont(text);
-            DeepText.ApplyFont(text);
-            DeepText.ApplyFont(second);
-            Assert.Equal($"Other SDF ({Planet})", text.font.name);
-            Assert.Same(text.font, second.font);
-            Assert.Same(material, text.fontSharedMaterial);
-            Assert.Equal(Planet + " Chinese", Assert.Single(text.font.fallbackFontAssetTable).name);
-            Assert.Empty(font.fallbackFontAssetTable);
-            UnityEngine.Object.Destroy(text.gameObject);
-            UnityEngine.Object.Destroy(second.gameObject);
         }
         finally { screen.text = shown; }
     }

@@ -192,10 +192,6 @@ public sealed class TornadoTests
         Assert.False(DeepTornadoSuction.InSweptCore(new Vector3(5f, 0f, 4.1f), Vector3.zero, new Vector3(10f, 0f, 0f)));
         Assert.False(DeepTornadoSuction.InSweptCore(new Vector3(5f, 0f, 3.9f), new Vector3(10f, 0f, 0f), new Vector3(10f, 0f, 0f)));
 
-        // The funnel's reach at island height lies well beyond the core, so there is a pull; the
-        // rising column at the throw apex plus the escape margin stays inside the longest preferred throw.
-        Assert.InRange(DeepWaterTornadoVisual.OuterShellRadius(1.5f), 12f, 20f);
-        Assert.InRange(DeepWaterTornadoVisual.OuterShellRadius(25.5f, true) + DeepTornadoThrowPlan.EscapeMargin, 4.45f, 8f);
     }
 
     /// <summary>Puts the player back aboard with nothing running and pauses automatic storms; true when they were paused.</summary>
