@@ -66,8 +66,6 @@ public sealed class ConfigFile
     private readonly Dictionary<(string Section, string Key), string> fromFile = new();
     private readonly BepInPlugin owner;
 
-    public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null) { }
-
     public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
     {
         ConfigFilePath = Path.GetFullPath(configPath);

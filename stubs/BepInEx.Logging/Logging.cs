@@ -5,7 +5,7 @@ using System.Collections.Generic;
 namespace BepInEx.Logging;
 
 [Flags]
-public enum LogLevel { None = 0, Fatal = 1, Error = 2, Warning = 4, Message = 8, Info = 16, Debug = 32, All = 63 }
+public enum LogLevel { Error = 2, Warning = 4, Message = 8, Info = 16, Debug = 32 }
 
 public sealed class ManualLogSource
 {
@@ -14,7 +14,6 @@ public sealed class ManualLogSource
     public string SourceName { get; }
 
     public void Log(LogLevel level, object data) => Logger.Write(level, SourceName, data?.ToString() ?? "Null", true);
-    public void LogFatal(object data) => Log(LogLevel.Fatal, data);
     public void LogError(object data) => Log(LogLevel.Error, data);
     public void LogWarning(object data) => Log(LogLevel.Warning, data);
     public void LogMessage(object data) => Log(LogLevel.Message, data);

@@ -6,6 +6,5 @@ namespace BepInEx;
 
 public static class Paths
 {
-    public static string BepInExRootPath { get; set; } = Path.Combine(AppContext.BaseDirectory, "BepInEx");
     public static string ConfigPath { get; set; } = Path.Combine(AppContext.BaseDirectory, "BepInEx", "config");
 }

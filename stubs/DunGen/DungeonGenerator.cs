@@ -4,7 +4,7 @@ using UnityEngine;
 
 namespace DunGen;
 
-public enum GenerationStatus { NotStarted, PreProcessing, TileInjection, MainPath, Branching, PostProcessing, Complete, Failed }
+public enum GenerationStatus { NotStarted, PreProcessing, MainPath = 3, Complete = 6, Failed }
 
 public delegate void GenerationStatusDelegate(DungeonGenerator generator, GenerationStatus status);
 

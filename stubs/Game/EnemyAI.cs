@@ -19,7 +19,6 @@ public class EnemyAI : NetworkBehaviour
     public bool inSpecialAnimation;
     public bool ventAnimationFinished = true;
     public float stunNormalizedTimer = -1f;
-    public int enemyHP = 3;
 
     public int currentBehaviourStateIndex;
     public int previousBehaviourStateIndex;

@@ -6,7 +6,6 @@ public class EnemyType : ScriptableObject
     public string enemyName = "";
     public GameObject enemyPrefab;
     public bool isOutsideEnemy;
-    public bool isDaytimeEnemy;
     public float PowerLevel = 1f;
     public int MaxCount = 1;
     public int DiversityPowerLevel = 1;
@@ -16,6 +15,5 @@ public class EnemyType : ScriptableObject
     public AnimationCurve probabilityCurve;
     public bool useNumberSpawnedFalloff;
     public AnimationCurve numberSpawnedFalloff;
-    public bool canDie = true;
     public float stunTimeMultiplier = 1f;
 }

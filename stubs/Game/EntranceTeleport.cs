@@ -11,7 +11,6 @@ public class EntranceTeleport : NetworkBehaviour
     public bool isEntranceToBuilding;
     public Transform entrancePoint;
     public int entranceId;
-    public int audioReverbPreset = -1;
     public EntranceTeleport exitScript;
     public Transform exitPoint;
     public bool gotExitPoint;

@@ -96,10 +96,5 @@ public class GrabbableObject : NetworkBehaviour
         foreach (var collider in GetComponentsInChildren<Collider>(true)) collider.enabled = enable;
     }
 
-    public void EnableItemMeshes(bool enable)
-    {
-        foreach (var renderer in GetComponentsInChildren<Renderer>(true)) renderer.enabled = enable;
-    }
-
     public void SetScrapValue(int setValueTo) => scrapValue = setValueTo;
 }

@@ -7,8 +7,6 @@ using UnityEngine;
 public class InteractTrigger : MonoBehaviour
 {
     public bool interactable = true;
-    public string hoverTip = "";
-    public string disabledHoverTip = "";
     public Action<PlayerControllerB> onInteract;
 
     public void Interact(Transform playerTransform)

@@ -5,7 +5,6 @@ public class Item : ScriptableObject
 {
     public string itemName = "";
     public GameObject spawnPrefab;
-    public bool isScrap = true;
     public int minValue = 10;
     public int maxValue = 60;
     /// <summary>Carry weight as the game stores it: 1 is weightless, 1.1 adds ten percent.</summary>

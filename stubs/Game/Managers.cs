@@ -8,7 +8,6 @@ public class GameNetworkManager : MonoBehaviour
 {
     public static GameNetworkManager Instance { get; private set; }
     public PlayerControllerB localPlayerController;
-    public bool isHostingGame;
 
     private void Awake() => Instance = this;
     private void OnDestroy() { if (Instance == this) Instance = null; }
@@ -62,7 +61,6 @@ public class Terminal : MonoBehaviour
 {
     public TMP_InputField screenText;
     public TextMeshProUGUI inputFieldText;
-    public TerminalNode currentNode;
     public int groupCredits = 60;
 
     /// <summary>Fills the node's text placeholders; the result is what the screen shows.</summary>
@@ -76,19 +74,11 @@ public class Terminal : MonoBehaviour
         text = text.Replace("[currentPlanetTime]", TimeOfDay.Instance != null ? TimeOfDay.Instance.ClockText() : "");
         return text;
     }
-
-    /// <summary>Shows a node on the screen (its text through TextPostProcess).</summary>
-    public void LoadNewNode(TerminalNode node)
-    {
-        currentNode = node;
-        if (screenText != null && node != null) screenText.text = TextPostProcess(node.displayText, node);
-    }
 }
 
 public class TerminalNode : ScriptableObject
 {
     public string displayText = "";
-    public bool clearPreviousText = true;
     public int itemCost;
     public int buyRerouteToMoon = -1;
 }

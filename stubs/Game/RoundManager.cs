@@ -15,7 +15,6 @@ using UnityEngine.SceneManagement;
 public class IndoorMapType
 {
     public DungeonFlow dungeonFlow;
-    public float MapTileSize = 1f;
 }
 
 public class RoundManager : NetworkBehaviour

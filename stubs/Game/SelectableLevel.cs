@@ -3,7 +3,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-public enum LevelWeatherType { None = -1, DustClouds, Rainy, Stormy, Foggy, Flooded, Eclipsed }
+public enum LevelWeatherType { None = -1 }
 
 public class SelectableLevel : ScriptableObject
 {
@@ -14,10 +14,7 @@ public class SelectableLevel : ScriptableObject
     public string riskLevel = "";
     public GameObject planetPrefab;
     public bool lockedForDemo;
-    public bool planetHasTime = true;
     public bool spawnEnemiesAndScrap = true;
-    public float timeToArrive = 1f;
-    public float factorySizeMultiplier = 1f;
 
     public int minScrap = 8;
     public int maxScrap = 12;
@@ -62,16 +59,11 @@ public class SpawnableItemWithRarity
 [Serializable]
 public class SpawnableOutsideObjectWithRarity
 {
-    public GameObject spawnableObject;
-    public AnimationCurve randomAmount;
 }
 
 [Serializable]
 public class RandomWeatherWithVariables
 {
-    public LevelWeatherType weatherType;
-    public int weatherVariable;
-    public int weatherVariable2;
 }
 
 [Serializable]

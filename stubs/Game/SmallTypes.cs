@@ -3,9 +3,9 @@
 using System.Collections.Generic;
 using UnityEngine;
 
-public enum CauseOfDeath { Unknown, Bludgeoning, Gravity, Blast, Strangulation, Suffocation, Mauling, Gunshots, Crushing, Drowning, Abandoned, Electrocution }
+public enum CauseOfDeath { Unknown, Gravity = 2, Strangulation = 4, Mauling = 6, Drowning = 9, Abandoned }
 
-public enum ScreenShakeType { Small, Big, Long, VeryStrong }
+public enum ScreenShakeType { Small }
 
 public class QuickMenuManager : MonoBehaviour
 {
@@ -36,6 +36,5 @@ public class AISearchRoutine
 /// <summary>A scrap spawn point inside the facility (RoundManager.SpawnScrapInLevel).</summary>
 public class RandomScrapSpawn : MonoBehaviour
 {
-    public float itemSpawnRange = 1f;
     public bool spawnUsed;
 }

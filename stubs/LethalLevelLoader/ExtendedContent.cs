@@ -4,7 +4,7 @@ using UnityEngine;
 
 namespace LethalLevelLoader;
 
-public enum ContentType { Vanilla, Custom, Any }
+public enum ContentType { Vanilla, Custom }
 
 public class ExtendedContent : ScriptableObject
 {
@@ -72,7 +72,6 @@ public class ExtendedMod : ScriptableObject
     public string ModName;
     public string AuthorName;
     public List<ExtendedLevel> ExtendedLevels = new();
-    public List<ExtendedDungeonFlow> ExtendedDungeonFlows = new();
 
     public static ExtendedMod Create(string modName, string authorName)
     {

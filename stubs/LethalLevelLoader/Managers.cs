@@ -51,10 +51,6 @@ public static class TerminalManager
         return text.Append("\n\n").ToString();
     }
 
-    /// <summary>The moon whose route word this is (case-insensitive), or null.</summary>
-    public static ExtendedLevel GetRouteLevel(string word) =>
-        PatchedContent.ExtendedLevels.FirstOrDefault(level => string.Equals(level.RouteNoun, word?.Trim(), StringComparison.OrdinalIgnoreCase));
-
     /// <summary>Makes the moon's route, route-confirmed and info pages from its texts (defaults where none is set).</summary>
     internal static void CreateTerminalNodes(ExtendedLevel level)
     {

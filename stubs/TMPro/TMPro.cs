@@ -44,17 +44,11 @@ public abstract class TMP_Text : MonoBehaviour
     // Assigning a font resets the shared material to the font's own, as the engine does.
     public TMP_FontAsset font { get => fontAsset; set { fontAsset = value; fontSharedMaterial = value?.material; } }
     public virtual Material fontSharedMaterial { get; set; }
-    public float fontSize { get; set; } = 36f;
-    public Color color { get; set; } = Color.white;
-    public bool richText { get; set; } = true;
-    public void SetText(string sourceText) => text = sourceText;
 }
 
 public class TextMeshProUGUI : TMP_Text { }
-public class TextMeshPro : TMP_Text { }
 
 public class TMP_InputField : MonoBehaviour
 {
-    public string text { get; set; } = "";
     public TMP_Text textComponent { get; set; }
 }

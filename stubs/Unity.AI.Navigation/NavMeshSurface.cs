@@ -6,7 +6,7 @@ using UnityEngine.AI;
 
 namespace Unity.AI.Navigation;
 
-public enum CollectObjects { All = 0, Volume = 1, Children = 2, MarkedWithModifier = 3 }
+public enum CollectObjects { All = 0, Volume = 1, Children = 2 }
 
 public class NavMeshSurface : MonoBehaviour
 {
@@ -18,12 +18,10 @@ public class NavMeshSurface : MonoBehaviour
     public NavMeshCollectGeometry useGeometry { get; set; } = NavMeshCollectGeometry.RenderMeshes;
     public int defaultArea { get; set; }
     public bool ignoreNavMeshAgent { get; set; } = true;
-    public bool ignoreNavMeshObstacle { get; set; } = true;
     public bool overrideTileSize { get; set; }
     public int tileSize { get; set; } = 256;
     public bool overrideVoxelSize { get; set; }
     public float voxelSize { get; set; }
-    public bool buildHeightMesh { get; set; }
     public NavMeshData navMeshData { get; set; }
 
     public static List<NavMeshSurface> activeSurfaces { get; } = new();
@@ -75,13 +73,6 @@ public class NavMeshSurface : MonoBehaviour
         RemoveData();
         navMeshData = data;
         if (isActiveAndEnabled) AddData();
-    }
-
-    public AsyncOperation UpdateNavMesh(NavMeshData data)
-    {
-        var sources = CollectSources();
-        var op = NavMeshBuilder.UpdateNavMeshDataAsync(data, GetBuildSettings(), sources, new Bounds(data.sourceBounds.center - data.position, data.sourceBounds.size));
-        return op;
     }
 
     List<NavMeshBuildSource> CollectSources()

@@ -1,4 +1,4 @@
 // Stand-in for the engine's Unity.Collections Allocator (the allocation lifetime a native buffer is made with).
 namespace Unity.Collections;
 
-public enum Allocator { Invalid = 0, None = 1, Temp = 2, TempJob = 3, Persistent = 4, AudioKernel = 5 }
+public enum Allocator { Temp = 2 }

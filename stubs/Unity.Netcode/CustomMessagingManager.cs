@@ -39,16 +39,6 @@ public class CustomMessagingManager
         manager.SendFrame(clientId, Frame.Named, body);
     }
 
-    public void SendNamedMessage(string messageName, IReadOnlyList<ulong> clientIds, FastBufferWriter messageStream,
-        NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced)
-    {
-        foreach (var id in clientIds) SendNamedMessage(messageName, id, messageStream, networkDelivery);
-    }
-
-    public void SendNamedMessageToAll(string messageName, FastBufferWriter messageStream,
-        NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced) =>
-        SendNamedMessage(messageName, manager.ConnectedClientsIds, messageStream, networkDelivery);
-
     /// The handler reads the payload from position 0; messages without a handler are dropped.
     internal void Deliver(string name, ulong sender, FastBufferReader payload)
     {

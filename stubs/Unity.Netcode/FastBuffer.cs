@@ -19,13 +19,7 @@ public struct FastBufferWriter : IDisposable
         s = new State { Data = new byte[Math.Max(size, 0)], MaxCapacity = Math.Max(size, maxSize) };
     }
 
-    public bool IsInitialized => s != null;
-    public int Position => s.Position;
     public int Length => Math.Max(s.Position, s.Length);
-    public int Capacity => s.Data.Length;
-    public int MaxCapacity => s.MaxCapacity;
-
-    public void Seek(int position) { s.Length = Length; s.Position = Math.Clamp(position, 0, Length); }
 
     /// Makes room for the next bytes, growing up to MaxCapacity; false when they do not fit.
     public bool TryBeginWrite(int bytes)
@@ -35,8 +29,6 @@ public struct FastBufferWriter : IDisposable
         if (needed > s.Data.Length) Array.Resize(ref s.Data, Math.Min(s.MaxCapacity, Math.Max(needed, s.Data.Length * 2)));
         return true;
     }
-
-    public void WriteValue<T>(in T value, ForPrimitives unused = default) where T : unmanaged => WriteValueSafe(in value);
 
     public void WriteValueSafe<T>(in T value, ForPrimitives unused = default) where T : unmanaged
     {
@@ -81,15 +73,10 @@ public struct FastBufferReader : IDisposable
     public FastBufferReader(FastBufferWriter writer, Allocator allocator, int length = -1, int offset = 0)
         : this(writer.ToArray(), allocator, length, offset) { }
 
-    public bool IsInitialized => s != null;
     public int Position => s.Position;
     public int Length => s.Length;
 
-    public void Seek(int position) => s.Position = Math.Clamp(position, 0, s.Length);
-
     public bool TryBeginRead(int bytes) => bytes >= 0 && s.Position + bytes <= s.Length;
-
-    public void ReadValue<T>(out T value, FastBufferWriter.ForPrimitives unused = default) where T : unmanaged => ReadValueSafe(out value);
 
     public void ReadValueSafe<T>(out T value, FastBufferWriter.ForPrimitives unused = default) where T : unmanaged
     {

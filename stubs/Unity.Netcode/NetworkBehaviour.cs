@@ -17,10 +17,7 @@ public abstract class NetworkBehaviour : MonoBehaviour
     public NetworkManager NetworkManager => NetworkManager.Singleton;
     public NetworkObject NetworkObject => networkObject != null ? networkObject : networkObject = GetComponentInParent<NetworkObject>();
     public bool IsServer => NetworkManager != null && NetworkManager.IsServer;
-    public bool IsClient => NetworkManager != null && NetworkManager.IsClient;
-    public bool IsHost => NetworkManager != null && NetworkManager.IsHost;
     public bool IsOwner => NetworkObject != null && NetworkObject.IsOwner;
-    public bool IsOwnedByServer => NetworkObject != null && NetworkObject.IsOwnedByServer;
     public bool IsSpawned => NetworkObject != null && NetworkObject.IsSpawned;
     public ulong NetworkObjectId => NetworkObject != null ? NetworkObject.NetworkObjectId : 0;
     public ulong OwnerClientId => NetworkObject != null ? NetworkObject.OwnerClientId : 0;

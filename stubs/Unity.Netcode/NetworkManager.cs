@@ -8,19 +8,17 @@ using UnityEngine;
 
 namespace Unity.Netcode;
 
-public enum NetworkDelivery { Unreliable, UnreliableSequenced, Reliable, ReliableSequenced, ReliableFragmentedSequenced }
+public enum NetworkDelivery { Unreliable, Reliable = 2, ReliableSequenced }
 
 public class NetworkClient
 {
     public ulong ClientId;
-    public NetworkObject PlayerObject;
 }
 
 public readonly struct NetworkTime
 {
     public NetworkTime(double time) { Time = time; }
     public double Time { get; }
-    public float TimeAsFloat => (float)Time;
 }
 
 public class NetworkSpawnManager

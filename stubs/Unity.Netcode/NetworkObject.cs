@@ -12,7 +12,6 @@ public sealed class NetworkObject : MonoBehaviour
     public bool IsSpawned { get; private set; }
     public NetworkManager NetworkManager => NetworkManager.Singleton;
     public bool IsOwner => NetworkManager != null && OwnerClientId == NetworkManager.LocalClientId;
-    public bool IsOwnedByServer => OwnerClientId == NetworkManager.ServerClientId;
 
     /// Stand-in: what a client matches a spawn notice by. Defaults to the object's name without "(Clone)",
     /// so a copy of a prefab carries the prefab's name.
@@ -63,8 +62,6 @@ public sealed class NetworkObject : MonoBehaviour
         manager.SendToClients(Frame.Owner, notice);
     }
 
-    public void RemoveOwnership() => ChangeOwnership(NetworkManager.ServerClientId);
-
     internal FastBufferWriter SpawnNotice()
     {
         var notice = NetworkManager.NewBody();
@@ -107,7 +104,6 @@ public sealed class NetworkObject : MonoBehaviour
 public struct NetworkObjectReference : IEquatable<NetworkObjectReference>
 {
     private ulong networkObjectId;
-    public ulong NetworkObjectId { get => networkObjectId; set => networkObjectId = value; }
 
     public NetworkObjectReference(NetworkObject networkObject)
     {
@@ -115,8 +111,6 @@ public struct NetworkObjectReference : IEquatable<NetworkObjectReference>
         if (!networkObject.IsSpawned) throw new ArgumentException("NetworkObjectReference can only be created from spawned NetworkObjects.");
         networkObjectId = networkObject.NetworkObjectId;
     }
-
-    public NetworkObjectReference(GameObject gameObject) : this(gameObject == null ? null : gameObject.GetComponent<NetworkObject>()) { }
 
     public bool TryGet(out NetworkObject networkObject, NetworkManager networkManager = null)
     {
@@ -126,9 +120,6 @@ public struct NetworkObjectReference : IEquatable<NetworkObjectReference>
     }
 
     public static implicit operator NetworkObjectReference(NetworkObject networkObject) => new(networkObject);
-    public static implicit operator NetworkObjectReference(GameObject gameObject) => new(gameObject);
-    public static implicit operator NetworkObject(NetworkObjectReference reference) => reference.TryGet(out var obj) ? obj : null;
-    public static implicit operator GameObject(NetworkObjectReference reference) => reference.TryGet(out var obj) ? obj.gameObject : null;
 
     public bool Equals(NetworkObjectReference other) => networkObjectId == other.networkObjectId;
     public override bool Equals(object obj) => obj is NetworkObjectReference other && Equals(other);

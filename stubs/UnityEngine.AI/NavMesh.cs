@@ -36,7 +36,6 @@ public struct NavMeshBuildSettings
     public float voxelSize { get; set; }
     public bool overrideTileSize { get; set; }
     public int tileSize { get; set; }
-    public bool buildHeightMesh { get; set; }
 }
 
 public sealed class NavMeshPath
@@ -45,12 +44,6 @@ public sealed class NavMeshPath
     public NavMeshPathStatus status { get; internal set; } = NavMeshPathStatus.PathInvalid;
     public Vector3[] corners => (Vector3[])cornerList.Clone();
     public void ClearCorners() { cornerList = Array.Empty<Vector3>(); status = NavMeshPathStatus.PathInvalid; }
-    public int GetCornersNonAlloc(Vector3[] results)
-    {
-        int n = Math.Min(results.Length, cornerList.Length);
-        Array.Copy(cornerList, results, n);
-        return n;
-    }
 }
 
 public sealed class NavMeshData : Object
@@ -75,8 +68,6 @@ public struct NavMeshDataInstance
 public static class NavMesh
 {
     public const int AllAreas = -1;
-    public static float avoidancePredictionTime { get; set; } = 2f;
-    public static int pathfindingIterationsPerFrame { get; set; } = 100;
 
     sealed class Entry { public int Id; public NavMeshData Data; public Object Owner; }
     static readonly List<Entry> entries = new();
@@ -100,31 +91,18 @@ public static class NavMesh
     /// <summary>The data stays where it was baked; position and rotation are kept as given.</summary>
     public static NavMeshDataInstance AddNavMeshData(NavMeshData navMeshData, Vector3 position, Quaternion rotation) => AddNavMeshData(navMeshData);
     public static void RemoveNavMeshData(NavMeshDataInstance handle) => entries.RemoveAll(e => e.Id == handle.id);
-    public static void RemoveAllNavMeshData() => entries.Clear();
     internal static bool IsAdded(int id) => entries.Exists(e => e.Id == id && e.Data != null);
     internal static Object OwnerOf(int id) => entries.Find(e => e.Id == id)?.Owner;
     internal static void SetOwner(int id, Object owner) { var e = entries.Find(x => x.Id == id); if (e != null) e.Owner = owner; }
 
     // ---- agent settings ----
     public static NavMeshBuildSettings GetSettingsByIndex(int index) => settings[index];
-    public static int GetSettingsCount() => settings.Count;
     public static NavMeshBuildSettings GetSettingsByID(int agentTypeID)
     {
         foreach (var s in settings) if (s.agentTypeID == agentTypeID) return s;
         var none = Defaults(-1);
         return none;
     }
-    public static NavMeshBuildSettings CreateSettings()
-    {
-        int id = 1;
-        foreach (var s in settings) id = Math.Max(id, s.agentTypeID + 1);
-        var created = Defaults(id);
-        settings.Add(created);
-        return created;
-    }
-    public static void RemoveSettings(int agentTypeID) { if (agentTypeID != 0) settings.RemoveAll(s => s.agentTypeID == agentTypeID); }
-    public static string GetSettingsNameFromID(int agentTypeID) => agentTypeID == 0 ? "Humanoid" : settings.Exists(s => s.agentTypeID == agentTypeID) ? "Agent " + agentTypeID : null;
-    public static int GetAreaFromName(string areaName) => areaName switch { "Walkable" => 0, "Not Walkable" => 1, "Jump" => 2, _ => -1 };
 
     // ---- queries ----
     /// <summary>Nearest walkable point within maxDistance over all added data.</summary>
@@ -162,24 +140,6 @@ public static class NavMesh
     }
     public static bool FindClosestEdge(Vector3 sourcePosition, out NavMeshHit hit, NavMeshQueryFilter filter)
         => FindClosestEdge(sourcePosition, out hit, filter.areaMask);
-
-    /// <summary>Walks the straight line over the walkable surface; true (with the last walkable point) where it leaves it.</summary>
-    public static bool Raycast(Vector3 sourcePosition, Vector3 targetPosition, out NavMeshHit hit, int areaMask)
-    {
-        hit = new NavMeshHit { position = sourcePosition };
-        if (!Locate(sourcePosition, 1f, areaMask, out var g, out int node, out var from, out _))
-        {
-            hit = new NavMeshHit { position = sourcePosition, hit = true, mask = 0 };
-            return true;
-        }
-        bool clear = g.Walk(node, from, targetPosition, out int end, out var at);
-        hit = new NavMeshHit { position = at, normal = clear ? Vector3.zero : g.N[end], distance = Flat(at - from), mask = 1, hit = !clear };
-        return !clear;
-    }
-    public static bool Raycast(Vector3 sourcePosition, Vector3 targetPosition, out NavMeshHit hit, NavMeshQueryFilter filter)
-        => Raycast(sourcePosition, targetPosition, out hit, filter.areaMask);
-
-    static float Flat(Vector3 v) => (float)Math.Sqrt(v.x * v.x + v.z * v.z);
 
     public static bool CalculatePath(Vector3 sourcePosition, Vector3 targetPosition, int areaMask, NavMeshPath path)
     {

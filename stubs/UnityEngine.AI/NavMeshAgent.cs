@@ -5,8 +5,6 @@ using System.Collections.Generic;
 
 namespace UnityEngine.AI;
 
-public enum ObstacleAvoidanceType { NoObstacleAvoidance, LowQualityObstacleAvoidance, MedQualityObstacleAvoidance, GoodQualityObstacleAvoidance, HighQualityObstacleAvoidance }
-
 public class NavMeshAgent : Behaviour
 {
     static readonly List<NavMeshAgent> agents = new();
@@ -15,26 +13,16 @@ public class NavMeshAgent : Behaviour
     public NavMeshAgent() { agents.Add(this); }
 
     public float speed { get; set; } = 3.5f;
-    public float acceleration { get; set; } = 8f;
     public float angularSpeed { get; set; } = 120f;
     public float stoppingDistance { get; set; }
-    public bool autoBraking { get; set; } = true;
-    public bool autoRepath { get; set; } = true;
-    public bool autoTraverseOffMeshLink { get; set; } = true;
     public float radius { get; set; } = 0.5f;
     public float height { get; set; } = 2f;
     public float baseOffset { get; set; }
     public int areaMask { get; set; } = NavMesh.AllAreas;
     public int agentTypeID { get; set; }
-    public int avoidancePriority { get; set; } = 50;
-    public ObstacleAvoidanceType obstacleAvoidanceType { get; set; } = ObstacleAvoidanceType.HighQualityObstacleAvoidance;
     public bool updatePosition { get; set; } = true;
     public bool updateRotation { get; set; } = true;
-    public bool updateUpAxis { get; set; } = true;
     public bool isStopped { get; set; }
-    public bool pathPending => false;
-    public bool isOnOffMeshLink => false;
-    public bool isPathStale => false;
     public Vector3 velocity { get; set; }
 
     [NonSerialized] Vector3[] corners = Array.Empty<Vector3>();
@@ -47,15 +35,6 @@ public class NavMeshAgent : Behaviour
     Vector3 Current => updatePosition || !simSet ? transform.position - Offset : sim;
 
     public bool hasPath => corners.Length > 0;
-    public NavMeshPathStatus pathStatus => status;
-    public Vector3 destination { get => hasPath ? target : transform.position; set => SetDestination(value); }
-    public Vector3 steeringTarget => next < corners.Length ? corners[next] : Current;
-    public Vector3 desiredVelocity => isStopped || next >= corners.Length ? Vector3.zero : (corners[next] - Current).normalized * speed;
-    public Vector3 nextPosition
-    {
-        get => Current;
-        set { sim = value; simSet = true; if (updatePosition) transform.position = value + Offset; }
-    }
     public float remainingDistance
     {
         get
@@ -65,18 +44,6 @@ public class NavMeshAgent : Behaviour
             for (int i = next; i < corners.Length; i++) { sum += (corners[i] - at).magnitude; at = corners[i]; }
             return sum;
         }
-    }
-    public NavMeshPath path
-    {
-        get
-        {
-            var p = new NavMeshPath { status = status };
-            var list = new List<Vector3> { Current };
-            for (int i = next; i < corners.Length; i++) list.Add(corners[i]);
-            p.cornerList = hasPath ? list.ToArray() : Array.Empty<Vector3>();
-            return p;
-        }
-        set => SetPath(value);
     }
 
     public bool isOnNavMesh => isActiveAndEnabled && NavMesh.Locate(Current, Math.Max(1f, height * 0.5f), areaMask, out _, out _, out _, out _);
@@ -145,10 +112,6 @@ public class NavMeshAgent : Behaviour
         g.Walk(node, on, from + offset, out _, out var at);
         Place(at);
     }
-
-    public bool Raycast(Vector3 targetPosition, out NavMeshHit hit) => NavMesh.Raycast(Current, targetPosition, out hit, areaMask);
-    public bool SamplePathPosition(int areaMask, float maxDistance, out NavMeshHit hit) => NavMesh.SamplePosition(Current, out hit, maxDistance, areaMask);
-    public bool FindClosestEdge(out NavMeshHit hit) => NavMesh.FindClosestEdge(Current, out hit, areaMask);
 
     void Place(Vector3 at)
     {

@@ -7,7 +7,7 @@ using System.Collections.Generic;
 namespace UnityEngine.AI;
 
 public enum NavMeshCollectGeometry { RenderMeshes = 0, PhysicsColliders = 1 }
-public enum NavMeshBuildSourceShape { Mesh = 0, Terrain = 1, Box = 2, Sphere = 3, Capsule = 4, ModifierBox = 5 }
+public enum NavMeshBuildSourceShape { Mesh = 0, Box = 2, Sphere = 3, Capsule = 4 }
 
 public struct NavMeshBuildSource
 {
@@ -15,7 +15,6 @@ public struct NavMeshBuildSource
     public Vector3 size { get; set; }
     public NavMeshBuildSourceShape shape { get; set; }
     public int area { get; set; }
-    public bool generateLinks { get; set; }
     public Object sourceObject { get; set; }
     public Component component { get; set; }
 }
@@ -110,12 +109,6 @@ public static class NavMeshBuilder
         data.grid = NavGrid.Bake(shapes, world, buildSettings);
         data.sourceBounds = world;
         return true;
-    }
-
-    public static AsyncOperation UpdateNavMeshDataAsync(NavMeshData data, NavMeshBuildSettings buildSettings, List<NavMeshBuildSource> sources, Bounds localBounds)
-    {
-        UpdateNavMeshData(data, buildSettings, sources, localBounds);
-        return new AsyncOperation { isDone = true };
     }
 
     static Shape ShapeOf(NavMeshBuildSource s)

@@ -1,9 +1,6 @@
-// Stand-in for the engine's AudioMixer and AudioMixerGroup: named assets that sources route into.
+// Stand-in for the engine's AudioMixerGroup: a named asset that sources route into.
 namespace UnityEngine.Audio;
-
-public class AudioMixer : Object { }
 
 public class AudioMixerGroup : Object
 {
-    public AudioMixer audioMixer { get; set; }
 }

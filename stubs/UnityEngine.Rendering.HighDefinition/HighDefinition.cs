@@ -5,19 +5,19 @@ using System.Collections.Generic;
 
 namespace UnityEngine.Rendering.HighDefinition;
 
-public enum LightUnit { Lumen, Candela, Lux, Nits, Ev100, Watt }
-public enum SurfaceType { Opaque, Transparent }
-public enum BlendMode { Alpha, Additive, Premultiply = 4 }
+public enum LightUnit { Lumen, Lux = 2 }
+public enum SurfaceType { Transparent = 1 }
+public enum BlendMode { Alpha }
 public enum FogColorMode { ConstantColor, SkyColor }
-public enum ExposureMode { Fixed = 0, Automatic = 1, UsePhysicalCamera = 3, CurveMapping = 4, AutomaticHistogram = 5 }
-public enum TonemappingMode { None, Neutral, ACES, Custom, External }
-public enum SkyType { HDRISky = 1, Procedural = 2, Gradient = 3, PhysicallyBased = 4 }
+public enum ExposureMode { Fixed = 0 }
+public enum TonemappingMode { None, Neutral }
+public enum SkyType { Gradient = 3 }
 public enum FrameSettingsField
 {
-    None = -1, LitShaderMode = 0, DepthPrepassWithDeferredRendering = 1, OpaqueObjects = 2, TransparentObjects = 3,
-    ShadowMaps = 20, ContactShadows = 21, ScreenSpaceShadows = 22, SSR = 23, SSAO = 24, SubsurfaceScattering = 46,
-    Volumetrics = 28, AtmosphericScattering = 27, LightLayers = 30, ExposureControl = 32, Postprocess = 60,
-    Tonemapping = 92, Bloom = 84, MotionBlur = 81, DepthOfField = 82, Antialiasing = 88,
+    None = -1,
+    ShadowMaps = 20,
+    Volumetrics = 28, AtmosphericScattering = 27, ExposureControl = 32,
+    Tonemapping = 92,
 }
 
 public sealed class HDRenderPipelineAsset : RenderPipelineAsset
@@ -40,11 +40,8 @@ public sealed class HDAdditionalLightData : MonoBehaviour
     public float intensity { get; set; } = 1f;
     public LightUnit lightUnit { get; set; } = LightUnit.Lux;
     public float shadowDimmer { get; set; } = 1f;
-    public float volumetricDimmer { get; set; } = 1f;
-    public bool affectsVolumetric { get; set; } = true;
 
     public void SetIntensity(float intensity, LightUnit unit) { lightUnit = unit; this.intensity = intensity; }
-    public void SetIntensity(float intensity) => this.intensity = intensity;
 }
 
 public sealed class HDAdditionalCameraData : MonoBehaviour
@@ -135,7 +132,6 @@ public sealed class HDShadowSettings : VolumeComponent
     public IntParameter cascadeShadowSplitCount = new(4);
     public FloatParameter cascadeShadowSplit0 = new(0.05f);
     public FloatParameter cascadeShadowSplit1 = new(0.15f);
-    public FloatParameter cascadeShadowSplit2 = new(0.3f);
 }
 
 public sealed class VisualEnvironment : VolumeComponent
@@ -149,5 +145,4 @@ public sealed class GradientSky : VolumeComponent
     public ColorParameter top = new(Color.blue);
     public ColorParameter middle = new(new Color(0.3f, 0.7f, 1f));
     public ColorParameter bottom = new(Color.white);
-    public FloatParameter gradientDiffusion = new(1f);
 }

@@ -5,16 +5,16 @@ using System;
 
 namespace UnityEngine.Rendering;
 
-public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
-public enum LightProbeUsage { Off, BlendProbes, UseProxyVolume = 2, CustomProvided = 4 }
-public enum ReflectionProbeUsage { Off, BlendProbes, BlendProbesAndSkybox, Simple }
-public enum CullMode { Off, Front, Back }
-public enum CompareFunction { Disabled, Never, Less, Equal, LessEqual, Greater, NotEqual, GreaterEqual, Always }
-public enum BlendMode { Zero, One, DstColor, SrcColor, OneMinusDstColor, SrcAlpha, OneMinusSrcColor, DstAlpha, OneMinusDstAlpha, SrcAlphaSaturate, OneMinusSrcAlpha }
-public enum RenderQueue { Background = 1000, Geometry = 2000, AlphaTest = 2450, GeometryLast = 2500, Transparent = 3000, Overlay = 4000 }
-public enum IndexFormat { UInt16, UInt32 }
-[Flags] public enum MeshUpdateFlags { Default = 0, DontValidateIndices = 1, DontResetBoneBounds = 2, DontNotifyMeshUsers = 4, DontRecalculateBounds = 8 }
-public enum GraphicsDeviceType { Direct3D11 = 2, Null = 4, OpenGLES3 = 11, Metal = 16, OpenGLCore = 17, Direct3D12 = 18, Vulkan = 21 }
+public enum ShadowCastingMode { Off, On }
+public enum LightProbeUsage { Off, BlendProbes }
+public enum ReflectionProbeUsage { Off, BlendProbes }
+public enum CullMode { Off, Back = 2 }
+public enum CompareFunction { Equal = 3, LessEqual }
+public enum BlendMode { One = 1, OneMinusSrcAlpha = 10 }
+public enum RenderQueue { Geometry = 2000, Transparent = 3000 }
+public enum IndexFormat { UInt32 = 1 }
+[Flags] public enum MeshUpdateFlags { Default = 0, DontRecalculateBounds = 8 }
+public enum GraphicsDeviceType { Null = 4 }
 
 public static class GraphicsSettings
 {
@@ -53,10 +53,7 @@ public struct BitArray128 : IEquatable<BitArray128>
             else data2 = value ? data2 | (1UL << (int)(index - 64)) : data2 & ~(1UL << (int)(index - 64));
         }
     }
-    public bool allFalse => data1 == 0 && data2 == 0;
     public bool Equals(BitArray128 other) => data1 == other.data1 && data2 == other.data2;
     public override bool Equals(object obj) => obj is BitArray128 b && Equals(b);
     public override int GetHashCode() => HashCode.Combine(data1, data2);
-    public static bool operator ==(BitArray128 a, BitArray128 b) => a.Equals(b);
-    public static bool operator !=(BitArray128 a, BitArray128 b) => !a.Equals(b);
 }

@@ -1,4 +1,4 @@
-// Stand-in for the engine's volume framework: VolumeParameter<T>, VolumeComponent, VolumeProfile (Add/TryGet/Has/Remove),
+// Stand-in for the engine's volume framework: VolumeParameter<T>, VolumeComponent, VolumeProfile (Add/Has),
 // Volume, VolumeStack and VolumeManager, whose Update evaluates enabled volumes on the mask's layers in priority order
 // (overridden parameters of active components win; weights are taken as full).
 using System;
@@ -22,7 +22,6 @@ public class VolumeParameter<T> : VolumeParameter
     public virtual T value { get; set; }
     public void Override(T x) { overrideState = true; value = x; }
     internal override void SetFrom(VolumeParameter other) => value = ((VolumeParameter<T>)other).value;
-    public static implicit operator T(VolumeParameter<T> prop) => prop.value;
     public override string ToString() => $"{value} ({overrideState})";
 }
 
@@ -34,7 +33,6 @@ public class ColorParameter : VolumeParameter<Color> { public ColorParameter(Col
 public class VolumeComponent : ScriptableObject
 {
     public bool active = true;
-    public string displayName { get; protected set; } = "";
     ReadOnlyCollection<VolumeParameter> parameterList;
 
     public ReadOnlyCollection<VolumeParameter> parameters => parameterList ??= GetType()
@@ -75,16 +73,7 @@ public sealed class VolumeProfile : ScriptableObject
         isDirty = true;
         return component;
     }
-    public void Remove<T>() where T : VolumeComponent => Remove(typeof(T));
-    public void Remove(Type type) { if (components.RemoveAll(c => c != null && c.GetType() == type) > 0) isDirty = true; }
-    public bool Has<T>() where T : VolumeComponent => Has(typeof(T));
     public bool Has(Type type) => components.Any(c => c != null && c.GetType() == type);
-    public bool TryGet<T>(out T component) where T : VolumeComponent => TryGet(typeof(T), out component);
-    public bool TryGet<T>(Type type, out T component) where T : VolumeComponent
-    {
-        component = components.FirstOrDefault(c => c != null && c.GetType() == type) as T;
-        return component != null;
-    }
 }
 
 public class Volume : MonoBehaviour
@@ -92,7 +81,6 @@ public class Volume : MonoBehaviour
     public bool isGlobal = true;
     public float priority;
     public float weight = 1f;
-    public float blendDistance;
     public VolumeProfile sharedProfile;
     VolumeProfile instance;
 
@@ -131,12 +119,9 @@ public sealed class VolumeManager
 {
     public static VolumeManager instance { get; } = new();
     readonly Dictionary<Type, VolumeComponent> defaults = new();
-    VolumeStack defaultStack;
 
-    public VolumeStack stack { get => defaultStack ??= CreateStack(); set => defaultStack = value; }
     public VolumeStack CreateStack() => new();
     public void DestroyStack(VolumeStack stack) => stack?.Dispose();
-    public void Update(Transform trigger, LayerMask layerMask) => Update(stack, trigger, layerMask);
 
     public void Update(VolumeStack stack, Transform trigger, LayerMask layerMask)
     {

@@ -22,18 +22,10 @@ public struct Scene
 
     public int handle => data?.handle ?? 0;
     public string name => data?.name;
-    public bool isLoaded => data != null && data.loaded;
     public bool IsValid() => data != null && data.loaded;
 
     public GameObject[] GetRootGameObjects() => data == null ? new GameObject[0] : data.roots.FindAll(g => !g.destroyed).ToArray();
-    public void GetRootGameObjects(List<GameObject> rootGameObjects)
-    {
-        rootGameObjects.Clear();
-        if (data != null) rootGameObjects.AddRange(GetRootGameObjects());
-    }
 
-    public static bool operator ==(Scene a, Scene b) => a.handle == b.handle;
-    public static bool operator !=(Scene a, Scene b) => a.handle != b.handle;
     public override bool Equals(object other) => other is Scene s && s.handle == handle;
     public override int GetHashCode() => handle;
     public override string ToString() => name ?? "(invalid scene)";

@@ -33,7 +33,6 @@ public static class SceneManager
         return s;
     }
 
-    public static Scene GetActiveScene() => new(ActiveData);
     public static Scene GetSceneByName(string name)
     {
         _ = ActiveData;
@@ -47,7 +46,6 @@ public static class SceneManager
         return true;
     }
 
-    public static void LoadScene(string sceneName) => LoadScene(sceneName, LoadSceneMode.Single);
     public static void LoadScene(string sceneName, LoadSceneMode mode)
     {
         _ = ActiveData;

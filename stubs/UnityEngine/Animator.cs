@@ -12,7 +12,6 @@ public class Animator : Behaviour
     public void SetBool(string name, bool value) => parameters[name] = value;
     public bool GetBool(string name) => parameters.TryGetValue(name, out var v) && v is bool b && b;
     public void SetFloat(string name, float value) => parameters[name] = value;
-    public float GetFloat(string name) => parameters.TryGetValue(name, out var v) && v is float f ? f : 0f;
     public void SetTrigger(string name) => parameters[name] = true;
     public void Rebind() => parameters.Clear();
     public void Update(float deltaTime) { }

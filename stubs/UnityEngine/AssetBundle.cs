@@ -21,7 +21,6 @@ public sealed class AssetBundle : Object
 
     public string[] GetAllAssetNames() => assets.Keys.ToArray();
     public T LoadAsset<T>(string name) where T : Object => assets.TryGetValue(name, out var asset) ? asset as T : null;
-    public Object LoadAsset(string name) => assets.TryGetValue(name, out var asset) ? asset : null;
     public T[] LoadAllAssets<T>() where T : Object => assets.Values.OfType<T>().ToArray();
     public void Unload(bool unloadAllLoadedObjects)
     {

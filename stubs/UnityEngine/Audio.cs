@@ -1,4 +1,4 @@
-// Stand-in for the engine's audio: AudioClip (Create/SetData/GetData keep samples), AudioSource (settings kept; playback
+// Stand-in for the engine's audio: AudioClip (Create/SetData keep samples), AudioSource (settings kept; playback
 // time advances with frames, a clip that is not looping stops at its end, one-shots play out), AudioLowPassFilter,
 // AudioSettings.dspTime (the audio clock: unscaled time).
 using System;
@@ -7,7 +7,7 @@ using UnityEngine.Audio;
 
 namespace UnityEngine;
 
-public enum AudioRolloffMode { Logarithmic, Linear, Custom }
+public enum AudioRolloffMode { Linear = 1 }
 
 public sealed class AudioClip : Object
 {
@@ -35,18 +35,11 @@ public sealed class AudioClip : Object
         for (int i = 0; i < data.Length && i < this.data.Length; i++) this.data[(offsetSamples * channels + i) % this.data.Length] = data[i];
         return true;
     }
-    public bool GetData(float[] data, int offsetSamples)
-    {
-        if (data == null || streamed || offsetSamples < 0 || offsetSamples >= samples) return false;
-        for (int i = 0; i < data.Length; i++) data[i] = this.data[(offsetSamples * channels + i) % this.data.Length];
-        return true;
-    }
 }
 
 public static class AudioSettings
 {
     public static double dspTime => Time.unscaledTime;
-    public static int outputSampleRate => 48000;
 }
 
 public sealed class AudioSource : Behaviour
@@ -62,19 +55,13 @@ public sealed class AudioSource : Behaviour
     public float volume { get; set; } = 1f;
     public float pitch { get; set; } = 1f;
     public bool loop { get; set; }
-    public bool mute { get; set; }
     public bool playOnAwake { get; set; } = true;
     public float spatialBlend { get; set; }
     public float dopplerLevel { get; set; } = 1f;
-    public float spread { get; set; }
     public int priority { get; set; } = 128;
     public float minDistance { get; set; } = 1f;
     public float maxDistance { get; set; } = 500f;
     public AudioRolloffMode rolloffMode { get; set; }
-    public float panStereo { get; set; }
-    public float reverbZoneMix { get; set; } = 1f;
-    public bool bypassEffects { get; set; }
-    public bool ignoreListenerPause { get; set; }
     public AudioMixerGroup outputAudioMixerGroup { get; set; }
     public float time { get; set; }
     public bool isPlaying => started || oneShots.Count > 0;
@@ -82,8 +69,6 @@ public sealed class AudioSource : Behaviour
     void Awake() { if (playOnAwake && clip != null) Play(); }
 
     public void Play() => PlayScheduled(0d);
-    public void Play(ulong delay) => PlayScheduled(AudioSettings.dspTime + (clip != null ? (double)delay / clip.frequency : 0d));
-    public void PlayDelayed(float delay) => PlayScheduled(AudioSettings.dspTime + delay);
     public void PlayScheduled(double time)
     {
         if (clip == null || !Playable()) return;
@@ -109,8 +94,6 @@ public sealed class AudioSource : Behaviour
         return false;
     }
     public void Stop() { started = paused = false; time = 0f; oneShots.Clear(); }
-    public void Pause() { paused = started; started = false; }
-    public void UnPause() { if (paused && clip != null) Resume(0d); }
 
     static void Advance()
     {
@@ -136,5 +119,4 @@ public sealed class AudioSource : Behaviour
 public sealed class AudioLowPassFilter : Behaviour
 {
     public float cutoffFrequency { get; set; } = 5000f;
-    public float lowpassResonanceQ { get; set; } = 1f;
 }

@@ -7,8 +7,6 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine;
 
-public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
-
 public sealed class Camera : Behaviour
 {
     public delegate void CameraCallback(Camera cam);
@@ -18,19 +16,8 @@ public sealed class Camera : Behaviour
     static Camera() => EngineLoop.AfterFrame += RenderFrame;
     public Camera() { lock (created) created.Add(this); }
 
-    public float fieldOfView { get; set; } = 60f;
-    public float nearClipPlane { get; set; } = 0.3f;
     public float farClipPlane { get; set; } = 1000f;
-    public int cullingMask { get; set; } = -1;
-    public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
-    public Color backgroundColor { get; set; } = new(0.19f, 0.3f, 0.47f, 0f);
     public float depth { get; set; }
-    public float aspect { get; set; } = 16f / 9f;
-    public bool orthographic { get; set; }
-    public float orthographicSize { get; set; } = 5f;
-    public bool useOcclusionCulling { get; set; } = true;
-    public int pixelWidth => 1920;
-    public int pixelHeight => 1080;
 
     public static Camera current { get; private set; }
     public static Camera[] allCameras
@@ -44,7 +31,6 @@ public sealed class Camera : Behaviour
             }
         }
     }
-    public static int allCamerasCount => allCameras.Length;
     public static Camera main
     {
         get

@@ -7,7 +7,7 @@ using System.Collections.Generic;
 namespace UnityEngine;
 
 [Flags]
-public enum CollisionFlags { None = 0, Sides = 1, CollidedSides = 1, Above = 2, CollidedAbove = 2, Below = 4, CollidedBelow = 4 }
+public enum CollisionFlags { None = 0, Sides = 1, Above = 2, Below = 4 }
 
 public class CharacterController : Collider
 {
@@ -19,13 +19,10 @@ public class CharacterController : Collider
     public float stepOffset { get; set; } = 0.3f;
     public float skinWidth { get; set; } = 0.08f;
     public float minMoveDistance { get; set; } = 0.001f;
-    public bool detectCollisions { get; set; } = true;
     public bool enableOverlapRecovery { get; set; } = true;
     public bool isGrounded { get; private set; }
     public Vector3 velocity { get; private set; }
     public CollisionFlags collisionFlags { get; private set; }
-
-    [NonSerialized] float fallSpeed;
 
     internal override Shape Build(Matrix4x4 m) => Capsule(transform.position);
 
@@ -161,14 +158,5 @@ public class CharacterController : Collider
         foreach (var s in near)
             if (s.Sweep(p, q, rw, dir, best.T, true, out var hit) && (!found || hit.T < best.T)) { best = hit; found = true; }
         return found;
-    }
-
-    /// <summary>Moves at speed (y ignored) with gravity applied over time; true when grounded.</summary>
-    public bool SimpleMove(Vector3 speed)
-    {
-        float dt = Time.deltaTime;
-        fallSpeed = isGrounded ? Physics.gravity.y * dt : fallSpeed + Physics.gravity.y * dt;
-        Move(new Vector3(speed.x, fallSpeed, speed.z) * dt);
-        return isGrounded;
     }
 }

@@ -14,8 +14,6 @@ public class Collider : Component
 
     public bool enabled { get => enabledField; set => enabledField = value; }
     public bool isTrigger { get; set; }
-    public float contactOffset { get; set; } = 0.01f;
-    public Rigidbody attachedRigidbody => gameObject is null ? null : GetComponentInParent<Rigidbody>();
 
     /// <summary>World-space box around the collider.</summary>
     public Bounds bounds
@@ -37,10 +35,6 @@ public class Collider : Component
         hitInfo = new RaycastHit { m_Collider = this, m_Distance = h.T, m_Normal = h.N, m_Point = h.P, m_FaceID = h.Tri, m_Barycentric = h.Bary };
         return true;
     }
-
-    /// <summary>Closest point on the collider (the point itself when inside a solid shape).</summary>
-    public Vector3 ClosestPoint(Vector3 position) => GetShape()?.Closest(position) ?? position;
-    public Vector3 ClosestPointOnBounds(Vector3 position) => bounds.ClosestPoint(position);
 
     /// <summary>The shape at the pose of the last sync (rebuilt after Physics.SyncTransforms, each frame, or a change).</summary>
     internal Shape GetShape()
@@ -70,8 +64,6 @@ public class BoxCollider : Collider
 public class SphereCollider : Collider
 {
     Vector3 c; float r = 0.5f;
-    public Vector3 center { get => c; set { c = value; Invalidate(); } }
-    public float radius { get => r; set { r = value; Invalidate(); } }
     internal override Shape Build(Matrix4x4 m)
     {
         float scale = Math.Max(AxisScale(m, 0), Math.Max(AxisScale(m, 1), AxisScale(m, 2)));
@@ -85,8 +77,6 @@ public class CapsuleCollider : Collider
     public Vector3 center { get => c; set { c = value; Invalidate(); } }
     public float radius { get => r; set { r = value; Invalidate(); } }
     public float height { get => h; set { h = value; Invalidate(); } }
-    /// <summary>0 = X, 1 = Y, 2 = Z axis.</summary>
-    public int direction { get => dir; set { dir = value; Invalidate(); } }
     internal override Shape Build(Matrix4x4 m) => Capsule(m, c, r, h, dir);
 
     internal static CapsuleShape Capsule(Matrix4x4 m, Vector3 center, float radius, float height, int axis)
@@ -107,6 +97,5 @@ public class MeshCollider : Collider
     Mesh mesh;
     public MeshCollider() { if (gameObject is not null) mesh = GetComponent<MeshFilter>()?.sharedMesh; }
     public Mesh sharedMesh { get => mesh; set { mesh = value; Invalidate(); } }
-    public bool convex { get; set; }
     internal override Shape Build(Matrix4x4 m) => mesh == null ? null : new MeshShape(mesh, m);
 }

@@ -11,51 +11,20 @@ public struct Color : IEquatable<Color>, IFormattable
     public Color(float r, float g, float b, float a) { this.r = r; this.g = g; this.b = b; this.a = a; }
     public Color(float r, float g, float b) { this.r = r; this.g = g; this.b = b; a = 1f; }
 
-    public float this[int index]
-    {
-        get => index switch { 0 => r, 1 => g, 2 => b, 3 => a, _ => throw new IndexOutOfRangeException("Invalid Color index!") };
-        set
-        {
-            switch (index)
-            {
-                case 0: r = value; break;
-                case 1: g = value; break;
-                case 2: b = value; break;
-                case 3: a = value; break;
-                default: throw new IndexOutOfRangeException("Invalid Color index!");
-            }
-        }
-    }
-
-    public static Color red => new(1f, 0f, 0f, 1f);
-    public static Color green => new(0f, 1f, 0f, 1f);
     public static Color blue => new(0f, 0f, 1f, 1f);
     public static Color white => new(1f, 1f, 1f, 1f);
     public static Color black => new(0f, 0f, 0f, 1f);
-    public static Color yellow => new(1f, 0.92156863f, 0.015686275f, 1f);
-    public static Color cyan => new(0f, 1f, 1f, 1f);
-    public static Color magenta => new(1f, 0f, 1f, 1f);
-    public static Color gray => new(0.5f, 0.5f, 0.5f, 1f);
     public static Color grey => new(0.5f, 0.5f, 0.5f, 1f);
-    public static Color clear => new(0f, 0f, 0f, 0f);
 
     /// <summary>The colour with r, g, b turned from linear to sRGB (alpha kept).</summary>
     public Color gamma => new(Mathf.LinearToGammaSpace(r), Mathf.LinearToGammaSpace(g), Mathf.LinearToGammaSpace(b), a);
-    /// <summary>The colour with r, g, b turned from sRGB to linear (alpha kept).</summary>
-    public Color linear => new(Mathf.GammaToLinearSpace(r), Mathf.GammaToLinearSpace(g), Mathf.GammaToLinearSpace(b), a);
-    public float maxColorComponent => Math.Max(Math.Max(r, g), b);
-    public float grayscale => 0.299f * r + 0.587f * g + 0.114f * b;
 
     public static Color Lerp(Color a, Color b, float t) => LerpUnclamped(a, b, Mathf.Clamp01(t));
     public static Color LerpUnclamped(Color a, Color b, float t) =>
         new(a.r + (b.r - a.r) * t, a.g + (b.g - a.g) * t, a.b + (b.b - a.b) * t, a.a + (b.a - a.a) * t);
 
-    public static Color operator +(Color a, Color b) => new(a.r + b.r, a.g + b.g, a.b + b.b, a.a + b.a);
-    public static Color operator -(Color a, Color b) => new(a.r - b.r, a.g - b.g, a.b - b.b, a.a - b.a);
     public static Color operator *(Color a, Color b) => new(a.r * b.r, a.g * b.g, a.b * b.b, a.a * b.a);
     public static Color operator *(Color a, float d) => new(a.r * d, a.g * d, a.b * d, a.a * d);
-    public static Color operator *(float d, Color a) => new(a.r * d, a.g * d, a.b * d, a.a * d);
-    public static Color operator /(Color a, float d) => new(a.r / d, a.g / d, a.b / d, a.a / d);
 
     /// <summary>Approximate, as for Vector4.</summary>
     public static bool operator ==(Color lhs, Color rhs) => (Vector4)lhs == (Vector4)rhs;
@@ -69,7 +38,6 @@ public struct Color : IEquatable<Color>, IFormattable
     public override int GetHashCode() => ((Vector4)this).GetHashCode();
 
     public override string ToString() => ToString(null, null);
-    public string ToString(string format) => ToString(format, null);
     public string ToString(string format, IFormatProvider formatProvider)
     {
         if (string.IsNullOrEmpty(format)) format = "F3";

@@ -16,23 +16,16 @@ public class Component : Object
 
     public GameObject gameObject { get; internal set; }
     public Transform transform { get; internal set; }
-    public string tag { get => gameObject.tag; set => gameObject.tag = value; }
-    public bool CompareTag(string tag) => gameObject.tag == tag;
     internal override string GetName() => gameObject != null ? gameObject.name : base.GetName();
     internal override void SetName(string value) { if (gameObject != null) gameObject.name = value; else base.SetName(value); }
 
     public T GetComponent<T>() => gameObject.GetComponent<T>();
-    public Component GetComponent(Type type) => gameObject.GetComponent(type);
     public bool TryGetComponent<T>(out T component) => gameObject.TryGetComponent(out component);
     public T[] GetComponents<T>() => gameObject.GetComponents<T>();
-    public void GetComponents<T>(List<T> results) => gameObject.GetComponents(results);
     public T GetComponentInChildren<T>() => gameObject.GetComponentInChildren<T>(false);
-    public T GetComponentInChildren<T>(bool includeInactive) => gameObject.GetComponentInChildren<T>(includeInactive);
     public T[] GetComponentsInChildren<T>() => gameObject.GetComponentsInChildren<T>(false);
     public T[] GetComponentsInChildren<T>(bool includeInactive) => gameObject.GetComponentsInChildren<T>(includeInactive);
-    public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) => gameObject.GetComponentsInChildren(includeInactive, results);
     public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>(false);
-    public T GetComponentInParent<T>(bool includeInactive) => gameObject.GetComponentInParent<T>(includeInactive);
 
     // Destroy(component): OnDisable, OnDestroy, then detached from its object.
     internal void DestroyComponent()
@@ -85,9 +78,4 @@ public class MonoBehaviour : Behaviour
     }
 
     public void StopCoroutine(Coroutine routine) { if (routine != null) routine.Stop(); }
-    public void StopCoroutine(IEnumerator routine)
-    {
-        foreach (var co in coroutines.ToArray()) if (co.Root == routine) co.Stop();
-    }
-    public void StopAllCoroutines() => EngineLoop.StopAll(this);
 }

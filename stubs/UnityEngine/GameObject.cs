@@ -30,10 +30,8 @@ public sealed class GameObject : Object
     }
 
     public Transform transform { get; private set; }
-    public GameObject gameObject => this;
     public int layer { get; set; }
     public string tag { get; set; } = "Untagged";
-    public bool CompareTag(string tag) => this.tag == tag;
     public bool activeSelf => active;
     // Cached until any activation or parent change anywhere (activeVersion).
     internal static int activeVersion = 1;
@@ -100,10 +98,8 @@ public sealed class GameObject : Object
     }
 
     public T GetComponent<T>() { foreach (var c in components) if (c is T t && !c.destroyed) return t; return default; }
-    public Component GetComponent(Type type) { foreach (var c in components) if (type.IsInstanceOfType(c) && !c.destroyed) return c; return null; }
     public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
     public T[] GetComponents<T>() => components.Where(c => !c.destroyed).OfType<T>().ToArray();
-    public void GetComponents<T>(List<T> results) { results.Clear(); results.AddRange(GetComponents<T>()); }
 
     public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
     public T GetComponentInChildren<T>(bool includeInactive)
@@ -111,15 +107,12 @@ public sealed class GameObject : Object
         foreach (var go in Descendants(includeInactive)) { var c = go.GetComponent<T>(); if (c != null) return c; }
         return default;
     }
-    public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
     public T[] GetComponentsInChildren<T>(bool includeInactive)
     {
         var result = new List<T>();
         foreach (var go in Descendants(includeInactive)) foreach (var c in go.components) if (c is T t && !c.destroyed) result.Add(t);
         return result.ToArray();
     }
-    public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) { results.Clear(); results.AddRange(GetComponentsInChildren<T>(includeInactive)); }
-    public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
     public T GetComponentInParent<T>(bool includeInactive)
     {
         for (var t = transform; t != null; t = t.parentTransform)

@@ -44,7 +44,6 @@ public sealed class Shader : Object
     public int FindPropertyIndex(string propertyName) => properties == null ? 0 : System.Array.IndexOf(properties, propertyName);
     internal bool Declares(string property) => properties == null || properties.Contains(property);
     internal string MainColor => properties == null ? "_Color" : properties.Contains("_BaseColor") ? "_BaseColor" : properties.Contains("_UnlitColor") ? "_UnlitColor" : "_Color";
-    internal string MainTexture => properties == null ? "_MainTex" : properties.Contains("_BaseColorMap") ? "_BaseColorMap" : properties.Contains("_UnlitColorMap") ? "_UnlitColorMap" : "_MainTex";
 }
 
 public class Material : Object
@@ -69,54 +68,35 @@ public class Material : Object
     public Shader shader { get; set; }
     public bool enableInstancing { get; set; }
     public int renderQueue { get => queue >= 0 ? queue : 2000; set => queue = value; }
-    public string[] shaderKeywords { get => keywords.ToArray(); set { keywords.Clear(); if (value != null) keywords.UnionWith(value); } }
 
     public bool HasProperty(string name) => shader != null && shader.Declares(name);
     public bool HasProperty(int nameID) => HasProperty(Shader.IDToName(nameID));
 
     T Get<T>(string name, T fallback) => values.TryGetValue(name, out var v) && v is T t ? t : fallback;
     public void SetFloat(string name, float value) => values[name] = value;
-    public void SetFloat(int nameID, float value) => SetFloat(Shader.IDToName(nameID), value);
     public float GetFloat(string name) => Get(name, 0f);
-    public float GetFloat(int nameID) => GetFloat(Shader.IDToName(nameID));
-    public void SetInt(string name, int value) => values[name] = (float)value;
-    public int GetInt(string name) => (int)GetFloat(name);
     public void SetColor(string name, Color value) => values[name] = value;
     public void SetColor(int nameID, Color value) => SetColor(Shader.IDToName(nameID), value);
     public Color GetColor(string name) => values.TryGetValue(name, out var v) ? v is Vector4 w ? w : v is Color c ? c : Color.black : name.Contains("Emissi") ? Color.black : Color.white;
-    public Color GetColor(int nameID) => GetColor(Shader.IDToName(nameID));
     public void SetVector(string name, Vector4 value) => values[name] = value;
-    public Vector4 GetVector(string name) => values.TryGetValue(name, out var v) && v is Color c ? (Vector4)c : Get(name, default(Vector4));
     public void SetTexture(string name, Texture value) => values[name] = value;
-    public void SetTexture(int nameID, Texture value) => SetTexture(Shader.IDToName(nameID), value);
-    public Texture GetTexture(string name) => Get<Texture>(name, null);
     public void SetTextureScale(string name, Vector2 value) => tiling[name] = (value, GetTextureOffset(name));
     public void SetTextureOffset(string name, Vector2 value) => tiling[name] = (GetTextureScale(name), value);
     public Vector2 GetTextureScale(string name) => tiling.TryGetValue(name, out var t) ? t.scale : Vector2.one;
     public Vector2 GetTextureOffset(string name) => tiling.TryGetValue(name, out var t) ? t.offset : Vector2.zero;
 
     public Color color { get => GetColor(shader?.MainColor ?? "_Color"); set => SetColor(shader?.MainColor ?? "_Color", value); }
-    public Texture mainTexture { get => GetTexture(shader?.MainTexture ?? "_MainTex"); set => SetTexture(shader?.MainTexture ?? "_MainTex", value); }
 
     public void EnableKeyword(string keyword) => keywords.Add(keyword);
     public void DisableKeyword(string keyword) => keywords.Remove(keyword);
     public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
     public void SetShaderPassEnabled(string passName, bool enabled) { if (enabled) disabledPasses.Remove(passName); else disabledPasses.Add(passName); }
-    public bool GetShaderPassEnabled(string passName) => !disabledPasses.Contains(passName);
     public void SetOverrideTag(string tag, string value) => tags[tag] = value;
-    public string GetTag(string tag, bool searchFallbacks, string defaultValue = "") => tags.TryGetValue(tag, out var v) ? v : defaultValue;
 }
 
 public sealed class MaterialPropertyBlock
 {
     internal readonly Dictionary<string, object> values = new();
-    public bool isEmpty => values.Count == 0;
     public void SetColor(string name, Color value) => values[name] = value;
-    public void SetColor(int nameID, Color value) => SetColor(Shader.IDToName(nameID), value);
-    public Color GetColor(string name) => values.TryGetValue(name, out var v) && v is Color c ? c : Color.clear;
-    public void SetFloat(string name, float value) => values[name] = value;
-    public float GetFloat(string name) => values.TryGetValue(name, out var v) && v is float f ? f : 0f;
-    public void SetVector(string name, Vector4 value) => values[name] = value;
-    public void SetTexture(string name, Texture value) => values[name] = value;
     public void Clear() => values.Clear();
 }

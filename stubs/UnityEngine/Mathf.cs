@@ -6,27 +6,18 @@ namespace UnityEngine;
 public static class Mathf
 {
     public const float PI = (float)Math.PI;
-    public const float Infinity = float.PositiveInfinity;
-    public const float NegativeInfinity = float.NegativeInfinity;
     public const float Deg2Rad = PI * 2f / 360f;
     public const float Rad2Deg = 1f / Deg2Rad;
     public static readonly float Epsilon = float.Epsilon;
 
     public static float Sin(float f) => (float)Math.Sin(f);
     public static float Cos(float f) => (float)Math.Cos(f);
-    public static float Tan(float f) => (float)Math.Tan(f);
-    public static float Asin(float f) => (float)Math.Asin(f);
-    public static float Acos(float f) => (float)Math.Acos(f);
-    public static float Atan(float f) => (float)Math.Atan(f);
     public static float Atan2(float y, float x) => (float)Math.Atan2(y, x);
     public static float Sqrt(float f) => (float)Math.Sqrt(f);
     public static float Abs(float f) => Math.Abs(f);
     public static int Abs(int value) => Math.Abs(value);
     public static float Pow(float f, float p) => (float)Math.Pow(f, p);
     public static float Exp(float power) => (float)Math.Exp(power);
-    public static float Log(float f) => (float)Math.Log(f);
-    public static float Log(float f, float p) => (float)Math.Log(f, p);
-    public static float Log10(float f) => (float)Math.Log10(f);
 
     public static float Min(float a, float b) => a < b ? a : b;
     public static float Min(params float[] values)
@@ -37,35 +28,13 @@ public static class Mathf
         return m;
     }
     public static int Min(int a, int b) => a < b ? a : b;
-    public static int Min(params int[] values)
-    {
-        if (values.Length == 0) return 0;
-        int m = values[0];
-        for (int i = 1; i < values.Length; i++) if (values[i] < m) m = values[i];
-        return m;
-    }
     public static float Max(float a, float b) => a > b ? a : b;
-    public static float Max(params float[] values)
-    {
-        if (values.Length == 0) return 0f;
-        float m = values[0];
-        for (int i = 1; i < values.Length; i++) if (values[i] > m) m = values[i];
-        return m;
-    }
     public static int Max(int a, int b) => a > b ? a : b;
-    public static int Max(params int[] values)
-    {
-        if (values.Length == 0) return 0;
-        int m = values[0];
-        for (int i = 1; i < values.Length; i++) if (values[i] > m) m = values[i];
-        return m;
-    }
 
     /// <summary>1 for zero and positive values, -1 for negative ones.</summary>
     public static float Sign(float f) => f >= 0f ? 1f : -1f;
 
     public static float Floor(float f) => (float)Math.Floor(f);
-    public static float Ceil(float f) => (float)Math.Ceiling(f);
     /// <summary>Rounds halves to the even neighbour, as System.Math.Round.</summary>
     public static float Round(float f) => (float)Math.Round(f);
     public static int FloorToInt(float f) => (int)Math.Floor(f);
@@ -78,12 +47,6 @@ public static class Mathf
 
     public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
     public static float LerpUnclamped(float a, float b, float t) => a + (b - a) * t;
-    public static float LerpAngle(float a, float b, float t)
-    {
-        float delta = Repeat(b - a, 360f);
-        if (delta > 180f) delta -= 360f;
-        return a + delta * Clamp01(t);
-    }
 
     /// <summary>Where value lies between a and b, clamped to 0..1 (0 when a equals b).</summary>
     public static float InverseLerp(float a, float b, float value) => a != b ? Clamp01((value - a) / (b - a)) : 0f;
@@ -102,22 +65,8 @@ public static class Mathf
         return current + Sign(target - current) * maxDelta;
     }
 
-    public static float MoveTowardsAngle(float current, float target, float maxDelta)
-    {
-        float delta = DeltaAngle(current, target);
-        if (-maxDelta < delta && delta < maxDelta) return target;
-        return MoveTowards(current, current + delta, maxDelta);
-    }
-
     /// <summary>Loops t into 0..length.</summary>
     public static float Repeat(float t, float length) => Clamp(t - Floor(t / length) * length, 0f, length);
-
-    /// <summary>Bounces t back and forth between 0 and length.</summary>
-    public static float PingPong(float t, float length)
-    {
-        t = Repeat(t, length * 2f);
-        return length - Math.Abs(t - length);
-    }
 
     /// <summary>Shortest signed difference between two angles in degrees (-180..180).</summary>
     public static float DeltaAngle(float current, float target)
@@ -136,13 +85,6 @@ public static class Mathf
         if (value <= 0.0031308f) return value * 12.92f;
         if (value < 1f) return 1.055f * (float)Math.Pow(value, 1.0 / 2.4) - 0.055f;
         return (float)Math.Pow(value, 1.0 / 2.2);
-    }
-
-    public static float GammaToLinearSpace(float value)
-    {
-        if (value <= 0.04045f) return value / 12.92f;
-        if (value < 1f) return (float)Math.Pow((value + 0.055) / 1.055, 2.4);
-        return (float)Math.Pow(value, 2.2);
     }
 
     /// <summary>Deterministic 2D gradient noise, about 0..1, smooth, 0.5 on average.</summary>

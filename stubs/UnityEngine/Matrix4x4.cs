@@ -52,15 +52,6 @@ public struct Matrix4x4 : IEquatable<Matrix4x4>
     public static Matrix4x4 identity => new() { m00 = 1f, m11 = 1f, m22 = 1f, m33 = 1f };
 
     public Vector4 GetColumn(int index) => new(this[0, index], this[1, index], this[2, index], this[3, index]);
-    public Vector4 GetRow(int index) => new(this[index, 0], this[index, 1], this[index, 2], this[index, 3]);
-    public void SetColumn(int index, Vector4 column)
-    {
-        this[0, index] = column.x; this[1, index] = column.y; this[2, index] = column.z; this[3, index] = column.w;
-    }
-    public void SetRow(int index, Vector4 row)
-    {
-        this[index, 0] = row.x; this[index, 1] = row.y; this[index, 2] = row.z; this[index, 3] = row.w;
-    }
     public Vector3 GetPosition() => new(m03, m13, m23);
 
     /// <summary>Translation, then rotation, then scale: M = T * R * S.</summary>
@@ -69,18 +60,6 @@ public struct Matrix4x4 : IEquatable<Matrix4x4>
         Vector3 x = q * Vector3.right * s.x, y = q * Vector3.up * s.y, z = q * Vector3.forward * s.z;
         return new Matrix4x4(new Vector4(x.x, x.y, x.z, 0f), new Vector4(y.x, y.y, y.z, 0f),
             new Vector4(z.x, z.y, z.z, 0f), new Vector4(pos.x, pos.y, pos.z, 1f));
-    }
-
-    public static Matrix4x4 Translate(Vector3 vector) => TRS(vector, Quaternion.identity, Vector3.one);
-    public static Matrix4x4 Rotate(Quaternion q) => TRS(Vector3.zero, q, Vector3.one);
-    public static Matrix4x4 Scale(Vector3 vector) => TRS(Vector3.zero, Quaternion.identity, vector);
-
-    public Vector3 MultiplyPoint(Vector3 point)
-    {
-        Vector3 v = MultiplyPoint3x4(point);
-        float w = m30 * point.x + m31 * point.y + m32 * point.z + m33;
-        w = 1f / w;
-        return new Vector3(v.x * w, v.y * w, v.z * w);
     }
 
     public Vector3 MultiplyPoint3x4(Vector3 point) => new(
@@ -148,17 +127,6 @@ public struct Matrix4x4 : IEquatable<Matrix4x4>
                 result[r, c] = lhs[r, 0] * rhs[0, c] + lhs[r, 1] * rhs[1, c] + lhs[r, 2] * rhs[2, c] + lhs[r, 3] * rhs[3, c];
         return result;
     }
-
-    public static Vector4 operator *(Matrix4x4 lhs, Vector4 vector) => new(
-        lhs.m00 * vector.x + lhs.m01 * vector.y + lhs.m02 * vector.z + lhs.m03 * vector.w,
-        lhs.m10 * vector.x + lhs.m11 * vector.y + lhs.m12 * vector.z + lhs.m13 * vector.w,
-        lhs.m20 * vector.x + lhs.m21 * vector.y + lhs.m22 * vector.z + lhs.m23 * vector.w,
-        lhs.m30 * vector.x + lhs.m31 * vector.y + lhs.m32 * vector.z + lhs.m33 * vector.w);
-
-    public static bool operator ==(Matrix4x4 lhs, Matrix4x4 rhs) =>
-        lhs.GetColumn(0) == rhs.GetColumn(0) && lhs.GetColumn(1) == rhs.GetColumn(1) &&
-        lhs.GetColumn(2) == rhs.GetColumn(2) && lhs.GetColumn(3) == rhs.GetColumn(3);
-    public static bool operator !=(Matrix4x4 lhs, Matrix4x4 rhs) => !(lhs == rhs);
 
     public bool Equals(Matrix4x4 other) =>
         GetColumn(0).Equals(other.GetColumn(0)) && GetColumn(1).Equals(other.GetColumn(1)) &&

@@ -6,7 +6,7 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine;
 
-public enum MeshTopology { Triangles = 0, Quads = 2, Lines = 3, LineStrip = 4, Points = 5 }
+public enum MeshTopology { Triangles = 0 }
 
 public struct CombineInstance
 {
@@ -51,12 +51,7 @@ public sealed class Mesh : Object
 
     public Vector3[] vertices { get => (Vector3[])verts.Clone(); set => SetVertices(value ?? Array.Empty<Vector3>()); }
     public Vector3[] normals { get => (Vector3[])norms.Clone(); set => norms = Copy(value); }
-    public Vector4[] tangents { get => (Vector4[])tans.Clone(); set => tans = Copy(value); }
-    public Color[] colors { get => (Color[])cols.Clone(); set => cols = Copy(value); }
     public Vector2[] uv { get => GetUv(0); set => uvs[0] = Copy(value); }
-    public Vector2[] uv2 { get => GetUv(1); set => uvs[1] = Copy(value); }
-    public Vector2[] uv3 { get => GetUv(2); set => uvs[2] = Copy(value); }
-    public Vector2[] uv4 { get => GetUv(3); set => uvs[3] = Copy(value); }
 
     /// <summary>All triangle-topology sub-meshes in order.</summary>
     public int[] triangles
@@ -82,8 +77,6 @@ public sealed class Mesh : Object
     // ---- setters with lists and ranges ----
     public void SetVertices(List<Vector3> inVertices) => SetVertices(inVertices.ToArray());
     public void SetVertices(Vector3[] inVertices) => SetVertices(inVertices, 0, inVertices.Length);
-    public void SetVertices(List<Vector3> inVertices, int start, int length, MeshUpdateFlags flags = MeshUpdateFlags.Default)
-        => SetVertices(inVertices.ToArray(), start, length, flags);
     public void SetVertices(Vector3[] inVertices, int start, int length, MeshUpdateFlags flags = MeshUpdateFlags.Default)
     {
         verts = new Vector3[length];
@@ -91,32 +84,18 @@ public sealed class Mesh : Object
         version++;
         if ((flags & MeshUpdateFlags.DontRecalculateBounds) == 0) RecalculateBounds();
     }
-    public void SetNormals(List<Vector3> inNormals) => norms = inNormals.ToArray();
-    public void SetNormals(Vector3[] inNormals) => norms = Copy(inNormals);
-    public void SetTangents(List<Vector4> inTangents) => tans = inTangents.ToArray();
-    public void SetTangents(Vector4[] inTangents) => tans = Copy(inTangents);
-    public void SetColors(List<Color> inColors) => cols = inColors.ToArray();
-    public void SetColors(Color[] inColors) => cols = Copy(inColors);
     public void SetUVs(int channel, List<Vector2> inUvs) => uvs[channel] = inUvs.ToArray();
-    public void SetUVs(int channel, Vector2[] inUvs) => uvs[channel] = Copy(inUvs);
-    public void SetUVs(int channel, List<Vector2> inUvs, int start, int length, MeshUpdateFlags flags = MeshUpdateFlags.Default)
-        => SetUVs(channel, inUvs.ToArray(), start, length, flags);
     public void SetUVs(int channel, Vector2[] inUvs, int start, int length, MeshUpdateFlags flags = MeshUpdateFlags.Default)
     {
         var a = new Vector2[length];
         Array.Copy(inUvs, start, a, 0, length);
         uvs[channel] = a;
     }
-    public void GetVertices(List<Vector3> result) { result.Clear(); result.AddRange(verts); }
-    public void GetNormals(List<Vector3> result) { result.Clear(); result.AddRange(norms); }
-    public void GetUVs(int channel, List<Vector2> result) { result.Clear(); if (uvs[channel] != null) result.AddRange(uvs[channel]); }
 
     public void SetTriangles(int[] triangles, int submesh, bool calculateBounds = true, int baseVertex = 0)
         => SetIndices(triangles, MeshTopology.Triangles, submesh, calculateBounds, baseVertex);
     public void SetTriangles(List<int> triangles, int submesh, bool calculateBounds = true, int baseVertex = 0)
         => SetIndices(triangles.ToArray(), MeshTopology.Triangles, submesh, calculateBounds, baseVertex);
-    public void SetIndices(List<int> indices, MeshTopology topology, int submesh, bool calculateBounds = true, int baseVertex = 0)
-        => SetIndices(indices.ToArray(), topology, submesh, calculateBounds, baseVertex);
     public void SetIndices(int[] indices, MeshTopology topology, int submesh, bool calculateBounds = true, int baseVertex = 0)
     {
         if (submesh < 0 || submesh >= subs.Count) throw new IndexOutOfRangeException($"Specified sub mesh ({submesh}) is out of range. Must be less than subMeshCount ({subs.Count}).");
@@ -127,14 +106,9 @@ public sealed class Mesh : Object
         version++;
         if (calculateBounds) RecalculateBounds();
     }
-    public int[] GetTriangles(int submesh) => topo[submesh] == MeshTopology.Triangles ? (int[])subs[submesh].Clone() : Array.Empty<int>();
-    public void GetTriangles(List<int> result, int submesh) { result.Clear(); result.AddRange(GetTriangles(submesh)); }
-    public int[] GetIndices(int submesh) => (int[])subs[submesh].Clone();
-    public MeshTopology GetTopology(int submesh) => topo[submesh];
 
     // ---- state ----
     public void MarkDynamic() { }
-    public void UploadMeshData(bool markNoLongerReadable) { if (markNoLongerReadable) isReadable = false; }
     public void Clear() => Clear(true);
     public void Clear(bool keepVertexLayout)
     {
@@ -283,6 +257,4 @@ public class MeshFilter : Component
 {
     Mesh shared;
     public Mesh sharedMesh { get => shared; set => shared = value; }
-    /// <summary>The filter's own mesh (created when none is set).</summary>
-    public Mesh mesh { get => shared != null ? shared : shared = new Mesh(); set => shared = value; }
 }

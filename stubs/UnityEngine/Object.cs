@@ -8,7 +8,7 @@ using System.Reflection;
 namespace UnityEngine;
 
 public enum FindObjectsSortMode { None, InstanceID }
-public enum FindObjectsInactive { Exclude, Include }
+public enum FindObjectsInactive { Include = 1 }
 
 public class Object
 {
@@ -32,7 +32,6 @@ public class Object
     internal virtual string GetName() => objectName;
     internal virtual void SetName(string value) => objectName = value ?? "";
 
-    public int GetInstanceID() => instanceId;
     public override int GetHashCode() => instanceId;
     public override bool Equals(object other) => ReferenceEquals(this, other);
     public override string ToString() => $"{name} ({GetType().FullName})";
@@ -45,7 +44,6 @@ public class Object
         return ReferenceEquals(a, b);
     }
     public static bool operator !=(Object a, Object b) => !(a == b);
-    public static implicit operator bool(Object o) => !IsNull(o);
 
     // ---- Destroy ----
     public static void Destroy(Object obj) => Destroy(obj, 0f);
@@ -93,7 +91,6 @@ public class Object
 
     // ---- Instantiate ----
     public static T Instantiate<T>(T original) where T : Object => (T)Clone(original, null, false, null);
-    public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Clone(original, parent, false, null);
     public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Clone(original, null, true, (position, rotation));
     public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)Clone(original, parent, true, (position, rotation));
 
@@ -139,7 +136,6 @@ public class Object
     public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object
         => Array<T>(Sorted(Find(typeof(T), findObjectsInactive == FindObjectsInactive.Include), sortMode));
     public static T FindObjectOfType<T>() where T : Object => (T)Find(typeof(T), false, true).FirstOrDefault();
-    public static T FindObjectOfType<T>(bool includeInactive) where T : Object => (T)Find(typeof(T), includeInactive, true).FirstOrDefault();
 
     static T[] Array<T>(List<Object> found)
     {

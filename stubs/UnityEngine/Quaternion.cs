@@ -12,28 +12,7 @@ public struct Quaternion : IEquatable<Quaternion>, IFormattable
 
     public Quaternion(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
 
-    public float this[int index]
-    {
-        get => index switch { 0 => x, 1 => y, 2 => z, 3 => w, _ => throw new IndexOutOfRangeException("Invalid Quaternion index!") };
-        set
-        {
-            switch (index)
-            {
-                case 0: x = value; break;
-                case 1: y = value; break;
-                case 2: z = value; break;
-                case 3: w = value; break;
-                default: throw new IndexOutOfRangeException("Invalid Quaternion index!");
-            }
-        }
-    }
-
     public static Quaternion identity => new(0f, 0f, 0f, 1f);
-
-    public void Set(float newX, float newY, float newZ, float newW) { x = newX; y = newY; z = newZ; w = newW; }
-
-    public Quaternion normalized => Normalize(this);
-    public void Normalize() => this = Normalize(this);
 
     public static Quaternion Normalize(Quaternion q)
     {
@@ -66,15 +45,6 @@ public struct Quaternion : IEquatable<Quaternion>, IFormattable
         double half = angle * Mathf.Deg2Rad * 0.5;
         float s = (float)Math.Sin(half);
         return new Quaternion(n.x * s, n.y * s, n.z * s, (float)Math.Cos(half));
-    }
-
-    public void ToAngleAxis(out float angle, out Vector3 axis)
-    {
-        Quaternion q = Normalize(this);
-        if (q.w < 0f) q = new Quaternion(-q.x, -q.y, -q.z, -q.w);
-        angle = 2f * (float)Math.Acos(Math.Min(q.w, 1f)) * Mathf.Rad2Deg;
-        float s = (float)Math.Sqrt(Math.Max(0f, 1f - q.w * q.w));
-        axis = s > 0.0001f ? new Vector3(q.x / s, q.y / s, q.z / s) : Vector3.right;
     }
 
     /// <summary>Rotation by z degrees about z, then x about x, then y about y.</summary>
@@ -192,8 +162,6 @@ public struct Quaternion : IEquatable<Quaternion>, IFormattable
         return Normalize(new Quaternion(c.x, c.y, c.z, 1f + dot));
     }
 
-    public static Quaternion Slerp(Quaternion a, Quaternion b, float t) => SlerpUnclamped(a, b, Mathf.Clamp01(t));
-
     public static Quaternion SlerpUnclamped(Quaternion a, Quaternion b, float t)
     {
         double dot = Dot(a, b);
@@ -212,14 +180,6 @@ public struct Quaternion : IEquatable<Quaternion>, IFormattable
         }
         return Normalize(new Quaternion((float)(wa * a.x + wb * b.x), (float)(wa * a.y + wb * b.y),
             (float)(wa * a.z + wb * b.z), (float)(wa * a.w + wb * b.w)));
-    }
-
-    public static Quaternion Lerp(Quaternion a, Quaternion b, float t) => LerpUnclamped(a, b, Mathf.Clamp01(t));
-
-    public static Quaternion LerpUnclamped(Quaternion a, Quaternion b, float t)
-    {
-        if (Dot(a, b) < 0f) b = new Quaternion(-b.x, -b.y, -b.z, -b.w);
-        return Normalize(new Quaternion(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t, a.z + (b.z - a.z) * t, a.w + (b.w - a.w) * t));
     }
 
     public static Quaternion RotateTowards(Quaternion from, Quaternion to, float maxDegreesDelta)
@@ -247,16 +207,11 @@ public struct Quaternion : IEquatable<Quaternion>, IFormattable
             (xz - wy) * point.x + (yz + wx) * point.y + (1f - (xx + yy)) * point.z);
     }
 
-    /// <summary>Approximate: true when both describe about the same rotation.</summary>
-    public static bool operator ==(Quaternion lhs, Quaternion rhs) => Dot(lhs, rhs) > 1f - kEpsilon;
-    public static bool operator !=(Quaternion lhs, Quaternion rhs) => !(lhs == rhs);
-
     public bool Equals(Quaternion other) => x == other.x && y == other.y && z == other.z && w == other.w;
     public override bool Equals(object other) => other is Quaternion q && Equals(q);
     public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2) ^ (z.GetHashCode() >> 2) ^ (w.GetHashCode() >> 1);
 
     public override string ToString() => ToString(null, null);
-    public string ToString(string format) => ToString(format, null);
     public string ToString(string format, IFormatProvider formatProvider)
     {
         if (string.IsNullOrEmpty(format)) format = "F5";

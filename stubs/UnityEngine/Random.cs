@@ -51,25 +51,4 @@ public static class Random
             return (int)(minInclusive - (long)(NextUInt() % (uint)((long)minInclusive - maxExclusive)));
         return minInclusive;
     }
-
-    public static Vector3 onUnitSphere
-    {
-        get
-        {
-            float z = Range(-1f, 1f), angle = Range(0f, 2f * Mathf.PI);
-            float r = (float)Math.Sqrt(Math.Max(0f, 1f - z * z));
-            return new Vector3(r * (float)Math.Cos(angle), r * (float)Math.Sin(angle), z);
-        }
-    }
-
-    public static Vector3 insideUnitSphere => onUnitSphere * (float)Math.Cbrt(value);
-
-    public static Vector2 insideUnitCircle
-    {
-        get
-        {
-            float angle = Range(0f, 2f * Mathf.PI), r = (float)Math.Sqrt(value);
-            return new Vector2(r * (float)Math.Cos(angle), r * (float)Math.Sin(angle));
-        }
-    }
 }

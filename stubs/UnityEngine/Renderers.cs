@@ -4,7 +4,7 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine;
 
-public enum MotionVectorGenerationMode { Camera, Object, ForceNoMotion }
+public enum MotionVectorGenerationMode { Object = 1, ForceNoMotion }
 
 public class Renderer : Component
 {
@@ -14,33 +14,17 @@ public class Renderer : Component
 
     public bool enabled { get; set; } = true;
     public bool forceRenderingOff { get; set; }
-    public bool isVisible => enabled && !forceRenderingOff && gameObject != null && gameObject.activeInHierarchy;
     public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
     public bool receiveShadows { get; set; } = true;
     public LightProbeUsage lightProbeUsage { get; set; } = LightProbeUsage.BlendProbes;
     public ReflectionProbeUsage reflectionProbeUsage { get; set; } = ReflectionProbeUsage.BlendProbes;
     public MotionVectorGenerationMode motionVectorGenerationMode { get; set; } = MotionVectorGenerationMode.Object;
-    public bool allowOcclusionWhenDynamic { get; set; } = true;
-    public uint renderingLayerMask { get; set; } = 1;
-    public int sortingOrder { get; set; }
 
     public Material sharedMaterial { get => materials_.Length > 0 ? materials_[0] : null; set => sharedMaterials = new[] { value }; }
     public Material[] sharedMaterials
     {
         get => (Material[])materials_.Clone();
         set { materials_ = value == null ? new Material[0] : (Material[])value.Clone(); instanced = new bool[materials_.Length]; }
-    }
-    // Reading material(s) gives this renderer its own copies, as the engine does.
-    public Material material { get => materials.Length > 0 ? materials_[0] : null; set => sharedMaterial = value; }
-    public Material[] materials
-    {
-        get
-        {
-            for (int i = 0; i < materials_.Length; i++)
-                if (!instanced[i] && materials_[i] != null) { materials_[i] = new Material(materials_[i]) { name = materials_[i].name + " (Instance)" }; instanced[i] = true; }
-            return (Material[])materials_.Clone();
-        }
-        set => sharedMaterials = value;
     }
 
     public void SetPropertyBlock(MaterialPropertyBlock properties)
@@ -49,18 +33,10 @@ public class Renderer : Component
         block = new MaterialPropertyBlock();
         foreach (var p in properties.values) block.values[p.Key] = p.Value;
     }
-    public void GetPropertyBlock(MaterialPropertyBlock dest)
-    {
-        dest.Clear();
-        if (block != null) foreach (var p in block.values) dest.values[p.Key] = p.Value;
-    }
-    public bool HasPropertyBlock() => block != null;
 
     public Matrix4x4 localToWorldMatrix => transform.localToWorldMatrix;
-    public Matrix4x4 worldToLocalMatrix => transform.worldToLocalMatrix;
 
     internal virtual Bounds? LocalBounds => null;
-    public Bounds localBounds => LocalBounds ?? default;
     public Bounds bounds
     {
         get

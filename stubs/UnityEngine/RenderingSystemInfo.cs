@@ -4,5 +4,4 @@ namespace UnityEngine;
 public static class SystemInfo
 {
     public static Rendering.GraphicsDeviceType graphicsDeviceType => Rendering.GraphicsDeviceType.Null;
-    public static string graphicsDeviceName => "Null Device";
 }

@@ -6,9 +6,9 @@ using System.IO.Compression;
 
 namespace UnityEngine;
 
-public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
-public enum FilterMode { Point, Bilinear, Trilinear }
-public enum TextureFormat { Alpha8 = 1, ARGB4444 = 2, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, RGB565 = 7, R16 = 9, DXT1 = 10, DXT5 = 12, RGBA4444 = 13, BGRA32 = 14, RHalf = 15, RGHalf = 16, RGBAHalf = 17, RFloat = 18, RGFloat = 19, RGBAFloat = 20, R8 = 63, RG16 = 62 }
+public enum TextureWrapMode { Repeat, Clamp, Mirror }
+public enum FilterMode { Bilinear = 1, Trilinear }
+public enum TextureFormat { RGB24 = 3, RGBA32 = 4 }
 
 public class Texture : Object
 {
@@ -20,9 +20,7 @@ public class Texture : Object
     public TextureWrapMode wrapMode { get => wrapModeU; set => wrapModeU = wrapModeV = wrapModeW = value; }
     public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
     public int anisoLevel { get; set; } = 1;
-    public float mipMapBias { get; set; }
     public virtual bool isReadable { get; internal set; }
-    public virtual int mipmapCount => 1;
 }
 
 public class Texture2D : Texture
@@ -43,7 +41,6 @@ public class Texture2D : Texture
 
     public TextureFormat format { get; private set; }
     internal bool linear { get; }
-    public override int mipmapCount => mipChain ? 1 + (int)Math.Floor(Math.Log2(Math.Max(1, Math.Max(width, height)))) : 1;
 
     public static Texture2D whiteTexture
     {
@@ -57,21 +54,10 @@ public class Texture2D : Texture
     }
 
     void Readable() { if (!isReadable) throw new InvalidOperationException($"Texture '{name}' is not readable, the texture memory can not be accessed from scripts."); }
-    int Index(int x, int y)
-    {
-        static int Wrap(int v, int n, TextureWrapMode mode) => mode == TextureWrapMode.Repeat ? ((v % n) + n) % n : Math.Clamp(v, 0, n - 1);
-        return Wrap(y, height, wrapModeV) * width + Wrap(x, width, wrapModeU);
-    }
 
-    public void SetPixel(int x, int y, Color color) { Readable(); if (x >= 0 && y >= 0 && x < width && y < height) pixels[y * width + x] = color; }
-    public Color GetPixel(int x, int y) { Readable(); return pixels.Length == 0 ? Color.clear : pixels[Index(x, y)]; }
-    public void SetPixels(Color[] colors) { Readable(); if (colors.Length < pixels.Length) throw new ArgumentException("Array size must be at least width*height"); Array.Copy(colors, pixels, pixels.Length); }
     public void SetPixels32(Color32[] colors) { Readable(); if (colors.Length < pixels.Length) throw new ArgumentException("Array size must be at least width*height"); for (int i = 0; i < pixels.Length; i++) pixels[i] = colors[i]; }
-    public Color[] GetPixels() { Readable(); return (Color[])pixels.Clone(); }
     public Color32[] GetPixels32() { Readable(); return Array.ConvertAll(pixels, c => (Color32)c); }
-    public void Apply() => Apply(true, false);
     public void Apply(bool updateMipmaps, bool makeNoLongerReadable = false) { Readable(); if (makeNoLongerReadable) isReadable = false; }
-    public bool Reinitialize(int width, int height) { this.width = width; this.height = height; pixels = new Color[width * height]; return true; }
 
     /// <summary>Reads PNG bytes: false (texture unchanged) unless they carry the PNG signature and a valid IHDR.</summary>
     public bool LoadImage(byte[] data, bool markNonReadable = false)

@@ -25,10 +25,8 @@ public static class Time
     public static float unscaledTime => (float)unscaledNow;
     public static float unscaledDeltaTime => inFixed ? fixedDeltaTime : unscaledDelta;
     public static float fixedDeltaTime { get; set; } = 0.02f;
-    public static float fixedTime => (float)fixedNow;
     internal static double fixedTimeAsDouble => fixedNow;
     public static int frameCount { get; private set; }
-    public static float realtimeSinceStartup => (float)unscaledNow;
     internal static double realtimeSinceStartupAsDouble => unscaledNow;
     public static float timeScale { get; set; } = 1f;
 }

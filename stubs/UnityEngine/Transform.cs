@@ -41,7 +41,6 @@ public class Transform : Component, IEnumerable
     public Transform GetChild(int index) => children[index];
     public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
 
-    public void SetParent(Transform p) => SetParent(p, true);
     public void SetParent(Transform p, bool worldPositionStays)
     {
         if (p == parentTransform) return;
@@ -103,7 +102,6 @@ public class Transform : Component, IEnumerable
     public Vector3 localPosition { get => localPositionField; set { localPositionField = value; Touch(); } }
     public Quaternion localRotation { get => localRotationField; set { localRotationField = value; Touch(); } }
     public Vector3 localScale { get => localScaleField; set { localScaleField = value; Touch(); } }
-    public Vector3 localEulerAngles { get => localRotationField.eulerAngles; set => localRotation = Quaternion.Euler(value); }
 
     // ---- world ----
     public Matrix4x4 localToWorldMatrix { get { Refresh(); return cachedLocalToWorld; } }

@@ -1,4 +1,4 @@
-// Stand-in for the engine's Vector2: a 2-component vector, converting to and from Vector3 (z dropped / zero).
+// Stand-in for the engine's Vector2: a 2-component vector, converting to Vector3 (z zero).
 using System;
 using System.Globalization;
 
@@ -11,20 +11,6 @@ public struct Vector2 : IEquatable<Vector2>, IFormattable
     public float x, y;
 
     public Vector2(float x, float y) { this.x = x; this.y = y; }
-
-    public float this[int index]
-    {
-        get => index switch { 0 => x, 1 => y, _ => throw new IndexOutOfRangeException("Invalid Vector2 index!") };
-        set
-        {
-            switch (index)
-            {
-                case 0: x = value; break;
-                case 1: y = value; break;
-                default: throw new IndexOutOfRangeException("Invalid Vector2 index!");
-            }
-        }
-    }
 
     public static Vector2 zero => new(0f, 0f);
     public static Vector2 one => new(1f, 1f);
@@ -44,10 +30,6 @@ public struct Vector2 : IEquatable<Vector2>, IFormattable
         }
     }
 
-    public void Set(float newX, float newY) { x = newX; y = newY; }
-    public void Normalize() => this = normalized;
-    public void Scale(Vector2 scale) { x *= scale.x; y *= scale.y; }
-
     public static float Dot(Vector2 a, Vector2 b) => a.x * b.x + a.y * b.y;
     public static float Distance(Vector2 a, Vector2 b) => (a - b).magnitude;
     public static Vector2 Scale(Vector2 a, Vector2 b) => new(a.x * b.x, a.y * b.y);
@@ -57,19 +39,10 @@ public struct Vector2 : IEquatable<Vector2>, IFormattable
     public static Vector2 Perpendicular(Vector2 inDirection) => new(-inDirection.y, inDirection.x);
     public static Vector2 Lerp(Vector2 a, Vector2 b, float t) => LerpUnclamped(a, b, Mathf.Clamp01(t));
     public static Vector2 LerpUnclamped(Vector2 a, Vector2 b, float t) => new(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t);
-    public static Vector2 MoveTowards(Vector2 current, Vector2 target, float maxDistanceDelta)
-    {
-        Vector2 delta = target - current;
-        float sqr = delta.sqrMagnitude;
-        if (sqr == 0f || (maxDistanceDelta >= 0f && sqr <= maxDistanceDelta * maxDistanceDelta)) return target;
-        return current + delta / (float)Math.Sqrt(sqr) * maxDistanceDelta;
-    }
 
     public static Vector2 operator +(Vector2 a, Vector2 b) => new(a.x + b.x, a.y + b.y);
     public static Vector2 operator -(Vector2 a, Vector2 b) => new(a.x - b.x, a.y - b.y);
     public static Vector2 operator -(Vector2 a) => new(-a.x, -a.y);
-    public static Vector2 operator *(Vector2 a, Vector2 b) => new(a.x * b.x, a.y * b.y);
-    public static Vector2 operator /(Vector2 a, Vector2 b) => new(a.x / b.x, a.y / b.y);
     public static Vector2 operator *(Vector2 a, float d) => new(a.x * d, a.y * d);
     public static Vector2 operator *(float d, Vector2 a) => new(a.x * d, a.y * d);
     public static Vector2 operator /(Vector2 a, float d) => new(a.x / d, a.y / d);
@@ -81,7 +54,6 @@ public struct Vector2 : IEquatable<Vector2>, IFormattable
     }
     public static bool operator !=(Vector2 lhs, Vector2 rhs) => !(lhs == rhs);
 
-    public static implicit operator Vector2(Vector3 v) => new(v.x, v.y);
     public static implicit operator Vector3(Vector2 v) => new(v.x, v.y, 0f);
 
     public bool Equals(Vector2 other) => x == other.x && y == other.y;
@@ -89,7 +61,6 @@ public struct Vector2 : IEquatable<Vector2>, IFormattable
     public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2);
 
     public override string ToString() => ToString(null, null);
-    public string ToString(string format) => ToString(format, null);
     public string ToString(string format, IFormatProvider formatProvider)
     {
         if (string.IsNullOrEmpty(format)) format = "F2";

@@ -12,7 +12,6 @@ public struct Vector3 : IEquatable<Vector3>, IFormattable
     public float x, y, z;
 
     public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
-    public Vector3(float x, float y) { this.x = x; this.y = y; z = 0f; }
 
     public float this[int index]
     {
@@ -44,9 +43,7 @@ public struct Vector3 : IEquatable<Vector3>, IFormattable
     public float sqrMagnitude => x * x + y * y + z * z;
     public Vector3 normalized => Normalize(this);
 
-    public void Set(float newX, float newY, float newZ) { x = newX; y = newY; z = newZ; }
     public void Normalize() => this = Normalize(this);
-    public void Scale(Vector3 scale) { x *= scale.x; y *= scale.y; z *= scale.z; }
 
     public static Vector3 Normalize(Vector3 value)
     {
@@ -58,8 +55,6 @@ public struct Vector3 : IEquatable<Vector3>, IFormattable
     public static Vector3 Cross(Vector3 a, Vector3 b) =>
         new(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
     public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
-    public static float Magnitude(Vector3 v) => v.magnitude;
-    public static float SqrMagnitude(Vector3 v) => v.sqrMagnitude;
     public static Vector3 Scale(Vector3 a, Vector3 b) => new(a.x * b.x, a.y * b.y, a.z * b.z);
     public static Vector3 Min(Vector3 a, Vector3 b) => new(Math.Min(a.x, b.x), Math.Min(a.y, b.y), Math.Min(a.z, b.z));
     public static Vector3 Max(Vector3 a, Vector3 b) => new(Math.Max(a.x, b.x), Math.Max(a.y, b.y), Math.Max(a.z, b.z));
@@ -83,22 +78,12 @@ public struct Vector3 : IEquatable<Vector3>, IFormattable
         return vector;
     }
 
-    public static Vector3 Project(Vector3 vector, Vector3 onNormal)
-    {
-        float sqr = Dot(onNormal, onNormal);
-        if (sqr < Mathf.Epsilon) return zero;
-        return onNormal * (Dot(vector, onNormal) / sqr);
-    }
-
     public static Vector3 ProjectOnPlane(Vector3 vector, Vector3 planeNormal)
     {
         float sqr = Dot(planeNormal, planeNormal);
         if (sqr < Mathf.Epsilon) return vector;
         return vector - planeNormal * (Dot(vector, planeNormal) / sqr);
     }
-
-    public static Vector3 Reflect(Vector3 inDirection, Vector3 inNormal) =>
-        inDirection - 2f * Dot(inNormal, inDirection) * inNormal;
 
     /// <summary>Unsigned angle in degrees (0..180) between two vectors.</summary>
     public static float Angle(Vector3 from, Vector3 to)
@@ -107,13 +92,6 @@ public struct Vector3 : IEquatable<Vector3>, IFormattable
         if (denominator < kEpsilonNormalSqrt) return 0f;
         float dot = Mathf.Clamp(Dot(from, to) / denominator, -1f, 1f);
         return (float)Math.Acos(dot) * Mathf.Rad2Deg;
-    }
-
-    /// <summary>Angle in degrees from one vector to another, signed by the turn about the axis.</summary>
-    public static float SignedAngle(Vector3 from, Vector3 to, Vector3 axis)
-    {
-        float angle = Angle(from, to);
-        return Dot(axis, Cross(from, to)) < 0f ? -angle : angle;
     }
 
     public static Vector3 operator +(Vector3 a, Vector3 b) => new(a.x + b.x, a.y + b.y, a.z + b.z);

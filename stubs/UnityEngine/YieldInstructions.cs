@@ -38,16 +38,3 @@ public class WaitForSecondsRealtime : CustomYieldInstruction
     }
     public override void Reset() => until = -1;
 }
-
-public sealed class WaitUntil : CustomYieldInstruction
-{
-    readonly Func<bool> predicate;
-    public WaitUntil(Func<bool> predicate) => this.predicate = predicate;
-    public override bool keepWaiting => !predicate();
-}
-
-// Background operations finish at once here; a coroutine yielding one resumes next frame.
-public class AsyncOperation : YieldInstruction
-{
-    public bool isDone { get; internal set; }
-}
