@@ -20,11 +20,10 @@ public abstract class ConfigEntryBase
 {
     protected ConfigEntryBase(ConfigFile file, ConfigDefinition definition, Type settingType, object defaultValue, string description)
     {
-        ConfigFile = file; Definition = definition; SettingType = settingType; DefaultValue = defaultValue; Description = description ?? "";
+        ConfigFile = file; SettingType = settingType; DefaultValue = defaultValue; Description = description ?? "";
     }
 
     public ConfigFile ConfigFile { get; }
-    public ConfigDefinition Definition { get; }
     public Type SettingType { get; }
     public object DefaultValue { get; }
     public string Description { get; }

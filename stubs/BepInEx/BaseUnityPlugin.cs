@@ -12,9 +12,6 @@ namespace BepInEx;
 public sealed class PluginInfo
 {
     public BepInPlugin Metadata { get; internal set; }
-    public BepInDependency[] Dependencies { get; internal set; }
-    public string Location { get; internal set; }
-    public BaseUnityPlugin Instance { get; internal set; }
     public override string ToString() => $"{Metadata.Name} {Metadata.Version}";
 }
 
@@ -28,9 +25,6 @@ public abstract class BaseUnityPlugin : MonoBehaviour
         Info = new PluginInfo
         {
             Metadata = metadata,
-            Dependencies = GetType().GetCustomAttributes<BepInDependency>().ToArray(),
-            Location = GetType().Assembly.Location,
-            Instance = this,
         };
         Logger = BepInEx.Logging.Logger.CreateLogSource(metadata.Name);
         Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"), false, metadata);

@@ -4,7 +4,7 @@ using UnityEngine;
 
 namespace DunGen;
 
-public enum GenerationStatus { NotStarted, PreProcessing, MainPath = 3, Complete = 6, Failed }
+public enum GenerationStatus { PreProcessing = 1, MainPath = 3, Complete = 6, Failed }
 
 public delegate void GenerationStatusDelegate(DungeonGenerator generator, GenerationStatus status);
 
@@ -17,7 +17,6 @@ public class DungeonGenerator
     /// <summary>The object the interior is built under; without one it is built at (0, -200, 0) in the active scene.</summary>
     public GameObject Root;
     public Dungeon CurrentDungeon { get; private set; }
-    public GenerationStatus Status { get; private set; }
 
     public event GenerationStatusDelegate OnGenerationStatusChanged;
 
@@ -42,12 +41,10 @@ public class DungeonGenerator
     {
         if (CurrentDungeon != null) UnityEngine.Object.DestroyImmediate(CurrentDungeon.gameObject);
         CurrentDungeon = null;
-        Status = GenerationStatus.NotStarted;
     }
 
     private void ChangeStatus(GenerationStatus status)
     {
-        Status = status;
         OnGenerationStatusChanged?.Invoke(this, status);
     }
 }

@@ -120,13 +120,5 @@ internal static class FactoryInterior
         door.AddComponent<InteractTrigger>();
     }
 
-    private static void Block(Transform parent, string name, Vector3 local, Vector3 size)
-    {
-        var block = GameObject.CreatePrimitive(PrimitiveType.Cube);
-        block.name = name;
-        block.layer = RoomLayer;
-        block.transform.SetParent(parent, false);
-        block.transform.localPosition = local;
-        block.transform.localScale = size;
-    }
+    private static void Block(Transform parent, string name, Vector3 local, Vector3 size) => MarchScene.Block(parent, name, local, size, RoomLayer);
 }

@@ -21,7 +21,6 @@ public class EnemyAI : NetworkBehaviour
     public float stunNormalizedTimer = -1f;
 
     public int currentBehaviourStateIndex;
-    public int previousBehaviourStateIndex;
     public PlayerControllerB targetPlayer;
     public bool movingTowardsTargetPlayer;
     public bool moveTowardsDestination = true;
@@ -193,7 +192,6 @@ public class EnemyAI : NetworkBehaviour
     public void SwitchToBehaviourStateOnLocalClient(int stateIndex)
     {
         if (currentBehaviourStateIndex == stateIndex) return;
-        previousBehaviourStateIndex = currentBehaviourStateIndex;
         currentBehaviourStateIndex = stateIndex;
     }
 

@@ -127,7 +127,6 @@ public static class HostGame
 
         var player = obj.AddComponent<PlayerControllerB>();
         player.playerClientId = (ulong)index;
-        player.playerUsername = $"Player #{index}";
         player.thisController = controller;
         player.gameplayCamera = camera;
         player.localVisor = visor;

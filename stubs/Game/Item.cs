@@ -3,7 +3,6 @@ using UnityEngine;
 
 public class Item : ScriptableObject
 {
-    public string itemName = "";
     public GameObject spawnPrefab;
     public int minValue = 10;
     public int maxValue = 60;

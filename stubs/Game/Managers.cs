@@ -80,5 +80,4 @@ public class TerminalNode : ScriptableObject
 {
     public string displayText = "";
     public int itemCost;
-    public int buyRerouteToMoon = -1;
 }

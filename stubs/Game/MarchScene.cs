@@ -117,7 +117,7 @@ public static class MarchScene
         return parent.gameObject;
     }
 
-    private static void Block(Transform parent, string name, Vector3 local, Vector3 size, int layer)
+    internal static void Block(Transform parent, string name, Vector3 local, Vector3 size, int layer)
     {
         var block = GameObject.CreatePrimitive(PrimitiveType.Cube);
         block.name = name;

@@ -9,7 +9,6 @@ public class SelectableLevel : ScriptableObject
 {
     public string PlanetName = "";
     public string sceneName = "";
-    public int levelID;
     public string LevelDescription = "";
     public string riskLevel = "";
     public GameObject planetPrefab;
@@ -71,13 +70,11 @@ public class IntWithRarity
 {
     public int id;
     public int rarity;
-    public LevelAmbienceLibrary overrideLevelAmbience;
     public IntWithRarity() { }
     public IntWithRarity(int id, int rarity, LevelAmbienceLibrary overrideLevelAmbience = null)
     {
         this.id = id;
         this.rarity = rarity;
-        this.overrideLevelAmbience = overrideLevelAmbience;
     }
 }
 

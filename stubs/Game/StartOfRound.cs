@@ -22,7 +22,6 @@ public class StartOfRound : NetworkBehaviour
 
     public PlayerControllerB localPlayerController;
     public PlayerControllerB[] allPlayerScripts = new PlayerControllerB[0];
-    public GameObject[] allPlayerObjects = new GameObject[0];
     public Transform[] playerSpawnPositions = new Transform[0];
     /// <summary>Connected clients and the player object each plays.</summary>
     public Dictionary<ulong, int> ClientPlayerList = new();
@@ -62,7 +61,6 @@ public class StartOfRound : NetworkBehaviour
         Instance = this;
         if (allPlayerScripts.Length == 0)
             allPlayerScripts = FindObjectsOfType<PlayerControllerB>(true).OrderBy(player => player.playerClientId).ToArray();
-        allPlayerObjects = allPlayerScripts.Select(player => player.gameObject).ToArray();
         if (currentLevel == null && levels.Length > 0) currentLevel = levels[currentLevelID];
     }
 

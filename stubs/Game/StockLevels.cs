@@ -52,7 +52,7 @@ public static class StockLevels
         Masked.enemyPrefab = EnemyPrefab<MaskedPlayerEnemy>("MaskedPlayerEnemy", Masked, radius: 0.4f, height: 2.2f, speed: 3.5f);
 
         Scrap = ScriptableObject.CreateInstance<Item>();
-        Scrap.name = Scrap.itemName = "Metal sheet";
+        Scrap.name = "Metal sheet";
         Scrap.minValue = 10;
         Scrap.maxValue = 50;
         Scrap.weight = 1.1f;

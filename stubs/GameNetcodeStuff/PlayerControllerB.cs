@@ -10,7 +10,6 @@ namespace GameNetcodeStuff;
 
 public class PlayerControllerB : NetworkBehaviour
 {
-    public string playerUsername = "Player";
     public ulong playerClientId;
     public ulong actualClientId;
     public bool isPlayerControlled;

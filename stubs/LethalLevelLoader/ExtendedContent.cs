@@ -4,12 +4,9 @@ using UnityEngine;
 
 namespace LethalLevelLoader;
 
-public enum ContentType { Vanilla, Custom }
-
 public class ExtendedContent : ScriptableObject
 {
     public ExtendedMod ExtendedMod;
-    public ContentType ContentType;
 }
 
 /// <summary>A moon as the level loader knows it: the game's level plus its route and terminal texts.</summary>
@@ -70,7 +67,6 @@ public class ExtendedDungeonFlowWithRarity
 public class ExtendedMod : ScriptableObject
 {
     public string ModName;
-    public string AuthorName;
     public List<ExtendedLevel> ExtendedLevels = new();
 
     public static ExtendedMod Create(string modName, string authorName)
@@ -78,7 +74,6 @@ public class ExtendedMod : ScriptableObject
         var mod = CreateInstance<ExtendedMod>();
         mod.name = modName;
         mod.ModName = modName;
-        mod.AuthorName = authorName;
         return mod;
     }
 }

@@ -68,7 +68,6 @@ public static class TerminalManager
         node.name = name;
         node.displayText = text;
         node.itemCost = level.RoutePrice;
-        node.buyRerouteToMoon = level.SelectableLevel.levelID;
         return node;
     }
 }

@@ -35,7 +35,6 @@ public static class PatchedContent
         string modName = Assembly.GetCallingAssembly().GetName().Name;
         var mod = ExtendedMods.FirstOrDefault(existing => existing.ModName == modName) ?? ExtendedMod.Create(modName, "Unknown");
         if (!ExtendedMods.Contains(mod)) ExtendedMods.Add(mod);
-        extendedLevel.ContentType = ContentType.Custom;
         extendedLevel.ExtendedMod = mod;
         mod.ExtendedLevels.Add(extendedLevel);
         CustomExtendedLevels.Add(extendedLevel);

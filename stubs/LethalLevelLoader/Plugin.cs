@@ -33,7 +33,6 @@ public class Plugin : BaseUnityPlugin
             var extended = ScriptableObject.CreateInstance<ExtendedLevel>();
             extended.name = level.name + "ExtendedLevel";
             extended.SelectableLevel = level;
-            extended.ContentType = ContentType.Vanilla;
             extended.ExtendedMod = vanillaMod;
             vanillaMod.ExtendedLevels.Add(extended);
             PatchedContent.VanillaExtendedLevels.Add(extended);
@@ -44,7 +43,6 @@ public class Plugin : BaseUnityPlugin
         foreach (var custom in PatchedContent.CustomExtendedLevels.Where(custom => !levels.Contains(custom.SelectableLevel)))
             levels.Add(custom.SelectableLevel);
         __instance.levels = levels.ToArray();
-        for (int i = 0; i < levels.Count; i++) if (levels[i] != null) levels[i].levelID = i;
         foreach (var extended in PatchedContent.ExtendedLevels.Where(extended => levels.Contains(extended.SelectableLevel)))
             TerminalManager.CreateTerminalNodes(extended);
     }
@@ -65,7 +63,6 @@ public class Plugin : BaseUnityPlugin
             extended.DungeonFlow = flow;
             extended.GameID = id;
             extended.DungeonName = flow.name switch { "Level1Flow" => "Facility", "Level2Flow" => "Haunted Mansion", "Level3Flow" => "Mineshaft", _ => flow.name };
-            extended.ContentType = ContentType.Vanilla;
             PatchedContent.VanillaExtendedDungeonFlows.Add(extended);
             PatchedContent.ExtendedDungeonFlows.Add(extended);
         }

@@ -14,7 +14,6 @@ public abstract class TMP_Asset : ScriptableObject
 public class TMP_FontAsset : TMP_Asset
 {
     public List<TMP_FontAsset> fallbackFontAssetTable = new();
-    public Font sourceFontFile;
 
     /// <summary>Null, with a warning (as when the font face cannot be loaded), unless the font names a readable OpenType/TrueType file.</summary>
     public static TMP_FontAsset CreateFontAsset(Font font)
@@ -31,7 +30,6 @@ public class TMP_FontAsset : TMP_Asset
         }
         var asset = CreateInstance<TMP_FontAsset>();
         asset.name = Path.GetFileNameWithoutExtension(font.name) + " SDF";
-        asset.sourceFontFile = font;
         asset.material = new Material(Shader.Find("TextMeshPro/Distance Field")) { name = asset.name + " Material" };
         return asset;
     }

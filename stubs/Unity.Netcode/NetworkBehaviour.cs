@@ -94,7 +94,7 @@ public abstract class NetworkBehaviour : MonoBehaviour
         for (int i = 0; i < parameters.Length; i++)
         {
             var type = parameters[i].ParameterType;
-            values[i] = type == typeof(ServerRpcParams) ? new ServerRpcParams { Receive = { SenderClientId = sender } }
+            values[i] = type == typeof(ServerRpcParams) ? default(ServerRpcParams)
                 : type == typeof(ClientRpcParams) ? default(ClientRpcParams)
                 : RpcCodec.Read(body, type);
         }
@@ -133,8 +133,7 @@ public class ServerRpcAttribute : Attribute { public bool RequireOwnership = tru
 [AttributeUsage(AttributeTargets.Method)]
 public class ClientRpcAttribute : Attribute { }
 
-public struct ServerRpcReceiveParams { public ulong SenderClientId; }
-public struct ServerRpcParams { public ServerRpcReceiveParams Receive; }
+public struct ServerRpcParams { }
 public struct ClientRpcSendParams { public IReadOnlyList<ulong> TargetClientIds; }
 public struct ClientRpcParams { public ClientRpcSendParams Send; }
 

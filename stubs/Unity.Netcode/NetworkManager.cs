@@ -12,7 +12,6 @@ public enum NetworkDelivery { Unreliable, Reliable = 2, ReliableSequenced }
 
 public class NetworkClient
 {
-    public ulong ClientId;
 }
 
 public readonly struct NetworkTime
@@ -85,7 +84,7 @@ public class NetworkManager : MonoBehaviour
         }
         Begin(server: true, ServerClientId);
         timeOffset = -Time.timeAsDouble;
-        ConnectedClients[ServerClientId] = new NetworkClient { ClientId = ServerClientId };
+        ConnectedClients[ServerClientId] = new NetworkClient();
         OnClientConnectedCallback?.Invoke(ServerClientId);
         return true;
     }
@@ -191,7 +190,7 @@ public class NetworkManager : MonoBehaviour
 
     internal void ClientJoined(ulong id)
     {
-        ConnectedClients[id] = new NetworkClient { ClientId = id };
+        ConnectedClients[id] = new NetworkClient();
         var hello = NewBody();
         hello.WriteValueSafe(id);
         hello.WriteValueSafe(ServerTime.Time);
@@ -236,8 +235,8 @@ public class NetworkManager : MonoBehaviour
                 lastHostTime = hostTime;
                 timeOffset = hostTime - Time.timeAsDouble;
                 IsConnectedClient = true;
-                ConnectedClients[ServerClientId] = new NetworkClient { ClientId = ServerClientId };
-                ConnectedClients[id] = new NetworkClient { ClientId = id };
+                ConnectedClients[ServerClientId] = new NetworkClient();
+                ConnectedClients[id] = new NetworkClient();
                 OnClientConnectedCallback?.Invoke(id);
                 break;
             case Frame.Time when !IsServer:

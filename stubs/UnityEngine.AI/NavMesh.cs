@@ -178,7 +178,7 @@ public static class NavMesh
 internal sealed class NavGrid
 {
     static readonly int[] DX = { 1, -1, 0, 0, 1, 1, -1, -1 }, DZ = { 0, 0, 1, -1, 1, -1, 1, -1 };
-    public float Cell, X0, Z0, Climb;
+    public float Cell, X0, Z0;
     public int NX, NZ;
     public int[] ColStart;   // nodes of column c are ColStart[c]..ColStart[c+1]-1
     public float[] Y;
@@ -367,7 +367,7 @@ internal sealed class NavGrid
         while ((double)Math.Ceiling(size.x / cell) * Math.Ceiling(size.z / cell) > 8e6) cell *= 1.5f;
         var g = new NavGrid
         {
-            Cell = cell, X0 = bounds.min.x, Z0 = bounds.min.z, Climb = climb,
+            Cell = cell, X0 = bounds.min.x, Z0 = bounds.min.z,
             NX = Math.Max(1, (int)Math.Ceiling(size.x / cell)), NZ = Math.Max(1, (int)Math.Ceiling(size.z / cell)),
         };
         float top = bounds.max.y + 0.5f, depth = size.y + 1f, bottom = bounds.min.y;

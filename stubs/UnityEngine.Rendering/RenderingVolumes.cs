@@ -61,7 +61,6 @@ public class VolumeComponent : ScriptableObject
 public sealed class VolumeProfile : ScriptableObject
 {
     public List<VolumeComponent> components = new();
-    public bool isDirty = true;
 
     public T Add<T>(bool overrides = false) where T : VolumeComponent => (T)Add(typeof(T), overrides);
     public VolumeComponent Add(Type type, bool overrides = false)
@@ -70,7 +69,6 @@ public sealed class VolumeProfile : ScriptableObject
         var component = (VolumeComponent)CreateInstance(type);
         component.SetAllOverridesTo(overrides);
         components.Add(component);
-        isDirty = true;
         return component;
     }
     public bool Has(Type type) => components.Any(c => c != null && c.GetType() == type);

@@ -48,7 +48,7 @@ public sealed class AudioSource : Behaviour
     static AudioSource() => EngineLoop.AfterFrame += Advance;
 
     readonly List<(AudioClip clip, float left)> oneShots = new();
-    bool started, paused;
+    bool started;
     double startAt;
 
     public AudioClip clip { get; set; }
@@ -77,7 +77,7 @@ public sealed class AudioSource : Behaviour
     }
     void Resume(double at)
     {
-        started = true; paused = false; startAt = at;
+        started = true; startAt = at;
         lock (playing) if (!playing.Contains(this)) playing.Add(this);
     }
     public void PlayOneShot(AudioClip clip) => PlayOneShot(clip, 1f);
@@ -93,7 +93,7 @@ public sealed class AudioSource : Behaviour
         Debug.LogWarning("Can not play a disabled audio source");
         return false;
     }
-    public void Stop() { started = paused = false; time = 0f; oneShots.Clear(); }
+    public void Stop() { started = false; time = 0f; oneShots.Clear(); }
 
     static void Advance()
     {

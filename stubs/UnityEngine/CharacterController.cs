@@ -22,7 +22,6 @@ public class CharacterController : Collider
     public bool enableOverlapRecovery { get; set; } = true;
     public bool isGrounded { get; private set; }
     public Vector3 velocity { get; private set; }
-    public CollisionFlags collisionFlags { get; private set; }
 
     internal override Shape Build(Matrix4x4 m) => Capsule(transform.position);
 
@@ -83,7 +82,6 @@ public class CharacterController : Collider
         float dt = Time.deltaTime;
         velocity = dt > 0f ? (pos - start) / dt : Vector3.zero;
         isGrounded = (flags & CollisionFlags.Below) != 0;
-        collisionFlags = flags;
         return flags;
     }
 

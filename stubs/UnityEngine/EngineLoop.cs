@@ -192,7 +192,6 @@ public sealed class Coroutine : YieldInstruction
 {
     internal readonly MonoBehaviour owner;
     internal readonly Stack<IEnumerator> stack = new();
-    internal readonly IEnumerator Root;
     internal bool done;
     internal EngineLoop.Wait wait;
     internal int yieldFrame;
@@ -202,7 +201,6 @@ public sealed class Coroutine : YieldInstruction
     internal Coroutine(MonoBehaviour owner, IEnumerator routine)
     {
         this.owner = owner;
-        Root = routine;
         stack.Push(routine);
     }
 

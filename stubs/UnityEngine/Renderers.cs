@@ -9,7 +9,6 @@ public enum MotionVectorGenerationMode { Object = 1, ForceNoMotion }
 public class Renderer : Component
 {
     Material[] materials_ = new Material[0];
-    bool[] instanced = new bool[0];
     MaterialPropertyBlock block;
 
     public bool enabled { get; set; } = true;
@@ -24,7 +23,7 @@ public class Renderer : Component
     public Material[] sharedMaterials
     {
         get => (Material[])materials_.Clone();
-        set { materials_ = value == null ? new Material[0] : (Material[])value.Clone(); instanced = new bool[materials_.Length]; }
+        set { materials_ = value == null ? new Material[0] : (Material[])value.Clone(); }
     }
 
     public void SetPropertyBlock(MaterialPropertyBlock properties)

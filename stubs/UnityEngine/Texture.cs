@@ -16,8 +16,7 @@ public class Texture : Object
     public virtual int height { get; set; }
     public TextureWrapMode wrapModeU { get; set; }
     public TextureWrapMode wrapModeV { get; set; }
-    public TextureWrapMode wrapModeW { get; set; }
-    public TextureWrapMode wrapMode { get => wrapModeU; set => wrapModeU = wrapModeV = wrapModeW = value; }
+    public TextureWrapMode wrapMode { get => wrapModeU; set => wrapModeU = wrapModeV = value; }
     public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
     public int anisoLevel { get; set; } = 1;
     public virtual bool isReadable { get; internal set; }
@@ -26,21 +25,19 @@ public class Texture : Object
 public class Texture2D : Texture
 {
     Color[] pixels;
-    readonly bool mipChain;
     static Texture2D white;
 
     public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true, false) { }
     public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
     public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear)
     {
-        this.width = width; this.height = height; format = textureFormat; this.mipChain = mipChain; this.linear = linear;
+        this.width = width; this.height = height; format = textureFormat;
         pixels = new Color[Math.Max(0, width * height)];
         Array.Fill(pixels, new Color(0.8f, 0.8f, 0.8f, 1f));
         isReadable = true;
     }
 
     public TextureFormat format { get; private set; }
-    internal bool linear { get; }
 
     public static Texture2D whiteTexture
     {
