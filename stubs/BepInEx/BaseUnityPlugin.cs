@@ -1,7 +1,6 @@
 // Stand-in for the plug-in loader's plug-in base: a MonoBehaviour whose Logger and Config exist before Awake.
 using System;
 using System.IO;
-using System.Linq;
 using System.Reflection;
 using BepInEx.Configuration;
 using BepInEx.Logging;

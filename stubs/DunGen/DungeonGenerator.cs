@@ -1,5 +1,4 @@
 // Stand-in for the dungeon generator and its runtime component: builds the interior of the chosen flow, synchronously.
-using System;
 using UnityEngine;
 
 namespace DunGen;

@@ -1,7 +1,6 @@
 // Stand-in for the engine's NavMeshBuilder and its source types (NavMeshBuildSource, NavMeshBuildMarkup,
 // NavMeshCollectGeometry, NavMeshBuildSourceShape): collects colliders or render meshes and bakes them into
 // NavMeshData (a walkable height grid, see NavGrid.Bake).
-using System;
 using System.Collections.Generic;
 
 namespace UnityEngine.AI;

@@ -1,6 +1,5 @@
 // Stand-in for the engine's Scene handle and LoadSceneMode.
 using System.Collections.Generic;
-using UnityEngine;
 
 namespace UnityEngine.SceneManagement;
 

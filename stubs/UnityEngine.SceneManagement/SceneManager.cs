@@ -1,7 +1,6 @@
 // Stand-in for the engine's SceneManager: scenes are built in code by SceneBuilder (the stand-in host) on load.
 using System;
 using System.Collections.Generic;
-using UnityEngine;
 
 namespace UnityEngine.SceneManagement;
 

@@ -1,5 +1,4 @@
 // Stand-in for the engine's AnimationCurve and Keyframe: Hermite curves through keys, clamped outside the key range.
-using System;
 using System.Collections.Generic;
 
 namespace UnityEngine;

@@ -1,5 +1,4 @@
 // Stand-in for the engine's built-in primitive meshes (cube, sphere, capsule, cylinder, plane, quad) in engine sizes.
-using System;
 using System.Collections.Generic;
 
 namespace UnityEngine;

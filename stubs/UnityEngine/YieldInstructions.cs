@@ -1,5 +1,4 @@
 // Stand-in for the engine's yield instructions that coroutines wait on.
-using System;
 using System.Collections;
 
 namespace UnityEngine;
