@@ -20,11 +20,10 @@ public abstract class ConfigEntryBase
 {
     protected ConfigEntryBase(ConfigFile file, ConfigDefinition definition, Type settingType, object defaultValue, string description)
     {
-        ConfigFile = file; Definition = definition; SettingType = settingType; DefaultValue = defaultValue; Description = description ?? "";
+        ConfigFile = file; SettingType = settingType; DefaultValue = defaultValue; Description = description ?? "";
     }
 
     public ConfigFile ConfigFile { get; }
-    public ConfigDefinition Definition { get; }
     public Type SettingType { get; }
     public object DefaultValue { get; }
     public string Description { get; }
@@ -65,8 +64,6 @@ public sealed class ConfigFile
     private readonly List<(string Section, string Key)> order = new();
     private readonly Dictionary<(string Section, string Key), string> fromFile = new();
     private readonly BepInPlugin owner;
-
-    public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null) { }
 
     public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
     {

@@ -19,10 +19,8 @@ public class EnemyAI : NetworkBehaviour
     public bool inSpecialAnimation;
     public bool ventAnimationFinished = true;
     public float stunNormalizedTimer = -1f;
-    public int enemyHP = 3;
 
     public int currentBehaviourStateIndex;
-    public int previousBehaviourStateIndex;
     public PlayerControllerB targetPlayer;
     public bool movingTowardsTargetPlayer;
     public bool moveTowardsDestination = true;
@@ -194,7 +192,6 @@ public class EnemyAI : NetworkBehaviour
     public void SwitchToBehaviourStateOnLocalClient(int stateIndex)
     {
         if (currentBehaviourStateIndex == stateIndex) return;
-        previousBehaviourStateIndex = currentBehaviourStateIndex;
         currentBehaviourStateIndex = stateIndex;
     }
 

@@ -4,12 +4,9 @@ using UnityEngine;
 
 namespace LethalLevelLoader;
 
-public enum ContentType { Vanilla, Custom, Any }
-
 public class ExtendedContent : ScriptableObject
 {
     public ExtendedMod ExtendedMod;
-    public ContentType ContentType;
 }
 
 /// <summary>A moon as the level loader knows it: the game's level plus its route and terminal texts.</summary>
@@ -70,16 +67,13 @@ public class ExtendedDungeonFlowWithRarity
 public class ExtendedMod : ScriptableObject
 {
     public string ModName;
-    public string AuthorName;
     public List<ExtendedLevel> ExtendedLevels = new();
-    public List<ExtendedDungeonFlow> ExtendedDungeonFlows = new();
 
     public static ExtendedMod Create(string modName, string authorName)
     {
         var mod = CreateInstance<ExtendedMod>();
         mod.name = modName;
         mod.ModName = modName;
-        mod.AuthorName = authorName;
         return mod;
     }
 }

@@ -14,7 +14,6 @@ public abstract class TMP_Asset : ScriptableObject
 public class TMP_FontAsset : TMP_Asset
 {
     public List<TMP_FontAsset> fallbackFontAssetTable = new();
-    public Font sourceFontFile;
 
     /// <summary>Null, with a warning (as when the font face cannot be loaded), unless the font names a readable OpenType/TrueType file.</summary>
     public static TMP_FontAsset CreateFontAsset(Font font)
@@ -31,7 +30,6 @@ public class TMP_FontAsset : TMP_Asset
         }
         var asset = CreateInstance<TMP_FontAsset>();
         asset.name = Path.GetFileNameWithoutExtension(font.name) + " SDF";
-        asset.sourceFontFile = font;
         asset.material = new Material(Shader.Find("TextMeshPro/Distance Field")) { name = asset.name + " Material" };
         return asset;
     }
@@ -44,17 +42,11 @@ public abstract class TMP_Text : MonoBehaviour
     // Assigning a font resets the shared material to the font's own, as the engine does.
     public TMP_FontAsset font { get => fontAsset; set { fontAsset = value; fontSharedMaterial = value?.material; } }
     public virtual Material fontSharedMaterial { get; set; }
-    public float fontSize { get; set; } = 36f;
-    public Color color { get; set; } = Color.white;
-    public bool richText { get; set; } = true;
-    public void SetText(string sourceText) => text = sourceText;
 }
 
 public class TextMeshProUGUI : TMP_Text { }
-public class TextMeshPro : TMP_Text { }
 
 public class TMP_InputField : MonoBehaviour
 {
-    public string text { get; set; } = "";
     public TMP_Text textComponent { get; set; }
 }

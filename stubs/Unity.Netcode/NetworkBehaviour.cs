@@ -17,10 +17,7 @@ public abstract class NetworkBehaviour : MonoBehaviour
     public NetworkManager NetworkManager => NetworkManager.Singleton;
     public NetworkObject NetworkObject => networkObject != null ? networkObject : networkObject = GetComponentInParent<NetworkObject>();
     public bool IsServer => NetworkManager != null && NetworkManager.IsServer;
-    public bool IsClient => NetworkManager != null && NetworkManager.IsClient;
-    public bool IsHost => NetworkManager != null && NetworkManager.IsHost;
     public bool IsOwner => NetworkObject != null && NetworkObject.IsOwner;
-    public bool IsOwnedByServer => NetworkObject != null && NetworkObject.IsOwnedByServer;
     public bool IsSpawned => NetworkObject != null && NetworkObject.IsSpawned;
     public ulong NetworkObjectId => NetworkObject != null ? NetworkObject.NetworkObjectId : 0;
     public ulong OwnerClientId => NetworkObject != null ? NetworkObject.OwnerClientId : 0;
@@ -97,7 +94,7 @@ public abstract class NetworkBehaviour : MonoBehaviour
         for (int i = 0; i < parameters.Length; i++)
         {
             var type = parameters[i].ParameterType;
-            values[i] = type == typeof(ServerRpcParams) ? new ServerRpcParams { Receive = { SenderClientId = sender } }
+            values[i] = type == typeof(ServerRpcParams) ? default(ServerRpcParams)
                 : type == typeof(ClientRpcParams) ? default(ClientRpcParams)
                 : RpcCodec.Read(body, type);
         }
@@ -136,8 +133,7 @@ public class ServerRpcAttribute : Attribute { public bool RequireOwnership = tru
 [AttributeUsage(AttributeTargets.Method)]
 public class ClientRpcAttribute : Attribute { }
 
-public struct ServerRpcReceiveParams { public ulong SenderClientId; }
-public struct ServerRpcParams { public ServerRpcReceiveParams Receive; }
+public struct ServerRpcParams { }
 public struct ClientRpcSendParams { public IReadOnlyList<ulong> TargetClientIds; }
 public struct ClientRpcParams { public ClientRpcSendParams Send; }
 

@@ -1,7 +1,6 @@
 // Stand-in for the engine's SceneManager: scenes are built in code by SceneBuilder (the stand-in host) on load.
 using System;
 using System.Collections.Generic;
-using UnityEngine;
 
 namespace UnityEngine.SceneManagement;
 
@@ -33,7 +32,6 @@ public static class SceneManager
         return s;
     }
 
-    public static Scene GetActiveScene() => new(ActiveData);
     public static Scene GetSceneByName(string name)
     {
         _ = ActiveData;
@@ -47,7 +45,6 @@ public static class SceneManager
         return true;
     }
 
-    public static void LoadScene(string sceneName) => LoadScene(sceneName, LoadSceneMode.Single);
     public static void LoadScene(string sceneName, LoadSceneMode mode)
     {
         _ = ActiveData;

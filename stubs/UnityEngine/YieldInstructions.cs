@@ -1,5 +1,4 @@
 // Stand-in for the engine's yield instructions that coroutines wait on.
-using System;
 using System.Collections;
 
 namespace UnityEngine;
@@ -37,17 +36,4 @@ public class WaitForSecondsRealtime : CustomYieldInstruction
         }
     }
     public override void Reset() => until = -1;
-}
-
-public sealed class WaitUntil : CustomYieldInstruction
-{
-    readonly Func<bool> predicate;
-    public WaitUntil(Func<bool> predicate) => this.predicate = predicate;
-    public override bool keepWaiting => !predicate();
-}
-
-// Background operations finish at once here; a coroutine yielding one resumes next frame.
-public class AsyncOperation : YieldInstruction
-{
-    public bool isDone { get; internal set; }
 }
