@@ -138,10 +138,10 @@ public static class Host
             flat.y = 0f;
             if (flat.magnitude < 0.6f || Player.isPlayerDead) break;
             Player.transform.rotation = Quaternion.LookRotation(flat.normalized);
-            Player.moveInputVector = new Vector2(0f, 1f);
+            Press("Move", new Vector2(0f, 1f));
             EngineLoop.Step(0.02f);
         }
-        Player.moveInputVector = Vector2.zero;
+        Press("Move", Vector2.zero);
         return $"walked to {Player.transform.position}";
     }
 
@@ -150,7 +150,10 @@ public static class Host
     /// <summary>Spawns a masked enemy there (host only), facing the player, as the round manager spawns enemies.</summary>
     public static string Masked(Vector3 at) => RoundManager.Instance.SpawnEnemyGameObject(at, Quaternion.LookRotation(Player.transform.position - at).eulerAngles.y, -1, StockLevels.Masked).TryGet(out var spawned) ? $"masked {spawned.NetworkObjectId} at {at}" : "no masked (host only)";
 
-    public static string Jump() { Player.Jump_performed(default); return "jumped"; }
+    /// <summary>What the player's device does to one of the game's actions.</summary>
+    public static void Press(string action, Vector2 value) => UnityEngine.InputSystem.InputSystem.actions.FindAction(action).Drive(value, value != Vector2.zero);
+
+    public static string Jump() { Press("Jump", Vector2.one); EngineLoop.Step(0.02f); Press("Jump", Vector2.zero); return "jumped"; }
 
     public static string Grab()
     {

@@ -87,7 +87,7 @@ public sealed class IslandTests
                     string lane = $"bridge {bridge} {(reverse ? "back" : "out")}";
                     // Walks into the mouth; once aboard, a jump does nothing and the ring carries on.
                     Player.transform.rotation = Quaternion.LookRotation(ahead.normalized);
-                    Player.moveInputVector = new Vector2(0f, 1f);
+                    Host.Press("Move", new Vector2(0f, 1f));
                     Assert.True(Round.RunUntil(() => Round.Logged(mark, $"圆环通道 {bridge + 1} 登乘"), 3f), lane);
                     Player.Jump_performed(default);
                     Assert.False(Player.isJumping, lane);
@@ -107,9 +107,9 @@ public sealed class IslandTests
             var toward = far - mouth;
             toward.y = 0f;
             Player.transform.rotation = Quaternion.LookRotation(toward.normalized);
-            Player.moveInputVector = new Vector2(0f, 1f);
+            Host.Press("Move", new Vector2(0f, 1f));
             Round.Run(0.8f);
-            Player.moveInputVector = Vector2.zero;
+            Host.Press("Move", Vector2.zero);
             Assert.False(Round.Logged(closedMark, "登乘"));
             Assert.True((Player.transform.position - mouth).magnitude < 2.5f && !Player.isPlayerDead, $"{Player.transform.position}");
             Assert.Contains("复位", Round.Current.CancelDebugLift());
@@ -168,6 +168,13 @@ public sealed class IslandTests
             float shipGap = start.elevatorTransform.position.y - before[4] - rise;
             Assert.True(shipGap >= 0f && shipGap < 2.5f, $"ship {shipGap}");
             Assert.Equal(100, Player.health);
+            // Weightless, the player's own input drifts him over the island.
+            var drifting = Player.transform.position;
+            Host.Press("Move", new Vector2(0f, 1f));
+            Round.Run(1f);
+            Host.Press("Move", Vector2.zero);
+            var drift = Vector3.Dot(Player.transform.position - drifting, Player.transform.forward);
+            Assert.True(drift > 0.5f, $"drift {drift}");
 
             // Touchdown: the sea splashes and the rider takes the impact once.
             Assert.True(Round.RunUntil(() => Round.Logged(mark, "降落岛 · 岛底触水"), 8f));

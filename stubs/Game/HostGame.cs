@@ -18,6 +18,9 @@ public static class HostGame
     public static StartOfRound Boot()
     {
         StockLevels.Create();
+        // The game's player actions, which the players and the plug-in read.
+        UnityEngine.InputSystem.InputSystem.actions = ScriptableObject.CreateInstance<UnityEngine.InputSystem.InputActionAsset>();
+        foreach (var action in new[] { "Move", "Jump", "Crouch", "Sprint" }) UnityEngine.InputSystem.InputSystem.actions.AddAction(action);
         var network = NetworkManager.Singleton;
         if (network != null) foreach (var prefab in StockLevels.NetworkPrefabs) network.AddNetworkPrefab(prefab);
 
