@@ -113,8 +113,8 @@ public sealed class DeepRound : MonoBehaviour {
             var forward = terrain.BridgeLane(bridge, false);
             var reverse = terrain.BridgeLane(bridge, true);
             var longest = Mathf.Max(
-                Vector3.Distance(forward.StartCenter, forward.EndCenter),
-                Vector3.Distance(reverse.StartCenter, reverse.EndCenter));
+                Vector3.Distance(forward.StartCenter, forward.Side),
+                Vector3.Distance(reverse.StartCenter, reverse.Side));
             // Each bridge's close lead comes from its longer lane.
             boardingCloseLead[bridge] = DeepTornadoMotion.BoardingCloseLead(DeepRingPath.LongestCrossingSeconds(longest));
         }
