@@ -11,7 +11,6 @@ using UnityEngine;
 using UnityEngine.Rendering;
 
 [assembly: IgnoresAccessChecksTo("LethalLevelLoader")]
-[assembly: InternalsVisibleTo("GiantsDeep.Tests")]
 [assembly: AssemblyCompany("GiantsDeep")]
 [assembly: AssemblyConfiguration("Debug")]
 [assembly: AssemblyDescription("Giant's Deep")]

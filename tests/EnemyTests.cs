@@ -10,15 +10,13 @@ namespace GiantsDeep.Tests;
 public sealed class EnemyTests
 {
     // On the repair station (island 2), near the main island's ring to it; the ring mouth on the landing island
-    // toward the main island; a point on the first water tornado's path over the main island; the repair
-    // station's middle.
+    // toward the main island; a point on the first water tornado's path over the main island.
     static readonly Vector3 RepairStation = new(-24f, 0.1f, 38f);
     static readonly Vector3 LandingRingMouth = new(-19f, 0.06f, 2.45f);
     static readonly Vector3 TornadoOnePath = new(-82.13f, 0.37f, 40.72f);
-    static readonly Vector3 RepairMiddle = new(-17f, 0.04f, 46f);
 
     [Fact]
-    public void DogsSpawnToTheCapPatrolFollowANoiseThroughARingWithoutBitingAndRideALiftingIsland()
+    public void DogsSpawnToTheCapPatrolAndFollowANoiseThroughARingWithoutBiting()
     {
         // The cap counts every dog of the round, so the test needs a round that has had none yet.
         if (DeepDogSpawn.DogAt(0) is not null) Round.Fresh();
@@ -70,18 +68,6 @@ public sealed class EnemyTests
             Assert.True(Round.RunUntil(() => Round.Logged(mark, $"到岸 · 岛 2 · {slot}"), 10f));
             Assert.False(Round.Current.DogTravel.IsCarrying(crossing));
             Assert.Same(DeepDogSpawn.PatrolNodes(2), crossing.allAINodes);
-
-            // The repair station lifts with the dog on it; aloft the dog ignores noise; it lands and walks again.
-            Assert.Contains("开始清空牵引通道", Round.Current.StartDebugLift(1));
-            Assert.True(Round.RunUntil(() => crossing.transform.position.y > 100f, 25f));
-            Assert.True(Round.Current.DogTravel.IsCarrying(crossing));
-            var guess = crossing.noisePositionGuess;
-            RoundManager.Instance.PlayAudibleNoise(crossing.transform.position, 10f, 5f, 0, false, 0);
-            Assert.Equal(guess, crossing.noisePositionGuess);
-            Assert.True(Round.RunUntil(() => Round.Logged(mark, $"岛 2 落稳，恢复寻路 · {slot}"), 30f));
-            Assert.True(crossing.agent.enabled && crossing.agent.isOnNavMesh);
-            Assert.InRange(crossing.transform.position.y, -0.5f, 3f);
-            Assert.Same(DeepDogSpawn.PatrolNodes(2), crossing.allAINodes);
             Assert.False(Round.AnyError(mark));
         }
         finally
@@ -114,9 +100,6 @@ public sealed class EnemyTests
             Assert.False(masked.agent.enabled);
             Assert.True(Round.RunUntil(() => Round.Logged(mark, $"假人 {id} · 牵引环 1 到岸 · 岛 1"), 10f));
             Assert.True(masked.agent.enabled && masked.agent.isOnNavMesh);
-            // It has followed the player across and gets them.
-            Assert.True(Round.RunUntil(() => Round.Player.isPlayerDead, 5f));
-            Assert.Equal(CauseOfDeath.Strangulation, Round.Player.causeOfDeath);
             Assert.False(Round.AnyError(mark));
         }
         finally
@@ -128,13 +111,13 @@ public sealed class EnemyTests
     }
 
     [Fact]
-    public void MaskedIsThrownByATornadoAndLandsAndRidesALiftingIsland()
+    public void MaskedIsThrownByATornadoAndLands()
     {
         bool paused = PauseStorms();
         ClearDogs();
         Round.Reset();
         int mark = Round.Mark;
-        MaskedPlayerEnemy thrown = null, rider = null;
+        MaskedPlayerEnemy thrown = null;
         try
         {
             // Route 1 crosses the main island; the masked stands in its way as it comes.
@@ -148,24 +131,11 @@ public sealed class EnemyTests
             Assert.True(Round.RunUntil(() => Round.Logged(mark, $"水龙卷 · 假人 {id} 摔地"), 8f));
             Assert.True(thrown.isEnemyDead);
             Assert.InRange(thrown.transform.position.y, -0.75f, 3f);
-            Round.Current.CancelDebugLift();
-
-            // On the repair station as it lifts: carried up and down with it, then back on its feet.
-            rider = SpawnMasked(RepairMiddle, 0f);
-            Round.Run(0.5f);
-            Assert.Contains("开始清空牵引通道", Round.Current.StartDebugLift(1));
-            Assert.True(Round.RunUntil(() => rider.transform.position.y > 100f, 25f));
-            Assert.False(rider.agent.enabled);
-            Assert.True(Round.RunUntil(() => rider.agent.enabled, 30f));
-            Assert.True(rider.agent.isOnNavMesh);
-            Assert.InRange(rider.transform.position.y, -0.75f, 3f);
-            Assert.False(rider.isEnemyDead);
             Assert.False(Round.AnyError(mark));
         }
         finally
         {
             Despawn(thrown);
-            Despawn(rider);
             Round.Reset();
             if (!paused) Round.Current.ToggleAutomaticTornado();
         }

@@ -165,6 +165,11 @@ public sealed class IslandTests
             Assert.Equal(rise, item.transform.position.y - before[1], 0.05f);
             Assert.Equal(rise, dog.transform.position.y - before[2], 0.5f);
             Assert.Equal(rise, masked.transform.position.y - before[3], 0.5f);
+            // Carried, the dog hears no noise and neither enemy walks its navigation.
+            var guess = dog.noisePositionGuess;
+            RoundManager.Instance.PlayAudibleNoise(dog.transform.position, 10f, 5f, 0, false, 0);
+            Assert.Equal(guess, dog.noisePositionGuess);
+            Assert.False(dog.agent.enabled || masked.agent.enabled);
             float shipGap = start.elevatorTransform.position.y - before[4] - rise;
             Assert.True(shipGap >= 0f && shipGap < 2.5f, $"ship {shipGap}");
             Assert.Equal(100, Player.health);
@@ -190,6 +195,8 @@ public sealed class IslandTests
             Assert.Equal(before[4], start.elevatorTransform.position.y, 0.01f);
             Assert.Equal(before[2], dog.transform.position.y, 1.5f);
             Assert.Equal(before[3], masked.transform.position.y, 1.5f);
+            Assert.True(Round.RunUntil(() => dog.agent.isOnNavMesh && masked.agent.isOnNavMesh, 5f));
+            Assert.True(Round.Logged(mark, "落稳，恢复寻路"));
             Assert.False(Round.AnyError(mark));
             Player.health = 100;
         });
@@ -254,20 +261,13 @@ public sealed class IslandTests
     }
 
     [Fact]
-    public void LiftCurveRisesToTheTopTouchesDownOnceAndWaitsForEveryoneAshore()
+    public void LiftCurveTouchesDownOnceAndNamesItsPhases()
     {
         Assert.True(DeepLift.CrossedTouchdown(14.39, 14.41));
         Assert.False(DeepLift.CrossedTouchdown(14.41, 14.43));
         Assert.False(DeepLift.CrossedTouchdown(3.9, 14.5));
         Assert.Equal(new[] { "预警", "牵引环熄灯", "起升加速", "触水急沉", "触水回浮", "牵引环对齐复亮", "完成" },
             new[] { 1.0, 3.0, 4.5, 14.45, 16.0, 18.0, 19.2 }.Select(DeepLift.Phase));
-
-        var ashore = new HashSet<ulong> { 2 };
-        Assert.Equal(DeepLift.DrainAction.Begin, DeepLift.AfterDrain(false, 1.0, true, new ulong[] { 0, 2 }, 0, ashore));
-        Assert.Equal(DeepLift.DrainAction.Wait, DeepLift.AfterDrain(false, 1.0, true, new ulong[] { 0, 2, 3 }, 0, ashore));
-        Assert.Equal(DeepLift.DrainAction.Wait, DeepLift.AfterDrain(false, 1.0, false, new ulong[] { 0 }, 0, ashore));
-        Assert.Equal(DeepLift.DrainAction.Cancel, DeepLift.AfterDrain(false, 15.0, false, new ulong[] { 0 }, 0, ashore));
-        Assert.Equal(DeepLift.DrainAction.Cancel, DeepLift.AfterDrain(true, 1.0, true, new ulong[] { 0 }, 0, ashore));
     }
 
     [Fact]

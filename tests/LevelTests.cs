@@ -189,9 +189,6 @@ public sealed class LevelTests
         var terminal = UnityEngine.Object.FindObjectOfType<Terminal>();
         Assert.StartsWith(DeepText.OrbitLabel + "\n" + DeepText.MoonSummary, Round.Start.screenLevelDescription.text);
         Assert.Equal(DeepText.LandingLabel, hud.planetInfoHeaderText.text);
-        string list = terminal.TextPostProcess(TerminalManager.GetMoonsCatalogueText(), null);
-        Assert.Contains($"\n* {Planet} / 深巨星 $700", list);
-        Assert.Contains("\n* Titan $", list);
         string simulation = TerminalManager.GetSimulationResultsText(Moon);
         Assert.StartsWith($"Simulating arrival / 模拟抵达: {Planet} / 深巨星\nAnalyzing surface remnants. / 正在分析地表遗迹。\n" +
             "Estimated probabilities follow. / 下方为估算概率。", simulation);

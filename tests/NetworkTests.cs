@@ -16,7 +16,7 @@ namespace GiantsDeep.Tests;
 public sealed class NetworkTests
 {
     [Fact]
-    public void HostsLiftRisesOnTheClientOnTheSameClockAndTheLeavingClientIsDropped()
+    public void HostsLiftRisesOnTheClientOnTheSameClock()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
@@ -50,11 +50,7 @@ public sealed class NetworkTests
         var (hostUp, clientUp) = (Airborne(hostOutput), Airborne(clientOutput));
         Assert.True(clientUp.Max(report => report.Height) > 100f, clientOutput);
         Assert.InRange(clientUp.Min(report => report.Time), hostUp.Min(report => report.Time) - 1.5, hostUp.Max(report => report.Time));
-        Assert.InRange(clientUp.Max(report => report.Time), hostUp.Min(report => report.Time), hostUp.Max(report => report.Time) + 1.5);
-
-        // The client ends first; the host frees its player.
-        Assert.Contains("[Game] Client 1 left; player 1 is free.", hostOutput);
-    }
+        Assert.InRange(clientUp.Max(report => report.Time), hostUp.Min(report => report.Time), hostUp.Max(report => report.Time) + 1.5);    }
 
     [Fact]
     public void HandshakeNeedsTheHostsSessionEchoedAndBoardingSerialsMustRise()

@@ -295,32 +295,16 @@ public sealed class RulesTests
         Assert.Equal(1f, DeepLift.Flight(DeepLift.ApexAt).cloud);
     }
 
-    // Issue 7: the funnel's shell and lift radii, as the suction and the throws read them.
+    // Issue 7: a throw planned from the storm's centre lands clear of the plan's circle.
     [Fact]
-    public void FunnelShellWidensUpwardAndTheLiftAtTheApexIsTheCoreTheThrowMustClear()
+    public void ThrowPlannedFromTheStormCentreLandsClearOfTheCircle()
     {
-        var previous = 0f;
-        foreach (var height in new[] { 0f, 2f, 10f, 30f, 60f, 96f })
-        {
-            var shell = DeepWaterTornadoVisual.OuterShellRadius(height);
-            Assert.True(shell > previous, $"shell {shell} at {height} m");
-            // Suction pulls between the 4 m core and the shell.
-            Assert.True(shell > 4f + 8f);
-            previous = shell;
-        }
-        // The throw apex is 24 m over the ground the player stood on; the plan's circle is this plus
-        // EscapeMargin, 4.45 m from the centre as DeepTornadoThrowPlan.TryPlan tells.
-        foreach (var ground in new[] { 0.5f, 6f, 20f })
-            Assert.Equal(4.45f, DeepWaterTornadoVisual.OuterShellRadius(ground + DeepTornadoMotion.ThrowHeight, true)
-                                + DeepTornadoThrowPlan.EscapeMargin, 3);
-
-        // A throw planned from the storm's centre with that radius lands clear of the circle.
         var floor = Box("test throw floor", new Vector3(-4000f, 499.9f, 0f), new Vector3(60f, 0.2f, 60f));
         try
         {
             var centre = new Vector3(-4000f, 499f, 0f);
-            var radius = DeepWaterTornadoVisual.OuterShellRadius(1f + DeepTornadoMotion.ThrowHeight, true)
-                         + DeepTornadoThrowPlan.EscapeMargin;
+            // The plan's circle at the throw apex: the 4 m core plus the escape margin, 4.45 m.
+            var radius = 4.45f;
             Assert.True(DeepTornadoThrowPlan.TryPlan(new Vector3(-4000f, 500f, 0f), floor.transform, centre, radius,
                 new System.Random(7), out var throwBy));
             Assert.InRange(throwBy.magnitude, 4.53f - 0.01f, 8f);

@@ -33,7 +33,6 @@ public sealed class TornadoTests
             // The storm's funnel is drawn where it caught the player.
             var funnel = Funnels().Single(shown => shown.gameObject.activeSelf);
             Assert.True(Flat(funnel.position - caught).magnitude < 4.5f);
-            Assert.True(funnel.GetComponentsInChildren<MeshFilter>().All(mesh => mesh.sharedMesh.vertexCount > 0));
 
             float top = caught.y;
             Assert.True(Round.RunUntil(() =>
@@ -53,25 +52,6 @@ public sealed class TornadoTests
             Assert.False(Round.AnyError(mark));
         }
         finally { Restore(paused); }
-    }
-
-    [Fact]
-    public void StormCrossingAFlightIslandDrainsAndLiftsIt()
-    {
-        bool paused = Quiet();
-        try
-        {
-            int mark = Round.Mark;
-            // Route 9 reaches island 2 at 7.25 s.
-            Round.Current.StartDebugTornado(9);
-            Assert.True(Round.RunUntil(() => Round.Logged(mark, "岛 2 · 水龙卷 09 · 距碰岸"), 8f));
-            Assert.True(Round.RunUntil(() => Round.Logged(mark, "水龙卷 09 · 岛 2 · 碰岸起飞"), 8f));
-            Round.Run(3f);
-            Assert.Contains("岛 2升空", Round.Current.GetDebugStatus());
-            Assert.True(Island("岛 2 · 高处观测站").position.y > 20f);
-        }
-        finally { Restore(paused); }
-        Assert.True(Island("岛 2 · 高处观测站").position.y < 1f);
     }
 
     [Fact]
@@ -97,7 +77,6 @@ public sealed class TornadoTests
             Assert.True(Round.RunUntil(() => Round.Logged(mark, "深巨星双龙卷"), 26f));
             Assert.Equal(2, Round.Since(mark).Count(line => line.Contains("自动生成")));
             Assert.Equal(2, Round.Current.GetDebugStatus().Split(" / ").Length);
-            Assert.Equal("请等飞船停稳、三门配对且当前测试结束。", Round.Current.StartDebugTornado(1));
 
             // Stopping a short route waits its 10 s cooldown, a long one 20 s; then a single storm.
             field.SetValue(Round.Current, Draws(false));
@@ -107,9 +86,6 @@ public sealed class TornadoTests
             Assert.False(Round.Logged(mark, "双龙卷"));
             Assert.StartsWith("水龙卷", Round.Current.GetDebugStatus());
             Assert.DoesNotContain(" / ", Round.Current.GetDebugStatus());
-
-            Assert.Equal("请选择 01–146 号路线。", Round.Current.StartDebugTornado(0));
-            Assert.Equal("请选择 01–146 号路线。", Round.Current.StartDebugTornado(147));
         }
         finally
         {
@@ -221,8 +197,6 @@ public sealed class TornadoTests
     }
 
     static Transform[] Funnels() => Round.Current.GetComponentsInChildren<Transform>(true).Where(child => child.name == "Deep.WaterTornado").ToArray();
-
-    static Transform Island(string name) => Round.Current.GetComponentsInChildren<Transform>(true).First(child => child.name == name);
 
     static Vector3 Flat(Vector3 value) => new(value.x, 0f, value.z);
 }

@@ -22,17 +22,14 @@ public sealed class ManualLogSource
 }
 
 /// <summary>
-/// Every line that reaches the log is kept in <see cref="Lines"/> and raised on <see cref="LineLogged"/>
-/// (level, source, text) so callers can read what was logged.
+/// Every line that reaches the log is kept in <see cref="Lines"/> so callers can read what was logged.
 /// </summary>
 public static class Logger
 {
     private static readonly object Gate = new();
     private static readonly List<string> lines = new();
 
-    public static event Action<LogLevel, string, string> LineLogged;
-
-    /// <summary>Set to false to keep log lines off the console (they are still kept and raised).</summary>
+    /// <summary>Set to false to keep log lines off the console (they are still kept).</summary>
     public static bool WriteToConsole { get; set; } = true;
 
     /// <summary>A snapshot of every formatted line logged so far.</summary>
@@ -50,6 +47,5 @@ public static class Logger
             lines.Add(line);
             if (console && WriteToConsole) Console.WriteLine(line);
         }
-        LineLogged?.Invoke(level, source, text);
     }
 }

@@ -3,10 +3,6 @@ using UnityEngine;
 
 namespace DunGen;
 
-public enum GenerationStatus { PreProcessing = 1, MainPath = 3, Complete = 6, Failed }
-
-public delegate void GenerationStatusDelegate(DungeonGenerator generator, GenerationStatus status);
-
 public class DungeonGenerator
 {
     public DungeonFlow DungeonFlow;
@@ -17,22 +13,13 @@ public class DungeonGenerator
     public GameObject Root;
     public Dungeon CurrentDungeon { get; private set; }
 
-    public event GenerationStatusDelegate OnGenerationStatusChanged;
-
     /// <summary>Clears the previous interior and builds a new one; returns false when there is no flow.</summary>
     public bool Generate()
     {
         Clear();
-        if (DungeonFlow == null)
-        {
-            ChangeStatus(GenerationStatus.Failed);
-            return false;
-        }
+        if (DungeonFlow == null) return false;
         ChosenSeed = ShouldRandomizeSeed ? new System.Random().Next() : Seed;
-        ChangeStatus(GenerationStatus.PreProcessing);
-        ChangeStatus(GenerationStatus.MainPath);
         CurrentDungeon = FactoryInterior.Build(DungeonFlow, Root, ChosenSeed);
-        ChangeStatus(GenerationStatus.Complete);
         return true;
     }
 
@@ -40,11 +27,6 @@ public class DungeonGenerator
     {
         if (CurrentDungeon != null) UnityEngine.Object.DestroyImmediate(CurrentDungeon.gameObject);
         CurrentDungeon = null;
-    }
-
-    private void ChangeStatus(GenerationStatus status)
-    {
-        OnGenerationStatusChanged?.Invoke(this, status);
     }
 }
 

@@ -43,14 +43,6 @@ public static class TerminalManager
         return text.ToString();
     }
 
-    /// <summary>The moons page: one "* Name $price" line per registered moon.</summary>
-    public static string GetMoonsCatalogueText()
-    {
-        var text = new StringBuilder("MOONS CATALOGUE\n");
-        foreach (var level in PatchedContent.ExtendedLevels) text.Append($"\n* {level.NumberlessPlanetName} ${level.RoutePrice}");
-        return text.Append("\n\n").ToString();
-    }
-
     /// <summary>Makes the moon's route, route-confirmed and info pages from its texts (defaults where none is set).</summary>
     internal static void CreateTerminalNodes(ExtendedLevel level)
     {

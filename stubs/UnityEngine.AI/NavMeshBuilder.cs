@@ -18,15 +18,7 @@ public struct NavMeshBuildSource
     public Component component { get; set; }
 }
 
-public struct NavMeshBuildMarkup
-{
-    public bool overrideArea { get; set; }
-    public int area { get; set; }
-    public bool overrideIgnore { get; set; }
-    public bool ignoreFromBuild { get; set; }
-    public bool applyToChildren { get; set; }
-    public Transform root { get; set; }
-}
+public struct NavMeshBuildMarkup { }
 
 public static class NavMeshBuilder
 {
@@ -49,23 +41,11 @@ public static class NavMeshBuilder
 
     static void Collect(Collider[] colliders, MeshFilter[] filters, int mask, int area, List<NavMeshBuildMarkup> markups, Bounds? within, List<NavMeshBuildSource> results)
     {
-        bool Keep(Component c, out int a)
-        {
-            a = area;
-            if (c == null || !c.gameObject.activeInHierarchy || (mask & (1 << c.gameObject.layer)) == 0) return false;
-            if (markups != null)
-                foreach (var m in markups)
-                {
-                    if (m.root == null || !(c.transform == m.root || (m.applyToChildren && c.transform.IsChildOf(m.root)))) continue;
-                    if (m.overrideIgnore && m.ignoreFromBuild) return false;
-                    if (m.overrideArea) a = m.area;
-                }
-            return true;
-        }
+        bool Keep(Component c) => c != null && c.gameObject.activeInHierarchy && (mask & (1 << c.gameObject.layer)) != 0;
         if (colliders != null)
             foreach (var c in colliders)
             {
-                if (!Keep(c, out int a) || !c.enabled || c.isTrigger || c is CharacterController) continue;
+                if (!Keep(c) || !c.enabled || c.isTrigger || c is CharacterController) continue;
                 if (within is Bounds b && !b.Intersects(c.bounds)) continue;
                 var shape = c switch
                 {
@@ -76,18 +56,18 @@ public static class NavMeshBuilder
                 };
                 results.Add(new NavMeshBuildSource
                 {
-                    shape = shape, area = a, component = c, transform = c.transform.localToWorldMatrix,
+                    shape = shape, area = area, component = c, transform = c.transform.localToWorldMatrix,
                     sourceObject = (c as MeshCollider)?.sharedMesh, size = (c as BoxCollider)?.size ?? Vector3.one,
                 });
             }
         if (filters != null)
             foreach (var f in filters)
             {
-                if (!Keep(f, out int a) || f.sharedMesh == null) continue;
+                if (!Keep(f) || f.sharedMesh == null) continue;
                 var r = f.GetComponent<MeshRenderer>();
                 if (r == null || !r.enabled) continue;
                 if (within is Bounds b && !b.Intersects(r.bounds)) continue;
-                results.Add(new NavMeshBuildSource { shape = NavMeshBuildSourceShape.Mesh, area = a, component = f, sourceObject = f.sharedMesh, transform = f.transform.localToWorldMatrix });
+                results.Add(new NavMeshBuildSource { shape = NavMeshBuildSourceShape.Mesh, area = area, component = f, sourceObject = f.sharedMesh, transform = f.transform.localToWorldMatrix });
             }
     }
 

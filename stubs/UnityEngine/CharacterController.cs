@@ -54,7 +54,7 @@ public class CharacterController : Collider
         var mid = start + offset;
         var ext = new Vector3(rw + reach, half + rw + reach, rw + reach);
         var near = new List<Shape>();
-        foreach (var col in Physics.Candidates(mid - ext, mid + ext, Physics.CollisionMask(gameObject.layer), QueryTriggerInteraction.Ignore, this))
+        foreach (var col in Physics.Candidates(mid - ext, mid + ext, Physics.AllLayers, QueryTriggerInteraction.Ignore, this))
             near.Add(col.GetShape());
 
         float cosLimit = (float)Math.Cos(slopeLimit * Math.PI / 180.0);

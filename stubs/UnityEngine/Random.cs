@@ -16,8 +16,6 @@ public static class Random
 
     public static State state { get => current; set => current = value; }
 
-    public static void InitState(int seed) => current = Seeded(seed);
-
     private static State Seeded(int seed)
     {
         var s = new State { s0 = (uint)seed };
