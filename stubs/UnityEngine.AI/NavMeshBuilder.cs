@@ -28,7 +28,7 @@ public static class NavMeshBuilder
         if (root == null) return;
         Collect(geometry == NavMeshCollectGeometry.PhysicsColliders ? root.GetComponentsInChildren<Collider>(false) : null,
             geometry == NavMeshCollectGeometry.RenderMeshes ? root.GetComponentsInChildren<MeshFilter>(false) : null,
-            includedLayerMask, defaultArea, markups, null, results);
+            includedLayerMask, defaultArea, null, results);
     }
 
     public static void CollectSources(Bounds includedWorldBounds, int includedLayerMask, NavMeshCollectGeometry geometry, int defaultArea, List<NavMeshBuildMarkup> markups, List<NavMeshBuildSource> results)
@@ -36,10 +36,10 @@ public static class NavMeshBuilder
         results.Clear();
         Collect(geometry == NavMeshCollectGeometry.PhysicsColliders ? Object.FindObjectsOfType<Collider>() : null,
             geometry == NavMeshCollectGeometry.RenderMeshes ? Object.FindObjectsOfType<MeshFilter>() : null,
-            includedLayerMask, defaultArea, markups, includedWorldBounds, results);
+            includedLayerMask, defaultArea, includedWorldBounds, results);
     }
 
-    static void Collect(Collider[] colliders, MeshFilter[] filters, int mask, int area, List<NavMeshBuildMarkup> markups, Bounds? within, List<NavMeshBuildSource> results)
+    static void Collect(Collider[] colliders, MeshFilter[] filters, int mask, int area, Bounds? within, List<NavMeshBuildSource> results)
     {
         bool Keep(Component c) => c != null && c.gameObject.activeInHierarchy && (mask & (1 << c.gameObject.layer)) != 0;
         if (colliders != null)
