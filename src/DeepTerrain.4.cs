@@ -427,7 +427,8 @@ namespace GiantsDeep
             {
                 int next = (point + 1) % sides.Length;
                 // The extra section sits 35% to 79% of the way to the next point, and mid
-                // interpolates the U coordinate to match.
+                // interpolates the U coordinate to match. ShoreSection reads point + unit only as
+                // a beach position for its bearing, so every span gets the same rules.
                 float unit = 0.35f + 0.44f * Hash(point, 31, seed);
                 float mid = Mathf.Lerp(distance[point], distance[point + 1], unit);
                 var center = ShoreSection(point, true, point + unit, Vector3.Lerp(inner[point], inner[next], unit),
