@@ -1,4 +1,4 @@
-// J10 eyeless dogs and J11 masked enemies, through the plug-in in the shared round.
+// Eyeless dogs and masked enemies, through the plug-in in the shared round.
 using System.Linq;
 using Unity.Netcode;
 using UnityEngine;

@@ -1,4 +1,4 @@
-// J17 facility rules (scrap bonus, power, indoor enemy cap, door passages) and J18 diagnostics and debug calls.
+// Facility rules (scrap bonus, power, indoor enemy cap, door passages) and its diagnostics and debug calls.
 using System;
 using System.Collections.Generic;
 using System.Linq;

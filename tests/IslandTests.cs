@@ -1,4 +1,4 @@
-// J7 ring transit, J8 island lifts, J13 dropped items on moving islands, J15 drowning: through the plug-in in the
+// Ring transit, island lifts, dropped items on moving islands, drowning: through the plug-in in the
 // shared round, with the rules they rest on.
 using System;
 using System.Collections.Generic;

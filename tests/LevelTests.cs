@@ -1,4 +1,4 @@
-// J2 moon registration, J3 bilingual text, J4's start check, J5 the retired door, J6 outdoor gravity: through the
+// Moon registration, bilingual text, start check, the retired door, outdoor gravity: through the
 // plug-in as the host joins it, plus the rules and error paths they rest on.
 using System;
 using System.Collections.Generic;

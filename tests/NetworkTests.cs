@@ -1,4 +1,4 @@
-// J14: session and state sync between a host and a client, two example processes joined over the loopback address.
+// Session and state sync between a host and a client, two example processes joined over the loopback address.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

@@ -1,5 +1,5 @@
-// J16 storm presentation (atmosphere, storm lighting, campfire, soundscape, orbit view, water impact) and
-// J19 teardown, through the plug-in as the host runs it.
+// Storm presentation (atmosphere, storm lighting, campfire, soundscape, orbit view, water impact) and
+// teardown, through the plug-in as the host runs it.
 using System.Linq;
 using UnityEngine;
 using UnityEngine.Rendering;

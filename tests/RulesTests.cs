@@ -29,7 +29,7 @@ public sealed class RulesTests
         return collider;
     }
 
-    // Issue 2: DeepTornadoRoutes.
+    // DeepTornadoRoutes.
     [Fact]
     public void RouteCatalogueKeepsItsBlocksAndPairsOnlyApartStorms()
     {
@@ -60,7 +60,7 @@ public sealed class RulesTests
         Assert.True(DeepTornadoRoutes.CanRunTogether(51, 2));
     }
 
-    // Issue 2: DeepRingPath.
+    // DeepRingPath.
     [Fact]
     public void RingBoardsOnlyInsideItsMouthWalkingInAndCrossesWithALift()
     {
@@ -91,7 +91,7 @@ public sealed class RulesTests
         Assert.InRange(DeepRingPath.Sample(origin, close, 0.5f).y - 1f, 0.01f, 0.79f);
     }
 
-    // Issue 2: DeepOrbitMotion.
+    // DeepOrbitMotion.
     [Fact]
     public void DriftIsDrivenOnlyWhenWeightlessAndFallsOtherwise()
     {
@@ -155,7 +155,7 @@ public sealed class RulesTests
         }
     }
 
-    // Issue 2: DeepText.
+    // DeepText.
     [Fact]
     public void TextNamesTheIslandAndLocalizesOnlyExactPhrasesAndFonts()
     {
@@ -192,7 +192,7 @@ public sealed class RulesTests
         }
     }
 
-    // Issue 5: every method src/ patches carries the plug-in's patch, and every transpiler found its code.
+    // Every method src/ patches carries the plug-in's patch, and every transpiler found its code.
     [Fact]
     public void EveryPatchTargetCarriesThePluginsPatchAndEveryTranspilerMatched()
     {
@@ -241,7 +241,7 @@ public sealed class RulesTests
         Assert.Equal(7, transpiled);
     }
 
-    // Issue 7: the route sample read as Position/Heading by DeepRound.TickTornado.
+    // The route sample read as Position/Heading by DeepRound.TickTornado.
     [Fact]
     public void RouteSampleMovesAlongTheRouteAndHeadsTheWayItMoves()
     {
@@ -264,7 +264,7 @@ public sealed class RulesTests
         }
     }
 
-    // Issue 7: DeepLift.Sample/Flight as DeepRound reads them.
+    // DeepLift.Sample/Flight as DeepRound reads them.
     [Fact]
     public void LiftMotionIsTheHeightInMetresAndTheCloudWeightIsWholeOnlyAboveTheClouds()
     {
@@ -295,7 +295,7 @@ public sealed class RulesTests
         Assert.Equal(1f, DeepLift.Flight(DeepLift.ApexAt).cloud);
     }
 
-    // Issue 7: a throw planned from the storm's centre lands clear of the plan's circle.
+    // A throw planned from the storm's centre lands clear of the plan's circle.
     [Fact]
     public void ThrowPlannedFromTheStormCentreLandsClearOfTheCircle()
     {
@@ -316,7 +316,7 @@ public sealed class RulesTests
         }
     }
 
-    // Issue 7: DeepMaskedThrow.Tick's position and landed, as DeepMaskedTravel.TickThrow reads them.
+    // DeepMaskedThrow.Tick's position and landed, as DeepMaskedTravel.TickThrow reads them.
     [Fact]
     public void MaskedThrowRisesAndReportsAFatalLandingOnlyWhenNotBlocked()
     {

@@ -1,4 +1,4 @@
-// J1: the plug-in's start, through the stand-in loader as the host game starts it.
+// The plug-in's start, through the stand-in loader as the host game starts it.
 using System.Linq;
 using Xunit;
 

@@ -1,6 +1,6 @@
-// The round's DeepTerrain, built by DeepRound.Initialize when the fixture landed (issue 6): its islands' ground found
-// by rays, the terrain's own support probe (issue 4), and its bridge lanes as the ring transit and the outdoor
-// navigation read them (issue 7).
+// The round's DeepTerrain, built by DeepRound.Initialize when the fixture landed: its islands' ground found
+// by rays, the terrain's own support probe, and its bridge lanes as the ring transit and the outdoor
+// navigation read them.
 using System.Reflection;
 using UnityEngine;
 using Xunit;
@@ -32,7 +32,6 @@ public sealed class TerrainTests
     static bool Ground(Vector3 above, out RaycastHit hit) =>
         Physics.Raycast(above + Vector3.up * 80f, Vector3.down, out hit, 120f, GroundMask, QueryTriggerInteraction.Ignore);
 
-    // Issue 6.
     [Fact]
     public void RoundTerrainHasFourIslandsWhoseGroundARayFinds()
     {
@@ -51,7 +50,7 @@ public sealed class TerrainTests
         Assert.False(Ground(OpenSea, out _));
     }
 
-    // Issue 4: the terrain's support probe under a foot, a real hit and a real miss.
+    // The terrain's support probe under a foot, a real hit and a real miss.
     [Fact]
     public void SupportProbeFindsOnlyItsOwnIslandJustBelowTheFoot()
     {
@@ -68,7 +67,7 @@ public sealed class TerrainTests
         Assert.False(terrain.ContainsGround(OpenSea));
     }
 
-    // Issue 7: BridgeLane's values as DeepRound (transit routes, close lead) and DeepOutdoorNav read them.
+    // BridgeLane's values as DeepRound (transit routes, close lead) and DeepOutdoorNav read them.
     [Fact]
     public void BridgeLaneStartsAtItsStartMouthAndTheReverseLaneRunsBack()
     {

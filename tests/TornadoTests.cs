@@ -1,4 +1,4 @@
-// J9 water tornadoes and J12 cloud door drift, through the plug-in as the host runs them.
+// Water tornadoes and cloud door drift, through the plug-in as the host runs them.
 using System;
 using System.Linq;
 using System.Reflection;
