@@ -106,8 +106,8 @@ internal static class DeepLevel
         level.maxScrap = reference.maxScrap + 2;
         level.lockedForDemo = false;
         level.overrideWeather = true;
-        level.overrideWeatherType = (LevelWeatherType)(-1);
-        level.currentWeather = (LevelWeatherType)(-1);
+        level.overrideWeatherType = LevelWeatherType.None;
+        level.currentWeather = LevelWeatherType.None;
         level.randomWeathers = Array.Empty<RandomWeatherWithVariables>();
         level.spawnableOutsideObjects = Array.Empty<SpawnableOutsideObjectWithRarity>();
         level.canSpawnMold = false;
