@@ -484,7 +484,7 @@ public sealed class DeepRound : MonoBehaviour {
             return;
         var sweep = point - previous;
         var radius = DeepWaterTornadoVisual.OuterShellRadius(FootPosition(player).y - point.y, false);
-        var source = ((Component)player).transform.position - point;
+        var source = player.transform.position - point;
         source.y = 0f;
         // Reach is the larger of the shell radius and the frame's sweep plus 4 m, so a storm that
         // moves far in one frame still catches a player it passed over.
@@ -493,7 +493,7 @@ public sealed class DeepRound : MonoBehaviour {
         var support = TornadoGroundFor(DeepTornadoSuction.FindSupport(player));
         if (support == null) return;
         DeepTornadoSuction.Pull(player, support, point, sweep, radius);
-        if (!DeepTornadoSuction.InSweptCore(((Component)player).transform.position, previous, point)) return;
+        if (!DeepTornadoSuction.InSweptCore(player.transform.position, previous, point)) return;
         var lift = DeepWaterTornadoVisual.OuterShellRadius(FootPosition(player).y - next.y + 24f, true);
         storm.LocalHit = tornadoRider.TryStart(player, support, next, lift);
     }
