@@ -484,18 +484,18 @@ public sealed class DeepRound : MonoBehaviour {
             return;
         var sweep = point - previous;
         var radius = DeepWaterTornadoVisual.OuterShellRadius(FootPosition(player).y - point.y, false);
-        var source = player.transform.position - point;
-        source.y = 0f;
+        var offset = player.transform.position - point;
+        offset.y = 0f;
         // Reach is the larger of the shell radius and the frame's sweep plus 4 m, so a storm that
         // moves far in one frame still catches a player it passed over.
-        var musculature = Mathf.Max(radius, sweep.magnitude + 4f);
-        if (source.sqrMagnitude > musculature * musculature) return;
+        var reach = Mathf.Max(radius, sweep.magnitude + 4f);
+        if (offset.sqrMagnitude > reach * reach) return;
         var support = TornadoGroundFor(DeepTornadoSuction.FindSupport(player));
         if (support == null) return;
         DeepTornadoSuction.Pull(player, support, point, sweep, radius);
         if (!DeepTornadoSuction.InSweptCore(player.transform.position, previous, point)) return;
-        var lift = DeepWaterTornadoVisual.OuterShellRadius(FootPosition(player).y - next.y + 24f, true);
-        storm.LocalHit = tornadoRider.TryStart(player, support, next, lift);
+        var releaseRadius = DeepWaterTornadoVisual.OuterShellRadius(FootPosition(player).y - next.y + 24f, true);
+        storm.LocalHit = tornadoRider.TryStart(player, support, next, releaseRadius);
     }
 
     /// <summary>
