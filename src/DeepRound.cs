@@ -880,7 +880,7 @@ public sealed class DeepRound : MonoBehaviour {
             }
         }
         var orbit = DeepLift.FlightVisuals(elapsed);
-        lighting.SetOrbit(orbit.Item3, orbit.Item2);
+        lighting.SetOrbit(orbit.ship, orbit.bull);
         lighting.SetOutdoors(active, view);
         if (active) {
             terrain.SetRingViewer(view.transform.position);
@@ -902,7 +902,7 @@ public sealed class DeepRound : MonoBehaviour {
                 Clock < storm.Start + DeepTornadoRoutes.Get(storm.Route).LifeSeconds;
             storm.Visual?.SetVisible(visible);
         }
-        atmosphere.Tick(weatherPoint, active, Time.time, view, orbit.Item1, orbit.Item2);
+        atmosphere.Tick(weatherPoint, active, Time.time, view, orbit.cloud, orbit.bull);
         if (!active || reportedWeather) return;
         reportedWeather = true;
         DeepPlugin.Log.LogInfo($"深巨星暴雨自检 · {atmosphere.RenderMode} · 原版太阳遮蔽 {lighting.StockSunRenderers} · 视距 {view.farClipPlane:0}m。");
