@@ -279,7 +279,7 @@ public sealed class DeepRound : MonoBehaviour {
     }
 
     private static bool VisitsLandingIsland(int route) =>
-        DeepTornadoRoutes.Get(route).Visits.Any(visit => visit.Island == 3);
+        DeepTornadoRoutes.Get(route).Visits.Any(visit => visit.Island == DeepTornadoRoutes.LandingIsland);
 
     /// <summary>
     /// The host itself always counts as ready.
@@ -392,7 +392,7 @@ public sealed class DeepRound : MonoBehaviour {
             var bit = 1 << index;
             if (visit.Island == 0 || (storm.PreparedVisits & bit) != 0) continue;
             // Visit island 3 is the landing island, which is flight 0.
-            var island = visit.Island == 3 ? 0 : visit.Island;
+            var island = visit.Island == DeepTornadoRoutes.LandingIsland ? 0 : visit.Island;
             var contactAt = storm.Start + visit.ContactAt;
             // Warn at least 4 s ahead, or longer when a ring touching the island takes longer to
             // cross, so riders already on it can finish before contact.
