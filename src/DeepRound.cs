@@ -786,11 +786,11 @@ public sealed class DeepRound : MonoBehaviour {
         // The host may lift only when no dog or masked traveller blocks the island, every client
         // has finished the handshake and reported ashore for this drain, and, for the landing
         // island, the ship can lift too.
-        var clients = DogTravel?.BlocksTakeoff(flight.Island) != true &&
+        var pathClear = DogTravel?.BlocksTakeoff(flight.Island) != true &&
                       MaskedTravel?.BlocksTakeoff(flight.Island) != true && AllClientsReady() &&
                       net.ConnectedClientsIds.All(id => id == net.LocalClientId || flight.Ashore.Contains(id));
-        var ship = flight.Island != 0 || DeepLiftShip.CanLift(StartOfRound.Instance);
-        var clear = locallyClear && clients && ship;
+        var shipReady = flight.Island != 0 || DeepLiftShip.CanLift(StartOfRound.Instance);
+        var clear = locallyClear && pathClear && shipReady;
         if (flight.WeatherDrain) {
             var now = Clock;
             var deadline = flight.ContactAt;
@@ -809,7 +809,7 @@ public sealed class DeepRound : MonoBehaviour {
                     .Where(id => id != net.LocalClientId && (!IsReady(id) || !flight.Ashore.Contains(id))));
                 DeepPlugin.Log.LogWarning(
                     $"水龙卷 {flight.WeatherRoute:00} · {flight.Name}等待超时，取消本次升空并恢复通航。" +
-                    $" 本机到岸 {locallyClear} · 通道清空 {clients} · 飞船就绪 {ship} · 待确认客机 [{blockers}]。");
+                    $" 本机到岸 {locallyClear} · 通道清空 {pathClear} · 飞船就绪 {shipReady} · 待确认客机 [{blockers}]。");
                 flight.ClearDrain();
                 StateChanged();
                 return;
@@ -817,7 +817,7 @@ public sealed class DeepRound : MonoBehaviour {
             if (decision == DeepLift.DrainAction.Wait) {
                 if (!flight.WaitingAfterContact) {
                     flight.WaitingAfterContact = true;
-                    var waiting = ship ? "通道清空" : "飞船舱体就绪";
+                    var waiting = shipReady ? "通道清空" : "飞船舱体就绪";
                     DeepPlugin.Log.LogInfo($"水龙卷 {flight.WeatherRoute:00} · {flight.Name}已碰岸，等待{waiting}后升空。");
                 }
                 if (flight.Clear != clear) { flight.Clear = clear; StateChanged(); }
