@@ -1452,8 +1452,8 @@ public sealed class DeepRound : MonoBehaviour {
             var container = StartOfRound.Instance?.propsContainer;
             if (round == null || container == null || !__instance.IsOwner || __instance.isInsideFactory ||
                 __1 || __2 || __4 is < 0 or > 360) return;
-            var floating = container.TransformPoint(__3);
-            var island = round.FindCargoIsland(floating);
+            var dropPoint = container.TransformPoint(__3);
+            var island = round.FindCargoIsland(dropPoint);
             if (island < 0) return;
             __4 = DeepCargoDropFrame.Encode(__4, island, round.flights[island].Height);
         }
@@ -1472,11 +1472,11 @@ public sealed class DeepRound : MonoBehaviour {
                 round.lastNativeDrop[__3.NetworkObjectId] = round.Clock;
             }
             if (__0 || __1 || !DeepCargoDropFrame.TryDecode(__4, out var original, out var island, out var flightHeight)) return;
-            var ship = round.flights[island];
+            var flight = round.flights[island];
             // Example: thrown with the island at 10 m and landing with it at 16 m, the point is
             // raised 6 m, converted from the level's frame into propsContainer space, and __4 gets
             // its original value back.
-            var delta = ship.Height - flightHeight;
+            var delta = flight.Height - flightHeight;
             __2 += container.InverseTransformVector(round.transform.TransformVector(Vector3.up * delta));
             __4 = original;
             var cloudPoint = container.TransformPoint(__2);
@@ -1508,12 +1508,12 @@ public sealed class DeepRound : MonoBehaviour {
         var captured = Clock;
         foreach (var item in UnityEngine.Object.FindObjectsOfType<GrabbableObject>()) {
             if (!IsLooseCargo(item) || !item.IsSpawned) continue;
-            var floating = item.transform.parent.TransformPoint(item.targetFloorPosition);
-            var island = FindCargoIsland(floating);
+            var floorPoint = item.transform.parent.TransformPoint(item.targetFloorPosition);
+            var island = FindCargoIsland(floorPoint);
             if (island < 0) continue;
             // Island-local, so the receiver places it at whatever height its own copy of the
             // island has.
-            var local = terrain.FlightIsland(island).InverseTransformPoint(floating);
+            var local = terrain.FlightIsland(island).InverseTransformPoint(floorPoint);
             using var writer = new FastBufferWriter(CargoBytes, Allocator.Temp);
             writer.WriteValueSafe(Session);
             writer.WriteValueSafe(item.NetworkObjectId);
