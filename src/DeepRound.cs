@@ -951,16 +951,16 @@ public sealed class DeepRound : MonoBehaviour {
         var destinations = new[] { terrain.MainDoor, terrain.FireDoor1, terrain.FireDoor2 };
         var lengths = DeepOutdoorNav.PlayerRouteLengths(terrain, navSource,
             destinations.Select(pose => pose.position + pose.forward * 2f).ToArray(), outdoorNavFilter);
-        var normal = 0;
+        var reachable = 0;
         for (var index = 0; index < destinations.Length; ++index) {
             if (float.IsPositiveInfinity(lengths[index]))
                 DeepPlugin.Log.LogWarning($"深巨星玩家路线自检：船坪到{destinations[index].name}没有地面＋牵引环的完整路线。");
             else {
                 DeepPlugin.Log.LogInfo($"深巨星玩家路线自检：船坪到{destinations[index].name} {lengths[index]:0.0} 米（地面＋牵引环）。");
-                ++normal;
+                ++reachable;
             }
         }
-        return normal;
+        return reachable;
     }
 
     private void TickLift(IslandFlight flight, GameNetcodeStuff.PlayerControllerB player) {
