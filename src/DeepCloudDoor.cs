@@ -49,7 +49,7 @@ namespace GiantsDeep
 			PlayerControllerB player = __state.Player;
 			EntranceTeleport outside = __state.Outside;
 			DeepRound round = __state.Round;
-			if (!(player == null) && !(outside == null) && !(round == null) && !(round != DeepPlugin.Round) && !player.isInsideFactory && !(__instance.exitScript != outside) && !(outside.entrancePoint == null))
+			if (player != null && outside != null && round != null && round == DeepPlugin.Round && !player.isInsideFactory && __instance.exitScript == outside && outside.entrancePoint != null)
 			{
 				Vector3 position = outside.entrancePoint.position;
 				// 0.1225 is 0.35 squared. The drift starts only if the teleport really put the
