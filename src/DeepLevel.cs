@@ -60,8 +60,8 @@ internal static class DeepLevel
         harmony.Patch(AccessTools.Method(typeof(TerminalManager), nameof(TerminalManager.GetSimulationResultsText)), postfix: new HarmonyMethod(typeof(DeepLevel), nameof(LocalizeSimulation)));
         var factory = new HarmonyMethod(typeof(DeepLevel), nameof(FactoryOnly)) { priority = Priority.Last };
         harmony.Patch(AccessTools.Method(typeof(DungeonManager), nameof(DungeonManager.GetValidExtendedDungeonFlows)), postfix: factory);
-        var entrances = AccessTools.Method(AccessTools.TypeByName("LethalLevelLoader.DungeonLoader"), "GetEntranceTeleports");
-        if (entrances != null) harmony.Patch(entrances, postfix: new HarmonyMethod(typeof(DeepLevel), nameof(KeepThreeEntrances)));
+        var entranceCounter = AccessTools.Method(AccessTools.TypeByName("LethalLevelLoader.DungeonLoader"), "GetEntranceTeleports");
+        if (entranceCounter != null) harmony.Patch(entranceCounter, postfix: new HarmonyMethod(typeof(DeepLevel), nameof(KeepThreeEntrances)));
         else Log.LogError("没有找到 LLL 的消防门计数入口。");
         var excludeDoor = new HarmonyMethod(typeof(DeepLevel), nameof(ExcludeRetiredDoorFromScan));
         var clearDoor = new HarmonyMethod(typeof(DeepLevel), nameof(ClearRetiredExit));
