@@ -46,10 +46,10 @@ internal sealed class DeepSurfaceArt : IDisposable
         texture.filterMode = FilterMode.Trilinear;
         texture.anisoLevel = 4;
         if (material == "Clouds") texture.wrapModeV = TextureWrapMode.Clamp;
-        bool linearColour = material == "GroundMoss" || material == "GroundSoilDetail";
+        bool keepReadable = material == "GroundMoss" || material == "GroundSoilDetail";
         // Only GroundMoss and GroundSoilDetail keep a readable CPU copy; every other texture is
         // marked non-readable after loading.
-        if (texture.LoadImage(data, !linearColour)) return texture;
+        if (texture.LoadImage(data, !keepReadable)) return texture;
         UnityEngine.Object.Destroy(texture);
         return null;
     }
