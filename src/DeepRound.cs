@@ -331,10 +331,10 @@ public sealed class DeepRound : MonoBehaviour {
 
     internal string DescribeOutdoorDoor(EntranceTeleport door) {
         if (door == null || outsideDoors == null) return "室外门未识别";
-        var outdoorDoor = Array.IndexOf(outsideDoors, door);
-        if (outdoorDoor == 0) return "主岛正门";
-        if (outdoorDoor is < 1 or >= 3) return "室外门未识别";
-        var flight = flights[outdoorDoor];
+        var index = Array.IndexOf(outsideDoors, door);
+        if (index == 0) return "主岛正门";
+        if (index is < 1 or >= 3) return "室外门未识别";
+        var flight = flights[index];
         return $"{flight.Name} · 岛高 {flight.Height:0.00}m · {(flight.Busy ? "升降周期" : "停稳")}";
     }
 
