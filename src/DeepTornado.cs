@@ -360,24 +360,24 @@ internal static class DeepTornadoSuction
         float proximity = 1f - Mathf.InverseLerp(4f, shellRadius, radius);
         float speed = Mathf.Max(0.2f, player.movementSpeed) / Mathf.Max(1f, player.carryWeight),
             budget = speed * interval, escape = SprintEscape(player, outward);
-        float boardSpeed = Vector3.Dot(player.thisController.velocity, outward);
+        float outwardSpeed = Vector3.Dot(player.thisController.velocity, outward);
         // Enough speed to overcome and slowly escape the active core.
-        float suction = Mathf.Max(Mathf.Lerp(1.15f, 1.6f, proximity), Mathf.Clamp(boardSpeed / speed, 0f, 1.85f) + 0.22f);
+        float suction = Mathf.Max(Mathf.Lerp(1.15f, 1.6f, proximity), Mathf.Clamp(outwardSpeed / speed, 0f, 1.85f) + 0.22f);
         float release = Mathf.Lerp(0.35f, 0.6f, proximity);
-        float components = Mathf.Lerp(suction, release, escape) * budget;
+        float pull = Mathf.Lerp(suction, release, escape) * budget;
         float outbound = Vector3.Dot(eyeDelta, outward);
         // While sprinting out, an eye closing in pushes the player out by the same amount, so the
         // chase does not close the gap.
-        float boat = boardSpeed > 0.25f * speed
+        float push = outwardSpeed > 0.25f * speed
             ? Mathf.Max(0f, outbound) * escape
             : 0f;
         // A retreating eye drags the player inward by up to half its retreat, capped at 0.75
         // budget. Sprint escape removes this.
-        float cushion = Mathf.Clamp(-outbound * 0.52f, 0f, budget * 0.75f) * (1f - escape);
+        float drag = Mathf.Clamp(-outbound * 0.52f, 0f, budget * 0.75f) * (1f - escape);
         // The player follows 34% of the eye's sideways drift, capped at 0.45 budget.
-        Vector3 relative = Vector3.ClampMagnitude((Horizontal(eyeDelta) - outward * outbound) * 0.34f, budget * 0.45f) *
+        Vector3 drift = Vector3.ClampMagnitude((Horizontal(eyeDelta) - outward * outbound) * 0.34f, budget * 0.45f) *
             (1f - escape);
-        Vector3 displacement = outward * (boat - components - cushion) + relative;
+        Vector3 displacement = outward * (push - pull - drag) + drift;
         // The step is skipped whole unless both its midpoint and its end stand on this island
         // above the shore height.
         if (!IsSafeFloor(ground, foot + 0.5f * displacement) || !IsSafeFloor(ground, foot + displacement)) return;
