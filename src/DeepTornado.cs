@@ -51,7 +51,7 @@ internal static class DeepTornadoMotion
     /// </summary>
     internal static bool ShouldPrepareVisit(double contact, double flightStart)
     {
-        return flightStart < 0 || flightStart + 19.2 <= contact;
+        return flightStart < 0 || flightStart + DeepLift.End <= contact;
     }
     /// <summary>
     /// For example, maxCrossing 6 gives 6.85 and maxCrossing 3 gives the 4 s warning.
@@ -76,7 +76,7 @@ internal static class DeepTornadoMotion
     /// </summary>
     internal static DeepLift.DrainAction AfterWeatherContact(double now, double contact, bool alreadyFlying, bool passageClear)
     {
-        return now >= contact + 15 ? DeepLift.DrainAction.Cancel
+        return now >= contact + DeepLift.DrainTimeout ? DeepLift.DrainAction.Cancel
             : CanLaunch(now, contact, alreadyFlying, passageClear) ? DeepLift.DrainAction.Begin : DeepLift.DrainAction.Wait;
     }
     internal static bool CanLift(double elapsed, double lifetime = LifeSeconds)
@@ -134,7 +134,7 @@ internal sealed class DeepTornadoRider
         Vector3 foot = FootPosition(player);
         // The margin equals DeepTornadoThrowPlan.EscapeMargin. The plan and the Tick clearance
         // check measure against this same circle.
-        float clearance = Mathf.Max(0f, releaseRadius) + 0.45f;
+        float clearance = Mathf.Max(0f, releaseRadius) + DeepTornadoThrowPlan.EscapeMargin;
         if (!DeepTornadoThrowPlan.TryPlan(foot, ground, stormAtRelease, clearance, throwRandom, out Vector3 lateral))
         {
             return false;
@@ -157,10 +157,10 @@ internal sealed class DeepTornadoRider
     internal bool Tick(PlayerControllerB player)
     {
         if (rider == null) return false;
-        // 20.25 is ExternalDisplacement squared. Move refreshes lastPosition, so a jump over 4.5 m
+        // Move refreshes lastPosition, so a jump over ExternalDisplacement (4.5 m)
         // means something else moved the player, and the throw is dropped.
         if (rider != player || !IsControlling(player) || island == null ||
-            (player.transform.position - lastPosition).sqrMagnitude > 20.25f)
+            (player.transform.position - lastPosition).sqrMagnitude > ExternalDisplacement * ExternalDisplacement)
         {
             Cancel();
             return false;
@@ -315,7 +315,7 @@ internal sealed class DeepTornadoSchedule
     /// </summary>
     internal double OnDispersed(double now, int route)
     {
-        double delay = route > 0 && route <= 46 ? ShortCooldown : Cooldown;
+        double delay = route > 0 && route <= DeepTornadoRoutes.ShortRouteCount ? ShortCooldown : Cooldown;
         nextDraw = now + delay;
         return delay;
     }
@@ -346,7 +346,7 @@ internal static class DeepTornadoSuction
     {
         Vector3 track = Horizontal(center - previous), target = Horizontal(point - previous);
         float along = track.sqrMagnitude > 1e-6f ? Mathf.Clamp01(Vector3.Dot(target, track) / track.sqrMagnitude) : 0f;
-        return (target - along * track).sqrMagnitude <= 4f * 4f;
+        return (target - along * track).sqrMagnitude <= DeepTornadoMotion.CoreRadius * DeepTornadoMotion.CoreRadius;
     }
     internal static void Pull(PlayerControllerB player, Transform ground, Vector3 eye, Vector3 eyeDelta, float shellRadius)
     {
@@ -354,10 +354,10 @@ internal static class DeepTornadoSuction
         Vector3 foot = FootPosition(player), horizontal = Horizontal(foot - eye), outward = horizontal / horizontal.magnitude;
         float radius = horizontal.magnitude, interval = Mathf.Min(Time.deltaTime, 0.1f);
         // Players inside the 4 m core or beyond the shell are not pulled.
-        if (radius <= 4f || radius > shellRadius || interval <= 0f) return;
+        if (radius <= DeepTornadoMotion.CoreRadius || radius > shellRadius || interval <= 0f) return;
         // Proximity is 0 at the shell edge and 1 at the core edge. With a 20 m shell at 12 m, it
         // is 0.5.
-        float proximity = 1f - Mathf.InverseLerp(4f, shellRadius, radius);
+        float proximity = 1f - Mathf.InverseLerp(DeepTornadoMotion.CoreRadius, shellRadius, radius);
         float speed = Mathf.Max(0.2f, player.movementSpeed) / Mathf.Max(1f, player.carryWeight),
             budget = speed * interval, escape = SprintEscape(player, outward);
         float outwardSpeed = Vector3.Dot(player.thisController.velocity, outward);
