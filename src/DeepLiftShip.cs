@@ -125,12 +125,12 @@ namespace GiantsDeep
             float delta = nextOffset - offset;
             if (delta == 0f) return;
             // Only the locally owned, living, controlled player who is aboard is carried.
-            bool localProvider = player != null && player.IsOwner && player.isPlayerControlled && !player.isPlayerDead && IsAboard(round, player);
+            bool localAboard = player != null && player.IsOwner && player.isPlayerControlled && !player.isPlayerDead && IsAboard(round, player);
             // Children of the rig already move with it.
-            bool directRider = localProvider && player.transform.IsChildOf(rig);
+            bool directRider = localAboard && player.transform.IsChildOf(rig);
             WritePosition(nextOffset); offset = nextOffset;
             // Players neither parented nor riding a physics parent are shifted by hand.
-            if (localProvider && !directRider && player.lastSyncedPhysicsParent == null && !player.inVehicleAnimation
+            if (localAboard && !directRider && player.lastSyncedPhysicsParent == null && !player.inVehicleAnimation
                 && player.thisController != null && player.thisController.enabled)
             {
                 // CharacterController applies motion in Move(); changing its root only would be silently recentred.
