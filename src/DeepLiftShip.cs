@@ -66,7 +66,7 @@ namespace GiantsDeep
             HoldPosition();
             ApplyOffset(target, player);
             if (!floating && commanded > 0.02f) { floating = true; DeepPlugin.Log?.LogInfo("登陆岛飞船 · 云上失重，开始离坪漂浮。"); }
-            else if (elapsed >= 14.4) floating = false;
+            else if (elapsed >= DeepLift.TouchAt) floating = false;
             return touchdown;
         }
 
