@@ -61,9 +61,9 @@ internal sealed class DeepRingTransit
     {
         if (ActiveRoute >= 0)
         {
-            // A move of more than 4 m (16 = 4²) since the last carried frame means something else
+            // A move of more than ExternalDisplacement since the last carried frame means something else
             // moved the player, so the ride ends.
-            if (rider != player || !CanRide(rider!) || (rider!.transform.position - lastPosition).sqrMagnitude > 16f)
+            if (rider != player || !CanRide(rider!) || (rider!.transform.position - lastPosition).sqrMagnitude > ExternalDisplacement * ExternalDisplacement)
             {
                 Cancel();
                 return -1;
