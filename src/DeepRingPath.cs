@@ -15,7 +15,7 @@ internal static class DeepRingPath
     /// Never under 2 s. For example, 18 m gives 0.65 + 2 = 2.65 s, and 9 m gives 1.65, raised to 2.
     /// </summary>
     internal static float CrossingSeconds(float distance) =>
-        Mathf.Max(2f, BoardingVerticalTolerance + distance / 9f);
+        Mathf.Max(2f, 0.65f + distance / 9f);
 
     /// <summary>
     /// Adds the boarding-box diagonal, sqrt(0.8² + 1.45² + 0.65²) ≈ 1.78, so a rider boarding from
