@@ -230,7 +230,7 @@ internal static class DeepTornadoRoutes
             new Vector2(42f, 38f), new Vector2(51f, 17f), new Vector2(71f, 5f),
             new Vector2(96f, 3f)
         };
-        var mainTwoLegRoute = new[]
+        var mainEastLine = new[]
         {
             new Vector2(84f, 60f), new Vector2(72f, 53f), new Vector2(59f, 44f),
             new Vector2(52f, 33f), new Vector2(45f, 34f), new Vector2(32f, 49f),
@@ -238,13 +238,13 @@ internal static class DeepTornadoRoutes
             new Vector2(-46f, 132f), new Vector2(-65f, 148f), new Vector2(-87f, 167f),
             new Vector2(-107f, 184f)
         };
-        var mainEastAtolls = new[]
+        var mainWestLine = new[]
         {
             new Vector2(81f, -16f), new Vector2(63f, -5f), new Vector2(49f, 12f), new Vector2(36f, 31f),
             new Vector2(25f, 53f), new Vector2(4f, 77f), new Vector2(-18f, 98f), new Vector2(-37f, 116f),
             new Vector2(-52f, 133f), new Vector2(-66f, 152f), new Vector2(-86f, 173f), new Vector2(-111f, 185f)
         };
-        var mainWestAtolls = new[]
+        var mainMiddleLine = new[]
         {
             new Vector2(83f, 48f), new Vector2(66f, 40f), new Vector2(55f, 31f), new Vector2(45f, 31f),
             new Vector2(35f, 47f), new Vector2(16f, 67f), new Vector2(-4f, 91f), new Vector2(-27f, 112f),
@@ -268,7 +268,7 @@ internal static class DeepTornadoRoutes
             new Vector2(-53f, 26f), new Vector2(-34f, 24f), new Vector2(-19f, 16f), new Vector2(-6f, 6f),
             new Vector2(12f, 7f), new Vector2(31f, 12f), new Vector2(47f, 19f), new Vector2(69f, 19f), new Vector2(94f, 12f)
         };
-        var strongPositionHopper = new[]
+        var landingMainHopper = new[]
         {
             new Vector2(-12f, -82f), new Vector2(-5f, -61f), new Vector2(2f, -40f),
             new Vector2(7f, -16f), new Vector2(10f, 8f), new Vector2(10f, 32f),
@@ -364,17 +364,17 @@ internal static class DeepTornadoRoutes
                 (0, 59.470f), (1, 143.982f)),
             new Preset("岛 1 → 主岛南湾", Reverse(mainSouthBaySweep), 31.50, 6.75, 15.0,
                 (1, 28.571f), (0, 88.896f)),
-            new Preset("岛 1 → 主岛 → 岛 2 · 东线", mainTwoLegRoute, 28.50, 6.75, 16.75,
+            new Preset("岛 1 → 主岛 → 岛 2 · 东线", mainEastLine, 28.50, 6.75, 16.75,
                 (1, 37.933f), (0, 72.947f), (2, 181.519f)),
-            new Preset("岛 2 → 主岛 → 岛 1 · 东线", Reverse(mainTwoLegRoute), 32.00, 6.75, 26.5,
+            new Preset("岛 2 → 主岛 → 岛 1 · 东线", Reverse(mainEastLine), 32.00, 6.75, 26.5,
                 (2, 31.695f), (0, 86.894f), (1, 214.195f)),
-            new Preset("岛 1 → 主岛 → 岛 2 · 西线", mainEastAtolls, 32.00, 6.75, 23.5,
+            new Preset("岛 1 → 主岛 → 岛 2 · 西线", mainWestLine, 32.00, 6.75, 23.5,
                 (1, 24.350f), (0, 86.890f), (2, 196.422f)),
-            new Preset("岛 2 → 主岛 → 岛 1 · 西线", Reverse(mainEastAtolls), 32.00, 6.75, 24.5,
+            new Preset("岛 2 → 主岛 → 岛 1 · 西线", Reverse(mainWestLine), 32.00, 6.75, 24.5,
                 (2, 34.582f), (0, 90.591f), (1, 214.755f)),
-            new Preset("岛 1 → 主岛 → 岛 2 · 中线", mainWestAtolls, 32.00, 6.75, 24.0,
+            new Preset("岛 1 → 主岛 → 岛 2 · 中线", mainMiddleLine, 32.00, 6.75, 24.0,
                 (1, 26.180f), (0, 68.375f), (2, 179.133f)),
-            new Preset("岛 2 → 主岛 → 岛 1 · 中线", Reverse(mainWestAtolls), 32.00, 6.75, 26.75,
+            new Preset("岛 2 → 主岛 → 岛 1 · 中线", Reverse(mainMiddleLine), 32.00, 6.75, 26.75,
                 (2, 16.618f), (0, 70.431f), (1, 198.407f)),
             new Preset("岛 1 双扫 · 北岬绕回", new[]
             {
@@ -466,9 +466,9 @@ internal static class DeepTornadoRoutes
                 (3, 35.302f), (1, 85.366f)),
             new Preset("岛 1 → 降落岛 · 北线", Reverse(landingNorthHopper), 26.00, 6.75, 14.25,
                 (1, 25.893f), (3, 76.622f)),
-            new Preset("降落岛 → 主岛 → 岛 2", strongPositionHopper, 32.00, 6.75, 24.00,
+            new Preset("降落岛 → 主岛 → 岛 2", landingMainHopper, 32.00, 6.75, 24.00,
                 (3, 35.355f), (0, 134.551f), (2, 231.344f)),
-            new Preset("岛 2 → 主岛 → 降落岛", Reverse(strongPositionHopper), 32.00, 6.75, 22.50,
+            new Preset("岛 2 → 主岛 → 降落岛", Reverse(landingMainHopper), 32.00, 6.75, 22.50,
                 (2, 20.653f), (0, 78.711f), (3, 199.790f)),
             new Preset("岛 1 → 降落岛 → 主岛", islandOneEastHook, 32.00, 6.75, 19.5,
                 (1, 28.946f), (3, 76.674f), (0, 157.008f)),
