@@ -1375,21 +1375,20 @@ internal static class DeepTornadoRoutes
             // the knot speeds (the span factor turns per-second speeds into per-interval ones),
             // and so keeps speed continuous at contacts. With no contacts it reduces to a
             // constant-speed line.
-            var distance = distanceKnots[before] * (1d - s) +
+            var travelled = distanceKnots[before] * (1d - s) +
                 distanceKnots[knot] * s +
                 span * d * e * (speedKnots[before] * e - speedKnots[knot] * d);
-            // The local distance shadows the field, so the table is reached through this.distance.
             // The search works in float and needs the table ascending.
-            var exact = Array.BinarySearch(this.distance, (float)distance);
+            var exact = Array.BinarySearch(distance, (float)travelled);
             if (exact >= 0) return (points[exact], headings[exact]);
             // The complement of a miss is the first larger entry. Clamping keeps previous at 0 or
             // above and next within the table when the distance falls outside its range.
-            var next = Math.Clamp(~exact, 1, this.distance.Length - 1);
+            var next = Math.Clamp(~exact, 1, distance.Length - 1);
             var previous = next - 1;
             // Clamped to 0..1 so that a distance beyond the table's end holds the last point
             // instead of extrapolating.
-            var amount = Math.Clamp(((float)distance - this.distance[previous]) /
-                (this.distance[next] - this.distance[previous]), 0f, 1f);
+            var amount = Math.Clamp(((float)travelled - distance[previous]) /
+                (distance[next] - distance[previous]), 0f, 1f);
             // The interpolated heading is renormalised, because a blend of two unit vectors is
             // shorter than unit length.
             return (Vector2.Lerp(points[previous], points[next], amount),
