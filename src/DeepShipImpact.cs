@@ -185,7 +185,7 @@ internal sealed class DeepShipImpact : MonoBehaviour
             var lift = .28f + progress * (wide ? .56f : .78f);
             puffs[i].localPosition = origins[i] + directions[i] * travel + Vector3.up * lift;
             puffs[i].localScale = new Vector3(
-                Duration + progress * (2.3f + (i % 3) * .22f),
+                1.25f + progress * (2.3f + (i % 3) * .22f),
                 .52f + progress * (wide ? .85f : 1.18f), 1f);
             if (camera != null) puffs[i].rotation = camera.transform.rotation;
         }
