@@ -389,7 +389,7 @@ internal static class DeepTornadoSuction
     {
         Vector2 input = player.moveInputVector;
         if (!player.isSprinting || player.isCrouching || player.disableMoveInput || input.sqrMagnitude < 0.72f) return 0f;
-        Vector3 desired = (Horizontal(player.transform.right * input.x + player.transform.forward * input.y).normalized);
+        Vector3 desired = Horizontal(player.transform.right * input.x + player.transform.forward * input.y).normalized;
         float forward = Vector3.Dot(desired, outward);
         return Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(SprintBlendStart, SprintConeCosine, forward));
     }
