@@ -26,7 +26,7 @@ internal static class DeepTornadoRoutes
     /// Long ids 47–96. BuildLongPresets must return exactly 50, or it overlaps or leaves a gap
     /// before the medium block at id 97.
     /// </summary>
-    internal const int OriginalLongRouteCount = 50;
+    internal const int LongRouteCount = 50;
     /// <summary>
     /// First id after the long block, 47 + 50. BuildPresets writes this block at array index 96,
     /// which equals FirstMediumRoute - 1.
@@ -87,7 +87,7 @@ internal static class DeepTornadoRoutes
     /// Ids 47–96 followed by 122–146: the long block and the extra-long block. Together with
     /// ShortAndMediumRoutes this covers every id exactly once.
     /// </summary>
-    private static readonly int[] LongRoutes = Enumerable.Range(FirstLongRoute, OriginalLongRouteCount)
+    private static readonly int[] LongRoutes = Enumerable.Range(FirstLongRoute, LongRouteCount)
         .Concat(Enumerable.Range(FirstExtraLongRoute, ExtraLongRouteCount)).ToArray();
 
     /// <summary>
