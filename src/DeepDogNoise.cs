@@ -31,9 +31,9 @@ namespace GiantsDeep
 					return true;
 				}
 				PlayerControllerB localPlayerController = GameNetworkManager.Instance?.localPlayerController;
-				if ((noiseID == 6 || noiseID == 75) && singleton?.IsConnectedClient == true && current?.NetworkLive == true && current.Session != 0 && localPlayerController != null && !localPlayerController.isPlayerDead && !localPlayerController.isInsideFactory && (localPlayerController.transform.position - noisePosition).sqrMagnitude < 1f)
+				if ((noiseID == Footstep || noiseID == Voice) && singleton?.IsConnectedClient == true && current?.NetworkLive == true && current.Session != 0 && localPlayerController != null && !localPlayerController.isPlayerDead && !localPlayerController.isInsideFactory && (localPlayerController.transform.position - noisePosition).sqrMagnitude < 1f)
 				{
-					int slot = ((noiseID == 75) ? 1 : 0);
+					int slot = ((noiseID == Voice) ? 1 : 0);
 					int frameCount = Time.frameCount;
 					// At most one relay per noise kind per frame. Slot 0 is footsteps and slot 1
 					// is voice. The -1 start keeps frame 0 sendable.
@@ -48,7 +48,7 @@ namespace GiantsDeep
 					byte id = (byte)noiseID;
 					fastBufferWriter.WriteValueSafe<byte>(ref id, default(FastBufferWriter.ForPrimitives));
 					fastBufferWriter.WriteValueSafe<float>(ref noiseLoudness, default(FastBufferWriter.ForPrimitives));
-					singleton.CustomMessagingManager.SendNamedMessage("com.selsarel.giantsdeep.dog.noise.v2", 0uL, fastBufferWriter, NetworkDelivery.Unreliable);
+					singleton.CustomMessagingManager.SendNamedMessage(Message, 0uL, fastBufferWriter, NetworkDelivery.Unreliable);
 				}
 				// A non-owner copy of a host-owned dog never handles the noise itself. Only the
 				// host's copy reacts, and only through the relay.
@@ -84,13 +84,13 @@ namespace GiantsDeep
 			// on rebind. Only a server listens for relayed noise.
 			if (!(network == value))
 			{
-				network?.CustomMessagingManager?.UnregisterNamedMessageHandler("com.selsarel.giantsdeep.dog.noise.v2");
+				network?.CustomMessagingManager?.UnregisterNamedMessageHandler(Message);
 				lastFootstep.Clear();
 				lastVoice.Clear();
 				network = value;
 				if (network?.IsServer ?? false)
 				{
-					network.CustomMessagingManager.RegisterNamedMessageHandler("com.selsarel.giantsdeep.dog.noise.v2", Receive);
+					network.CustomMessagingManager.RegisterNamedMessageHandler(Message, Receive);
 				}
 			}
 		}
@@ -111,7 +111,7 @@ namespace GiantsDeep
 			}
 			reader.ReadValueSafe<byte>(out var noiseId, default(FastBufferWriter.ForPrimitives));
 			reader.ReadValueSafe<float>(out var loudness, default(FastBufferWriter.ForPrimitives));
-			bool known = noiseId == 6 || noiseId == 75;
+			bool known = noiseId == Footstep || noiseId == Voice;
 			if (!known || float.IsNaN(loudness) || float.IsInfinity(loudness))
 			{
 				return;
@@ -125,17 +125,17 @@ namespace GiantsDeep
 			// footsteps become a fixed 0.6 or 0.4, and the position comes from the host's copy of
 			// the player, not the message.
 			bool loud = loudness >= 0.55f;
-			float range = ((noiseId == 75) ? 36f : (loud ? 22f : 17f));
+			float range = ((noiseId == Voice) ? 36f : (loud ? 22f : 17f));
 			Vector3 position = player.transform.position;
-			Dictionary<ulong, float> lastHeard = ((noiseId == 75) ? lastVoice : lastFootstep);
+			Dictionary<ulong, float> lastHeard = ((noiseId == Voice) ? lastVoice : lastFootstep);
 			float now = Time.unscaledTime;
 			// Throttling is per sender and per kind. The timestamp is stored only when some dog
 			// heard the noise, so noise with no dog in range does not start the cooldown.
-			if (lastHeard.TryGetValue(sender, out var last) && now - last < ((noiseId == 75) ? 0.12f : 0.08f))
+			if (lastHeard.TryGetValue(sender, out var last) && now - last < ((noiseId == Voice) ? 0.12f : 0.08f))
 			{
 				return;
 			}
-			loudness = ((noiseId == 75) ? Mathf.Clamp(loudness, 0.6f, 0.9f) : (loud ? 0.6f : 0.4f));
+			loudness = ((noiseId == Voice) ? Mathf.Clamp(loudness, 0.6f, 0.9f) : (loud ? 0.6f : 0.4f));
 			IReadOnlyList<EnemyAI> spawnedEnemies = RoundManager.Instance?.SpawnedEnemies;
 			if (spawnedEnemies == null)
 			{
