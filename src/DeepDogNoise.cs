@@ -24,14 +24,14 @@ namespace GiantsDeep
 					// owner, so a dog being carried by DogTravel ignores relayed noise too.
 					return !(DeepRound.Current?.DogTravel?.IsCarrying(__instance)).GetValueOrDefault();
 				}
-				NetworkManager singleton = NetworkManager.Singleton;
+				NetworkManager manager = NetworkManager.Singleton;
 				DeepRound current = DeepRound.Current;
 				if (__instance.OwnerClientId != 0)
 				{
 					return true;
 				}
-				PlayerControllerB localPlayerController = GameNetworkManager.Instance?.localPlayerController;
-				if ((noiseID == Footstep || noiseID == Voice) && singleton?.IsConnectedClient == true && current?.NetworkLive == true && current.Session != 0 && localPlayerController != null && !localPlayerController.isPlayerDead && !localPlayerController.isInsideFactory && (localPlayerController.transform.position - noisePosition).sqrMagnitude < 1f)
+				PlayerControllerB localPlayer = GameNetworkManager.Instance?.localPlayerController;
+				if ((noiseID == Footstep || noiseID == Voice) && manager?.IsConnectedClient == true && current?.NetworkLive == true && current.Session != 0 && localPlayer != null && !localPlayer.isPlayerDead && !localPlayer.isInsideFactory && (localPlayer.transform.position - noisePosition).sqrMagnitude < 1f)
 				{
 					int slot = ((noiseID == Voice) ? 1 : 0);
 					int frameCount = Time.frameCount;
@@ -42,13 +42,13 @@ namespace GiantsDeep
 						return false;
 					}
 					sentFrames[slot] = frameCount;
-					using FastBufferWriter fastBufferWriter = new FastBufferWriter(13, Allocator.Temp, -1);
+					using FastBufferWriter writer = new FastBufferWriter(13, Allocator.Temp, -1);
 					ulong session = current.Session;
-					fastBufferWriter.WriteValueSafe<ulong>(ref session, default(FastBufferWriter.ForPrimitives));
+					writer.WriteValueSafe<ulong>(ref session, default(FastBufferWriter.ForPrimitives));
 					byte id = (byte)noiseID;
-					fastBufferWriter.WriteValueSafe<byte>(ref id, default(FastBufferWriter.ForPrimitives));
-					fastBufferWriter.WriteValueSafe<float>(ref noiseLoudness, default(FastBufferWriter.ForPrimitives));
-					singleton.CustomMessagingManager.SendNamedMessage(Message, 0uL, fastBufferWriter, NetworkDelivery.Unreliable);
+					writer.WriteValueSafe<byte>(ref id, default(FastBufferWriter.ForPrimitives));
+					writer.WriteValueSafe<float>(ref noiseLoudness, default(FastBufferWriter.ForPrimitives));
+					manager.CustomMessagingManager.SendNamedMessage(Message, 0uL, writer, NetworkDelivery.Unreliable);
 				}
 				// A non-owner copy of a host-owned dog never handles the noise itself. Only the
 				// host's copy reacts, and only through the relay.
@@ -97,9 +97,9 @@ namespace GiantsDeep
 
 		private void Receive(ulong sender, FastBufferReader reader)
 		{
-			StartOfRound instance = StartOfRound.Instance;
+			StartOfRound round = StartOfRound.Instance;
 			DeepRound current = DeepRound.Current;
-			if (network?.IsServer != true || current?.NetworkLive != true || !current.IsReady(sender) || !network.ConnectedClients.ContainsKey(sender) || !DeepLevel.IsActive || instance == null || instance.inShipPhase || instance.shipIsLeaving || reader.Length - reader.Position != 13)
+			if (network?.IsServer != true || current?.NetworkLive != true || !current.IsReady(sender) || !network.ConnectedClients.ContainsKey(sender) || !DeepLevel.IsActive || round == null || round.inShipPhase || round.shipIsLeaving || reader.Length - reader.Position != 13)
 			{
 				return;
 			}
@@ -116,7 +116,7 @@ namespace GiantsDeep
 			{
 				return;
 			}
-			PlayerControllerB player = instance.allPlayerScripts.FirstOrDefault((PlayerControllerB p) => p != null && p.actualClientId == sender);
+			PlayerControllerB player = round.allPlayerScripts.FirstOrDefault((PlayerControllerB p) => p != null && p.actualClientId == sender);
 			if (player == null || !player.isPlayerControlled || player.isPlayerDead || player.isInsideFactory)
 			{
 				return;
@@ -143,25 +143,25 @@ namespace GiantsDeep
 			}
 			// RelayedPlayer names the source player only while these DetectNoise calls run. The
 			// previous value is restored even if one of them throws.
-			PlayerControllerB relayedPlayer = RelayedPlayer;
+			PlayerControllerB previousPlayer = RelayedPlayer;
 			RelayedPlayer = player;
 			try
 			{
-				foreach (EnemyAI item in spawnedEnemies)
+				foreach (EnemyAI enemy in spawnedEnemies)
 				{
-					MouthDogAI mouthDogAI = item as MouthDogAI;
+					MouthDogAI dog = enemy as MouthDogAI;
 					// With the hangar doors shut, a dog hears the player only when both are on the
 					// same side of the ship wall.
-					if (mouthDogAI != null && mouthDogAI.IsOwner && !mouthDogAI.isEnemyDead && (!instance.hangarDoorsClosed || mouthDogAI.isInsidePlayerShip == player.isInHangarShipRoom) && !((mouthDogAI.transform.position - position).sqrMagnitude > range * range))
+					if (dog != null && dog.IsOwner && !dog.isEnemyDead && (!round.hangarDoorsClosed || dog.isInsidePlayerShip == player.isInHangarShipRoom) && !((dog.transform.position - position).sqrMagnitude > range * range))
 					{
 						lastHeard[sender] = now;
-						mouthDogAI.DetectNoise(position, loudness, 0, (int)noiseId);
+						dog.DetectNoise(position, loudness, 0, (int)noiseId);
 					}
 				}
 			}
 			finally
 			{
-				RelayedPlayer = relayedPlayer;
+				RelayedPlayer = previousPlayer;
 			}
 		}
 	}
