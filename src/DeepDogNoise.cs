@@ -82,7 +82,7 @@ namespace GiantsDeep
 		{
 			// The throttle tables are keyed by client ids of the old manager, so they are cleared
 			// on rebind. Only a server listens for relayed noise.
-			if (!(network == value))
+			if (network != value)
 			{
 				network?.CustomMessagingManager?.UnregisterNamedMessageHandler(Message);
 				lastFootstep.Clear();
@@ -155,7 +155,7 @@ namespace GiantsDeep
 					if (dog != null && dog.IsOwner && !dog.isEnemyDead && (!round.hangarDoorsClosed || dog.isInsidePlayerShip == player.isInHangarShipRoom) && !((dog.transform.position - position).sqrMagnitude > range * range))
 					{
 						lastHeard[sender] = now;
-						dog.DetectNoise(position, loudness, 0, (int)noiseId);
+						dog.DetectNoise(position, loudness, 0, noiseId);
 					}
 				}
 			}
