@@ -316,9 +316,9 @@ internal sealed class DeepDogTravelState {
     /// </summary>
     bool TryFindRingGround(Vector3 preferred, Vector3 inland, int island, bool needsPath,
         out Vector3 grounded) {
-        var sea = Vector3.ProjectOnPlane(inland, Vector3.up).normalized;
+        var inward = Vector3.ProjectOnPlane(inland, Vector3.up).normalized;
         for (var step = 0; step <= 3; step++) {
-            if (!TryGround(preferred + sea * (step * 1.1f), island, out grounded, 1.6f)) continue;
+            if (!TryGround(preferred + inward * (step * 1.1f), island, out grounded, 1.6f)) continue;
             if (!needsPath || dog.agent.CalculatePath(grounded, approachPath)
                 && approachPath.status == NavMeshPathStatus.PathComplete) return true;
         }
@@ -594,29 +594,29 @@ internal sealed class DeepDogTravelState {
         static IEnumerable<CodeInstruction> Transpiler(
             IEnumerable<CodeInstruction> instructions) {
             var sequence = new List<CodeInstruction>(instructions);
-            var distanceField = AccessTools.Field(
+            var guessField = AccessTools.Field(
                 typeof(MouthDogAI), "noisePositionGuess");
             var distance = AccessTools.Method(typeof(Vector3), nameof(Vector3.Distance));
-            var matches = -1;
+            var match = -1;
             for (var index = 1; index + 1 < sequence.Count; index++) {
                 if (sequence[index - 1].opcode != OpCodes.Ldfld
-                    || !Equals(sequence[index - 1].operand, distanceField)
+                    || !Equals(sequence[index - 1].operand, guessField)
                     || !sequence[index].Calls(distance)
                     || sequence[index + 1].opcode != OpCodes.Ldc_R4
                     || !Equals(sequence[index + 1].operand, 4f)) continue;
-                if (matches >= 0) {
+                if (match >= 0) {
                     DeepPlugin.Log.LogWarning("无眼狗 · 原版扑咬距离有多个匹配，保留原逻辑。");
                     return sequence;
                 }
-                matches = index;
+                match = index;
             }
-            if (matches < 0) {
+            if (match < 0) {
                 DeepPlugin.Log.LogWarning("无眼狗 · 未找到原版扑咬距离，保留原逻辑。");
                 return sequence;
             }
-            sequence[matches].operand = AccessTools.Method(
+            sequence[match].operand = AccessTools.Method(
                 typeof(SuspendedMovement), nameof(LungeDistance));
-            sequence.Insert(matches, new CodeInstruction(OpCodes.Ldarg_0));
+            sequence.Insert(match, new CodeInstruction(OpCodes.Ldarg_0));
             return sequence;
         }
         static float LungeDistance(Vector3 position, Vector3 target, MouthDogAI candidate) {
