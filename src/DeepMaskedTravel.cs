@@ -116,16 +116,16 @@ internal sealed class DeepMaskedTravel
                 reader.ReadValueSafe(out ulong endedSession);
                 if (endedSession != round.Session) return;
                 reader.ReadValueSafe(out ulong endedId);
-                reader.ReadValueSafe(out bool ending);
-                if (ending) transported.Add(endedId);
+                reader.ReadValueSafe(out bool active);
+                if (active) transported.Add(endedId);
                 else transported.Remove(endedId);
                 break;
             case 29:
                 reader.ReadValueSafe(out ulong landedSession);
                 if (landedSession != round.Session) return;
                 reader.ReadValueSafe(out ulong landedId);
-                reader.ReadValueSafe(out bool landing);
-                if (landing)
+                reader.ReadValueSafe(out bool landedActive);
+                if (landedActive)
                 {
                     transported.Add(landedId);
                     break;
@@ -274,12 +274,12 @@ internal sealed class DeepMaskedTravel
     private void TryApproach(MaskedPlayerEnemy enemy, Movement state, PlayerControllerB target, int lane, DeepRingTransit.Route route)
     {
         // The boarding point sits 58% of the way from the start landing toward the ring mouth.
-        var releaseMouth = Vector3.Lerp(route.StartLanding, route.Start, 0.58f);
+        var boardingPoint = Vector3.Lerp(route.StartLanding, route.Start, 0.58f);
         // Order matters: the landing check runs with needsPath false and leaves the shared path
         // alone. The entry check fills path with a complete route, and SetPath then reuses it.
         // Both ends must lie on the lane's own islands.
         if (!TryShore(enemy, route.EndLanding, route.EndLanding - route.End, LaneTarget(lane), false, out var landing) ||
-            !TryShore(enemy, releaseMouth, route.StartLanding - route.Start, LaneSource(lane), true, out var entry) ||
+            !TryShore(enemy, boardingPoint, route.StartLanding - route.Start, LaneSource(lane), true, out var entry) ||
             !enemy.agent.SetPath(path)) return;
         if (enemy.searchForPlayers?.inProgress == true) enemy.StopSearch(enemy.searchForPlayers);
         enemy.movingTowardsTargetPlayer = false;
@@ -317,9 +317,9 @@ internal sealed class DeepMaskedTravel
             }
         }
         Sync(enemy, state);
-        var drift = enemy.transform.position - state.Entry;
+        var toEntry = enemy.transform.position - state.Entry;
         // Boards once within 0.8 m of the entry point.
-        if (drift.sqrMagnitude > 0.8f * 0.8f) return;
+        if (toEntry.sqrMagnitude > 0.8f * 0.8f) return;
         state.Phase = Phase.Ring;
         state.Island = LaneSource(state.Lane);
         state.Origin = enemy.transform.position;
@@ -404,8 +404,8 @@ internal sealed class DeepMaskedTravel
                 }
             }
             if (!sweptCore) continue;
-            var floor = DeepWaterTornadoVisual.OuterShellRadius(under.point.y - releaseCenter.y + 24f, true);
-            var thrown = new DeepMaskedThrow(position, ground, releaseCenter, floor, center.y, enemy.agent.radius, enemy.agent.height);
+            var releaseRadius = DeepWaterTornadoVisual.OuterShellRadius(under.point.y - releaseCenter.y + 24f, true);
+            var thrown = new DeepMaskedThrow(position, ground, releaseCenter, releaseRadius, center.y, enemy.agent.radius, enemy.agent.height);
             if (thrown.Finished) continue;
             state ??= GetMovement(enemy);
             state.LastStorm = storm;
