@@ -36,7 +36,7 @@ namespace GiantsDeep
             footOffset = start.y - floor.point.y;
             releaseCenter.y = sea;
             // The plan's success flag is ignored; lateralThrow keeps whatever the plan writes.
-            DeepTornadoThrowPlan.TryPlan(Foot, ground, releaseCenter, Mathf.Max(0f, releaseRadius) + 0.45f, ThrowRandom, out lateralThrow);
+            DeepTornadoThrowPlan.TryPlan(Foot, ground, releaseCenter, Mathf.Max(0f, releaseRadius) + DeepTornadoThrowPlan.EscapeMargin, ThrowRandom, out lateralThrow);
         }
 
         internal (Vector3 position, bool landed) Tick(float deltaTime)
@@ -46,11 +46,11 @@ namespace GiantsDeep
             // At most 0.1 s per tick, which bounds each sweep.
             float remaining = Mathf.Min(deltaTime, 0.1f);
             bool landed;
-            if (age < 1.43f)
+            if (age < DeepTornadoMotion.ThrowFallAt)
             {
-                float slice = Mathf.Min(remaining, 1.43f - age), next = age + slice;
+                float slice = Mathf.Min(remaining, DeepTornadoMotion.ThrowFallAt - age), next = age + slice;
                 // A blocked rise jumps straight to the descent phase.
-                Rise(next); age = obstructed ? 1.43f : next; remaining -= slice;
+                Rise(next); age = obstructed ? DeepTornadoMotion.ThrowFallAt : next; remaining -= slice;
             }
             // Time left in this tick after the rise goes to descent.
             landed = remaining > 0.0001f && Descend(age + remaining);
@@ -67,7 +67,7 @@ namespace GiantsDeep
             Vector3 lateral = lateralThrow * (DeepTornadoThrowPlan.LateralProgress(next) - DeepTornadoThrowPlan.LateralProgress(age));
             float distance = lateral.magnitude;
             if (distance <= 0.0001f) return;
-            float plannedFloor = start.y - footOffset + 24f - 0.12f, wet = 0.15f;
+            float plannedFloor = start.y - footOffset + DeepTornadoMotion.ThrowHeight - 0.12f, wet = 0.15f;
             // Once drift is blocked or would leave dry floor, it is dropped for the rest of the
             // throw.
             if (!DeepTornadoThrowPlan.HasDryFloor(Foot + lateral, plannedFloor, ground, sea, wet) || Sweep(lateral / distance, distance) < distance - 0.001f) lateralThrow = Vector3.zero;
@@ -100,7 +100,7 @@ namespace GiantsDeep
             if (depth <= down) { position.y = sea + footOffset; LandedOnWater = Finished = true; return !obstructed; }
             position.y -= down;
             // After the timeout, return to the starting point on the island.
-            if (age - 1.43f < DescentTimeout) return false;
+            if (age - DeepTornadoMotion.ThrowFallAt < DescentTimeout) return false;
             // The start is stored in island space, so the return follows a moved island.
             position = ground.TransformPoint(startOnIsland); Finished = true;
             return false;

@@ -404,7 +404,7 @@ internal sealed class DeepMaskedTravel
                 }
             }
             if (!sweptCore) continue;
-            var releaseRadius = DeepWaterTornadoVisual.OuterShellRadius(under.point.y - releaseCenter.y + 24f, true);
+            var releaseRadius = DeepWaterTornadoVisual.OuterShellRadius(under.point.y - releaseCenter.y + DeepTornadoMotion.ThrowHeight, true);
             var thrown = new DeepMaskedThrow(position, ground, releaseCenter, releaseRadius, center.y, enemy.agent.radius, enemy.agent.height);
             if (thrown.Finished) continue;
             state ??= GetMovement(enemy);
