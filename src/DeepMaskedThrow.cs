@@ -67,10 +67,10 @@ namespace GiantsDeep
             Vector3 lateral = lateralThrow * (DeepTornadoThrowPlan.LateralProgress(next) - DeepTornadoThrowPlan.LateralProgress(age));
             float distance = lateral.magnitude;
             if (distance <= 0.0001f) return;
-            float plannedFloor = start.y - footOffset + DeepTornadoMotion.ThrowHeight - 0.12f, wet = 0.15f;
+            float apexFootHeight = start.y - footOffset + DeepTornadoMotion.ThrowHeight - 0.12f, dryNormal = 0.15f;
             // Once drift is blocked or would leave dry floor, it is dropped for the rest of the
             // throw.
-            if (!DeepTornadoThrowPlan.HasDryFloor(Foot + lateral, plannedFloor, ground, sea, wet) || Sweep(lateral / distance, distance) < distance - 0.001f) lateralThrow = Vector3.zero;
+            if (!DeepTornadoThrowPlan.HasDryFloor(Foot + lateral, apexFootHeight, ground, sea, dryNormal) || Sweep(lateral / distance, distance) < distance - 0.001f) lateralThrow = Vector3.zero;
             else position += lateral;
         }
 
@@ -88,7 +88,7 @@ namespace GiantsDeep
             float down = DeepTornadoMotion.ThrowDropAt(next) - DeepTornadoMotion.ThrowDropAt(age); age = next; if (down <= 0f) return false;
             // The fall is capped at the height above the sea, so the foot never goes below sea
             // level.
-            Vector3 foot = Foot; float depth = Mathf.Max(0f, foot.y - sea), fall = Mathf.Min(down, depth);
+            Vector3 foot = Foot; float aboveSea = Mathf.Max(0f, foot.y - sea), fall = Mathf.Min(down, aboveSea);
             if (Physics.SphereCast(foot + Vector3.up * (radius + Skin), radius, Vector3.down, out RaycastHit hit, fall + Skin, 256, QueryTriggerInteraction.Ignore)
                 && hit.normal.y >= MinimumFloorNormal) { position.y -= Mathf.Clamp(hit.distance - Skin, 0f, fall); Finished = true; return !obstructed; }
             // Catches floor right under the foot that the sphere cast misses, such as colliders it
@@ -97,7 +97,7 @@ namespace GiantsDeep
             {
                 position.y = hit.point.y + footOffset; Finished = true; return !obstructed;
             }
-            if (depth <= down) { position.y = sea + footOffset; LandedOnWater = Finished = true; return !obstructed; }
+            if (aboveSea <= down) { position.y = sea + footOffset; LandedOnWater = Finished = true; return !obstructed; }
             position.y -= down;
             // After the timeout, return to the starting point on the island.
             if (age - DeepTornadoMotion.ThrowFallAt < DescentTimeout) return false;
