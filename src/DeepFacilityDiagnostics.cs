@@ -57,8 +57,8 @@ internal static class DeepFacilityDiagnostics
         CharacterController controller = localPlayer?.thisController;
         // There is one slot for each entrance ID from 0 to 2. ID 0 is the main door, and it is
         // only checked for pairing, not probed.
-        var door0 = new string[3];
-        for (int id = 0; id < door0.Length; id++)
+        var doorLines = new string[3];
+        for (int id = 0; id < doorLines.Length; id++)
         {
             EntranceTeleport[] indoor = outsideDoors?
                 .Where(door => door != null && door.enabled && door.isEntranceToBuilding && door.entranceId == id)
@@ -76,7 +76,7 @@ internal static class DeepFacilityDiagnostics
                     name,
                     remote[0],
                     InspectNativeMarker(remote[0].entrancePoint.position, localPlayer, controller, dungeon, round.collidersAndRoomMaskAndDefault));
-            door0[id] = $"{name} {indoor.Length}/{remote.Length} {pairing}";
+            doorLines[id] = $"{name} {indoor.Length}/{remote.Length} {pairing}";
         }
 
         string lootText = "废品数量暂无房主生成记录";
@@ -90,7 +90,7 @@ internal static class DeepFacilityDiagnostics
         }
 
         string lightText = $"灯 {litCount}/{lamps?.Count ?? 0}，电闸{breakerState}";
-        string doorText = string.Join(" · ", door0);
+        string doorText = string.Join(" · ", doorLines);
         DeepPlugin.Log.LogInfo($"深巨星工厂检查 · 种子 {round.randomMapSeed} · 房间 {dungeon.AllTiles.Count} · "
             + $"{lightText} · 已初始化 {lampCount} · 永久断电 {manager.powerOffPermanently} · {doorText} · {lootText}。");
         return lightText + "\n" + doorText + "\n" + lootText;
