@@ -46,17 +46,17 @@ internal static class DeepFacilityEntrance
         if (player == null || __state.Round == null) return;
         // After the teleport, a switched player's inside flag matches the door's
         // isEntranceToBuilding.
-        bool actual = player.isInsideFactory == __instance.isEntranceToBuilding;
-        EntranceTeleport target = actual ? __instance.exitScript : null;
+        bool switched = player.isInsideFactory == __instance.isEntranceToBuilding;
+        EntranceTeleport target = switched ? __instance.exitScript : null;
         string targetText = target?.entrancePoint != null ? target.entrancePoint.position.ToString("F2") : "未读取";
         string direction = __instance.isEntranceToBuilding ? "岛上进厂" : "厂内出门";
         // Passes the outdoor-side door: this door when entering, otherwise the exit, which is null
         // if no switch happened.
         string doorMode = __state.Round.DescribeOutdoorDoor(__instance.isEntranceToBuilding ? __instance : target);
         DeepPlugin.Log?.LogInfo($"{__state.Tag} · {direction} · 门 ID {__instance.entranceId} · {doorMode} · " +
-            $"过门前 {__state.Before:F2} · 原版目标 {targetText} · {ReadPlayer(player)} · 状态切换 {actual}。");
+            $"过门前 {__state.Before:F2} · 原版目标 {targetText} · {ReadPlayer(player)} · 状态切换 {switched}。");
 
-        if (actual)
+        if (switched)
             __state.Round.StartCoroutine(ObserveAfterDelay(__state));
     }
 
@@ -132,15 +132,15 @@ internal static class DeepFacilityEntrance
                 return code;
             }
 
-            Label original0 = generator.DefineLabel();
+            Label resume = generator.DefineLabel();
             var labels = (List<Label>)AccessTools.Field(typeof(CodeInstruction), "labels").GetValue(code[call + 2]);
-            labels.Add(original0);
+            labels.Add(resume);
             code[call + 1].opcode = OpCodes.Ldarg_0;
             code.InsertRange(call + 2, new[]
             {
                 new CodeInstruction(OpCodes.Ldarg_1),
                 new CodeInstruction(OpCodes.Call, AccessTools.Method(typeof(RemoteDoorReady), nameof(CanApply))),
-                new CodeInstruction(OpCodes.Brtrue, original0),
+                new CodeInstruction(OpCodes.Brtrue, resume),
                 new CodeInstruction(OpCodes.Ret)
             });
             return code;
