@@ -115,14 +115,14 @@ namespace GiantsDeep
         {
             // Checks both the name and the prefab's AI type, so another enemy sharing the name is
             // not capped.
-            string awakened = enemy.enemyName switch
+            string expectedType = enemy.enemyName switch
             {
                 "Football" => "Kittenji.FootballEntity.FootballAI",
                 "Herobrine" => "Kittenji.HerobrineMod.HerobrineAI",
                 _ => null,
             };
-            if (awakened != null && enemy.enemyPrefab != null)
-                return enemy.enemyPrefab.GetComponent<EnemyAI>()?.GetType().FullName == awakened;
+            if (expectedType != null && enemy.enemyPrefab != null)
+                return enemy.enemyPrefab.GetComponent<EnemyAI>()?.GetType().FullName == expectedType;
 
             return false;
         }
