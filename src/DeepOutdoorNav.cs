@@ -101,13 +101,13 @@ internal static class DeepOutdoorNav
                 if (NavMesh.CalculatePath(samples[current], samples[destination], filter, path)
                     && path.status == NavMeshPathStatus.PathComplete)
                 {
-                    float segment = 0f;
+                    float pathLength = 0f;
                     Vector3[] corners = path.corners;
                     for (int corner = 1; corner < corners.Length; corner++)
                     {
-                        segment += Vector3.Distance(corners[corner - 1], corners[corner]);
+                        pathLength += Vector3.Distance(corners[corner - 1], corners[corner]);
                     }
-                    distance[destination] = Mathf.Min(distance[destination], currentDistance + segment);
+                    distance[destination] = Mathf.Min(distance[destination], currentDistance + pathLength);
                 }
             }
         }
