@@ -196,12 +196,12 @@ namespace GiantsDeep
             }
             // The value is positive when the sun points downward. Without a sun light, full
             // daylight is assumed.
-            float coverTerm = direct.Light != null ? -direct.Light.transform.forward.y : 1f;
-            // For example, coverTerm 0.22 sits halfway through the -0.16..0.6 range, giving
+            float sunHeight = direct.Light != null ? -direct.Light.transform.forward.y : 1f;
+            // For example, sunHeight 0.22 sits halfway through the -0.16..0.6 range, giving
             // daylight 0.5 and SkyBrightness about 0.66.
-            float daylight = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(-0.16f, 0.6f, coverTerm));
+            float daylight = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(-0.16f, 0.6f, sunHeight));
             // SmoothStep from 0.02 means direct light keeps at least 2% of the ground term.
-            float groundLight = Mathf.SmoothStep(0.02f, 1f, Mathf.InverseLerp(-0.14f, 0.56f, coverTerm));
+            float groundLight = Mathf.SmoothStep(0.02f, 1f, Mathf.InverseLerp(-0.14f, 0.56f, sunHeight));
             SkyBrightness = Mathf.Lerp(0.31f, 1f, daylight);
 
             Color sunrise = new Color(0.98f, 0.82f, 0.68f);
@@ -212,15 +212,15 @@ namespace GiantsDeep
             // This rises only over the last tenth of orbitBlend, 0.9..1.
             float compositionRaise = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.9f, 1f, orbitBlend));
             // Pre-apply compensation for the raised orbit fixed exposure to sunlight and sky.
-            float DirectEnergy = 0.62f * groundLight * Mathf.Lerp(1f, 0.74f, orbitBlend)
+            float directEnergy = 0.62f * groundLight * Mathf.Lerp(1f, 0.74f, orbitBlend)
                                  * Mathf.Lerp(1f, 0.46f, inCloud);
-            direct.Apply(tint, DirectEnergy * Mathf.Lerp(1f, 0.48f, compositionRaise), energy);
+            direct.Apply(tint, directEnergy * Mathf.Lerp(1f, 0.48f, compositionRaise), energy);
             float compositionEnergy = Mathf.Lerp(1f, 0.76f, compositionRaise);
 
-            float IndirectEnergy = Mathf.Lerp(0.78f, 1.18f, daylight) * Mathf.Lerp(1f, 0.72f, orbitBlend)
+            float indirectEnergy = Mathf.Lerp(0.78f, 1.18f, daylight) * Mathf.Lerp(1f, 0.72f, orbitBlend)
                                    * Mathf.Lerp(1f, 0.74f, inCloud) * compositionEnergy;
             indirect.Apply(Color.Lerp(new Color(0.7f, 0.82f, 0.89f), new Color(0.62f, 0.76f, 0.65f), inCloud),
-                IndirectEnergy, 0.5f);
+                indirectEnergy, 0.5f);
             if (fill != null)
             {
                 // The fill follows the stock light environment: it is on if the sun is missing or
@@ -301,10 +301,10 @@ namespace GiantsDeep
             {
                 if (cameraData != target) usedMask |= cameraData.volumeLayerMask.value;
             }
-            foreach (var locallyAuthored in UnityEngine.Object.FindObjectsByType<Volume>(
+            foreach (var sceneVolume in UnityEngine.Object.FindObjectsByType<Volume>(
                 FindObjectsInactive.Include, FindObjectsSortMode.None))
             {
-                usedMask |= 1 << locallyAuthored.gameObject.layer;
+                usedMask |= 1 << sceneVolume.gameObject.layer;
             }
             // Only layers 30 down to 1 are tried, and -1 means every one is taken.
             for (int layer = 30; layer > 0; layer--) // leave Unity layer 31/default mask range untouched
@@ -320,10 +320,10 @@ namespace GiantsDeep
         {
             // Camera masks are ignored here, and only other Volumes make a layer unusable.
             int usedMask = 0;
-            foreach (var locallyAuthored in UnityEngine.Object.FindObjectsByType<Volume>(
+            foreach (var sceneVolume in UnityEngine.Object.FindObjectsByType<Volume>(
                 FindObjectsInactive.Include, FindObjectsSortMode.None))
             {
-                if (locallyAuthored != volume) usedMask |= 1 << locallyAuthored.gameObject.layer;
+                if (sceneVolume != volume) usedMask |= 1 << sceneVolume.gameObject.layer;
             }
 
             int layer = 30;
@@ -381,10 +381,10 @@ namespace GiantsDeep
             HDCamera readback = HDCamera.GetOrCreate(camera, 0);
             Fog activeFog = readback.volumeStack?.GetComponent<Fog>();
             bool fogFrame = readback.frameSettings.IsEnabled(FrameSettingsField.AtmosphericScattering);
-            string fog = activeFog == null ? "未读取"
+            string fogLog = activeFog == null ? "未读取"
                 : $"启用 {fogFrame && activeFog.enabled.value} · 体积雾 {readback.frameSettings.IsEnabled(FrameSettingsField.Volumetrics) && activeFog.enableVolumetricFog.value} · 衰减距离 {activeFog.meanFreePath.value:F1}m";
             report.Invoke(
-                $"深巨星穿云雾 · 相机 {camera.name} · 地图雾 {reportedCloudFog} · 实际 {fog}。");
+                $"深巨星穿云雾 · 相机 {camera.name} · 地图雾 {reportedCloudFog} · 实际 {fogLog}。");
         }
 
         private void OnShadowCameraRendered(ScriptableRenderContext context, Camera camera)
@@ -507,18 +507,18 @@ namespace GiantsDeep
                 || Time.unscaledTime < reportAfter) return;
             reportAfter = Time.unscaledTime + 0.5f;
             HDCamera readback = HDCamera.GetOrCreate(scopedCamera, 0);
-            Exposure exposure = readback.volumeStack?.GetComponent<Exposure>();
+            Exposure renderedExposure = readback.volumeStack?.GetComponent<Exposure>();
             bool exposureFrame = readback.frameSettings.IsEnabled(FrameSettingsField.ExposureControl);
-            bool exposureMatches = exposureFrame && (object)exposure != null
-                && exposure.mode.value == ExposureMode.Fixed
-                && Mathf.Abs(exposure.fixedExposure.value - OrbitExposure) < 0.01f;
+            bool exposureMatches = exposureFrame && (object)renderedExposure != null
+                && renderedExposure.mode.value == ExposureMode.Fixed
+                && Mathf.Abs(renderedExposure.fixedExposure.value - OrbitExposure) < 0.01f;
             // The check is polled every 0.5 s and reports once, when exposure matches or the
             // deadline passes.
             if (!exposureMatches && Time.unscaledTime < reportDeadline) return;
             reportAfter = float.PositiveInfinity;
-            string exposureLog = exposure == null
+            string exposureLog = renderedExposure == null
                 ? "未读取"
-                : $"{exposure.mode.value} {exposure.fixedExposure.value:F2} EV";
+                : $"{renderedExposure.mode.value} {renderedExposure.fixedExposure.value:F2} EV";
             var shadow = readback.volumeStack?.GetComponent<HDShadowSettings>();
             string shadowLog = shadow == null
                 ? "未读取"
