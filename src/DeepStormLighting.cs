@@ -133,7 +133,7 @@ namespace GiantsDeep
             sharedProfile = ScriptableObject.CreateInstance<VolumeProfile>();
             volume.sharedProfile = sharedProfile;
             volume.profile = profile;
-            ((Behaviour)volume).enabled = false;
+            volume.enabled = false;
         }
 
         internal int StockSunRenderers => sunDisc.Length;
@@ -272,7 +272,7 @@ namespace GiantsDeep
                         previousFlags[i] = scopedData.renderingPathCustomFrameSettings.IsEnabled(field);
                         previousOverrides[i] = previousFrameMask[(uint)field];
                     }
-                    ((Behaviour)volume).enabled = true;
+                    volume.enabled = true;
                     // The shadow budget is held until this camera has rendered once.
                     awaitingShadowCamera = true;
                     RenderPipelineManager.endCameraRendering += OnShadowCameraRendered;
@@ -281,7 +281,7 @@ namespace GiantsDeep
             else if (target == null)
             {
                 weather.layer = 0;
-                ((Behaviour)volume).enabled = true;
+                volume.enabled = true;
             }
             // The first exposure check comes 0.4 s after scoping. A mismatch is reported anyway
             // after 2.3 s.
@@ -463,7 +463,7 @@ namespace GiantsDeep
                 RenderPipelineManager.endCameraRendering -= OnShadowCameraRendered;
                 awaitingShadowCamera = false;
             }
-            if (volume != null) ((Behaviour)volume).enabled = false;
+            if (volume != null) volume.enabled = false;
             shadowBudget.active = false;
             // Cameras that had the layer stripped get it back.
             if (scopeLayer >= 0)
