@@ -346,9 +346,9 @@ internal sealed class DeepAtmosphere : IDisposable
         // took the emissive path.
         if (skyMaterial.IsKeywordEnabled("_EMISSIVE_COLOR_MAP"))
         {
-            float direct = 0.91f * brightness, indirect = 0.1f * brightness;
-            SetColor(skyMaterial, "_EmissiveColor", new(direct, direct, direct));
-            SetColor(skyMaterial, "_UnlitColor", new(indirect, indirect, indirect));
+            float emissive = 0.91f * brightness, unlit = 0.1f * brightness;
+            SetColor(skyMaterial, "_EmissiveColor", new(emissive, emissive, emissive));
+            SetColor(skyMaterial, "_UnlitColor", new(unlit, unlit, unlit));
         }
         else
         {
@@ -397,8 +397,8 @@ internal sealed class DeepAtmosphere : IDisposable
             // HomeY is the coast pivot height when the ribbons were built. Foam shows only while
             // the coast stays within 0.42 (shader foam) or 1.6 of it, and the reef within 1.6. A
             // destroyed coast counts as infinitely far, so both hide.
-            float touchingWater = shore.Coast == null ? float.PositiveInfinity : Mathf.Abs(root.InverseTransformPoint(shore.Coast.position).y - shore.HomeY);
-            bool foam = touchingWater < (dynamicShore ? 0.42f : 1.6f), reef = touchingWater < 1.6f;
+            float coastShift = shore.Coast == null ? float.PositiveInfinity : Mathf.Abs(root.InverseTransformPoint(shore.Coast.position).y - shore.HomeY);
+            bool foam = coastShift < (dynamicShore ? 0.42f : 1.6f), reef = coastShift < 1.6f;
             if (shore.Foam != null && shore.Foam.gameObject.activeSelf != foam) shore.Foam.gameObject.SetActive(foam);
             if (shore.Reef != null && shore.Reef.gameObject.activeSelf != reef) shore.Reef.gameObject.SetActive(reef);
         }
@@ -479,8 +479,8 @@ internal sealed class DeepAtmosphere : IDisposable
                 Wrap(drop.Z + zOffset - viewer.z, RainWidth));
             // This is a box-shaped distance: 1 at 10.5 units out horizontally or 8 units
             // vertically. Drops fade out between 0.75 and 1.
-            float cone = Mathf.Max(Mathf.Max(Mathf.Abs(delta.x), Mathf.Abs(delta.z)) / 10.5f, Mathf.Abs(delta.y) / 8f);
-            float cameraCore = 1f - Mathf.SmoothStep(0f, 1f, (cone - 0.75f) * 4f);
+            float boxDistance = Mathf.Max(Mathf.Max(Mathf.Abs(delta.x), Mathf.Abs(delta.z)) / 10.5f, Mathf.Abs(delta.y) / 8f);
+            float cameraCore = 1f - Mathf.SmoothStep(0f, 1f, (boxDistance - 0.75f) * 4f);
             float distanceSquared = delta.sqrMagnitude;
             // Drops within 1 unit of the eye vanish, reaching full size at about 2.1 units
             // (distance² = 4.4).
@@ -497,10 +497,10 @@ internal sealed class DeepAtmosphere : IDisposable
             // An invisible drop is not removed. Its quad shrinks to zero width and length, so the
             // vertex and index layout never changes.
             Vector3 face = sideways * (drop.Width * cameraVisibility);
-            int v = i * 4;
-            rainVertices[v] = top - face; rainVertices[v + 1] = top + face;
+            int vertex = i * 4;
+            rainVertices[vertex] = top - face; rainVertices[vertex + 1] = top + face;
             // The lower end is 0.27 of the top width, giving a tapered streak.
-            rainVertices[v + 2] = bottom - face * 0.27f; rainVertices[v + 3] = bottom + face * 0.27f;
+            rainVertices[vertex + 2] = bottom - face * 0.27f; rainVertices[vertex + 3] = bottom + face * 0.27f;
         }
         // Bounds stay as set in the constructor (24 × 19 × 24), which already cover the whole
         // wrapped box around the viewer.
@@ -950,7 +950,7 @@ internal sealed class DeepAtmosphere : IDisposable
 
     internal static Material FindTransparentTemplate(Shader shader)
     {
-        Material coveredWaterTemplate = null;
+        Material alphaBlendTemplate = null;
         foreach (Material material in Resources.FindObjectsOfTypeAll<Material>())
         {
             // Own "Deep." materials are skipped so a later instance never copies one of these
@@ -965,11 +965,11 @@ internal sealed class DeepAtmosphere : IDisposable
             // 0 is kept, and the result is null when none qualifies.
             if (material.name == "RainParticle 1") return material;
 
-            if (coveredWaterTemplate == null &&
+            if (alphaBlendTemplate == null &&
                 material.HasProperty("_BlendMode") && Mathf.Approximately(material.GetFloat("_BlendMode"), 0f))
-                coveredWaterTemplate = material;
+                alphaBlendTemplate = material;
         }
-        return coveredWaterTemplate;
+        return alphaBlendTemplate;
     }
 
     private Material MakeOverlay(Shader shader, string name, Texture2D texture) => ConfigureOverlay(MakeMaterial(shader, name, Color.white, texture, transparentTemplate));
@@ -1102,10 +1102,10 @@ internal sealed class DeepAtmosphere : IDisposable
     private Mesh Funnel(int variant, float height, bool detailed)
     {
         float seed = variant * 1.917f, width = FunnelWidth(variant);
-        bool better = variant is 0 or 2;
+        bool finer = variant is 0 or 2;
         // Variants 0 and 2 get a finer grid than the others.
-        int columns = detailed ? better ? 34 : 28 : better ? 28 : 22;
-        int rows = detailed ? better ? 17 : 14 : better ? 14 : 11;
+        int columns = detailed ? finer ? 34 : 28 : finer ? 28 : 22;
+        int rows = detailed ? finer ? 17 : 14 : finer ? 14 : 11;
         return Grid($"Deep.Funnel{variant}", columns, rows, (u, v) =>
         {
             float angle = u * Mathf.PI * 2f;
@@ -1231,10 +1231,10 @@ internal sealed class DeepAtmosphere : IDisposable
                 // as the sea mesh, or the clear patches drift away from the shorelines.
                 Vector2 waterPoint = new(OceanAxis(u, horizonRadius), OceanAxis(v, horizonRadius));
                 Vector2 local = waterPoint + new Vector2(0f, 43f);
-                float sight = float.PositiveInfinity;
+                float coastDistanceSquared = float.PositiveInfinity;
                 foreach (CoastArea area in coastAreas)
-                    sight = Mathf.Min(sight, area.DistanceSquared(local));
-                float clarity = Mathf.SmoothStep(0, 1, Mathf.Sqrt(sight) / CoastArea.WaterClarityRange);
+                    coastDistanceSquared = Mathf.Min(coastDistanceSquared, area.DistanceSquared(local));
+                float clarity = Mathf.SmoothStep(0, 1, Mathf.Sqrt(coastDistanceSquared) / CoastArea.WaterClarityRange);
                 float sand = 1f - clarity;
                 value = Color.Lerp(value, shelf, sand * (0.37f + 0.20f * streakField));
                 // Alpha runs from 0.23–0.37 right at a coastline up to 1 at the clarity range (8.5
@@ -1490,9 +1490,9 @@ internal sealed class DeepAtmosphere : IDisposable
             float center = 0.45f + 0.18f * Mathf.Sin(u * Mathf.PI) + (plume - 0.5f) * 0.24f;
             float leading = Mathf.Exp(-Mathf.Pow((v - center) * (9f + spray * 5f), 2f));
             float trailing = Mathf.Exp(-Mathf.Pow((v - center + 0.2f) * 9f, 2f)) * 0.33f;
-            float break_ = Mathf.SmoothStep(0f, 1f, (plume - 0.32f) * 2.9f) * (0.26f + spray * 0.74f);
+            float breakup = Mathf.SmoothStep(0f, 1f, (plume - 0.32f) * 2.9f) * (0.26f + spray * 0.74f);
             float along = Mathf.Sin(u * Mathf.PI);
-            float alpha = (leading + trailing) * break_ * along * along * 0.93f;
+            float alpha = (leading + trailing) * breakup * along * along * 0.93f;
             return new(0.65f + 0.12f * spray, 0.72f + 0.11f * spray, 0.68f + 0.11f * spray, alpha);
         });
         return texture;
