@@ -1132,7 +1132,7 @@ internal sealed class DeepAtmosphere : IDisposable
             float lift = Mathf.SmoothStep(0f, 1f, (v - 0.49f) / 0.48f);
             // The base radius is about 173, widening to about 243 at the top. The height runs from
             // −2 to 261, and ragged motion appears only above mid height.
-            float radius = 163f + 10f * Mathf.Exp(-v * RainHeight) + 29f * v + 51f * lift;
+            float radius = 163f + 10f * Mathf.Exp(-v * 16f) + 29f * v + 51f * lift;
             float rope = 0.022f * Mathf.Sin(3f * angle - 12f * v) + 0.014f * Mathf.Cos(7f * angle - 25f * v);
             float ragged = lift * (0.078f * Mathf.Sin(3f * angle - 6f * v) + 0.043f * Mathf.Cos(5f * angle - 12f * v));
             radius *= 1f + rope + ragged;
@@ -1206,13 +1206,13 @@ internal sealed class DeepAtmosphere : IDisposable
         {
             float x = (u - 0.55f) * 2f, z = (v - 0.57f) * 2f, distance = Mathf.Sqrt(x * x + z * z), angle = Mathf.Atan2(z, x) + distance * 11.6f;
             float broad = Mathf.PerlinNoise(u * 11f + 7f, v * 9f + 20f);
-            float warpU = Mathf.PerlinNoise(u * 25f + 17f, v * 24f + 6f), warpV = Mathf.PerlinNoise(u * RainWidth + 48f, v * 25f + 22f);
+            float warpU = Mathf.PerlinNoise(u * 25f + 17f, v * 24f + 6f), warpV = Mathf.PerlinNoise(u * 21f + 48f, v * 25f + 22f);
             float px = u + (warpU - 0.5f) * 0.017f, pv = v + (warpV - 0.5f) * 0.014f;
             float rippleField = Mathf.PerlinNoise(px * 34f + pv * 9f, pv * 38f - px * 12f);
             float streakField = Mathf.PerlinNoise(px * 62f + pv * 29f + rippleField * 1.4f, pv * 116f - px * 27f + warpV * 1.6f);
             float broken = Mathf.PerlinNoise(px * 39f + pv * 12f, pv * 57f + px * 15f);
             float tension = 0.5f + 0.5f * Mathf.Sin(16f * distance + Mathf.Sin(angle * 3f) * 2f);
-            float fracture = 0.5f + 0.5f * Mathf.Sin((30f + RainHeight) * distance - 3f * angle + broad * 3.8f);
+            float fracture = 0.5f + 0.5f * Mathf.Sin(46f * distance - 3f * angle + broad * 3.8f);
             float cyclone = Mathf.Pow(tension, 4f) * Mathf.Exp(-distance * 3.2f) * (0.07f + 0.16f * broad) * (0.56f + 0.44f * fracture);
             float water = dynamicWaves ? 0.38f + rippleField * 0.09f + broad * 0.14f : Mathf.Clamp01(0.17f + rippleField * 0.26f + streakField * 0.36f + broad * 0.13f);
             Color value = Color.Lerp(deep, blue, water);
@@ -1278,7 +1278,7 @@ internal sealed class DeepAtmosphere : IDisposable
         Color trench = new(0.020f, 0.047f, 0.060f), current = new(0.037f, 0.100f, 0.098f);
         return Texture("Deep.UnderwaterDarkness", 128, 128, TextureWrapMode.Clamp, (u, v) =>
         {
-            Color depths = Color.Lerp(trench, current, Mathf.PerlinNoise(u * 13f + 8f, v * RainHeight + 9f) * 0.66f);
+            Color depths = Color.Lerp(trench, current, Mathf.PerlinNoise(u * 13f + 8f, v * 16f + 9f) * 0.66f);
             depths.a = 1f - Mathf.SmoothStep(0f, 1f, (v - 0.65f) / 0.33f);
             return depths;
         });
@@ -1503,7 +1503,7 @@ internal sealed class DeepAtmosphere : IDisposable
         Color troughColor = new(0.025f, 0.072f, 0.087f), crestColor = new(0.32f, 0.46f, 0.47f);
         return Texture("Deep.NativeSwellFace", 128, 48, TextureWrapMode.Clamp, (u, v) =>
         {
-            float smooth = Mathf.PerlinNoise(u * 6.9f + 17f, v * 2.8f + 53f), flow = Mathf.PerlinNoise(u * 14.1f + 29f, v * ShoreSpan + 6f);
+            float smooth = Mathf.PerlinNoise(u * 6.9f + 17f, v * 2.8f + 53f), flow = Mathf.PerlinNoise(u * 14.1f + 29f, v * 6.4f + 6f);
             float center = 0.47f + (smooth - 0.5f) * 0.32f + Mathf.Sin(u * Mathf.PI * 2f) * 0.075f;
             float trough = Mathf.Exp(-Mathf.Pow((v - center + 0.13f) * 5.8f, 2f)), broad = Mathf.Exp(-Mathf.Pow((v - center - 0.10f) * (10f + 3f * flow), 2f));
             Color color = Color.Lerp(troughColor, crestColor, broad / Mathf.Max(0.001f, broad + trough));
