@@ -523,13 +523,12 @@ internal sealed class DeepAtmosphere : IDisposable
         // The star sphere is 0.97 of the cloud dome radius, so it draws just inside the dome
         // around the viewer.
         orbitSkyPose = root.localToWorldMatrix * Matrix4x4.TRS(viewer, Quaternion.identity, Vector3.one * (skyRadius * 0.97f));
-        float cruiseHeight = OrbitCloudHeight;
         // The cloud deck sits 100 units above the sea and fades in as the viewer climbs from 104
         // to 124 units above the sea.
-        float clouds = Mathf.SmoothStep(0f, 1f, (viewer.y - seaLevel - cruiseHeight - 4f) / 20f);
+        float clouds = Mathf.SmoothStep(0f, 1f, (viewer.y - seaLevel - OrbitCloudHeight - 4f) / 20f);
         orbitCloudOpacity = blend * clouds;
         float deckRadius = skyRadius * 0.94f;
-        Vector3 cloudCenter = new(viewer.x, seaLevel + cruiseHeight, viewer.z);
+        Vector3 cloudCenter = new(viewer.x, seaLevel + OrbitCloudHeight, viewer.z);
         orbitCloudPose = root.localToWorldMatrix * Matrix4x4.TRS(cloudCenter, Quaternion.identity, new(deckRadius, 1f, deckRadius));
         SetOpacity(orbitSkyMaterial, blend);
         // In the last 2% of the blend, from 0.98 to 1, the deck dims from full brightness to 0.76.
@@ -1084,7 +1083,7 @@ internal sealed class DeepAtmosphere : IDisposable
 
     private Mesh Dome()
     {
-        Mesh mesh = Grid("Deep.CloudCanopy", 64, 32, (u, v) =>
+        return Grid("Deep.CloudCanopy", 64, 32, (u, v) =>
         {
             float theta = u * Mathf.PI * 2f, phi = (v - 0.5f) * Mathf.PI;
             // The cosine can go slightly negative at the poles through rounding, so it is clamped
@@ -1092,7 +1091,6 @@ internal sealed class DeepAtmosphere : IDisposable
             float radius = Mathf.Max(0f, Mathf.Cos(phi));
             return new(Mathf.Cos(theta) * radius, Mathf.Sin(phi), Mathf.Sin(theta) * radius);
         }, true);
-        return mesh;
     }
 
     private Mesh GlowQuad() => MeshData("Deep.HeatGlowQuad", [
@@ -1301,8 +1299,7 @@ internal sealed class DeepAtmosphere : IDisposable
             if (hemisphere < 0f)
             {
                 float atsea = Mathf.SmoothStep(0f, 1f, -hemisphere * 4.4f);
-                Color seaLine = Color.Lerp(horizon, bottom, atsea);
-                return seaLine;
+                return Color.Lerp(horizon, bottom, atsea);
             }
             float radius = Mathf.Cos(altitude * Mathf.PI * 0.5f);
             float domeX = Mathf.Cos(angle) * radius, domeZ = Mathf.Sin(angle) * radius;
@@ -1483,7 +1480,7 @@ internal sealed class DeepAtmosphere : IDisposable
 
     private Texture2D MakeWavecapTexture()
     {
-        Texture2D texture = Texture("Deep.BrokenWavecap", 96, 24, TextureWrapMode.Clamp, (u, v) =>
+        return Texture("Deep.BrokenWavecap", 96, 24, TextureWrapMode.Clamp, (u, v) =>
         {
             float plume = Mathf.PerlinNoise(u * 6.1f + 13f, v * 2.8f + 7f);
             float spray = Mathf.PerlinNoise(u * 17f + 9f, v * 5.7f + 19f);
@@ -1495,7 +1492,6 @@ internal sealed class DeepAtmosphere : IDisposable
             float alpha = (leading + trailing) * breakup * along * along * 0.93f;
             return new(0.65f + 0.12f * spray, 0.72f + 0.11f * spray, 0.68f + 0.11f * spray, alpha);
         });
-        return texture;
     }
 
     private Texture2D MakeSwellTexture()
