@@ -42,10 +42,10 @@ namespace GiantsDeep
                 float shelterFacing = Ramp(0.22f, 0.96f, Mathf.Cos(angle - 0.38f));
                 // The amplitudes sum to 1, so Scallop stays within -1..1. Whole multiples of the
                 // angle keep it continuous around the circle.
-                float local = 0.53f * Mathf.Sin(angle * 7f + 0.84f) +
+                float scallop = 0.53f * Mathf.Sin(angle * 7f + 0.84f) +
                               0.29f * Mathf.Sin(angle * 13f - 0.40f) +
                               0.18f * Mathf.Sin(angle * 23f + 0.30f);
-                shore[i] = new Bank(point, outward, tangent, distance, seaFacing, shelterFacing, local);
+                shore[i] = new Bank(point, outward, tangent, distance, seaFacing, shelterFacing, scallop);
                 // The last step adds the segment back to the first point, so the final distance is
                 // the full perimeter.
                 distance += Vector3.Distance(point, Flat(coast[(i + 1) % count]));
@@ -166,8 +166,8 @@ namespace GiantsDeep
         private static Vector3 At(in Bank bank, float outward, float height, float along = 0f)
         {
             const float scale = 0.72f;
-            Vector3 metric = bank.Outward * (outward * scale) + bank.Tangent * along;
-            return bank.Point + Vector3.ClampMagnitude(metric, 5.35f) + Vector3.up * height;
+            Vector3 offset = bank.Outward * (outward * scale) + bank.Tangent * along;
+            return bank.Point + Vector3.ClampMagnitude(offset, 5.35f) + Vector3.up * height;
         }
 
         private static Mesh BuildStrips(string name, Vector3[] vertices, Vector2[] uv, int rows, int strips, int banks)
