@@ -34,16 +34,16 @@ internal sealed class DeepWaterImpact : IDisposable
     }
     internal void Play(Vector3 contact, bool onboard, double dspStart)
     {
-        StartOfRound start = StartOfRound.Instance;
+        StartOfRound round = StartOfRound.Instance;
         SoundManager sounds = SoundManager.Instance;
         source.transform.position = contact;
         // On board, the sound plays 2D and is not lost to distance falloff.
         source.spatialBlend = onboard ? 0f : 1f;
-        source.outputAudioMixerGroup = sounds?.tempAudio2?.outputAudioMixerGroup ?? start?.ship3DAudio?.outputAudioMixerGroup;
+        source.outputAudioMixerGroup = sounds?.tempAudio2?.outputAudioMixerGroup ?? round?.ship3DAudio?.outputAudioMixerGroup;
         AudioClip clip = impact;
         // The fallback order is the bundled clip, then the game's first splash, then its
         // hard-landing sound.
-        if (clip == null) clip = sounds?.waterSplashSFX is { Length: > 0 } splashes ? splashes[0] : start?.playerHitGroundHard;
+        if (clip == null) clip = sounds?.waterSplashSFX is { Length: > 0 } splashes ? splashes[0] : round?.playerHitGroundHard;
         if (clip == null) return;
         // A positive DSP time schedules playback exactly on the audio clock. Otherwise it plays at
         // once.
