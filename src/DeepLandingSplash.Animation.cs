@@ -135,14 +135,14 @@ namespace GiantsDeep
                     float vanish = Ramp(0.60f + ribbon * 0.10f, 1.16f + ribbon * 0.13f, own);
                     float lift = Mathf.Lerp(height * 0.90f, 1.05f + 3.70f * facing, detach) * (1f - vanish);
                     float scroll = detach * (1f - vanish) * (0.27f + 0.92f * facing) * (1f + b.Scallop * 0.58f);
-                    float r = radius * (0.55f + 0.18f * ribbon) + detach * (0.65f + 0.41f * ribbon);
-                    float e = east * (pulse + detach * (1.45f + ribbon * 0.90f));
+                    float reach = radius * (0.55f + 0.18f * ribbon) + detach * (0.65f + 0.41f * ribbon);
+                    float along = east * (pulse + detach * (1.45f + ribbon * 0.90f));
                     // Each ribbon layer holds perLayer vertices, the (banks + 1) * rows block that
                     // BuildStrips expects.
                     int ri = ribbon * perLayer + index * RibbonRows;
-                    ribbons[ri] = At(b, r, lift - scroll * 0.69f, e - 0.26f * detach);
-                    ribbons[ri + 1] = At(b, r + scroll * 0.73f, lift + scroll * 0.26f, e);
-                    ribbons[ri + 2] = At(b, r + scroll * 1.55f, lift - scroll * 0.37f, e + 0.37f * detach);
+                    ribbons[ri] = At(b, reach, lift - scroll * 0.69f, along - 0.26f * detach);
+                    ribbons[ri + 1] = At(b, reach + scroll * 0.73f, lift + scroll * 0.26f, along);
+                    ribbons[ri + 2] = At(b, reach + scroll * 1.55f, lift - scroll * 0.37f, along + 0.37f * detach);
                     float ru = u + ribbon * 0.39f + 0.11f * age * b.Scallop + 0.29f * east * detach;
                     float rv = 0.36f * Ramp(0.51f, 1.15f, own + 0.15f * b.Scallop) + 0.45f * (1f - Ramp(0.05f, 0.69f, facing + 0.27f * b.Scallop));
                     ribbonUv[ri] = new Vector2(ru, 0.065f + rv);
