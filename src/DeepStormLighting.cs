@@ -418,21 +418,21 @@ namespace GiantsDeep
             // never feeds back into the native reading.
             manager.Update(nativeShadowStack, anchor,
                 (LayerMask)(scopedData.volumeLayerMask.value & ~(1 << scopeLayer)));
-            HDShadowSettings local = nativeShadowStack.GetComponent<HDShadowSettings>();
-            if (local == null || local.maxShadowDistance.value <= 0f)
+            HDShadowSettings nativeShadows = nativeShadowStack.GetComponent<HDShadowSettings>();
+            if (nativeShadows == null || nativeShadows.maxShadowDistance.value <= 0f)
             {
                 shadowBudget.active = false;
                 return;
             }
             // The storm only lowers the native budget: distance is capped at 245 m and cascades at
             // 3.
-            float maxDistance = Mathf.Min(local.maxShadowDistance.value, MaxStormShadowDistance);
-            int cascades = Mathf.Min(local.cascadeShadowSplitCount.value, MaxStormCascades);
+            float maxDistance = Mathf.Min(nativeShadows.maxShadowDistance.value, MaxStormShadowDistance);
+            int cascades = Mathf.Min(nativeShadows.cascadeShadowSplitCount.value, MaxStormCascades);
             shadowBudget.maxShadowDistance.Override(maxDistance);
             shadowBudget.cascadeShadowSplitCount.Override(cascades);
             if (cascades == MaxStormCascades)
             {
-                float first = Mathf.Clamp(local.cascadeShadowSplit0.value, 0.035f, 0.16f);
+                float first = Mathf.Clamp(nativeShadows.cascadeShadowSplit0.value, 0.035f, 0.16f);
                 // This puts the second split near 48 m when distance allows. At 245 m it is 48/245
                 // ≈ 0.196, and at 100 m it is 0.48. The lower bound keeps it at least 0.14 above
                 // the first split, and the upper bound is 0.59.
