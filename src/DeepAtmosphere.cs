@@ -465,11 +465,11 @@ internal sealed class DeepAtmosphere : IDisposable
         bool visible = exposure > 0.015f;
         if (rain.gameObject.activeSelf != visible) rain.gameObject.SetActive(visible);
         if (!visible) return;
-        float wrap = time * 0.64f, crossWrap = time * 0.47f + 0.8f;
-        float xOffset = time * 4.4f + Mathf.Sin(wrap) * 1.8f, zOffset = time * 1.8f + Mathf.Sin(crossWrap) * 1.7f;
+        float xPhase = time * 0.64f, zPhase = time * 0.47f + 0.8f;
+        float xOffset = time * 4.4f + Mathf.Sin(xPhase) * 1.8f, zOffset = time * 1.8f + Mathf.Sin(zPhase) * 1.7f;
         // These are the time derivatives of xOffset and zOffset. 4.4·t + 1.8·sin(0.64t) has slope
         // 4.4 + 1.152·cos(0.64t), and 1.7·0.47 = 0.799, so streaks lean along the actual drift.
-        float driftX = 4.4f + Mathf.Cos(wrap) * 1.152f, driftZ = 1.8f + Mathf.Cos(crossWrap) * 0.799f;
+        float driftX = 4.4f + Mathf.Cos(xPhase) * 1.152f, driftZ = 1.8f + Mathf.Cos(zPhase) * 0.799f;
         for (int i = 0; i < drops.Length; i++)
         {
             Drop drop = drops[i];
