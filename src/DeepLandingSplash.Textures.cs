@@ -50,13 +50,13 @@ namespace GiantsDeep
         /// </summary>
         private static Color SampleApron(float u, float v)
         {
-            float a = PeriodicNoise(u, 4.1f + v * 3.5f, 8f);
-            float contact = v * 11.5f + 4.3f * a;
+            float noise = PeriodicNoise(u, 4.1f + v * 3.5f, 8f);
+            float contact = v * 11.5f + 4.3f * noise;
             float crown = 0.58f * PeriodicNoise(u, contact, 17f) + 0.42f * PeriodicNoise(u, contact * 2.3f, 38f);
             float crownBody = Ramp(0.29f + 0.28f * v, 0.35f + 0.32f * v, crown);
-            float leadingEdge = 1f - Ramp(0.58f + 0.40f * a, 0.67f + 0.39f * a, v);
+            float leadingEdge = 1f - Ramp(0.58f + 0.40f * noise, 0.67f + 0.39f * noise, v);
             float alpha = Ramp(0f, 0.19f, v) * leadingEdge * Mathf.Lerp(1f, crownBody, Ramp(0.21f, 0.65f, v));
-            float whiteness = 0.68f * Ramp(0.29f, 0.77f, crown) + 0.32f * Ramp(0.17f, 0.8f, a);
+            float whiteness = 0.68f * Ramp(0.29f, 0.77f, crown) + 0.32f * Ramp(0.17f, 0.8f, noise);
             return new Color(0.42f + whiteness * 0.37f, 0.53f + whiteness * 0.30f, 0.51f + whiteness * 0.27f, alpha * 0.97f);
         }
 
@@ -65,10 +65,10 @@ namespace GiantsDeep
         /// </summary>
         private static Color SampleRibbon(float u, float v)
         {
-            float a = PeriodicNoise(u, 14.7f, 9f), contact = v * 11f + 3.3f * a;
+            float noise = PeriodicNoise(u, 14.7f, 9f), contact = v * 11f + 3.3f * noise;
             float crest = 0.66f * PeriodicNoise(u, contact, 12f) + 0.34f * PeriodicNoise(u, contact * 2.4f, 32f);
-            float alpha = Ramp(0.04f, 0.31f, v) * (1f - Ramp(0.6f + 0.22f * a, 0.98f, v)) *
-                          Ramp(0.36f, 0.49f, crest) * Ramp(0.20f, 0.50f, a)
+            float alpha = Ramp(0.04f, 0.31f, v) * (1f - Ramp(0.6f + 0.22f * noise, 0.98f, v)) *
+                          Ramp(0.36f, 0.49f, crest) * Ramp(0.20f, 0.50f, noise)
                           ;
             float value = 0.54f + 0.24f * crest;
             return new Color(value, value + 0.10f, value + 0.07f, alpha);
