@@ -494,7 +494,7 @@ public sealed class DeepRound : MonoBehaviour {
         if (support == null) return;
         DeepTornadoSuction.Pull(player, support, point, sweep, radius);
         if (!DeepTornadoSuction.InSweptCore(player.transform.position, previous, point)) return;
-        var releaseRadius = DeepWaterTornadoVisual.OuterShellRadius(FootPosition(player).y - next.y + 24f, true);
+        var releaseRadius = DeepWaterTornadoVisual.OuterShellRadius(FootPosition(player).y - next.y + DeepTornadoMotion.ThrowHeight, true);
         storm.LocalHit = tornadoRider.TryStart(player, support, next, releaseRadius);
     }
 
