@@ -313,17 +313,17 @@ namespace GiantsDeep
         };
 
         // The spotting scope's axis, handed by reference to AlongTube.
-        private struct aq
+        private struct ScopeAxis
         {
             internal Vector3 tubeOrigin, directionToSky;
         }
 
-        private static Vector3 AlongTube(float length, ref aq tube)
+        private static Vector3 AlongTube(float length, ref ScopeAxis tube)
         {
             return tube.tubeOrigin + tube.directionToSky * length;
         }
 
-        private static Vector3 ClothPoint(float t, float cross, ref ax rig)
+        private static Vector3 ClothPoint(float t, float cross, ref HammockRig rig)
         {
             // fade is 0 at t 0 and t 1, so the cloth meets rig.start and rig.end exactly and sags
             // most in the middle.
@@ -334,7 +334,7 @@ namespace GiantsDeep
                 Vector3.up * (sag - 0.66f * fade);
         }
 
-        private static void LashCloth(ValueTuple<Vector3, float> trunk, Vector3 toward, float endOfCloth, ref ax rig)
+        private static void LashCloth(ValueTuple<Vector3, float> trunk, Vector3 toward, float endOfCloth, ref HammockRig rig)
         {
             // 23 points make 22 segments and two full turns (4π) around the trunk. The 1.03 factor
             // puts the rope just outside the bark, and it climbs from −0.028 to +0.029.
@@ -358,7 +358,7 @@ namespace GiantsDeep
 
         // The shore builder's state, handed by reference from AddShoreSkin to ShoreSection and
         // ShoreSegment.
-        private struct au
+        private struct ShoreState
         {
             internal int seed, island, ground, first, bedrock;
             internal Vector3[] beach;
@@ -370,7 +370,7 @@ namespace GiantsDeep
         }
 
         private static ValueTuple<Vector3, Vector3, Vector3[], bool> ShoreSection(int index, bool recess, float sample,
-            Vector3 land, Vector3 crest, Vector3 low, Vector3 baseRock, ref au shore)
+            Vector3 land, Vector3 crest, Vector3 low, Vector3 baseRock, ref ShoreState shore)
         {
             const float reach = 22f;
             var outward = new Vector3(crest.x, 0f, crest.z).normalized;
@@ -418,7 +418,7 @@ namespace GiantsDeep
         }
 
         private static void ShoreSegment(ValueTuple<Vector3, Vector3, Vector3[], bool> left,
-            ValueTuple<Vector3, Vector3, Vector3[], bool> right, float u0, float u1, int face, ref au shore)
+            ValueTuple<Vector3, Vector3, Vector3[], bool> right, float u0, float u1, int face, ref ShoreState shore)
         {
             shore.mesh.GroundTriangle(left.Item1, right.Item1, left.Item2, shore.ground, shore.bounds);
             shore.mesh.GroundTriangle(right.Item1, right.Item2, left.Item2, shore.ground, shore.bounds);

@@ -416,7 +416,7 @@ namespace GiantsDeep
             float[] distance, float water, int bedrock)
         {
             bool liftable = bedrock >= 0;
-            var shore = new au { seed = seed, beach = beach, island = island, shape = shape, radius = radius,
+            var shore = new ShoreState { seed = seed, beach = beach, island = island, shape = shape, radius = radius,
                 liftable = liftable, mesh = mesh, ground = ground, bounds = bounds, first = first, bedrock = bedrock, water = water };
             // All shore-point sections are built first, so each span below can reach the next
             // point's section.

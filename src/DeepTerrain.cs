@@ -413,7 +413,7 @@ namespace GiantsDeep
         }
 
         // The hammock's rig, shared by reference with ClothPoint and LashCloth.
-        private struct ax
+        private struct HammockRig
         {
             internal DeepTerrain.Facets mesh;
             internal int rope, brass;
@@ -422,7 +422,7 @@ namespace GiantsDeep
 
         private static void AddHammock(DeepTerrain.Facets mesh, (UnityEngine.Vector3, float) first, (UnityEngine.Vector3, float) second, int canvas, int rope, int brass)
         {
-            DeepTerrain.ax hammock;
+            DeepTerrain.HammockRig hammock;
             hammock.mesh = mesh;
             hammock.rope = rope;
             hammock.brass = brass;
