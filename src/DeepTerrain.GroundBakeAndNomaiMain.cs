@@ -4,172 +4,172 @@ namespace GiantsDeep
     {
         private void BakeGround(DeepTerrain.GroundSurface ground)
         {
-            int num = ground.Size;
+            int size = ground.Size;
             int seed = ground.Seed;
-            UnityEngine.Vector2 size = ground.Bounds;
-            UnityEngine.Color32[] array = new UnityEngine.Color32[num * num];
-            DeepTerrain.GroundShapeField field = new DeepTerrain.GroundShapeField(ground.Shape, size);
-            byte[] array2 = ground.Rasterize(ground.Trees);
-            byte[] array3 = ground.Rasterize(ground.Roots);
-            byte[] array4 = ground.Rasterize(ground.Stones);
+            UnityEngine.Vector2 bounds = ground.Bounds;
+            UnityEngine.Color32[] pixels = new UnityEngine.Color32[size * size];
+            DeepTerrain.GroundShapeField field = new DeepTerrain.GroundShapeField(ground.Shape, bounds);
+            byte[] treeMask = ground.Rasterize(ground.Trees);
+            byte[] rootMask = ground.Rasterize(ground.Roots);
+            byte[] stoneMask = ground.Rasterize(ground.Stones);
             // An empty list gives a null mask. Contacts and verge are only read inside the trail
             // branch, so they have no effect unless the trail has entries.
-            byte[] array5 = (ground.RepairTrail.Count == 0) ? null : ground.Rasterize(ground.RepairTrail);
-            byte[] array6 = (ground.RepairContacts.Count == 0) ? null : ground.Rasterize(ground.RepairContacts);
-            byte[] array7 = (ground.RepairVerge.Count == 0) ? null : ground.Rasterize(ground.RepairVerge);
+            byte[] trailMask = (ground.RepairTrail.Count == 0) ? null : ground.Rasterize(ground.RepairTrail);
+            byte[] contactMask = (ground.RepairContacts.Count == 0) ? null : ground.Rasterize(ground.RepairContacts);
+            byte[] vergeMask = (ground.RepairVerge.Count == 0) ? null : ground.Rasterize(ground.RepairVerge);
             UnityEngine.Vector3[] shore = ground.Shore;
-            float[] array8 = new float[shore.Length];
+            float[] shoreDistances = new float[shore.Length];
             // This stores each shore point's distance in ellipse units, where 1 lies on the
             // ellipse with semi-axes Radius. The pixel loop interpolates between these by angle.
             for (int i = 0; i < shore.Length; i++)
             {
-                array8[i] = new UnityEngine.Vector2(shore[i].x / ground.Radius.x, shore[i].z / ground.Radius.y).magnitude;
+                shoreDistances[i] = new UnityEngine.Vector2(shore[i].x / ground.Radius.x, shore[i].z / ground.Radius.y).magnitude;
             }
-            UnityEngine.Color color = new UnityEngine.Color(0.027f, 0.034f, 0.022f);
-            UnityEngine.Color color2 = new UnityEngine.Color(0.074f, 0.065f, 0.044f);
-            UnityEngine.Color color3 = new UnityEngine.Color(0.081f, 0.052f, 0.03f);
-            UnityEngine.Color color4 = new UnityEngine.Color(0.099f, 0.077f, 0.047f);
-            UnityEngine.Color color5 = new UnityEngine.Color(0.073f, 0.072f, 0.058f);
-            UnityEngine.Color color6 = new UnityEngine.Color(0.073f, 0.083f, 0.061f);
-            UnityEngine.Color color7 = new UnityEngine.Color(0.085f, 0.092f, 0.076f);
-            UnityEngine.Color color8 = new UnityEngine.Color(0.106f, 0.11f, 0.079f);
-            UnityEngine.Color color9 = new UnityEngine.Color(0.028f, 0.054f, 0.019f);
-            UnityEngine.Color color10 = new UnityEngine.Color(0.065f, 0.098f, 0.032f);
-            UnityEngine.Color color11 = new UnityEngine.Color(0.043f, 0.071f, 0.021f);
-            UnityEngine.Color color12 = new UnityEngine.Color(0.085f, 0.117f, 0.037f);
-            UnityEngine.Color color13 = new UnityEngine.Color(0.029f, 0.031f, 0.016f);
-            UnityEngine.Color color14 = new UnityEngine.Color(0.091f, 0.055f, 0.024f);
-            UnityEngine.Color color15 = new UnityEngine.Color(0.046f, 0.044f, 0.035f);
-            UnityEngine.Color color16 = new UnityEngine.Color(0.063f, 0.054f, 0.039f);
-            float num2 = UnityEngine.Mathf.Min(ground.Radius.x, ground.Radius.y);
+            UnityEngine.Color darkSoil = new UnityEngine.Color(0.027f, 0.034f, 0.022f);
+            UnityEngine.Color drySoil = new UnityEngine.Color(0.074f, 0.065f, 0.044f);
+            UnityEngine.Color brownSoil = new UnityEngine.Color(0.081f, 0.052f, 0.03f);
+            UnityEngine.Color paleSoil = new UnityEngine.Color(0.099f, 0.077f, 0.047f);
+            UnityEngine.Color greySilt = new UnityEngine.Color(0.073f, 0.072f, 0.058f);
+            UnityEngine.Color greenSilt = new UnityEngine.Color(0.073f, 0.083f, 0.061f);
+            UnityEngine.Color shoreSilt = new UnityEngine.Color(0.085f, 0.092f, 0.076f);
+            UnityEngine.Color paleSand = new UnityEngine.Color(0.106f, 0.11f, 0.079f);
+            UnityEngine.Color darkMoss = new UnityEngine.Color(0.028f, 0.054f, 0.019f);
+            UnityEngine.Color lightMoss = new UnityEngine.Color(0.065f, 0.098f, 0.032f);
+            UnityEngine.Color darkRootMoss = new UnityEngine.Color(0.043f, 0.071f, 0.021f);
+            UnityEngine.Color lightRootMoss = new UnityEngine.Color(0.085f, 0.117f, 0.037f);
+            UnityEngine.Color darkLitter = new UnityEngine.Color(0.029f, 0.031f, 0.016f);
+            UnityEngine.Color barkLitter = new UnityEngine.Color(0.091f, 0.055f, 0.024f);
+            UnityEngine.Color darkTrail = new UnityEngine.Color(0.046f, 0.044f, 0.035f);
+            UnityEngine.Color lightTrail = new UnityEngine.Color(0.063f, 0.054f, 0.039f);
+            float smallerRadius = UnityEngine.Mathf.Min(ground.Radius.x, ground.Radius.y);
             // Noise cell counts grow with the ground's size so that features keep about the same
             // size in world units. The floors of 4 and 12 stop the coarse layers from collapsing
-            // on small grounds. The caps at num/3 and num/2 stop the fine layers from dropping
-            // below about three and two pixels per cell. Example: size.x 40 gives 12, 42, 150 and
+            // on small grounds. The caps at size/3 and size/2 stop the fine layers from dropping
+            // below about three and two pixels per cell. Example: bounds.x 40 gives 12, 42, 150 and
             // 284 cells before the caps.
-            int a = UnityEngine.Mathf.Max(4, UnityEngine.Mathf.RoundToInt(size.x * 0.29f));
-            int a2 = UnityEngine.Mathf.Max(4, UnityEngine.Mathf.RoundToInt(size.y * 0.29f));
-            int a3 = UnityEngine.Mathf.Max(12, UnityEngine.Mathf.RoundToInt(size.x * 1.05f));
-            int a4 = UnityEngine.Mathf.Max(12, UnityEngine.Mathf.RoundToInt(size.y * 1.05f));
-            int a5 = UnityEngine.Mathf.Min(num / 3, UnityEngine.Mathf.RoundToInt(size.x * 3.75f));
-            int a6 = UnityEngine.Mathf.Min(num / 3, UnityEngine.Mathf.RoundToInt(size.y * 3.75f));
-            int num3 = UnityEngine.Mathf.Min(num / 2, UnityEngine.Mathf.RoundToInt(size.x * 7.1f));
-            int a7 = UnityEngine.Mathf.Min(num / 2, UnityEngine.Mathf.RoundToInt(size.y * 7.1f));
-            for (int j = 0; j < num; j++)
+            int coarseCellsX = UnityEngine.Mathf.Max(4, UnityEngine.Mathf.RoundToInt(bounds.x * 0.29f));
+            int coarseCellsY = UnityEngine.Mathf.Max(4, UnityEngine.Mathf.RoundToInt(bounds.y * 0.29f));
+            int mediumCellsX = UnityEngine.Mathf.Max(12, UnityEngine.Mathf.RoundToInt(bounds.x * 1.05f));
+            int mediumCellsY = UnityEngine.Mathf.Max(12, UnityEngine.Mathf.RoundToInt(bounds.y * 1.05f));
+            int fineCellsX = UnityEngine.Mathf.Min(size / 3, UnityEngine.Mathf.RoundToInt(bounds.x * 3.75f));
+            int fineCellsY = UnityEngine.Mathf.Min(size / 3, UnityEngine.Mathf.RoundToInt(bounds.y * 3.75f));
+            int rootCellsX = UnityEngine.Mathf.Min(size / 2, UnityEngine.Mathf.RoundToInt(bounds.x * 7.1f));
+            int rootCellsY = UnityEngine.Mathf.Min(size / 2, UnityEngine.Mathf.RoundToInt(bounds.y * 7.1f));
+            for (int j = 0; j < size; j++)
             {
-                for (int k = 0; k < num; k++)
+                for (int k = 0; k < size; k++)
                 {
-                    // This is a row-major index, so every rasterized mask must have num·num
+                    // This is a row-major index, so every rasterized mask must have size·size
                     // entries in the same layout.
-                    int num4 = j * num + k;
+                    int index = j * size + k;
                     // Sampling at pixel centres means uv never reaches exactly 0 or 1.
-                    UnityEngine.Vector2 uv = new UnityEngine.Vector2(((float)k + 0.5f) / (float)num, ((float)j + 0.5f) / (float)num);
+                    UnityEngine.Vector2 uv = new UnityEngine.Vector2(((float)k + 0.5f) / (float)size, ((float)j + 0.5f) / (float)size);
                     // uv is moved to -1..1, scaled by Bounds and divided by Radius, which matches
-                    // the units of array8. Example: uv.x 0.75, Bounds.x 50 and Radius.x 40 give
+                    // the units of shoreDistances. Example: uv.x 0.75, Bounds.x 50 and Radius.x 40 give
                     // 0.5 · 50 / 40 = 0.625.
-                    UnityEngine.Vector2 ellipseUv = new UnityEngine.Vector2((uv.x * 2f - 1f) * size.x / ground.Radius.x, (uv.y * 2f - 1f) * size.y / ground.Radius.y);
+                    UnityEngine.Vector2 ellipseUv = new UnityEngine.Vector2((uv.x * 2f - 1f) * bounds.x / ground.Radius.x, (uv.y * 2f - 1f) * bounds.y / ground.Radius.y);
                     // This maps the pixel's angle to a fractional shore index, treating point i as
                     // lying at angle i·2π/n from the +x axis. Atan2 returns -π..π, and Repeat
                     // folds the negative half into 0..n. With 64 points, an angle of π/2 gives 16.
-                    float num5 = UnityEngine.Mathf.Repeat(UnityEngine.Mathf.Atan2(ellipseUv.y, ellipseUv.x) * ((float)shore.Length / 6.2831855f), (float)shore.Length);
-                    int num6 = UnityEngine.Mathf.FloorToInt(num5);
+                    float shorePosition = UnityEngine.Mathf.Repeat(UnityEngine.Mathf.Atan2(ellipseUv.y, ellipseUv.x) * ((float)shore.Length / 6.2831855f), (float)shore.Length);
+                    int shoreIndex = UnityEngine.Mathf.FloorToInt(shorePosition);
                     // Wrapping with % joins the last shore point to the first. Shore must hold at
                     // least one point, because its length is the divisor here.
-                    float b = UnityEngine.Mathf.Lerp(array8[num6 % shore.Length], array8[(num6 + 1) % shore.Length], num5 - (float)num6);
-                    float num7 = ellipseUv.magnitude;
+                    float shoreDistance = UnityEngine.Mathf.Lerp(shoreDistances[shoreIndex % shore.Length], shoreDistances[(shoreIndex + 1) % shore.Length], shorePosition - (float)shoreIndex);
+                    float distance = ellipseUv.magnitude;
                     // The seed offsets keep the noise layers from repeating one another.
-                    float num8 = DeepTerrain.TileNoise(uv.x, uv.y, a, a2, seed);
-                    float num9 = DeepTerrain.TileNoise(uv.x, uv.y, a3, a4, seed + 71);
-                    float value = DeepTerrain.TileNoise(uv.x, uv.y, a5, a6, seed + 197);
-                    // This is the finest layer, at num/2 cells or two pixels per cell, and is used
+                    float coarse = DeepTerrain.TileNoise(uv.x, uv.y, coarseCellsX, coarseCellsY, seed);
+                    float medium = DeepTerrain.TileNoise(uv.x, uv.y, mediumCellsX, mediumCellsY, seed + 71);
+                    float fine = DeepTerrain.TileNoise(uv.x, uv.y, fineCellsX, fineCellsY, seed + 197);
+                    // This is the finest layer, at size/2 cells or two pixels per cell, and is used
                     // as grain.
-                    float num10 = DeepTerrain.TileNoise(uv.x, uv.y, num / 2, num / 2, seed + 109);
-                    float num12;
-                    UnityEngine.Vector4 vector = field.Sample(uv, out num12);
-                    float num13 = DeepTerrain.Ramp(0.25f, DeepTerrain.BridgeWidth, vector.x);
-                    float num14 = DeepTerrain.Ramp(0.22f, 0.92f, vector.y);
-                    float x = DeepTerrain.Ramp(0.025f, 0.38f, vector.z + (num8 - 0.5f) * 0.18f);
-                    float num15 = 1f - DeepTerrain.Ramp(0.12f, 0.64f, vector.w + 0.29f * (num9 - 0.5f));
-                    float num17 = (0.46f * (1f - num13) + 0.77f * x) * (1f - 0.56f * num15) + 0.33f * (num8 - 0.5f);
-                    float num16 = UnityEngine.Mathf.Clamp01(num17);
+                    float grain = DeepTerrain.TileNoise(uv.x, uv.y, size / 2, size / 2, seed + 109);
+                    float track;
+                    UnityEngine.Vector4 shape = field.Sample(uv, out track);
+                    float height = DeepTerrain.Ramp(0.25f, DeepTerrain.BridgeWidth, shape.x);
+                    float slope = DeepTerrain.Ramp(0.22f, 0.92f, shape.y);
+                    float hollow = DeepTerrain.Ramp(0.025f, 0.38f, shape.z + (coarse - 0.5f) * 0.18f);
+                    float route = 1f - DeepTerrain.Ramp(0.12f, 0.64f, shape.w + 0.29f * (medium - 0.5f));
+                    float dampness = (0.46f * (1f - height) + 0.77f * hollow) * (1f - 0.56f * route) + 0.33f * (coarse - 0.5f);
+                    float damp = UnityEngine.Mathf.Clamp01(dampness);
                     // Each Lerp below paints over the result of the previous one, so moving a
                     // layer changes which one wins.
-                    UnityEngine.Color color17 = UnityEngine.Color.Lerp(color2, color, num16);
-                    float t = DeepTerrain.Ramp(0.37f, 0.64f, 0.42f * num8 + 0.42f * num9 + 0.16f * value);
-                    color17 = UnityEngine.Color.Lerp(color17, color3, t * (0.75f - 0.45f * num16));
-                    float t2 = DeepTerrain.Ramp(0.43f, 0.8f, num14 * 0.48f + num13 * 0.19f + num9 * 0.3f + value * 0.23f - x * 0.16f);
-                    color17 = UnityEngine.Color.Lerp(color17, color6, t2 * (1f - 0.75f * num15));
-                    float t3 = DeepTerrain.Ramp(0.43f, 0.57f, num8 * 0.28f + num9 * 0.42f + value * 0.3f + x * 0.21f - num14 * 0.12f);
-                    UnityEngine.Color b2 = UnityEngine.Color.Lerp(color9, color10, DeepTerrain.Ramp(0.26f, 0.72f, num9 * 0.5f + value * 0.4f + num10 * 0.1f));
-                    color17 = UnityEngine.Color.Lerp(color17, b2, t3 * (1f - num15) * 0.83f);
-                    float num18 = DeepTerrain.Ramp(0.32f, DeepTerrain.RockGroundOverlap, 0.46f * value + 0.54f * num10);
-                    UnityEngine.Color b3 = UnityEngine.Color.Lerp(color2 * 0.64f, color4, 0.19f + 0.57f * t + 0.24f * num18);
-                    UnityEngine.Color b4 = UnityEngine.Color.Lerp(color * 1.16f, color5, 0.28f + 0.65f * t);
-                    float t4 = DeepTerrain.Ramp(0.13f, 0.87f, num12 + 0.26f * (value - 0.5f));
-                    color17 = UnityEngine.Color.Lerp(color17, UnityEngine.Color.Lerp(b4, b3, t4), num15 * 0.93f);
-                    float t5 = DeepTerrain.Ramp(0.62f, 0.76f, num9 * 0.28f + value * 0.52f + num10 * 0.2f);
-                    color17 = UnityEngine.Color.Lerp(color17, UnityEngine.Color.Lerp(color6, color8, num10 * 0.49f), t5 * (0.24f + 0.33f * num14) * (1f - t4 * 0.65f));
-                    if (array5 != null)
+                    UnityEngine.Color soil = UnityEngine.Color.Lerp(drySoil, darkSoil, damp);
+                    float brownPatch = DeepTerrain.Ramp(0.37f, 0.64f, 0.42f * coarse + 0.42f * medium + 0.16f * fine);
+                    soil = UnityEngine.Color.Lerp(soil, brownSoil, brownPatch * (0.75f - 0.45f * damp));
+                    float greenPatch = DeepTerrain.Ramp(0.43f, 0.8f, slope * 0.48f + height * 0.19f + medium * 0.3f + fine * 0.23f - hollow * 0.16f);
+                    soil = UnityEngine.Color.Lerp(soil, greenSilt, greenPatch * (1f - 0.75f * route));
+                    float mossPatch = DeepTerrain.Ramp(0.43f, 0.57f, coarse * 0.28f + medium * 0.42f + fine * 0.3f + hollow * 0.21f - slope * 0.12f);
+                    UnityEngine.Color moss = UnityEngine.Color.Lerp(darkMoss, lightMoss, DeepTerrain.Ramp(0.26f, 0.72f, medium * 0.5f + fine * 0.4f + grain * 0.1f));
+                    soil = UnityEngine.Color.Lerp(soil, moss, mossPatch * (1f - route) * 0.83f);
+                    float pebbles = DeepTerrain.Ramp(0.32f, DeepTerrain.RockGroundOverlap, 0.46f * fine + 0.54f * grain);
+                    UnityEngine.Color lightRoute = UnityEngine.Color.Lerp(drySoil * 0.64f, paleSoil, 0.19f + 0.57f * brownPatch + 0.24f * pebbles);
+                    UnityEngine.Color darkRoute = UnityEngine.Color.Lerp(darkSoil * 1.16f, greySilt, 0.28f + 0.65f * brownPatch);
+                    float wear = DeepTerrain.Ramp(0.13f, 0.87f, track + 0.26f * (fine - 0.5f));
+                    soil = UnityEngine.Color.Lerp(soil, UnityEngine.Color.Lerp(darkRoute, lightRoute, wear), route * 0.93f);
+                    float palePatch = DeepTerrain.Ramp(0.62f, 0.76f, medium * 0.28f + fine * 0.52f + grain * 0.2f);
+                    soil = UnityEngine.Color.Lerp(soil, UnityEngine.Color.Lerp(greenSilt, paleSand, grain * 0.49f), palePatch * (0.24f + 0.33f * slope) * (1f - wear * 0.65f));
+                    if (trailMask != null)
                     {
-                        float num19 = (float)array5[num4] / 255f;
-                        float b5 = 0.31f * (value - 0.5f) + 0.15f * (num9 - 0.5f);
-                        float num20 = DeepTerrain.Ramp(0.16f, 0.74f, num19 + b5);
-                        UnityEngine.Color color18 = UnityEngine.Color.Lerp(color15, color16, 0.21f + 0.51f * num9 + 0.18f * num10);
-                        float t6 = DeepTerrain.Ramp(0.57f, 0.78f, value * 0.62f + num10 * 0.38f);
-                        color18 = UnityEngine.Color.Lerp(color18, color4, 0.36f * t6 * (1f - 0.55f * num20));
-                        color17 = UnityEngine.Color.Lerp(color17, color18, num20 * 0.93f);
-                        float num21 = (array6 == null) ? 0f : ((float)array6[num4] / 255f);
-                        float num22 = (array7 == null) ? 0f : ((float)array7[num4] / 255f);
-                        float t7 = DeepTerrain.Ramp(0.13f, 0.79f, num21 + b5) * (1f - 0.6f * num20);
-                        float t8 = DeepTerrain.Ramp(0.24f, 0.71f, num22 * 0.65f + 0.47f * value + 0.18f * num9 - 0.36f * num20);
-                        color17 = UnityEngine.Color.Lerp(color17, UnityEngine.Color.Lerp(color, color6, 0.2f + 0.37f * num9), t7 * 0.8f);
-                        color17 = UnityEngine.Color.Lerp(color17, UnityEngine.Color.Lerp(color9, color10, num10 * 0.65f), t8 * num22 * 0.76f);
+                        float trailMark = (float)trailMask[index] / 255f;
+                        float trailNoise = 0.31f * (fine - 0.5f) + 0.15f * (medium - 0.5f);
+                        float trailWeight = DeepTerrain.Ramp(0.16f, 0.74f, trailMark + trailNoise);
+                        UnityEngine.Color trail = UnityEngine.Color.Lerp(darkTrail, lightTrail, 0.21f + 0.51f * medium + 0.18f * grain);
+                        float trailPale = DeepTerrain.Ramp(0.57f, 0.78f, fine * 0.62f + grain * 0.38f);
+                        trail = UnityEngine.Color.Lerp(trail, paleSoil, 0.36f * trailPale * (1f - 0.55f * trailWeight));
+                        soil = UnityEngine.Color.Lerp(soil, trail, trailWeight * 0.93f);
+                        float contact = (contactMask == null) ? 0f : ((float)contactMask[index] / 255f);
+                        float verge = (vergeMask == null) ? 0f : ((float)vergeMask[index] / 255f);
+                        float contactWeight = DeepTerrain.Ramp(0.13f, 0.79f, contact + trailNoise) * (1f - 0.6f * trailWeight);
+                        float vergeMoss = DeepTerrain.Ramp(0.24f, 0.71f, verge * 0.65f + 0.47f * fine + 0.18f * medium - 0.36f * trailWeight);
+                        soil = UnityEngine.Color.Lerp(soil, UnityEngine.Color.Lerp(darkSoil, greenSilt, 0.2f + 0.37f * medium), contactWeight * 0.8f);
+                        soil = UnityEngine.Color.Lerp(soil, UnityEngine.Color.Lerp(darkMoss, lightMoss, grain * 0.65f), vergeMoss * verge * 0.76f);
                         // Contacts darken the colour by up to 22%.
-                        color17 *= 1f - 0.22f * DeepTerrain.Ramp(0.25f, 0.88f, num21);
+                        soil *= 1f - 0.22f * DeepTerrain.Ramp(0.25f, 0.88f, contact);
                     }
-                    if (array2[num4] != 0 || array3[num4] != 0)
+                    if (treeMask[index] != 0 || rootMask[index] != 0)
                     {
-                        float num23 = (float)array2[num4] / 255f;
-                        float num24 = (float)array3[num4] / 255f;
-                        float num25 = DeepTerrain.TileNoise(uv.x, uv.y, num3, a7, seed + 283);
-                        float b6 = 0.25f * (num9 - 0.5f) + 0.57f * (value - 0.5f) + 0.32f * (num25 - 0.5f);
-                        float num26 = DeepTerrain.Ramp(0.25f, 0.77f, UnityEngine.Mathf.Max(num23 * 0.66f, num24 * 0.98f) + b6);
-                        float t9 = DeepTerrain.Ramp(0.51f, 0.7f, num9 * 0.18f + value * 0.37f + num25 * 0.45f + num24 * 0.27f - num23 * 0.13f);
-                        float t10 = DeepTerrain.Ramp(0.4f, 0.72f, num9 * 0.36f + value * 0.33f + num10 * 0.31f);
-                        UnityEngine.Color color18 = UnityEngine.Color.Lerp(color13, color14, t10 * 0.82f);
-                        UnityEngine.Color b7 = UnityEngine.Color.Lerp(color11, color12, DeepTerrain.Ramp(0.43f, 0.77f, value * 0.28f + num25 * 0.47f + num10 * 0.25f));
-                        color17 = UnityEngine.Color.Lerp(color17, UnityEngine.Color.Lerp(color18, b7, t9), num26 * 0.94f);
+                        float tree = (float)treeMask[index] / 255f;
+                        float root = (float)rootMask[index] / 255f;
+                        float rootNoise = DeepTerrain.TileNoise(uv.x, uv.y, rootCellsX, rootCellsY, seed + 283);
+                        float litterNoise = 0.25f * (medium - 0.5f) + 0.57f * (fine - 0.5f) + 0.32f * (rootNoise - 0.5f);
+                        float litterWeight = DeepTerrain.Ramp(0.25f, 0.77f, UnityEngine.Mathf.Max(tree * 0.66f, root * 0.98f) + litterNoise);
+                        float rootMossWeight = DeepTerrain.Ramp(0.51f, 0.7f, medium * 0.18f + fine * 0.37f + rootNoise * 0.45f + root * 0.27f - tree * 0.13f);
+                        float barkWeight = DeepTerrain.Ramp(0.4f, 0.72f, medium * 0.36f + fine * 0.33f + grain * 0.31f);
+                        UnityEngine.Color litter = UnityEngine.Color.Lerp(darkLitter, barkLitter, barkWeight * 0.82f);
+                        UnityEngine.Color rootMoss = UnityEngine.Color.Lerp(darkRootMoss, lightRootMoss, DeepTerrain.Ramp(0.43f, 0.77f, fine * 0.28f + rootNoise * 0.47f + grain * 0.25f));
+                        soil = UnityEngine.Color.Lerp(soil, UnityEngine.Color.Lerp(litter, rootMoss, rootMossWeight), litterWeight * 0.94f);
                         // The tree mask darkens by up to 22% and the root mask by up to 13%; the
                         // larger of the two wins.
-                        float num27 = UnityEngine.Mathf.Max(0.22f * DeepTerrain.Ramp(0.64f, 1f, num23), 0.13f * DeepTerrain.Ramp(0.66f, 1f, num24));
-                        color17 *= 1f - num27;
+                        float darkening = UnityEngine.Mathf.Max(0.22f * DeepTerrain.Ramp(0.64f, 1f, tree), 0.13f * DeepTerrain.Ramp(0.66f, 1f, root));
+                        soil *= 1f - darkening;
                     }
                     // This ratio is 1 on the shore at this pixel's angle and below 1 inside it.
                     // Example: 0.95 falls within the 0.925–1.025 band on the next line.
-                    float num28 = num7 / b;
-                    float t11 = DeepTerrain.Ramp(0.925f, 1.025f, num28 + 0.044f * (num8 - 0.5f) + 0.027f * (num9 - 0.5f));
-                    UnityEngine.Color b8 = color7 * (0.66f + 0.39f * num9 + 0.28f * num10);
-                    UnityEngine.Color color19 = UnityEngine.Color.Lerp(color17, b8, t11) * (0.79f + 0.17f * num10 + 0.12f * value + 0.09f * DeepTerrain.Hash(k, j, seed));
+                    float shoreRatio = distance / shoreDistance;
+                    float shoreWeight = DeepTerrain.Ramp(0.925f, 1.025f, shoreRatio + 0.044f * (coarse - 0.5f) + 0.027f * (medium - 0.5f));
+                    UnityEngine.Color shoreColor = shoreSilt * (0.66f + 0.39f * medium + 0.28f * grain);
+                    UnityEngine.Color shaded = UnityEngine.Color.Lerp(soil, shoreColor, shoreWeight) * (0.79f + 0.17f * grain + 0.12f * fine + 0.09f * DeepTerrain.Hash(k, j, seed));
                     // This is the distance inside the shore, scaled back to world units by the
-                    // smaller radius. Example: b 1.0, num7 0.9 and num2 30 give 3 units.
-                    float num29 = (b - num7) * num2;
-                    float t12 = 1f - DeepTerrain.Ramp(0.15f, 1.35f, num29 + DeepTerrain.RockGroundOverlap * (num9 - 0.5f) + 0.36f * (num8 - 0.5f));
+                    // smaller radius. Example: shoreDistance 1.0, distance 0.9 and smallerRadius 30 give 3 units.
+                    float inland = (shoreDistance - distance) * smallerRadius;
+                    float waterline = 1f - DeepTerrain.Ramp(0.15f, 1.35f, inland + DeepTerrain.RockGroundOverlap * (medium - 0.5f) + 0.36f * (coarse - 0.5f));
                     // Stones darken the final colour by at most 19%.
-                    float num30 = 0.19f * DeepTerrain.Ramp(0.08f, 0.84f, (float)array4[num4] / 255f);
+                    float stoneShade = 0.19f * DeepTerrain.Ramp(0.08f, 0.84f, (float)stoneMask[index] / 255f);
                     // The colour constants are linear values and are converted to gamma here. The
                     // texture is created without the linear flag, so it is sRGB, and Color32 data
                     // is stored as given.
-                    array[num4] = (UnityEngine.Color.Lerp(color19, color8 * (0.86f + 0.2f * num10), t12) * (1f - num30)).gamma;
+                    pixels[index] = (UnityEngine.Color.Lerp(shaded, paleSand * (0.86f + 0.2f * grain), waterline) * (1f - stoneShade)).gamma;
                 }
             }
-            UnityEngine.Texture2D mainTexture = new UnityEngine.Texture2D(num, num, UnityEngine.TextureFormat.RGBA32, true)
+            UnityEngine.Texture2D mainTexture = new UnityEngine.Texture2D(size, size, UnityEngine.TextureFormat.RGBA32, true)
             {
                 name = "Giant's Deep · 潮湿土层与树根苔藓"
             };
             mainTexture.wrapMode = UnityEngine.TextureWrapMode.Clamp;
             mainTexture.filterMode = UnityEngine.FilterMode.Trilinear;
             mainTexture.anisoLevel = 8;
-            mainTexture.SetPixels32(array);
+            mainTexture.SetPixels32(pixels);
             // The second argument makes the texture non-readable after upload, so its pixels
             // cannot be read or set again. Re-baking needs a new texture.
             mainTexture.Apply(true, true);
