@@ -191,26 +191,26 @@ namespace GiantsDeep
         private void MakeNomaiStructures(System.Func<string, UnityEngine.Texture2D> textureSource)
         {
             // With a null textureSource, every texture here is null and the materials get no map.
-            UnityEngine.Texture2D mainTexture = (textureSource != null) ? textureSource("NomaiStone") : null;
-            UnityEngine.Texture2D mainTexture2 = (textureSource != null) ? textureSource("NomaiInlay") : null;
-            UnityEngine.Material[] array = new UnityEngine.Material[]
+            UnityEngine.Texture2D stone = (textureSource != null) ? textureSource("NomaiStone") : null;
+            UnityEngine.Texture2D inlay = (textureSource != null) ? textureSource("NomaiInlay") : null;
+            UnityEngine.Material[] basePalette = new UnityEngine.Material[]
             {
-                this.Paint("挪麦 · 风化浅石", new UnityEngine.Color(0.75f, 0.67f, 0.54f), 0.2f, 0f, 0f, mainTexture),
-                this.Paint("挪麦 · 阴湿石", new UnityEngine.Color(0.61f, 0.55f, 0.43f), 0.17f, 0f, 0f, mainTexture),
-                this.Paint("挪麦 · 深色基石", new UnityEngine.Color(0.44f, 0.42f, 0.34f), 0.2f, 0f, 0f, mainTexture),
-                this.Paint("挪麦 · 彩绘几何镶板", new UnityEngine.Color(0.66f, 0.58f, 0.46f), 0.14f, 0f, 0f, mainTexture2),
-                this.Paint("挪麦 · 青铜绿釉", new UnityEngine.Color(0.24f, 0.43f, 0.36f), 0.29f, 0.08f, 0f, mainTexture),
+                this.Paint("挪麦 · 风化浅石", new UnityEngine.Color(0.75f, 0.67f, 0.54f), 0.2f, 0f, 0f, stone),
+                this.Paint("挪麦 · 阴湿石", new UnityEngine.Color(0.61f, 0.55f, 0.43f), 0.17f, 0f, 0f, stone),
+                this.Paint("挪麦 · 深色基石", new UnityEngine.Color(0.44f, 0.42f, 0.34f), 0.2f, 0f, 0f, stone),
+                this.Paint("挪麦 · 彩绘几何镶板", new UnityEngine.Color(0.66f, 0.58f, 0.46f), 0.14f, 0f, 0f, inlay),
+                this.Paint("挪麦 · 青铜绿釉", new UnityEngine.Color(0.24f, 0.43f, 0.36f), 0.29f, 0.08f, 0f, stone),
                 this.Paint("挪麦 · 琥珀灯", new UnityEngine.Color(1f, 0.58f, 0.23f), 0.3f, 0f, 3.4f, null),
                 this.Paint("挪麦 · 蓝色装置", new UnityEngine.Color(0.28f, 0.65f, 1f), 0.28f, 0f, 2.9f, null),
-                this.Paint("挪麦 · 褪色刻纹", new UnityEngine.Color(0.68f, 0.65f, 0.49f), 0.19f, 0f, 0f, mainTexture),
-                this.Paint("挪麦 · 磨蚀赭金", new UnityEngine.Color(0.67f, 0.48f, 0.26f), 0.22f, 0f, 0f, mainTexture),
-                this.Paint("挪麦 · 暗色砂浆", new UnityEngine.Color(0.32f, 0.3f, 0.24f), 0.14f, 0f, 0f, mainTexture),
-                this.Paint("挪麦 · 雨水苔痕", new UnityEngine.Color(0.33f, 0.38f, 0.22f), 0.14f, 0f, 0f, mainTexture)
+                this.Paint("挪麦 · 褪色刻纹", new UnityEngine.Color(0.68f, 0.65f, 0.49f), 0.19f, 0f, 0f, stone),
+                this.Paint("挪麦 · 磨蚀赭金", new UnityEngine.Color(0.67f, 0.48f, 0.26f), 0.22f, 0f, 0f, stone),
+                this.Paint("挪麦 · 暗色砂浆", new UnityEngine.Color(0.32f, 0.3f, 0.24f), 0.14f, 0f, 0f, stone),
+                this.Paint("挪麦 · 雨水苔痕", new UnityEngine.Color(0.33f, 0.38f, 0.22f), 0.14f, 0f, 0f, stone)
             };
             foreach (UnityEngine.Material material in new UnityEngine.Material[]
             {
-                array[5],
-                array[6]
+                basePalette[5],
+                basePalette[6]
             })
             {
                 // Only the two emissive materials, slots 5 and 6, are touched here. The
@@ -231,25 +231,25 @@ namespace GiantsDeep
                 DeepTerrain.Ruin.Gold
             })
             {
-                // Materials are looked up by (int)Ruin, so the order of array must follow the
+                // Materials are looked up by (int)Ruin, so the order of basePalette must follow the
                 // numeric values of the Ruin enum.
-                DeepTerrain.ApplyDetailNormal(array[(int)ruin], detailTexture, 0.49f);
+                DeepTerrain.ApplyDetailNormal(basePalette[(int)ruin], detailTexture, 0.49f);
             }
-            DeepTerrain.ApplyDetailNormal(array[3], (textureSource != null) ? textureSource("NomaiInlayNormal") : null, 0.37f);
+            DeepTerrain.ApplyDetailNormal(basePalette[3], (textureSource != null) ? textureSource("NomaiInlayNormal") : null, 0.37f);
             // This falls back to the plain stone texture when no workshop stone is supplied.
-            UnityEngine.Texture2D texture = ((textureSource != null) ? textureSource("NomaiWorkshopStone") : null) ?? mainTexture;
-            UnityEngine.Texture2D mainTexture3 = (textureSource != null) ? textureSource("NomaiWorkshopBronze") : null;
-            UnityEngine.Material[] array2 = new UnityEngine.Material[13];
+            UnityEngine.Texture2D workshopStone = ((textureSource != null) ? textureSource("NomaiWorkshopStone") : null) ?? stone;
+            UnityEngine.Texture2D bronze = (textureSource != null) ? textureSource("NomaiWorkshopBronze") : null;
+            UnityEngine.Material[] mainPalette = new UnityEngine.Material[13];
             // Array.Copy and the Clone below copy references only. Slots not replaced afterwards
-            // are the same Material instances as in array, so they keep the 0.49 detail normal
+            // are the same Material instances as in basePalette, so they keep the 0.49 detail normal
             // from the first loop. Changing one of them changes it in every palette.
-            System.Array.Copy(array, array2, array.Length);
-            array2[0] = this.Paint("挪麦建筑 · 浅黄整石", new UnityEngine.Color(0.83f, 0.79f, 0.74f), 0.17f, 0f, 0f, texture);
-            array2[1] = this.Paint("挪麦建筑 · 蜜黄石面", new UnityEngine.Color(0.78f, 0.73f, 0.66f), 0.16f, 0f, 0f, texture);
-            array2[2] = this.Paint("挪麦建筑 · 深赭石边", new UnityEngine.Color(0.64f, 0.53f, 0.44f), 0.16f, 0f, 0f, texture);
-            array2[11] = this.Paint("挪麦建筑 · 深赭铜边", new UnityEngine.Color(0.92f, 0.91f, 0.85f), 0.38f, 0.29f, 0f, mainTexture3);
-            array2[12] = this.Paint("挪麦建筑 · 磨亮铜折边", new UnityEngine.Color(1f, 0.96f, 0.87f), 0.48f, 0.31f, 0f, mainTexture3);
-            foreach (DeepTerrain.Ruin ruin2 in new DeepTerrain.Ruin[]
+            System.Array.Copy(basePalette, mainPalette, basePalette.Length);
+            mainPalette[0] = this.Paint("挪麦建筑 · 浅黄整石", new UnityEngine.Color(0.83f, 0.79f, 0.74f), 0.17f, 0f, 0f, workshopStone);
+            mainPalette[1] = this.Paint("挪麦建筑 · 蜜黄石面", new UnityEngine.Color(0.78f, 0.73f, 0.66f), 0.16f, 0f, 0f, workshopStone);
+            mainPalette[2] = this.Paint("挪麦建筑 · 深赭石边", new UnityEngine.Color(0.64f, 0.53f, 0.44f), 0.16f, 0f, 0f, workshopStone);
+            mainPalette[11] = this.Paint("挪麦建筑 · 深赭铜边", new UnityEngine.Color(0.92f, 0.91f, 0.85f), 0.38f, 0.29f, 0f, bronze);
+            mainPalette[12] = this.Paint("挪麦建筑 · 磨亮铜折边", new UnityEngine.Color(1f, 0.96f, 0.87f), 0.48f, 0.31f, 0f, bronze);
+            foreach (DeepTerrain.Ruin ruin in new DeepTerrain.Ruin[]
             {
                 DeepTerrain.Ruin.Limestone,
                 DeepTerrain.Ruin.Weathered,
@@ -258,31 +258,31 @@ namespace GiantsDeep
             {
                 // The replaced stone slots are new materials and got no detail normal from the
                 // first loop. They need their own call here, at a lower weight than 0.49.
-                DeepTerrain.ApplyDetailNormal(array2[(int)ruin2], detailTexture, 0.21f);
+                DeepTerrain.ApplyDetailNormal(mainPalette[(int)ruin], detailTexture, 0.21f);
             }
-            // This starts from array2, so slots 11 and 12 and all shared slots are the same
+            // This starts from mainPalette, so slots 11 and 12 and all shared slots are the same
             // instances as in the main palette.
-            UnityEngine.Material[] array3 = (UnityEngine.Material[])array2.Clone();
-            array3[0] = this.Paint("工坊 · 浅黄整石", new UnityEngine.Color(1f, 0.98f, 0.91f), 0.17f, 0f, 0f, texture);
-            array3[1] = this.Paint("工坊 · 蜜黄石面", new UnityEngine.Color(0.96f, 0.91f, 0.78f), 0.16f, 0f, 0f, texture);
-            array3[2] = this.Paint("工坊 · 深赭石边", new UnityEngine.Color(0.76f, 0.62f, 0.45f), 0.16f, 0f, 0f, texture);
-            array3[7] = this.Paint("工坊 · 刻板浅纹", new UnityEngine.Color(0.84f, 0.68f, 0.43f), 0.16f, 0f, 0f, null);
-            array3[8] = this.Paint("工坊 · 风化赭色嵌条", new UnityEngine.Color(0.62f, 0.39f, 0.2f), 0.2f, 0f, 0f, texture);
-            foreach (DeepTerrain.Ruin ruin3 in new DeepTerrain.Ruin[]
+            UnityEngine.Material[] workshopPalette = (UnityEngine.Material[])mainPalette.Clone();
+            workshopPalette[0] = this.Paint("工坊 · 浅黄整石", new UnityEngine.Color(1f, 0.98f, 0.91f), 0.17f, 0f, 0f, workshopStone);
+            workshopPalette[1] = this.Paint("工坊 · 蜜黄石面", new UnityEngine.Color(0.96f, 0.91f, 0.78f), 0.16f, 0f, 0f, workshopStone);
+            workshopPalette[2] = this.Paint("工坊 · 深赭石边", new UnityEngine.Color(0.76f, 0.62f, 0.45f), 0.16f, 0f, 0f, workshopStone);
+            workshopPalette[7] = this.Paint("工坊 · 刻板浅纹", new UnityEngine.Color(0.84f, 0.68f, 0.43f), 0.16f, 0f, 0f, null);
+            workshopPalette[8] = this.Paint("工坊 · 风化赭色嵌条", new UnityEngine.Color(0.62f, 0.39f, 0.2f), 0.2f, 0f, 0f, workshopStone);
+            foreach (DeepTerrain.Ruin ruin in new DeepTerrain.Ruin[]
             {
                 DeepTerrain.Ruin.Limestone,
                 DeepTerrain.Ruin.Weathered,
                 DeepTerrain.Ruin.Bedstone
             })
             {
-                DeepTerrain.ApplyDetailNormal(array3[(int)ruin3], detailTexture, 0.12f);
+                DeepTerrain.ApplyDetailNormal(workshopPalette[(int)ruin], detailTexture, 0.12f);
             }
-            // Main and observatory share array2, and the workshop gets array3. The landing relics
-            // get the original 11-entry array, which has no slots 11 or 12.
-            this.MakeNomaiMain(array2);
-            this.MakeNomaiWorkshop(array3);
-            this.MakeNomaiObservatory(array2);
-            this.MakeNomaiLandingRelics(array);
+            // Main and observatory share mainPalette, and the workshop gets workshopPalette. The landing relics
+            // get the original 11-entry basePalette, which has no slots 11 or 12.
+            this.MakeNomaiMain(mainPalette);
+            this.MakeNomaiWorkshop(workshopPalette);
+            this.MakeNomaiObservatory(mainPalette);
+            this.MakeNomaiLandingRelics(basePalette);
         }
 
         private void MakeNomaiMain(UnityEngine.Material[] palette)
