@@ -287,61 +287,61 @@ namespace GiantsDeep
 
         private void MakeNomaiMain(UnityEngine.Material[] palette)
         {
-            UnityEngine.Transform transform = DeepTerrain.Child(this.MainDoor, "挪麦正门 · 石造遗迹", UnityEngine.Vector3.zero);
-            DeepTerrain.Facets facets = new DeepTerrain.Facets(palette.Length);
-            DeepTerrain.Facets facets2 = new DeepTerrain.Facets(palette.Length);
-            // The loop runs once for num = -1 and once for 1, mirroring each part across x = 0.
-            // Seeds such as 421 + num give 420 and 422, so the two sides differ.
-            for (int num = -1; num <= 1; num += 2)
+            UnityEngine.Transform anchor = DeepTerrain.Child(this.MainDoor, "挪麦正门 · 石造遗迹", UnityEngine.Vector3.zero);
+            DeepTerrain.Facets shell = new DeepTerrain.Facets(palette.Length);
+            DeepTerrain.Facets marks = new DeepTerrain.Facets(palette.Length);
+            // The loop runs once for side = -1 and once for 1, mirroring each part across x = 0.
+            // Seeds such as 421 + side give 420 and 422, so the two sides differ.
+            for (int side = -1; side <= 1; side += 2)
             {
-                float num2 = (float)num * 3.86f;
-                DeepTerrain.Masonry(facets, new UnityEngine.Vector3(num2, 1.72f, -0.96f), 4.42f, 3.94f, 2.64f, 4, 1, 421 + num, null);
-                DeepTerrain.Masonry(facets, new UnityEngine.Vector3((float)num * 5.9f, 1.82f, -3.97f), 7.4f, 4.04f, 1.33f, 4, 3, 297 + num, new UnityEngine.Quaternion?(UnityEngine.Quaternion.Euler(0f, (float)num * 90f, 0f)));
-                DeepTerrain.Masonry(facets, new UnityEngine.Vector3((float)num * 6.34f, 0.66f, -0.8f), 1.58f, 1.64f, 2.1f, 3, 1, 311 + num, null);
-                DeepTerrain.TaperBlock(facets, new UnityEngine.Vector3((float)num * 1.86f, 1.52f, 0.35f), 0.64f, 0.61f, 3.27f, 0.78f, DeepTerrain.Ruin.Limestone);
-                DeepTerrain.TaperBlock(facets, new UnityEngine.Vector3((float)num * 2.25f, 0.12f, 0.54f), 0.72f, 0.63f, 0.43f, 0.76f, DeepTerrain.Ruin.Bedstone);
-                DeepTerrain.TaperBlock(facets, new UnityEngine.Vector3((float)num * 2.25f, 2.89f, 0.5f), 0.84f, 0.72f, 0.3f, 0.71f, DeepTerrain.Ruin.Limestone);
-                DeepTerrain.NomaiBox(facets, new UnityEngine.Vector3((float)num * 1.66f, 1.32f, 0.72f), new UnityEngine.Vector3(0.22f, 2.91f, 0.23f), DeepTerrain.Ruin.Bronze);
-                DeepTerrain.NomaiBox(facets2, new UnityEngine.Vector3((float)num * 1.58f, 1.33f, 0.843f), new UnityEngine.Vector3(0.031f, 2.89f, 0.025f), DeepTerrain.Ruin.BronzeEdge);
-                DeepTerrain.TaperBlock(facets, new UnityEngine.Vector3((float)num * 2.22f, 1.54f, 0.56f), 0.42f, 0.35f, DeepTerrain.RingLaneOffset, 0.26f, DeepTerrain.Ruin.Oxide);
-                foreach (float b in new float[]
+                float x = (float)side * 3.86f;
+                DeepTerrain.Masonry(shell, new UnityEngine.Vector3(x, 1.72f, -0.96f), 4.42f, 3.94f, 2.64f, 4, 1, 421 + side, null);
+                DeepTerrain.Masonry(shell, new UnityEngine.Vector3((float)side * 5.9f, 1.82f, -3.97f), 7.4f, 4.04f, 1.33f, 4, 3, 297 + side, new UnityEngine.Quaternion?(UnityEngine.Quaternion.Euler(0f, (float)side * 90f, 0f)));
+                DeepTerrain.Masonry(shell, new UnityEngine.Vector3((float)side * 6.34f, 0.66f, -0.8f), 1.58f, 1.64f, 2.1f, 3, 1, 311 + side, null);
+                DeepTerrain.TaperBlock(shell, new UnityEngine.Vector3((float)side * 1.86f, 1.52f, 0.35f), 0.64f, 0.61f, 3.27f, 0.78f, DeepTerrain.Ruin.Limestone);
+                DeepTerrain.TaperBlock(shell, new UnityEngine.Vector3((float)side * 2.25f, 0.12f, 0.54f), 0.72f, 0.63f, 0.43f, 0.76f, DeepTerrain.Ruin.Bedstone);
+                DeepTerrain.TaperBlock(shell, new UnityEngine.Vector3((float)side * 2.25f, 2.89f, 0.5f), 0.84f, 0.72f, 0.3f, 0.71f, DeepTerrain.Ruin.Limestone);
+                DeepTerrain.NomaiBox(shell, new UnityEngine.Vector3((float)side * 1.66f, 1.32f, 0.72f), new UnityEngine.Vector3(0.22f, 2.91f, 0.23f), DeepTerrain.Ruin.Bronze);
+                DeepTerrain.NomaiBox(marks, new UnityEngine.Vector3((float)side * 1.58f, 1.33f, 0.843f), new UnityEngine.Vector3(0.031f, 2.89f, 0.025f), DeepTerrain.Ruin.BronzeEdge);
+                DeepTerrain.TaperBlock(shell, new UnityEngine.Vector3((float)side * 2.22f, 1.54f, 0.56f), 0.42f, 0.35f, DeepTerrain.RingLaneOffset, 0.26f, DeepTerrain.Ruin.Oxide);
+                foreach (float offset in new float[]
                 {
                     -0.25f,
                     0.25f
                 })
                 {
-                    DeepTerrain.TaperBlock(facets, new UnityEngine.Vector3((float)num * 2.22f + b, 1.54f, 0.63f), 0.13f, 0.1f, 2.56f, 0.18f, DeepTerrain.Ruin.Weathered);
+                    DeepTerrain.TaperBlock(shell, new UnityEngine.Vector3((float)side * 2.22f + offset, 1.54f, 0.63f), 0.13f, 0.1f, 2.56f, 0.18f, DeepTerrain.Ruin.Weathered);
                 }
                 for (int i = 0; i < 5; i++)
                 {
-                    float num3 = 0.62f + (float)i * 0.42f;
+                    float height = 0.62f + (float)i * 0.42f;
                     // Five diamonds run from y 0.62 to 2.3 in 0.42 steps, and the middle one, at
                     // 1.46, is amber.
-                    DeepTerrain.Diamond(facets2, new UnityEngine.Vector3((float)num * 2.22f, num3, 0.697f), 0.14f, 0.038f, (i == 2) ? DeepTerrain.Ruin.Amber : DeepTerrain.Ruin.Gold);
+                    DeepTerrain.Diamond(marks, new UnityEngine.Vector3((float)side * 2.22f, height, 0.697f), 0.14f, 0.038f, (i == 2) ? DeepTerrain.Ruin.Amber : DeepTerrain.Ruin.Gold);
                 }
-                DeepTerrain.Masonry(facets, new UnityEngine.Vector3((float)num * 4.64f, 0.42f, 0.47f), 0.88f, 1.17f, 0.7f, 2, 1, 617 + num, null);
-                DeepTerrain.TaperBlock(facets, new UnityEngine.Vector3((float)num * 4.64f, 1.06f, 0.56f), 0.99f, 0.73f, 0.19f, 0.61f, DeepTerrain.Ruin.Limestone);
-                DeepTerrain.TaperBlock(facets, new UnityEngine.Vector3((float)num * 4.64f, 1.45f, 0.48f), 0.69f, 0.55f, 0.63f, 0.34f, DeepTerrain.Ruin.Bedstone);
-                DeepTerrain.Diamond(facets2, new UnityEngine.Vector3((float)num * 4.64f, 1.48f, 0.66f), 0.23f, 0.035f, DeepTerrain.Ruin.Gold);
+                DeepTerrain.Masonry(shell, new UnityEngine.Vector3((float)side * 4.64f, 0.42f, 0.47f), 0.88f, 1.17f, 0.7f, 2, 1, 617 + side, null);
+                DeepTerrain.TaperBlock(shell, new UnityEngine.Vector3((float)side * 4.64f, 1.06f, 0.56f), 0.99f, 0.73f, 0.19f, 0.61f, DeepTerrain.Ruin.Limestone);
+                DeepTerrain.TaperBlock(shell, new UnityEngine.Vector3((float)side * 4.64f, 1.45f, 0.48f), 0.69f, 0.55f, 0.63f, 0.34f, DeepTerrain.Ruin.Bedstone);
+                DeepTerrain.Diamond(marks, new UnityEngine.Vector3((float)side * 4.64f, 1.48f, 0.66f), 0.23f, 0.035f, DeepTerrain.Ruin.Gold);
                 // Stacked inlays sit slightly apart in z, here 0.66 and 0.667. This keeps the
                 // smaller piece in front of the larger one instead of sharing its face.
-                DeepTerrain.Diamond(facets2, new UnityEngine.Vector3((float)num * 4.64f, 1.48f, 0.667f), 0.105f, 0.03f, DeepTerrain.Ruin.Amber);
-                DeepTerrain.RainMoss(facets2, new UnityEngine.Vector3((float)num * 3.52f, -0.03f, 0.373f), 1.17f, 0.23f, 619 + num);
-                DeepTerrain.RainMoss(facets2, new UnityEngine.Vector3((float)num * 5.47f, 0.75f, 0.367f), 0.53f, 0.15f, 721 + num);
-                DeepTerrain.TaperBlock(facets2, new UnityEngine.Vector3((float)num * 5.33f, 0.095f, 0.795f), 1.39f, 0.87f, 0.26f, 0.81f, DeepTerrain.Ruin.Bedstone);
-                DeepTerrain.TaperBlock(facets2, new UnityEngine.Vector3((float)num * 3.41f, 0.015f, 0.98f), 1.14f, 0.92f, 0.21f, 0.7f, DeepTerrain.Ruin.Weathered);
+                DeepTerrain.Diamond(marks, new UnityEngine.Vector3((float)side * 4.64f, 1.48f, 0.667f), 0.105f, 0.03f, DeepTerrain.Ruin.Amber);
+                DeepTerrain.RainMoss(marks, new UnityEngine.Vector3((float)side * 3.52f, -0.03f, 0.373f), 1.17f, 0.23f, 619 + side);
+                DeepTerrain.RainMoss(marks, new UnityEngine.Vector3((float)side * 5.47f, 0.75f, 0.367f), 0.53f, 0.15f, 721 + side);
+                DeepTerrain.TaperBlock(marks, new UnityEngine.Vector3((float)side * 5.33f, 0.095f, 0.795f), 1.39f, 0.87f, 0.26f, 0.81f, DeepTerrain.Ruin.Bedstone);
+                DeepTerrain.TaperBlock(marks, new UnityEngine.Vector3((float)side * 3.41f, 0.015f, 0.98f), 1.14f, 0.92f, 0.21f, 0.7f, DeepTerrain.Ruin.Weathered);
             }
-            DeepTerrain.Masonry(facets, new UnityEngine.Vector3(0f, 1.76f, -7.39f), 12.1f, 3.99f, 1.03f, 4, 4, 629, new UnityEngine.Quaternion?(UnityEngine.Quaternion.Euler(0f, 180f, 0f)));
-            DeepTerrain.TaperBlock(facets, new UnityEngine.Vector3(0f, 3.74f, -3.42f), 12.95f, 13.17f, 0.22f, 8.54f, DeepTerrain.Ruin.Bronze);
-            DeepTerrain.TaperBlock(facets, new UnityEngine.Vector3(0f, 3.865f, -3.42f), 13.17f, 13.11f, 0.042f, 8.53f, DeepTerrain.Ruin.BronzeEdge);
-            DeepTerrain.TaperBlock(facets, new UnityEngine.Vector3(0f, 3.98f, -3.45f), 12.78f, 12.69f, 0.2f, 8.43f, DeepTerrain.Ruin.Oxide);
-            DeepTerrain.TaperBlock(facets, new UnityEngine.Vector3(0f, 4.2f, -3.43f), 13.12f, 12.82f, 0.3f, 8.49f, DeepTerrain.Ruin.Limestone);
-            DeepTerrain.Masonry(facets, new UnityEngine.Vector3(0f, 4.46f, -3.54f), 11.78f, 0.31f, 7.94f, 1, 4, 819, null);
-            DeepTerrain.Masonry(facets, new UnityEngine.Vector3(-0.12f, 4.73f, -3.57f), 10.52f, 0.28f, 7.1f, 1, 4, 820, null);
-            DeepTerrain.TaperBlock(facets, new UnityEngine.Vector3(0f, 3.155f, 0.37f), 4.43f, 4.16f, 0.39f, 0.88f, DeepTerrain.Ruin.Limestone);
-            DeepTerrain.NomaiBox(facets, new UnityEngine.Vector3(0f, 2.84f, 0.72f), new UnityEngine.Vector3(3.53f, 0.22f, 0.23f), DeepTerrain.Ruin.Bronze);
-            DeepTerrain.NomaiBox(facets2, new UnityEngine.Vector3(0f, 2.875f, 0.843f), new UnityEngine.Vector3(3.34f, 0.029f, 0.025f), DeepTerrain.Ruin.BronzeEdge);
-            foreach (float num4 in new float[]
+            DeepTerrain.Masonry(shell, new UnityEngine.Vector3(0f, 1.76f, -7.39f), 12.1f, 3.99f, 1.03f, 4, 4, 629, new UnityEngine.Quaternion?(UnityEngine.Quaternion.Euler(0f, 180f, 0f)));
+            DeepTerrain.TaperBlock(shell, new UnityEngine.Vector3(0f, 3.74f, -3.42f), 12.95f, 13.17f, 0.22f, 8.54f, DeepTerrain.Ruin.Bronze);
+            DeepTerrain.TaperBlock(shell, new UnityEngine.Vector3(0f, 3.865f, -3.42f), 13.17f, 13.11f, 0.042f, 8.53f, DeepTerrain.Ruin.BronzeEdge);
+            DeepTerrain.TaperBlock(shell, new UnityEngine.Vector3(0f, 3.98f, -3.45f), 12.78f, 12.69f, 0.2f, 8.43f, DeepTerrain.Ruin.Oxide);
+            DeepTerrain.TaperBlock(shell, new UnityEngine.Vector3(0f, 4.2f, -3.43f), 13.12f, 12.82f, 0.3f, 8.49f, DeepTerrain.Ruin.Limestone);
+            DeepTerrain.Masonry(shell, new UnityEngine.Vector3(0f, 4.46f, -3.54f), 11.78f, 0.31f, 7.94f, 1, 4, 819, null);
+            DeepTerrain.Masonry(shell, new UnityEngine.Vector3(-0.12f, 4.73f, -3.57f), 10.52f, 0.28f, 7.1f, 1, 4, 820, null);
+            DeepTerrain.TaperBlock(shell, new UnityEngine.Vector3(0f, 3.155f, 0.37f), 4.43f, 4.16f, 0.39f, 0.88f, DeepTerrain.Ruin.Limestone);
+            DeepTerrain.NomaiBox(shell, new UnityEngine.Vector3(0f, 2.84f, 0.72f), new UnityEngine.Vector3(3.53f, 0.22f, 0.23f), DeepTerrain.Ruin.Bronze);
+            DeepTerrain.NomaiBox(marks, new UnityEngine.Vector3(0f, 2.875f, 0.843f), new UnityEngine.Vector3(3.34f, 0.029f, 0.025f), DeepTerrain.Ruin.BronzeEdge);
+            foreach (float x in new float[]
             {
                 -0.38f,
                 0f,
@@ -350,30 +350,30 @@ namespace GiantsDeep
             {
                 // This uses palette slot 4 directly instead of a Ruin value, so it must be kept in
                 // step if the palette order changes.
-                facets2.Triangle(new UnityEngine.Vector3(num4 - 0.14f, 3.115f, 0.817f), new UnityEngine.Vector3(num4 + 0.14f, 3.115f, 0.817f), new UnityEngine.Vector3(num4, 3.245f, 0.817f), 4);
+                marks.Triangle(new UnityEngine.Vector3(x - 0.14f, 3.115f, 0.817f), new UnityEngine.Vector3(x + 0.14f, 3.115f, 0.817f), new UnityEngine.Vector3(x, 3.245f, 0.817f), 4);
             }
-            DeepTerrain.TaperBlock(facets, new UnityEngine.Vector3(0f, 4.49f, 0.33f), 1.51f, 1.22f, 0.63f, 0.42f, DeepTerrain.Ruin.Bedstone);
-            DeepTerrain.Diamond(facets2, new UnityEngine.Vector3(0f, 4.52f, 0.557f), 0.32f, 0.045f, DeepTerrain.Ruin.Gold);
-            DeepTerrain.Diamond(facets2, new UnityEngine.Vector3(0f, 4.52f, 0.567f), 0.16f, 0.032f, DeepTerrain.Ruin.Amber);
-            DeepTerrain.MasonryArc(facets, new UnityEngine.Vector3(0f, 4.89f, -2.4f), 1.33f, 1.85f, -4f, 185f, 0.59f, 12, UnityEngine.Quaternion.identity);
-            DeepTerrain.BandXY(facets2, new UnityEngine.Vector3(0f, 4.89f, -2.09f), 1.57f, 1.66f, 3f, 179f, 0.033f, 15, DeepTerrain.Ruin.Gold, null);
-            DeepTerrain.TaperBlock(facets, new UnityEngine.Vector3(0f, 5.17f, -2.27f), 0.83f, 0.53f, 0.66f, 0.47f, DeepTerrain.Ruin.Bedstone);
-            DeepTerrain.Diamond(facets2, new UnityEngine.Vector3(0f, 5.33f, -2.026f), 0.16f, 0.033f, DeepTerrain.Ruin.Gold);
-            DeepTerrain.NomaiBox(facets2, new UnityEngine.Vector3(-0.93f, -0.115f, 1.2f), new UnityEngine.Vector3(0.4f, 0.025f, 2.15f), DeepTerrain.Ruin.Inlay);
-            DeepTerrain.NomaiBox(facets2, new UnityEngine.Vector3(0.93f, -0.113f, 1.2f), new UnityEngine.Vector3(0.4f, 0.025f, 2.15f), DeepTerrain.Ruin.Inlay);
+            DeepTerrain.TaperBlock(shell, new UnityEngine.Vector3(0f, 4.49f, 0.33f), 1.51f, 1.22f, 0.63f, 0.42f, DeepTerrain.Ruin.Bedstone);
+            DeepTerrain.Diamond(marks, new UnityEngine.Vector3(0f, 4.52f, 0.557f), 0.32f, 0.045f, DeepTerrain.Ruin.Gold);
+            DeepTerrain.Diamond(marks, new UnityEngine.Vector3(0f, 4.52f, 0.567f), 0.16f, 0.032f, DeepTerrain.Ruin.Amber);
+            DeepTerrain.MasonryArc(shell, new UnityEngine.Vector3(0f, 4.89f, -2.4f), 1.33f, 1.85f, -4f, 185f, 0.59f, 12, UnityEngine.Quaternion.identity);
+            DeepTerrain.BandXY(marks, new UnityEngine.Vector3(0f, 4.89f, -2.09f), 1.57f, 1.66f, 3f, 179f, 0.033f, 15, DeepTerrain.Ruin.Gold, null);
+            DeepTerrain.TaperBlock(shell, new UnityEngine.Vector3(0f, 5.17f, -2.27f), 0.83f, 0.53f, 0.66f, 0.47f, DeepTerrain.Ruin.Bedstone);
+            DeepTerrain.Diamond(marks, new UnityEngine.Vector3(0f, 5.33f, -2.026f), 0.16f, 0.033f, DeepTerrain.Ruin.Gold);
+            DeepTerrain.NomaiBox(marks, new UnityEngine.Vector3(-0.93f, -0.115f, 1.2f), new UnityEngine.Vector3(0.4f, 0.025f, 2.15f), DeepTerrain.Ruin.Inlay);
+            DeepTerrain.NomaiBox(marks, new UnityEngine.Vector3(0.93f, -0.113f, 1.2f), new UnityEngine.Vector3(0.4f, 0.025f, 2.15f), DeepTerrain.Ruin.Inlay);
             for (int j = 0; j < 5; j++)
             {
                 // A step near π makes the sideways offset alternate in sign and grow slowly. For
                 // example, j=1 gives about -0.007, j=3 about -0.022 and j=4 about 0.029.
-                float num5 = 0.19f * UnityEngine.Mathf.Sin((float)j * 3.18f);
+                float sway = 0.19f * UnityEngine.Mathf.Sin((float)j * 3.18f);
                 // The stepping stones run from z 2.72 to 5.2.
                 float z = 2.72f + (float)j * 0.62f;
-                DeepTerrain.TaperBlock(facets2, new UnityEngine.Vector3(num5 - 0.62f, -0.123f, z), 1.06f, 0.94f, 0.027f, 0.42f, DeepTerrain.Ruin.Weathered);
-                DeepTerrain.TaperBlock(facets2, new UnityEngine.Vector3(num5 + 0.62f, -0.121f, z + 0.1f), 1.12f, 1.03f, 0.027f, 0.39f, DeepTerrain.Ruin.Bedstone);
+                DeepTerrain.TaperBlock(marks, new UnityEngine.Vector3(sway - 0.62f, -0.123f, z), 1.06f, 0.94f, 0.027f, 0.42f, DeepTerrain.Ruin.Weathered);
+                DeepTerrain.TaperBlock(marks, new UnityEngine.Vector3(sway + 0.62f, -0.121f, z + 0.1f), 1.12f, 1.03f, 0.027f, 0.39f, DeepTerrain.Ruin.Bedstone);
             }
-            this.AddRuinMesh(transform, "正门 · 石墙与阶梯屋顶", facets, palette, true);
-            this.AddRuinMesh(transform, "正门 · 刻石与发光件", facets2, palette, false);
-            foreach (int num6 in new int[]
+            this.AddRuinMesh(anchor, "正门 · 石墙与阶梯屋顶", shell, palette, true);
+            this.AddRuinMesh(anchor, "正门 · 刻石与发光件", marks, palette, false);
+            foreach (int side in new int[]
             {
                 -1,
                 1
@@ -382,12 +382,12 @@ namespace GiantsDeep
                 // Colliders are simple boxes placed close to the visible stonework, not derived
                 // from the meshes, so moving a wall means moving its box too. Example: the front
                 // wall masonry sits at x ±3.86 and its box at ±3.82.
-                DeepTerrain.RuinCollision(transform, "正门石壁", new UnityEngine.Vector3((float)num6 * 3.82f, 1.5f, -1.1f), new UnityEngine.Vector3(4f, 3.7f, 2.7f));
-                DeepTerrain.RuinCollision(transform, "侧墙", new UnityEngine.Vector3((float)num6 * 5.87f, 1.53f, -4.8f), new UnityEngine.Vector3(1.15f, 3.6f, 5.1f));
-                this.OutdoorBox(transform, "正门侧柱基", new UnityEngine.Vector3((float)num6 * 4.64f, 0.49f, 0.47f), new UnityEngine.Vector3(0.66f, 1.08f, 0.52f), null);
+                DeepTerrain.RuinCollision(anchor, "正门石壁", new UnityEngine.Vector3((float)side * 3.82f, 1.5f, -1.1f), new UnityEngine.Vector3(4f, 3.7f, 2.7f));
+                DeepTerrain.RuinCollision(anchor, "侧墙", new UnityEngine.Vector3((float)side * 5.87f, 1.53f, -4.8f), new UnityEngine.Vector3(1.15f, 3.6f, 5.1f));
+                this.OutdoorBox(anchor, "正门侧柱基", new UnityEngine.Vector3((float)side * 4.64f, 0.49f, 0.47f), new UnityEngine.Vector3(0.66f, 1.08f, 0.52f), null);
             }
-            DeepTerrain.RuinCollision(transform, "后墙", new UnityEngine.Vector3(0f, 1.53f, -7.39f), new UnityEngine.Vector3(11.5f, 3.6f, 0.94f));
-            DeepTerrain.RuinCollision(transform, "完整石顶", new UnityEngine.Vector3(0f, 3.96f, -3.6f), new UnityEngine.Vector3(12.1f, 0.46f, 7.9f));
+            DeepTerrain.RuinCollision(anchor, "后墙", new UnityEngine.Vector3(0f, 1.53f, -7.39f), new UnityEngine.Vector3(11.5f, 3.6f, 0.94f));
+            DeepTerrain.RuinCollision(anchor, "完整石顶", new UnityEngine.Vector3(0f, 3.96f, -3.6f), new UnityEngine.Vector3(12.1f, 0.46f, 7.9f));
         }
     }
 }
