@@ -63,7 +63,7 @@ namespace GiantsDeep
                     // entries in the same layout.
                     int index = j * size + k;
                     // Sampling at pixel centres means uv never reaches exactly 0 or 1.
-                    UnityEngine.Vector2 uv = new UnityEngine.Vector2(((float)k + 0.5f) / (float)size, ((float)j + 0.5f) / (float)size);
+                    UnityEngine.Vector2 uv = new UnityEngine.Vector2((k + 0.5f) / size, (j + 0.5f) / size);
                     // uv is moved to -1..1, scaled by Bounds and divided by Radius, which matches
                     // the units of shoreDistances. Example: uv.x 0.75, Bounds.x 50 and Radius.x 40 give
                     // 0.5 · 50 / 40 = 0.625.
@@ -71,11 +71,11 @@ namespace GiantsDeep
                     // This maps the pixel's angle to a fractional shore index, treating point i as
                     // lying at angle i·2π/n from the +x axis. Atan2 returns -π..π, and Repeat
                     // folds the negative half into 0..n. With 64 points, an angle of π/2 gives 16.
-                    float shorePosition = UnityEngine.Mathf.Repeat(UnityEngine.Mathf.Atan2(ellipseUv.y, ellipseUv.x) * ((float)shore.Length / 6.2831855f), (float)shore.Length);
+                    float shorePosition = UnityEngine.Mathf.Repeat(UnityEngine.Mathf.Atan2(ellipseUv.y, ellipseUv.x) * (shore.Length / 6.2831855f), shore.Length);
                     int shoreIndex = UnityEngine.Mathf.FloorToInt(shorePosition);
                     // Wrapping with % joins the last shore point to the first. Shore must hold at
                     // least one point, because its length is the divisor here.
-                    float shoreDistance = UnityEngine.Mathf.Lerp(shoreDistances[shoreIndex % shore.Length], shoreDistances[(shoreIndex + 1) % shore.Length], shorePosition - (float)shoreIndex);
+                    float shoreDistance = UnityEngine.Mathf.Lerp(shoreDistances[shoreIndex % shore.Length], shoreDistances[(shoreIndex + 1) % shore.Length], shorePosition - shoreIndex);
                     float distance = ellipseUv.magnitude;
                     // The seed offsets keep the noise layers from repeating one another.
                     float coarse = DeepTerrain.TileNoise(uv.x, uv.y, coarseCellsX, coarseCellsY, seed);
@@ -84,14 +84,12 @@ namespace GiantsDeep
                     // This is the finest layer, at size/2 cells or two pixels per cell, and is used
                     // as grain.
                     float grain = DeepTerrain.TileNoise(uv.x, uv.y, size / 2, size / 2, seed + 109);
-                    float track;
-                    UnityEngine.Vector4 shape = field.Sample(uv, out track);
+                    UnityEngine.Vector4 shape = field.Sample(uv, out float track);
                     float height = DeepTerrain.Ramp(0.25f, DeepTerrain.BridgeWidth, shape.x);
                     float slope = DeepTerrain.Ramp(0.22f, 0.92f, shape.y);
                     float hollow = DeepTerrain.Ramp(0.025f, 0.38f, shape.z + (coarse - 0.5f) * 0.18f);
                     float route = 1f - DeepTerrain.Ramp(0.12f, 0.64f, shape.w + 0.29f * (medium - 0.5f));
-                    float dampness = (0.46f * (1f - height) + 0.77f * hollow) * (1f - 0.56f * route) + 0.33f * (coarse - 0.5f);
-                    float damp = UnityEngine.Mathf.Clamp01(dampness);
+                    float damp = UnityEngine.Mathf.Clamp01((0.46f * (1f - height) + 0.77f * hollow) * (1f - 0.56f * route) + 0.33f * (coarse - 0.5f));
                     // Each Lerp below paints over the result of the previous one, so moving a
                     // layer changes which one wins.
                     UnityEngine.Color soil = UnityEngine.Color.Lerp(drySoil, darkSoil, damp);
@@ -111,15 +109,15 @@ namespace GiantsDeep
                     soil = UnityEngine.Color.Lerp(soil, UnityEngine.Color.Lerp(greenSilt, paleSand, grain * 0.49f), palePatch * (0.24f + 0.33f * slope) * (1f - wear * 0.65f));
                     if (trailMask != null)
                     {
-                        float trailMark = (float)trailMask[index] / 255f;
+                        float trailMark = trailMask[index] / 255f;
                         float trailNoise = 0.31f * (fine - 0.5f) + 0.15f * (medium - 0.5f);
                         float trailWeight = DeepTerrain.Ramp(0.16f, 0.74f, trailMark + trailNoise);
                         UnityEngine.Color trail = UnityEngine.Color.Lerp(darkTrail, lightTrail, 0.21f + 0.51f * medium + 0.18f * grain);
                         float trailPale = DeepTerrain.Ramp(0.57f, 0.78f, fine * 0.62f + grain * 0.38f);
                         trail = UnityEngine.Color.Lerp(trail, paleSoil, 0.36f * trailPale * (1f - 0.55f * trailWeight));
                         soil = UnityEngine.Color.Lerp(soil, trail, trailWeight * 0.93f);
-                        float contact = (contactMask == null) ? 0f : ((float)contactMask[index] / 255f);
-                        float verge = (vergeMask == null) ? 0f : ((float)vergeMask[index] / 255f);
+                        float contact = (contactMask == null) ? 0f : (contactMask[index] / 255f);
+                        float verge = (vergeMask == null) ? 0f : (vergeMask[index] / 255f);
                         float contactWeight = DeepTerrain.Ramp(0.13f, 0.79f, contact + trailNoise) * (1f - 0.6f * trailWeight);
                         float vergeMoss = DeepTerrain.Ramp(0.24f, 0.71f, verge * 0.65f + 0.47f * fine + 0.18f * medium - 0.36f * trailWeight);
                         soil = UnityEngine.Color.Lerp(soil, UnityEngine.Color.Lerp(darkSoil, greenSilt, 0.2f + 0.37f * medium), contactWeight * 0.8f);
@@ -129,8 +127,8 @@ namespace GiantsDeep
                     }
                     if (treeMask[index] != 0 || rootMask[index] != 0)
                     {
-                        float tree = (float)treeMask[index] / 255f;
-                        float root = (float)rootMask[index] / 255f;
+                        float tree = treeMask[index] / 255f;
+                        float root = rootMask[index] / 255f;
                         float rootNoise = DeepTerrain.TileNoise(uv.x, uv.y, rootCellsX, rootCellsY, seed + 283);
                         float litterNoise = 0.25f * (medium - 0.5f) + 0.57f * (fine - 0.5f) + 0.32f * (rootNoise - 0.5f);
                         float litterWeight = DeepTerrain.Ramp(0.25f, 0.77f, UnityEngine.Mathf.Max(tree * 0.66f, root * 0.98f) + litterNoise);
@@ -155,7 +153,7 @@ namespace GiantsDeep
                     float inland = (shoreDistance - distance) * smallerRadius;
                     float waterline = 1f - DeepTerrain.Ramp(0.15f, 1.35f, inland + DeepTerrain.RockGroundOverlap * (medium - 0.5f) + 0.36f * (coarse - 0.5f));
                     // Stones darken the final colour by at most 19%.
-                    float stoneShade = 0.19f * DeepTerrain.Ramp(0.08f, 0.84f, (float)stoneMask[index] / 255f);
+                    float stoneShade = 0.19f * DeepTerrain.Ramp(0.08f, 0.84f, stoneMask[index] / 255f);
                     // The colour constants are linear values and are converted to gamma here. The
                     // texture is created without the linear flag, so it is sRGB, and Color32 data
                     // is stored as given.
@@ -294,42 +292,41 @@ namespace GiantsDeep
             // Seeds such as 421 + side give 420 and 422, so the two sides differ.
             for (int side = -1; side <= 1; side += 2)
             {
-                float x = (float)side * 3.86f;
-                DeepTerrain.Masonry(shell, new UnityEngine.Vector3(x, 1.72f, -0.96f), 4.42f, 3.94f, 2.64f, 4, 1, 421 + side, null);
-                DeepTerrain.Masonry(shell, new UnityEngine.Vector3((float)side * 5.9f, 1.82f, -3.97f), 7.4f, 4.04f, 1.33f, 4, 3, 297 + side, new UnityEngine.Quaternion?(UnityEngine.Quaternion.Euler(0f, (float)side * 90f, 0f)));
-                DeepTerrain.Masonry(shell, new UnityEngine.Vector3((float)side * 6.34f, 0.66f, -0.8f), 1.58f, 1.64f, 2.1f, 3, 1, 311 + side, null);
-                DeepTerrain.TaperBlock(shell, new UnityEngine.Vector3((float)side * 1.86f, 1.52f, 0.35f), 0.64f, 0.61f, 3.27f, 0.78f, DeepTerrain.Ruin.Limestone);
-                DeepTerrain.TaperBlock(shell, new UnityEngine.Vector3((float)side * 2.25f, 0.12f, 0.54f), 0.72f, 0.63f, 0.43f, 0.76f, DeepTerrain.Ruin.Bedstone);
-                DeepTerrain.TaperBlock(shell, new UnityEngine.Vector3((float)side * 2.25f, 2.89f, 0.5f), 0.84f, 0.72f, 0.3f, 0.71f, DeepTerrain.Ruin.Limestone);
-                DeepTerrain.NomaiBox(shell, new UnityEngine.Vector3((float)side * 1.66f, 1.32f, 0.72f), new UnityEngine.Vector3(0.22f, 2.91f, 0.23f), DeepTerrain.Ruin.Bronze);
-                DeepTerrain.NomaiBox(marks, new UnityEngine.Vector3((float)side * 1.58f, 1.33f, 0.843f), new UnityEngine.Vector3(0.031f, 2.89f, 0.025f), DeepTerrain.Ruin.BronzeEdge);
-                DeepTerrain.TaperBlock(shell, new UnityEngine.Vector3((float)side * 2.22f, 1.54f, 0.56f), 0.42f, 0.35f, DeepTerrain.RingLaneOffset, 0.26f, DeepTerrain.Ruin.Oxide);
+                DeepTerrain.Masonry(shell, new UnityEngine.Vector3(side * 3.86f, 1.72f, -0.96f), 4.42f, 3.94f, 2.64f, 4, 1, 421 + side, null);
+                DeepTerrain.Masonry(shell, new UnityEngine.Vector3(side * 5.9f, 1.82f, -3.97f), 7.4f, 4.04f, 1.33f, 4, 3, 297 + side, new UnityEngine.Quaternion?(UnityEngine.Quaternion.Euler(0f, side * 90f, 0f)));
+                DeepTerrain.Masonry(shell, new UnityEngine.Vector3(side * 6.34f, 0.66f, -0.8f), 1.58f, 1.64f, 2.1f, 3, 1, 311 + side, null);
+                DeepTerrain.TaperBlock(shell, new UnityEngine.Vector3(side * 1.86f, 1.52f, 0.35f), 0.64f, 0.61f, 3.27f, 0.78f, DeepTerrain.Ruin.Limestone);
+                DeepTerrain.TaperBlock(shell, new UnityEngine.Vector3(side * 2.25f, 0.12f, 0.54f), 0.72f, 0.63f, 0.43f, 0.76f, DeepTerrain.Ruin.Bedstone);
+                DeepTerrain.TaperBlock(shell, new UnityEngine.Vector3(side * 2.25f, 2.89f, 0.5f), 0.84f, 0.72f, 0.3f, 0.71f, DeepTerrain.Ruin.Limestone);
+                DeepTerrain.NomaiBox(shell, new UnityEngine.Vector3(side * 1.66f, 1.32f, 0.72f), new UnityEngine.Vector3(0.22f, 2.91f, 0.23f), DeepTerrain.Ruin.Bronze);
+                DeepTerrain.NomaiBox(marks, new UnityEngine.Vector3(side * 1.58f, 1.33f, 0.843f), new UnityEngine.Vector3(0.031f, 2.89f, 0.025f), DeepTerrain.Ruin.BronzeEdge);
+                DeepTerrain.TaperBlock(shell, new UnityEngine.Vector3(side * 2.22f, 1.54f, 0.56f), 0.42f, 0.35f, DeepTerrain.RingLaneOffset, 0.26f, DeepTerrain.Ruin.Oxide);
                 foreach (float offset in new float[]
                 {
                     -0.25f,
                     0.25f
                 })
                 {
-                    DeepTerrain.TaperBlock(shell, new UnityEngine.Vector3((float)side * 2.22f + offset, 1.54f, 0.63f), 0.13f, 0.1f, 2.56f, 0.18f, DeepTerrain.Ruin.Weathered);
+                    DeepTerrain.TaperBlock(shell, new UnityEngine.Vector3(side * 2.22f + offset, 1.54f, 0.63f), 0.13f, 0.1f, 2.56f, 0.18f, DeepTerrain.Ruin.Weathered);
                 }
                 for (int i = 0; i < 5; i++)
                 {
-                    float height = 0.62f + (float)i * 0.42f;
+                    float height = 0.62f + i * 0.42f;
                     // Five diamonds run from y 0.62 to 2.3 in 0.42 steps, and the middle one, at
                     // 1.46, is amber.
-                    DeepTerrain.Diamond(marks, new UnityEngine.Vector3((float)side * 2.22f, height, 0.697f), 0.14f, 0.038f, (i == 2) ? DeepTerrain.Ruin.Amber : DeepTerrain.Ruin.Gold);
+                    DeepTerrain.Diamond(marks, new UnityEngine.Vector3(side * 2.22f, height, 0.697f), 0.14f, 0.038f, (i == 2) ? DeepTerrain.Ruin.Amber : DeepTerrain.Ruin.Gold);
                 }
-                DeepTerrain.Masonry(shell, new UnityEngine.Vector3((float)side * 4.64f, 0.42f, 0.47f), 0.88f, 1.17f, 0.7f, 2, 1, 617 + side, null);
-                DeepTerrain.TaperBlock(shell, new UnityEngine.Vector3((float)side * 4.64f, 1.06f, 0.56f), 0.99f, 0.73f, 0.19f, 0.61f, DeepTerrain.Ruin.Limestone);
-                DeepTerrain.TaperBlock(shell, new UnityEngine.Vector3((float)side * 4.64f, 1.45f, 0.48f), 0.69f, 0.55f, 0.63f, 0.34f, DeepTerrain.Ruin.Bedstone);
-                DeepTerrain.Diamond(marks, new UnityEngine.Vector3((float)side * 4.64f, 1.48f, 0.66f), 0.23f, 0.035f, DeepTerrain.Ruin.Gold);
+                DeepTerrain.Masonry(shell, new UnityEngine.Vector3(side * 4.64f, 0.42f, 0.47f), 0.88f, 1.17f, 0.7f, 2, 1, 617 + side, null);
+                DeepTerrain.TaperBlock(shell, new UnityEngine.Vector3(side * 4.64f, 1.06f, 0.56f), 0.99f, 0.73f, 0.19f, 0.61f, DeepTerrain.Ruin.Limestone);
+                DeepTerrain.TaperBlock(shell, new UnityEngine.Vector3(side * 4.64f, 1.45f, 0.48f), 0.69f, 0.55f, 0.63f, 0.34f, DeepTerrain.Ruin.Bedstone);
+                DeepTerrain.Diamond(marks, new UnityEngine.Vector3(side * 4.64f, 1.48f, 0.66f), 0.23f, 0.035f, DeepTerrain.Ruin.Gold);
                 // Stacked inlays sit slightly apart in z, here 0.66 and 0.667. This keeps the
                 // smaller piece in front of the larger one instead of sharing its face.
-                DeepTerrain.Diamond(marks, new UnityEngine.Vector3((float)side * 4.64f, 1.48f, 0.667f), 0.105f, 0.03f, DeepTerrain.Ruin.Amber);
-                DeepTerrain.RainMoss(marks, new UnityEngine.Vector3((float)side * 3.52f, -0.03f, 0.373f), 1.17f, 0.23f, 619 + side);
-                DeepTerrain.RainMoss(marks, new UnityEngine.Vector3((float)side * 5.47f, 0.75f, 0.367f), 0.53f, 0.15f, 721 + side);
-                DeepTerrain.TaperBlock(marks, new UnityEngine.Vector3((float)side * 5.33f, 0.095f, 0.795f), 1.39f, 0.87f, 0.26f, 0.81f, DeepTerrain.Ruin.Bedstone);
-                DeepTerrain.TaperBlock(marks, new UnityEngine.Vector3((float)side * 3.41f, 0.015f, 0.98f), 1.14f, 0.92f, 0.21f, 0.7f, DeepTerrain.Ruin.Weathered);
+                DeepTerrain.Diamond(marks, new UnityEngine.Vector3(side * 4.64f, 1.48f, 0.667f), 0.105f, 0.03f, DeepTerrain.Ruin.Amber);
+                DeepTerrain.RainMoss(marks, new UnityEngine.Vector3(side * 3.52f, -0.03f, 0.373f), 1.17f, 0.23f, 619 + side);
+                DeepTerrain.RainMoss(marks, new UnityEngine.Vector3(side * 5.47f, 0.75f, 0.367f), 0.53f, 0.15f, 721 + side);
+                DeepTerrain.TaperBlock(marks, new UnityEngine.Vector3(side * 5.33f, 0.095f, 0.795f), 1.39f, 0.87f, 0.26f, 0.81f, DeepTerrain.Ruin.Bedstone);
+                DeepTerrain.TaperBlock(marks, new UnityEngine.Vector3(side * 3.41f, 0.015f, 0.98f), 1.14f, 0.92f, 0.21f, 0.7f, DeepTerrain.Ruin.Weathered);
             }
             DeepTerrain.Masonry(shell, new UnityEngine.Vector3(0f, 1.76f, -7.39f), 12.1f, 3.99f, 1.03f, 4, 4, 629, new UnityEngine.Quaternion?(UnityEngine.Quaternion.Euler(0f, 180f, 0f)));
             DeepTerrain.TaperBlock(shell, new UnityEngine.Vector3(0f, 3.74f, -3.42f), 12.95f, 13.17f, 0.22f, 8.54f, DeepTerrain.Ruin.Bronze);
@@ -365,9 +362,9 @@ namespace GiantsDeep
             {
                 // A step near π makes the sideways offset alternate in sign and grow slowly. For
                 // example, j=1 gives about -0.007, j=3 about -0.022 and j=4 about 0.029.
-                float sway = 0.19f * UnityEngine.Mathf.Sin((float)j * 3.18f);
+                float sway = 0.19f * UnityEngine.Mathf.Sin(j * 3.18f);
                 // The stepping stones run from z 2.72 to 5.2.
-                float z = 2.72f + (float)j * 0.62f;
+                float z = 2.72f + j * 0.62f;
                 DeepTerrain.TaperBlock(marks, new UnityEngine.Vector3(sway - 0.62f, -0.123f, z), 1.06f, 0.94f, 0.027f, 0.42f, DeepTerrain.Ruin.Weathered);
                 DeepTerrain.TaperBlock(marks, new UnityEngine.Vector3(sway + 0.62f, -0.121f, z + 0.1f), 1.12f, 1.03f, 0.027f, 0.39f, DeepTerrain.Ruin.Bedstone);
             }
@@ -382,9 +379,9 @@ namespace GiantsDeep
                 // Colliders are simple boxes placed close to the visible stonework, not derived
                 // from the meshes, so moving a wall means moving its box too. Example: the front
                 // wall masonry sits at x ±3.86 and its box at ±3.82.
-                DeepTerrain.RuinCollision(anchor, "正门石壁", new UnityEngine.Vector3((float)side * 3.82f, 1.5f, -1.1f), new UnityEngine.Vector3(4f, 3.7f, 2.7f));
-                DeepTerrain.RuinCollision(anchor, "侧墙", new UnityEngine.Vector3((float)side * 5.87f, 1.53f, -4.8f), new UnityEngine.Vector3(1.15f, 3.6f, 5.1f));
-                this.OutdoorBox(anchor, "正门侧柱基", new UnityEngine.Vector3((float)side * 4.64f, 0.49f, 0.47f), new UnityEngine.Vector3(0.66f, 1.08f, 0.52f), null);
+                DeepTerrain.RuinCollision(anchor, "正门石壁", new UnityEngine.Vector3(side * 3.82f, 1.5f, -1.1f), new UnityEngine.Vector3(4f, 3.7f, 2.7f));
+                DeepTerrain.RuinCollision(anchor, "侧墙", new UnityEngine.Vector3(side * 5.87f, 1.53f, -4.8f), new UnityEngine.Vector3(1.15f, 3.6f, 5.1f));
+                this.OutdoorBox(anchor, "正门侧柱基", new UnityEngine.Vector3(side * 4.64f, 0.49f, 0.47f), new UnityEngine.Vector3(0.66f, 1.08f, 0.52f), null);
             }
             DeepTerrain.RuinCollision(anchor, "后墙", new UnityEngine.Vector3(0f, 1.53f, -7.39f), new UnityEngine.Vector3(11.5f, 3.6f, 0.94f));
             DeepTerrain.RuinCollision(anchor, "完整石顶", new UnityEngine.Vector3(0f, 3.96f, -3.6f), new UnityEngine.Vector3(12.1f, 0.46f, 7.9f));
