@@ -67,10 +67,10 @@ internal sealed partial class DeepTerrain : IDisposable {
                 // Hexagon corners start at a random phase and jitter by up to 0.14 of a step.
                 var angle = phase + (i + Range(random, -0.14f, 0.14f)) * Mathf.PI * 2f / 6f;
                 var outward = new Vector3(Mathf.Cos(angle) * x, 0f, Mathf.Sin(angle) * z);
-                // Three rings shape the stone. The base ring is scaled between RockGroundOverlap
+                // Three rings shape the stone. The base ring is scaled between 0.68
                 // and 0.84. The widest belt sits at 27–49 % of the height, and a pulled-in
                 // shoulder at 74–100 %. There is no bottom cap.
-                lower[i] = center + outward * Range(random, RockGroundOverlap, 0.84f);
+                lower[i] = center + outward * Range(random, 0.68f, 0.84f);
                 middle[i] = center + outward * Range(random, 0.88f, 1.07f) +
                     Vector3.up * height * Range(random, 0.27f, 0.49f);
                 upper[i] = center + outward * Range(random, 0.56f, 0.83f) +

@@ -85,7 +85,7 @@ namespace GiantsDeep
                     // as grain.
                     float grain = DeepTerrain.TileNoise(uv.x, uv.y, size / 2, size / 2, seed + 109);
                     UnityEngine.Vector4 shape = field.Sample(uv, out float track);
-                    float height = DeepTerrain.Ramp(0.25f, DeepTerrain.BridgeWidth, shape.x);
+                    float height = DeepTerrain.Ramp(0.25f, 5.8f, shape.x);
                     float slope = DeepTerrain.Ramp(0.22f, 0.92f, shape.y);
                     float hollow = DeepTerrain.Ramp(0.025f, 0.38f, shape.z + (coarse - 0.5f) * 0.18f);
                     float route = 1f - DeepTerrain.Ramp(0.12f, 0.64f, shape.w + 0.29f * (medium - 0.5f));
@@ -100,7 +100,7 @@ namespace GiantsDeep
                     float mossPatch = DeepTerrain.Ramp(0.43f, 0.57f, coarse * 0.28f + medium * 0.42f + fine * 0.3f + hollow * 0.21f - slope * 0.12f);
                     UnityEngine.Color moss = UnityEngine.Color.Lerp(darkMoss, lightMoss, DeepTerrain.Ramp(0.26f, 0.72f, medium * 0.5f + fine * 0.4f + grain * 0.1f));
                     soil = UnityEngine.Color.Lerp(soil, moss, mossPatch * (1f - route) * 0.83f);
-                    float pebbles = DeepTerrain.Ramp(0.32f, DeepTerrain.RockGroundOverlap, 0.46f * fine + 0.54f * grain);
+                    float pebbles = DeepTerrain.Ramp(0.32f, 0.68f, 0.46f * fine + 0.54f * grain);
                     UnityEngine.Color lightRoute = UnityEngine.Color.Lerp(drySoil * 0.64f, paleSoil, 0.19f + 0.57f * brownPatch + 0.24f * pebbles);
                     UnityEngine.Color darkRoute = UnityEngine.Color.Lerp(darkSoil * 1.16f, greySilt, 0.28f + 0.65f * brownPatch);
                     float wear = DeepTerrain.Ramp(0.13f, 0.87f, track + 0.26f * (fine - 0.5f));
@@ -151,7 +151,7 @@ namespace GiantsDeep
                     // This is the distance inside the shore, scaled back to world units by the
                     // smaller radius. Example: shoreDistance 1.0, distance 0.9 and smallerRadius 30 give 3 units.
                     float inland = (shoreDistance - distance) * smallerRadius;
-                    float waterline = 1f - DeepTerrain.Ramp(0.15f, 1.35f, inland + DeepTerrain.RockGroundOverlap * (medium - 0.5f) + 0.36f * (coarse - 0.5f));
+                    float waterline = 1f - DeepTerrain.Ramp(0.15f, 1.35f, inland + 0.68f * (medium - 0.5f) + 0.36f * (coarse - 0.5f));
                     // Stones darken the final colour by at most 19%.
                     float stoneShade = 0.19f * DeepTerrain.Ramp(0.08f, 0.84f, stoneMask[index] / 255f);
                     // The colour constants are linear values and are converted to gamma here. The
@@ -300,7 +300,7 @@ namespace GiantsDeep
                 DeepTerrain.TaperBlock(shell, new UnityEngine.Vector3(side * 2.25f, 2.89f, 0.5f), 0.84f, 0.72f, 0.3f, 0.71f, DeepTerrain.Ruin.Limestone);
                 DeepTerrain.NomaiBox(shell, new UnityEngine.Vector3(side * 1.66f, 1.32f, 0.72f), new UnityEngine.Vector3(0.22f, 2.91f, 0.23f), DeepTerrain.Ruin.Bronze);
                 DeepTerrain.NomaiBox(marks, new UnityEngine.Vector3(side * 1.58f, 1.33f, 0.843f), new UnityEngine.Vector3(0.031f, 2.89f, 0.025f), DeepTerrain.Ruin.BronzeEdge);
-                DeepTerrain.TaperBlock(shell, new UnityEngine.Vector3(side * 2.22f, 1.54f, 0.56f), 0.42f, 0.35f, DeepTerrain.RingLaneOffset, 0.26f, DeepTerrain.Ruin.Oxide);
+                DeepTerrain.TaperBlock(shell, new UnityEngine.Vector3(side * 2.22f, 1.54f, 0.56f), 0.42f, 0.35f, 2.45f, 0.26f, DeepTerrain.Ruin.Oxide);
                 foreach (float offset in new float[]
                 {
                     -0.25f,

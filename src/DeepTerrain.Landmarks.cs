@@ -15,8 +15,8 @@ internal sealed partial class DeepTerrain : IDisposable
         {
             new[] { new UnityEngine.Vector4(-22f, -6f, 3.3f, 3.0f), new UnityEngine.Vector4(-19f, -3f, 2.2f, 4.3f),
                 new UnityEngine.Vector4(-20f, 18f, 3.3f, 2.2f), new UnityEngine.Vector4(20, -15, 3.8f, 4.1f), new UnityEngine.Vector4(22, -19, 2, 5.3f) },
-            new[] { new UnityEngine.Vector4(-31, -9, BridgeWidth, 3.5f), new UnityEngine.Vector4(-28, -16, 3.4f, 6.7f), new UnityEngine.Vector4(-30, 4, 3.2f, 5.0f), new UnityEngine.Vector4(-27, 14, 3.9f, 5.2f),
-                new UnityEngine.Vector4(24, 15, 4.6f, BridgeWidth), new UnityEngine.Vector4(28, 13, 2.4f, 7.4f), new UnityEngine.Vector4(11, 28, 4.4f, 4.4f), new UnityEngine.Vector4(6, 32, 3.2f, 5.6f),
+            new[] { new UnityEngine.Vector4(-31, -9, 5.8f, 3.5f), new UnityEngine.Vector4(-28, -16, 3.4f, 6.7f), new UnityEngine.Vector4(-30, 4, 3.2f, 5.0f), new UnityEngine.Vector4(-27, 14, 3.9f, 5.2f),
+                new UnityEngine.Vector4(24, 15, 4.6f, 5.8f), new UnityEngine.Vector4(28, 13, 2.4f, 7.4f), new UnityEngine.Vector4(11, 28, 4.4f, 4.4f), new UnityEngine.Vector4(6, 32, 3.2f, 5.6f),
                 new UnityEngine.Vector4(34, -24, 2.9f, 4.7f), new UnityEngine.Vector4(-43, 1, 4.3f, 5.1f), new UnityEngine.Vector4(-42, 26, 5.5f, 6.0f), new UnityEngine.Vector4(39, 16, 5.3f, 5.6f), new UnityEngine.Vector4(18, 37, 4.8f, 5.1f) },
             new[] { new UnityEngine.Vector4(14, -6, 3.7f, 3.7f), new UnityEngine.Vector4(16, -9, 2.1f, 5.2f),
                 new UnityEngine.Vector4(11, 13, 3.4f, 2.6f), new UnityEngine.Vector4(-7, -13, 3.3f, 1.7f) },
@@ -381,7 +381,7 @@ internal sealed partial class DeepTerrain : IDisposable
             if (TryTerrainHeight(island, new UnityEngine.Vector2(under[index].x, under[index].z), out float interlockBase))
                 under[index].y = UnityEngine.Mathf.Min(under[index].y, interlockBase - RockGroundOverlap);
             ledge[index] = Point(0.93f, 0.18f + 0.38f * heaveAngle, 0.03f, -0.09f);
-            shoulder[index] = Point(0.78f, rise * 0.57f + RockGroundOverlap * heaveAngle, 0.45f, 0.16f);
+            shoulder[index] = Point(0.78f, rise * 0.57f + 0.68f * heaveAngle, 0.45f, 0.16f);
             crest[index] = Point(0.56f + 0.1f * UnityEngine.Mathf.Cos(2f * a),
                 rise * 0.88f + 1.03f * heaveAngle, 0.79f, 0.46f);
         }

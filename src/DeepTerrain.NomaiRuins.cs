@@ -96,7 +96,7 @@ internal sealed partial class DeepTerrain : IDisposable
         static Vector3 At(Vector2 point, float depth) => new(point.x, point.y, depth);
         Vector2[] mouth = Opening(2.05f, 1.71f, 3.36f);
         Vector2[] outer = Opening(1.52f, 1.67f, 2.78f);
-        Vector2[] inner = Opening(1.45f, DeepTerrain.RingLandingInset, 2.72f);
+        Vector2[] inner = Opening(1.45f, 1.65f, 2.72f);
         Vector2[] ring = Opening(1.30f, 1.61f, 2.64f);
         for (int i = 0; i + 1 < outer.Length; i++)
         {
@@ -278,7 +278,7 @@ internal sealed partial class DeepTerrain : IDisposable
             Ruin.Limestone);
         TaperBlock(shell, new Vector3(-.10f, 3.537f, -.51f), 5.89f, 5.69f, .15f, 2.24f,
             Ruin.Weathered);
-        ExtrudeXY(shell, new Vector3(DeepTerrain.SeaLevel, 3.59f, -.52f),
+        ExtrudeXY(shell, new Vector3(-0.75f, 3.59f, -.52f),
 #pragma warning disable S125 // These are ordered XY outline coordinates for a carved corbel.
             [
                 new(-1.30f, -.026f), new(1.15f, -.029f), new(1.09f, .071f), new(.94f, .135f),
@@ -304,7 +304,7 @@ internal sealed partial class DeepTerrain : IDisposable
             TaperBlock(shell, new(side * 4.25f, 2.22f, -2.858f), .66f, .55f, .88f, .13f, Ruin.Oxide);
             Diamond(marks, new(side * 4.25f, 2.26f, -2.778f), .24f, .031f, Ruin.Gold);
             Diamond(marks, new(side * 4.25f, 2.26f, -2.774f), .13f, .025f, Ruin.Engraving);
-            RuinCollision(anchor, "观测台立柱", new(side * 4.25f, DeepTerrain.RingLandingInset, -3.63f), new(1.18f, 3.78f, 1.26f));
+            RuinCollision(anchor, "观测台立柱", new(side * 4.25f, 1.65f, -3.63f), new(1.18f, 3.78f, 1.26f));
         }
 
         var yoke = new Vector3(0f, 4.83f, -2.87f);
@@ -371,7 +371,7 @@ internal sealed partial class DeepTerrain : IDisposable
 
         Facets rock = new(palette.Length);
         TaperBlock(rock, new Vector3(-.90f, .66f, -.27f), 1.00f, .62f, 1.85f,
-            DeepTerrain.RockGroundOverlap, Ruin.Weathered);
+            0.68f, Ruin.Weathered);
         TaperBlock(rock, new Vector3(1.52f, .34f, -.67f), .87f, .76f, 1.12f, .74f, Ruin.Limestone);
         TaperBlock(rock, new Vector3(-1.48f, .16f, .87f), 1.77f, 1.52f, .53f, .91f, Ruin.Bedstone);
         TaperBlock(rock, new Vector3(.62f, .06f, .76f), 1.34f, 1.22f, .31f, .72f, Ruin.Inlay);

@@ -292,7 +292,7 @@ internal sealed partial class DeepTerrain : IDisposable
                         new[] { new Vector2(16, -15), new Vector2(9, -8), new Vector2(3, -3),
                             new Vector2(1, 0) },
                     }, new[] { new Vector4(-2, 4, 11.5f, 12.0f) },
-                    new[] { new Vector4(-16, 5, 11.1f, BridgeWidth),
+                    new[] { new Vector4(-16, 5, 11.1f, 5.8f),
                         new Vector4(-6, 18, 12.1f, 5.2f),
                         new Vector4(14, 12, 11.3f, 4.2f),
                         new Vector4(-10, -14, 8.2f, 3.1f) });
@@ -334,7 +334,7 @@ internal sealed partial class DeepTerrain : IDisposable
                 // distance outside, and it is negative inside, which gives a full flatten.
                 float dx = Mathf.Abs(local.x - pad.x) - pad.z;
                 float dz = Mathf.Abs(local.y - pad.y) - pad.w;
-                w = Mathf.Min(w, Ramp(0, BridgeWidth, Mathf.Max(dx, dz)));
+                w = Mathf.Min(w, Ramp(0, 5.8f, Mathf.Max(dx, dz)));
             }
             // The band compares squared distance, so it runs from 5.35 to 8.45 units around each
             // approach point (5.35² = 28.6225, 8.45² = 71.4025) without a square root.
@@ -415,7 +415,7 @@ internal sealed partial class DeepTerrain : IDisposable
         internal (Vector3 start, Vector3 end) Ends =>
             (startMouth.position, endMouth.position);
         internal (Vector3 start, Vector3 end) Landings =>
-            (startMouth.TransformPoint(0, 0, -1.65f), endMouth.TransformPoint(0, 0, -1.65f));
+            (startMouth.TransformPoint(0, 0, -RingLandingInset), endMouth.TransformPoint(0, 0, -RingLandingInset));
         private float power = 1;
         private bool aligned = true;
         internal Bridge(Transform surface, Transform startMouth, Transform endMouth,
@@ -453,7 +453,7 @@ internal sealed partial class DeepTerrain : IDisposable
             // Both lanes are offset along startMouth.right: outbound by RingLaneOffset, inbound by
             // -2.45. Reverse also swaps the ends, so inbound runs from end to start.
             var side = startMouth.right
-                * (reverse ? -2.45f : RingLaneOffset);
+                * (reverse ? -RingLaneOffset : RingLaneOffset);
             var landings = Landings;
             return reverse
                 ? (endMouth.position + side, startMouth.position + side,

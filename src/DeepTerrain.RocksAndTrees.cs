@@ -85,7 +85,7 @@ sealed partial class DeepTerrain {
                 float freeOverhang = Cleft(centerAngle, (level - 1) / tiers);
                 float seaChannel = Mathf.Sin(column * .93f + phase + level * .47f)
                     + .31f * Mathf.Sin(column * 2.8f);
-                int tone = freeOverhang > RockGroundOverlap && seaChannel < .42f ? 3
+                int tone = freeOverhang > 0.68f && seaChannel < .42f ? 3
                     : level % 3 == 2 && groundContact > .46f && seaChannel > -.32f ? 5
                     : level % 3 == 0 && groundContact > .51f && seaChannel > .52f ? 4
                     : level <= tiers && seaChannel < -.46f ? 0 : 2;
@@ -203,7 +203,7 @@ sealed partial class DeepTerrain {
         void ArchFace(Vector3 a, Vector3 b, Vector3 c, Vector3 inside, int material, int mark) {
             var cross = UnityEngine.Vector3.Lerp(
                 UnityEngine.Vector3.Lerp(a, b, .34f + .17f * Mathf.Sin(mark * .79f)),
-                UnityEngine.Vector3.Lerp(inside, c, RockGroundOverlap + .12f * Mathf.Cos(mark)), .46f);
+                UnityEngine.Vector3.Lerp(inside, c, 0.68f + .12f * Mathf.Cos(mark)), .46f);
             cross += UnityEngine.Vector3.Cross(b - a, c - a).normalized * (.13f + .12f * Mathf.Sin(mark * 2.21f));
             mesh.Triangle(a, b, cross, material);
             mesh.Triangle(b, c, cross, mark % 4 == 0 ? 5 : material);
@@ -358,7 +358,7 @@ sealed partial class DeepTerrain {
             random, leafSlot, veilSize);
         // The returned point and radius follow trunk[1] and trunk[2], whose radii are trunkRadius
         // and 0.8 times it. InverseLerp clamps, so heights outside that span give an endpoint.
-        float hitY = Mathf.InverseLerp(trunk[1].y, trunk[2].y, center.y + RingLandingInset);
+        float hitY = Mathf.InverseLerp(trunk[1].y, trunk[2].y, center.y + 1.65f);
         return (Vector3.Lerp(trunk[1], trunk[2], hitY), Mathf.Lerp(trunkRadius, trunkRadius * .8f, hitY));
     }
 

@@ -26,7 +26,7 @@ namespace GiantsDeep
                 new Vector2(half, -rise + corner * 0.62f),
                 new Vector2(half, rise - corner * 1.14f),
                 new Vector2(half - corner * 1.32f, rise),
-                new Vector2(-half + corner * RockGroundOverlap, rise),
+                new Vector2(-half + corner * 0.68f, rise),
                 new Vector2(-half, rise - corner * 0.55f),
                 new Vector2(-half, -rise + corner * 0.71f),
             };
@@ -360,9 +360,9 @@ namespace GiantsDeep
         {
             var uv = ShoreRockUv(along, elevation);
             float above = water - elevation;
-            // The first blend pulls V toward 0.72 over water depths of 0.10 to RingLandingInset
+            // The first blend pulls V toward 0.72 over water depths of 0.10 to 1.65
             // above the point. The second pulls toward 0.19 over depths of 2.5 to 14.7.
-            float lift = Mathf.Lerp(uv.y, 0.72f, Ramp(0.10f, RingLandingInset, above));
+            float lift = Mathf.Lerp(uv.y, 0.72f, Ramp(0.10f, 1.65f, above));
             uv.y = Mathf.Lerp(lift, 0.19f, Ramp(2.5f, 14.7f, above));
             return uv;
         }

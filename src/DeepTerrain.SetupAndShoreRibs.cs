@@ -256,7 +256,7 @@ internal sealed partial class DeepTerrain : IDisposable
                     // stays clear.
                     sink += height * .84f;  // smaller banks sink their ribs deeper
                     height *= .81f;
-                    width *= RockGroundOverlap;
+                    width *= 0.68f;
                 }
                 var center = edge - outwards * sink;
                 var slant = Quaternion.AngleAxis((Sample() - .5f) * 43f, Vector3.up) * along;
@@ -274,7 +274,7 @@ internal sealed partial class DeepTerrain : IDisposable
                 {
                     var plinthHeight = top - plinthTop - .13f;
                     var roll = .32f * Mathf.Sin(phase * 1.19f) * depth;
-                    var plinth = center + slant * (roll * RockGroundOverlap) - side * (height * .12f);
+                    var plinth = center + slant * (roll * 0.68f) - side * (height * .12f);
                     plinth.y = plinthTop + plinthHeight * .5f;
                     OutdoorBox(root, "岸石", plinth, new(depth * .94f, plinthHeight, height * .82f),
                                Quaternion.LookRotation(side, Vector3.up));
@@ -382,7 +382,7 @@ internal sealed partial class DeepTerrain : IDisposable
                 P(plan.x * width * cut - roll * width * .34f, plan.y * depth * 1.17f, bottom)
             };
         }
-        var inwardCenter = center + along * (roll * width * RockGroundOverlap) - outwards * (depth * .12f);
+        var inwardCenter = center + along * (roll * width * 0.68f) - outwards * (depth * .12f);
         inwardCenter.y = top - (broad ? .03f * height : 0f);
         var seam = new Vector3(center.x, bottom, center.z);
         // The texture coordinate runs on around the perimeter from mark, so the rock grain
