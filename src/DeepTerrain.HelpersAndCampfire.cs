@@ -250,7 +250,7 @@ namespace GiantsDeep
         {
             var primitive = GameObject.CreatePrimitive(type);
             primitive.name = title;
-            primitive.layer = 8; // Room
+            primitive.layer = GroundLayer; // Room
             var transform = primitive.transform;
             transform.SetParent(parent, false);
             transform.localPosition = center;
@@ -280,7 +280,7 @@ namespace GiantsDeep
         private static Transform Child(Transform parent, string title, Vector3 position)
         {
             // Uses the same layer as the primitives.
-            var child = new GameObject(title) { layer = 8 };
+            var child = new GameObject(title) { layer = GroundLayer };
             child.transform.SetParent(parent, false);
             child.transform.localPosition = position;
             return child.transform;

@@ -361,7 +361,7 @@ internal sealed partial class DeepTerrain : IDisposable {
 
     GameObject MakeRingGate(Transform mouth) {
         var gate = Child(mouth, "停运挡杆", Vector3.forward * .4f);
-        gate.gameObject.layer = 8;
+        gate.gameObject.layer = GroundLayer;
         // The collider spans the full pad width and is 1.1 high, centred at .55 so it rests on the
         // pad.
         var body = gate.gameObject.AddComponent<BoxCollider>(); body.center = Vector3.up * .55f; body.size = new Vector3(RingPadWidth, 1.1f, .16f);
