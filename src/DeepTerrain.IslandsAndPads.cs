@@ -20,7 +20,7 @@ internal sealed partial class DeepTerrain : IDisposable {
         var profile = Landscape.For(index);
         // Rings 1 to 16 run outward. The centre is closed by a fan from the crown to ring 1.
         var contourRings = new Vector3[17][];
-        for (int iRing = 0; iRing < contourRings.Length; iRing++) contourRings[iRing] = new Vector3[88];
+        for (int ring = 0; ring < contourRings.Length; ring++) contourRings[ring] = new Vector3[88];
         var shelf = new Vector3[88]; var mid = new Vector3[88]; var low = new Vector3[88];
         // Only island 2 gets an underside ring. The other islands close their bottom with a fan to
         // a point 15 below water.
@@ -28,8 +28,8 @@ internal sealed partial class DeepTerrain : IDisposable {
         // Water height in the island's local space. All depths below are measured from it.
         float drainLevel = SeaLevel - position.y;
         float phase = seed * 0.013f;
-        for (int index0 = 0; index0 < 88; index0++) {
-            float angle = index0 * Mathf.PI * 2f / 88f;
+        for (int point = 0; point < 88; point++) {
+            float angle = point * Mathf.PI * 2f / 88f;
             float outline = CoastRadius(index, angle, phase);
             foreach (var approach in profile.Approaches) {
                 Vector2 angular = new Vector2(approach.x / radiusX, approach.y / radiusZ);
@@ -48,23 +48,23 @@ internal sealed partial class DeepTerrain : IDisposable {
             Vector3 edge = new Vector3(Mathf.Cos(angle) * radiusX * outline, 0f, Mathf.Sin(angle) * radiusZ * outline);
             for (int ring = 1; ring <= 16; ring++) {
                 float distance = ring / 16f, encircling = distance * .92f;
-                Vector3 hydrology = edge * encircling;
-                float top = profile.Height(new Vector2(hydrology.x, hydrology.z));
+                Vector3 contour = edge * encircling;
+                float top = profile.Height(new Vector2(contour.x, contour.z));
                 // Heights are scaled down from distance .82 outward, so the outer rings flatten
                 // toward the shelf.
-                hydrology.y = top * (1 - Ramp(.82f, 1, distance));
-                contourRings[ring][index0] = hydrology;
+                contour.y = top * (1 - Ramp(.82f, 1, distance));
+                contourRings[ring][point] = contour;
             }
-            shelf[index0] = ShelfPoint(edge, .982f + .013f * rise, -.25f - .2f * rise);
-            mid[index0] = ShelfPoint(edge, 1.013f + .014f * rise, drainLevel - .12f);
+            shelf[point] = ShelfPoint(edge, .982f + .013f * rise, -.25f - .2f * rise);
+            mid[point] = ShelfPoint(edge, 1.013f + .014f * rise, drainLevel - .12f);
             float breakup = .5f + .5f * Mathf.Sin(4 * angle + phase * 1.4f);
-            low[index0] = ShelfPoint(edge, .935f + .059f * rise - .038f * breakup, drainLevel - 1.77f - .57f * rise - .65f * breakup);
-            skirt[index0] = ShelfPoint(edge, .72f + .13f * rise, drainLevel - 4.83f - 1.06f * breakup);
-            floor[index0] = ShelfPoint(edge, .42f + .11f * rise, drainLevel - 11.1f - 1.9f * rise);
+            low[point] = ShelfPoint(edge, .935f + .059f * rise - .038f * breakup, drainLevel - 1.77f - .57f * rise - .65f * breakup);
+            skirt[point] = ShelfPoint(edge, .72f + .13f * rise, drainLevel - 4.83f - 1.06f * breakup);
+            floor[point] = ShelfPoint(edge, .42f + .11f * rise, drainLevel - 11.1f - 1.9f * rise);
             if (underside.Length != 0) {
                 float bend = .306f + .023f * Mathf.Sin(3 * angle + phase) + .013f * Mathf.Sin(5 * angle);
                 float direction = angle + .038f * Mathf.Sin(3 * angle + phase);
-                underside[index0] = new Vector3(
+                underside[point] = new Vector3(
                     Mathf.Cos(direction) * radiusX * bend - .41f,
                     drainLevel - 13.18f - .46f * Mathf.Sin(3 * angle - phase) - .33f * Mathf.Cos(2 * angle),
                     Mathf.Sin(direction) * radiusZ * bend + .58f);
@@ -108,16 +108,16 @@ internal sealed partial class DeepTerrain : IDisposable {
         }
         Vector2 halfSpan = new Vector2(radiusX, radiusZ);
         Vector3 crown = Vector3.up * profile.Height(Vector2.zero);
-        for (int index1 = 0; index1 < 88; index1++) {
-            int next = (index1 + 1) % 88;
-            float edgeAngle = index1 * Mathf.PI * 2f / 88f;
+        for (int point = 0; point < 88; point++) {
+            int next = (point + 1) % 88;
+            float edgeAngle = point * Mathf.PI * 2f / 88f;
             float topology = .64f * Mathf.Sin(5 * edgeAngle + phase) + .36f * Mathf.Sin(13 * edgeAngle - phase * .63f);
-            collision.Triangle(crown, contourRings[1][next], contourRings[1][index1], 0);
+            collision.Triangle(crown, contourRings[1][next], contourRings[1][point], 0);
             // The visible top uses the wet material everywhere, while collision keeps per-facet
             // indexes. The material picks below therefore only reach the collision mesh.
-            skin.GroundTriangle(crown, contourRings[1][next], contourRings[1][index1], wetIndex, groundHalf);
+            skin.GroundTriangle(crown, contourRings[1][next], contourRings[1][point], wetIndex, groundHalf);
             for (int ring = 1; ring < 16; ring++) {
-                Vector3 a = contourRings[ring][index1], aNext = contourRings[ring][next], bPrevious = contourRings[ring + 1][index1], b = contourRings[ring + 1][next];
+                Vector3 a = contourRings[ring][point], aNext = contourRings[ring][next], bPrevious = contourRings[ring + 1][point], b = contourRings[ring + 1][next];
                 Vector3 center = (a + b) * .5f;
                 Vector2 centerPosition = new Vector2(center.x, center.z);
                 bool channelWeight = profile.RouteWeight(centerPosition) < .09f;
@@ -125,30 +125,30 @@ internal sealed partial class DeepTerrain : IDisposable {
                 // Facets near routes (weight under .09) pick 1 or 6 from the tiled noise.
                 // Elsewhere, ground above 3.6 may take 4, and the rest takes 1 or 0.
                 int channel = channelWeight ? broken < .49f ? 1 : 6 : center.y > 3.6f && broken < .24f ? 4 : broken < .38f ? 1 : 0;
-                collision.Between(contourRings[ring], contourRings[ring + 1], index1, next, channel);
+                collision.Between(contourRings[ring], contourRings[ring + 1], point, next, channel);
                 skin.GroundTriangle(a, aNext, bPrevious, wetIndex, groundHalf);
                 skin.GroundTriangle(aNext, b, bPrevious, wetIndex, groundHalf);
             }
-            collision.Between(contourRings[16], shelf, index1, next, topology > .53f ? 4 : topology < -.54f ? 0 : 2);
-            collision.Between(shelf, mid, index1, next, topology > .43f ? 2 : 5);
-            collision.Between(mid, low, index1, next, topology > .32f ? 5 : 2);
+            collision.Between(contourRings[16], shelf, point, next, topology > .53f ? 4 : topology < -.54f ? 0 : 2);
+            collision.Between(shelf, mid, point, next, topology > .43f ? 2 : 5);
+            collision.Between(mid, low, point, next, topology > .32f ? 5 : 2);
             int rock = index == 2 ? topology > -.24f ? rockUpper : rockLower : topology > .47f ? 2 : 3;
-            Skirt(low, skirt, index1, next, rock);
+            Skirt(low, skirt, point, next, rock);
             // Edges are grouped in fives, and every third group (edges 10-14, 25-29, ...) uses the
             // lower rock.
-            Skirt(skirt, floor, index1, next, index1 / 5 % 3 == 2 ? rockLower : rockUpper);
+            Skirt(skirt, floor, point, next, point / 5 % 3 == 2 ? rockLower : rockUpper);
             if (underside.Length == 0) {
                 int bed = 3;
                 Vector3 ramp = Vector3.up * (drainLevel - 15f);
-                collision.Triangle(ramp, floor[index1], floor[next], bed);
-                if (!flying) skin.Triangle(ramp, floor[index1], floor[next], bed);
-            } else Skirt(floor, underside, index1, next, topology > .58f ? rockLower : rockUpper);
+                collision.Triangle(ramp, floor[point], floor[next], bed);
+                if (!flying) skin.Triangle(ramp, floor[point], floor[next], bed);
+            } else Skirt(floor, underside, point, next, topology > .58f ? rockLower : rockUpper);
         }
         if (underside.Length != 0) CloseRockFoot(collision, underside, rockUpper, rockLower);
         float[] shoreDistance = new float[shelf.Length + 1];
         // Entry k holds the arc length along the shelf up to point k. The last entry includes the
         // closing segment, so it is the full perimeter used by the bedrock UVs.
-        for (int index2 = 0; index2 < shelf.Length; index2++) shoreDistance[index2 + 1] = shoreDistance[index2] + Vector3.Distance(shelf[index2], shelf[(index2 + 1) % shelf.Length]);
+        for (int point = 0; point < shelf.Length; point++) shoreDistance[point + 1] = shoreDistance[point] + Vector3.Distance(shelf[point], shelf[(point + 1) % shelf.Length]);
         if (flying) AddFlightBedrock(skin, low, shoreDistance, drainLevel, index, seed, bedrockIndex);
         AddShoreSkin(skin, contourRings[16], shelf, mid, low, profile, halfSpan, groundHalf, wetIndex, shoreOffset, index, seed, shoreDistance, drainLevel, flying ? bedrockIndex : -1);
         var terrain = AddMesh(root, title + " · 天然侵蚀地形", skin, skinPalette, true, collision, wetIndex, false);
