@@ -58,8 +58,8 @@ internal sealed partial class DeepTerrain : IDisposable
             trunkMaterials[barkSlot] = treeBark;
             if (leafSlot >= 0) trunkMaterials[leafSlot] = windCanopy;
             var scrub = new Facets(trunkMaterials.Length);
-            var l = Landscape.For(id);
-            var theme = islands[id];
+            var landscape = Landscape.For(id);
+            var island = islands[id];
             // Seed is fixed per island (island 1 gives 6401 + 109 = 6510), so layouts repeat
             // between runs. Every later shape depends on how many draws came before, so reordering
             // or skipping a placement changes all that follow.
@@ -68,51 +68,51 @@ internal sealed partial class DeepTerrain : IDisposable
             foreach (var stone in stones[id])
             {
                 // Authored base sits 1.35 below the landscape height; anchoring may only lower it.
-                var point = new UnityEngine.Vector2(stone.x, stone.y); float authoredBase = l.Height(point) - 1.35f;
-                if (TryAnchorBasalt(theme, point, stone.z, authoredBase, out UnityEngine.Vector3 center))
+                var point = new UnityEngine.Vector2(stone.x, stone.y); float authoredBase = landscape.Height(point) - 1.35f;
+                if (TryAnchorBasalt(island, point, stone.z, authoredBase, out UnityEngine.Vector3 center))
                 {
                     anchoredStones++;
                     var correction = center - new UnityEngine.Vector3(point.x, authoredBase, point.y);
                     // Squared threshold 0.0001 means moves over 1 cm are counted and logged.
-                    if (correction.sqrMagnitude > 0.0001f) { correctedAnchors++; if (UnityEngine.Application.isEditor) UnityEngine.Debug.Log($"GIANTS_DEEP_ROCK_FOOT · {theme.Root.name} · ({point.x:F2}, {authoredBase:F2}, {point.y:F2}) → {center:F2}"); }
-                    BasaltStack(rock, theme, center, stone.z, stone.w, random);
+                    if (correction.sqrMagnitude > 0.0001f) { correctedAnchors++; if (UnityEngine.Application.isEditor) UnityEngine.Debug.Log($"GIANTS_DEEP_ROCK_FOOT · {island.Root.name} · ({point.x:F2}, {authoredBase:F2}, {point.y:F2}) → {center:F2}"); }
+                    BasaltStack(rock, island, center, stone.z, stone.w, random);
                     // Ground marking radius for z = 3.3 is 3.3 * 0.93 + 0.65 = 3.719.
-                    theme.Ground.MarkStone(new UnityEngine.Vector2(center.x, center.z), stone.z * 0.93f + 0.65f);
+                    island.Ground.MarkStone(new UnityEngine.Vector2(center.x, center.z), stone.z * 0.93f + 0.65f);
                 }
             }
             // Logged outside the editor only when a stone failed to anchor.
-            if (UnityEngine.Application.isEditor || anchoredStones != stones[id].Length) UnityEngine.Debug.Log($"GIANTS_DEEP_ROCK_ANCHORS · {theme.Root.name} · {anchoredStones}/{stones[id].Length} anchored · {correctedAnchors} corrected");
+            if (UnityEngine.Application.isEditor || anchoredStones != stones[id].Length) UnityEngine.Debug.Log($"GIANTS_DEEP_ROCK_ANCHORS · {island.Root.name} · {anchoredStones}/{stones[id].Length} anchored · {correctedAnchors} corrected");
             // These draw from the island random before the trees, so changes here reshape every
             // tree and scrub on island 1. The arch uses a fixed height and is not anchored.
             if (id == 1) { StoneArch(rock, new UnityEngine.Vector3(-17, -0.55f, 13));
-                    AddBackRidge(rock, theme, l, random);
-                   AddMainCopses(scrub, theme, l, random, barkSlot, leafSlot); }
+                    AddBackRidge(rock, island, landscape, random);
+                   AddMainCopses(scrub, island, landscape, random, barkSlot, leafSlot); }
             foreach (var tree in flatTrees[id])
             {
-                var root = new UnityEngine.Vector3(tree.x, GroundAt(theme, l, tree) - 0.24f, tree.y);
+                var root = new UnityEngine.Vector3(tree.x, GroundAt(island, landscape, tree) - 0.24f, tree.y);
                 // Exact float comparison with authored integer coordinates in flatTrees[1]. Moving
                 // one of these trees silently drops its flag.
-                bool void_bridge = id == 1 && ((tree.x == -27 && tree.y == -4) || (tree.x == -12 && tree.y == -27) || (tree.x == 30 && tree.y == -16));
-                WindTree(scrub, theme, l, root, 2.3f + (float)random.NextDouble() * 1.9f, random, barkSlot, leafSlot, void_bridge);
+                bool mature = id == 1 && ((tree.x == -27 && tree.y == -4) || (tree.x == -12 && tree.y == -27) || (tree.x == 30 && tree.y == -16));
+                WindTree(scrub, island, landscape, root, 2.3f + (float)random.NextDouble() * 1.9f, random, barkSlot, leafSlot, mature);
             }
             // Uses its own seed, so saplings do not depend on earlier island draws.
-            if (id == 1) AddApproachSaplings(scrub, theme, l, barkSlot, leafSlot);
+            if (id == 1) AddApproachSaplings(scrub, island, landscape, barkSlot, leafSlot);
             foreach (var cap in flatScrub[id])
             {
                 // Scrub is skipped where the route weight is below 0.55.
-                if (l.RouteWeight(cap) < 0.55f) continue;
-                AddScrub(scrub, new UnityEngine.Vector3(cap.x, GroundAt(theme, l, cap), cap.y), random);
+                if (landscape.RouteWeight(cap) < 0.55f) continue;
+                AddScrub(scrub, new UnityEngine.Vector3(cap.x, GroundAt(island, landscape, cap), cap.y), random);
             }
-            AddMesh(theme.Root, "玄武岩崖肩与风蚀石脊", rock, geology, true, null, -1, false);
-            AddMesh(theme.Root, "海岸灌木和浪打裸石", scrub, trunkMaterials, false, null, barkSlot, true);
+            AddMesh(island.Root, "玄武岩崖肩与风蚀石脊", rock, geology, true, null, -1, false);
+            AddMesh(island.Root, "海岸灌木和浪打裸石", scrub, trunkMaterials, false, null, barkSlot, true);
         }
     }
 
     void MakeRepairApproach()
     {
-        var theme = islands[2]; var bridge = bridges[1];
+        var island = islands[2]; var bridge = bridges[1];
         var mouth = LocalPoint(bridge.Ends.Item2);
-        UnityEngine.Vector2 LocalPoint(UnityEngine.Vector3 world) { var local = theme.Root.InverseTransformPoint(world); return new UnityEngine.Vector2(local.x, local.z); }
+        UnityEngine.Vector2 LocalPoint(UnityEngine.Vector3 world) { var local = island.Root.InverseTransformPoint(world); return new UnityEngine.Vector2(local.x, local.z); }
         var inward = (LocalPoint(bridge.Landings.Item2) - mouth).normalized;
         var padAcross = new UnityEngine.Vector2(-inward.y, inward.x);
         // Tests a rectangle ahead of the bridge mouth, from -0.55 to 4.4 along inward and ±4.9
@@ -134,12 +134,12 @@ internal sealed partial class DeepTerrain : IDisposable
         };
         // One width per segment; must hold trailPoints.Length - 1 entries.
         var trailMask = new[] { 1.56f, 1.74f, 1.37f, 1.93f };
-        for (int i = 1; i < trailPoints.Length; i++) theme.Ground.RepairTrail.Add(new GroundStamp(trailPoints[i - 1], trailPoints[i], trailMask[i - 1]));
+        for (int i = 1; i < trailPoints.Length; i++) island.Ground.RepairTrail.Add(new GroundStamp(trailPoints[i - 1], trailPoints[i], trailMask[i - 1]));
         foreach (float side in new[] { -1f, 1f })
         {
             var outside = LocalPoint(FireDoor1.TransformPoint(side * 2.72f, 0, 0.77f));
             var pad = LocalPoint(FireDoor1.TransformPoint(side * 2.81f, 0, 1.55f));
-            theme.Ground.RepairContacts.Add(new GroundStamp(outside, pad, 1.02f));
+            island.Ground.RepairContacts.Add(new GroundStamp(outside, pad, 1.02f));
         }
         var props = new Facets(3);
         // Five stones along the trail segments, each with smaller neighbours and optional growth.
@@ -162,12 +162,12 @@ internal sealed partial class DeepTerrain : IDisposable
             var center = UnityEngine.Vector2.Lerp(start, end, item.along) + across * item.side;
             // A stone whose footprint, padded by 12%, touches the pad or has no terrain adds no
             // stamps or neighbours.
-            if (OverlapsRingPad(center, item.radius * 1.12f) || !TryTerrainHeight(theme, center, out float height)) continue;
+            if (OverlapsRingPad(center, item.radius * 1.12f) || !TryTerrainHeight(island, center, out float height)) continue;
             // For radius 0.79 the contact runs from -0.348 to +0.324 along the trail, with width
             // 0.735.
-            theme.Ground.RepairContacts.Add(new GroundStamp(center - flow * item.radius * 0.44f, center + flow * item.radius * 0.41f, item.radius * 0.93f));
-            theme.Ground.RepairVerge.Add(new GroundStamp(center - flow * item.radius * 0.45f, center + side * item.radius * 0.58f, item.radius * 1.32f));
-            AddRepairStone(props, theme, new UnityEngine.Vector3(center.x, height, center.y), flow, item.radius, item.rise, random);
+            island.Ground.RepairContacts.Add(new GroundStamp(center - flow * item.radius * 0.44f, center + flow * item.radius * 0.41f, item.radius * 0.93f));
+            island.Ground.RepairVerge.Add(new GroundStamp(center - flow * item.radius * 0.45f, center + side * item.radius * 0.58f, item.radius * 1.32f));
+            AddRepairStone(props, island, new UnityEngine.Vector3(center.x, height, center.y), flow, item.radius, item.rise, random);
             for (int nearby = 0; nearby < item.growth; nearby++)
             {
                 // Three draws happen even when the neighbour is rejected, so rejections shift the
@@ -176,16 +176,16 @@ internal sealed partial class DeepTerrain : IDisposable
                 // Along offset is within ±(1.2 + radius/2); side offset is 0.18 ± 0.725.
                 var stone = center + flow * toward * (2.4f + item.radius) + side * (0.18f + (((float)random.NextDouble() - 0.5f) * 1.45f));
                 var smallRadius = 0.09f + (float)random.NextDouble() * 0.28f;
-                if (!OverlapsRingPad(stone, smallRadius * 1.12f) && TryTerrainHeight(theme, stone, out float stoneHeight)) AddRepairStone(props, theme, new UnityEngine.Vector3(stone.x, stoneHeight, stone.y), flow, smallRadius, smallRadius * (0.24f + (float)random.NextDouble() * 0.24f), random);
+                if (!OverlapsRingPad(stone, smallRadius * 1.12f) && TryTerrainHeight(island, stone, out float stoneHeight)) AddRepairStone(props, island, new UnityEngine.Vector3(stone.x, stoneHeight, stone.y), flow, smallRadius, smallRadius * (0.24f + (float)random.NextDouble() * 0.24f), random);
             }
                 if (item.seed) for (int tuft = 0; tuft < 5; tuft++)
                 {
-                    var seed = center + flow * (tuft * 0.17f - 0.3f) + side * (item.radius * 0.55f + tuft * 0.035f);
-                    if (!OverlapsRingPad(seed, 0.24f) && TryTerrainHeight(theme, seed, out float seedHeight)) AddRepairGrowth(props, new UnityEngine.Vector3(seed.x, seedHeight, seed.y), random);
+                    var sprout = center + flow * (tuft * 0.17f - 0.3f) + side * (item.radius * 0.55f + tuft * 0.035f);
+                    if (!OverlapsRingPad(sprout, 0.24f) && TryTerrainHeight(island, sprout, out float sproutHeight)) AddRepairGrowth(props, new UnityEngine.Vector3(sprout.x, sproutHeight, sprout.y), random);
                 }
         }
         // Props use three materials: AddRepairStone uses slots 0 and 1, and growth uses slot 2.
-        AddMesh(theme.Root, "维修站小径 · 半埋岩片与石脚苔草", props, new[] { geology[2], geology[4], geology[7] }, false, null, -1, false);
+        AddMesh(island.Root, "维修站小径 · 半埋岩片与石脚苔草", props, new[] { geology[2], geology[4], geology[7] }, false, null, -1, false);
     }
 
     static void AddRepairStone(Facets mesh, Island island, UnityEngine.Vector3 center, UnityEngine.Vector2 trailHeading, float radius, float rise, Random random)
