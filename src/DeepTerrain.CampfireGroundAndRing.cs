@@ -120,17 +120,17 @@ internal sealed partial class DeepTerrain : IDisposable {
             var uv = new Vector2[vertices.Length];
             // 16 sprites × 2 crossed cards × 3 row strips × 2 triangles × 3 indices = 576 indices.
             // Row 3 is the top edge and starts no strip.
-            var triangles = new int[16 * 2 * 3 * 6];
-            for (var sprite = 0; sprite < 16; sprite++) {
+            var triangles = new int[SpriteCount * 2 * 3 * 6];
+            for (var sprite = 0; sprite < SpriteCount; sprite++) {
                 // Sprites 1 and 4 take the hotter flame tile and 0, 2 and 3 the cooler one.
                 // Sprites 5 to 7 take the soft brown disk and 8 to 15 the bright orange disk.
                 var tile = sprite == 1 || sprite == 4 ? 1
-                    : sprite < 5 ? 0 : sprite < 8 ? 2 : 3;
+                    : sprite < Flames ? 0 : sprite < Flames + Puffs ? 2 : 3;
                 for (var card = 0; card < 2; card++) {
-                    for (var row = 0; row < 4; row++) {
+                    for (var row = 0; row < Rows; row++) {
                         // Each sprite owns 16 vertices: 2 cards × 4 rows × 2 edges. DrawSprite
                         // uses the same formula, so both must change together.
-                        var vertex = sprite * 16 + card * 4 * 2 + row * 2;
+                        var vertex = sprite * VerticesPerSprite + card * Rows * 2 + row * 2;
                         var v = row / 3f;
                         uv[vertex] = AtlasUv(tile, 0f, v);
                         uv[vertex + 1] = AtlasUv(tile, 1f, v);
@@ -164,14 +164,14 @@ internal sealed partial class DeepTerrain : IDisposable {
             // Side is face turned 90° on the ground plane, so the two cards cross at right angles.
             var side = new Vector3(-face.z, 0f, face.x);
             for (var card = 0; card < 2; card++) {
-                for (var row = 0; row < 4; row++) {
+                for (var row = 0; row < Rows; row++) {
                     var v = row / 3f;
                     // The bottom stays at the given point. Along x the card bends quadratically,
                     // and along z it shifts linearly. At the top (v = 1) it sits lean along x and
                     // 0.16 × lean along z.
                     var center = bottom + new Vector3(lean * v * v, height * v, 0.16f * lean * v);
                     var outward = (card == 0 ? face : side) * (0.5f * width);
-                    var vertex = sprite * 16 + card * 4 * 2 + row * 2;
+                    var vertex = sprite * VerticesPerSprite + card * Rows * 2 + row * 2;
                     vertices[vertex] = center - outward;
                     vertices[vertex + 1] = center + outward;
                 }
