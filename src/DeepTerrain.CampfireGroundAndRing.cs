@@ -393,9 +393,9 @@ internal sealed partial class DeepTerrain : IDisposable {
             var cell = bounds * 2f / (Samples - 1);
             for (var z = 0; z < Samples; z++) for (var x = 0; x < Samples; x++) {
                 var point = new Vector2(x * cell.x - bounds.x, z * cell.y - bounds.y);
-                var height = shape.RouteWeight(point, out var separation);
+                var route = shape.RouteWeight(point, out var separation);
                 var index = z * Samples + x;
-                field[index] = new Vector4(shape.Height(point, height), 0f, 0f, height);
+                field[index] = new Vector4(shape.Height(point, route), 0f, 0f, route);
                 // Track is 1 within 1.25 units of separation and fades to 0 by 4.1.
                 packedTrack[index] = 1f - Ramp(1.25f, 4.1f, separation);
             }

@@ -343,8 +343,8 @@ namespace GiantsDeep
             for (var i = 0; i <= 22; i++)
             {
                 float along = i / 22f, angle = along * 4f * Mathf.PI;
-                var olive = toward * Mathf.Cos(angle) + rig.side * Mathf.Sin(angle);
-                fiber[i] = trunk.Item1 + olive * (trunk.Item2 * 1.03f) + Vector3.up * (0.057f * along - 0.028f);
+                var around = toward * Mathf.Cos(angle) + rig.side * Mathf.Sin(angle);
+                fiber[i] = trunk.Item1 + around * (trunk.Item2 * 1.03f) + Vector3.up * (0.057f * along - 0.028f);
                 radius[i] = 0.019f;
             }
             rig.mesh.Wood(fiber, radius, rig.rope, 0.4f, 5);
@@ -423,17 +423,17 @@ namespace GiantsDeep
             shore.mesh.GroundTriangle(left.Item1, right.Item1, left.Item2, shore.ground, shore.bounds);
             shore.mesh.GroundTriangle(right.Item1, right.Item2, left.Item2, shore.ground, shore.bounds);
             // Only a segment whose two ends are both unprotected uses the liftable profile.
-            bool reach = shore.liftable && !left.Item4 && !right.Item4;
-            bool standard = reach ? face == 1 : face == 3;
+            bool lifted = shore.liftable && !left.Item4 && !right.Item4;
+            bool standard = lifted ? face == 1 : face == 3;
             int rock = shore.first + (standard ? 0 : 2);
             var topLeft = ShoreRockUv(u0, 2.35f);
             var topRight = ShoreRockUv(u1, 2.35f);
-            var lowRight = reach ? ShoreRockUv(u1, right.Item3[0].y) : ShoreRockUv(u1, 1.3f);
-            var lowLeft = reach ? ShoreRockUv(u0, left.Item3[0].y) : ShoreRockUv(u0, 1.3f);
+            var lowRight = lifted ? ShoreRockUv(u1, right.Item3[0].y) : ShoreRockUv(u1, 1.3f);
+            var lowLeft = lifted ? ShoreRockUv(u0, left.Item3[0].y) : ShoreRockUv(u0, 1.3f);
             shore.mesh.Triangle(left.Item2, right.Item2, left.Item3[0], rock, topLeft, topRight, lowLeft);
             shore.mesh.Triangle(right.Item2, right.Item3[0], left.Item3[0], rock, topRight, lowRight, lowLeft);
             int leftMaterial = shore.liftable ? shore.bedrock : shore.first + (face == 3 ? 3 : 0);
-            int rightMaterial = reach ? shore.bedrock : shore.first + face;
+            int rightMaterial = lifted ? shore.bedrock : shore.first + face;
             ShoreColumn(shore.mesh, left.Item3, right.Item3, u0, u1, rightMaterial, leftMaterial,
                 0f, shore.liftable ? shore.water : (float?)null);
         }

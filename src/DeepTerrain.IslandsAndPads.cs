@@ -120,12 +120,12 @@ internal sealed partial class DeepTerrain : IDisposable {
                 Vector3 a = contourRings[ring][point], aNext = contourRings[ring][next], bPrevious = contourRings[ring + 1][point], b = contourRings[ring + 1][next];
                 Vector3 center = (a + b) * .5f;
                 Vector2 centerPosition = new Vector2(center.x, center.z);
-                bool channelWeight = profile.RouteWeight(centerPosition) < .09f;
-                float broken = TileNoise(Mathf.Repeat(centerPosition.x / 31f, 1f), Mathf.Repeat(centerPosition.y / 37f, 1f), 6, 7, seed);
+                bool nearRoute = profile.RouteWeight(centerPosition) < .09f;
+                float noise = TileNoise(Mathf.Repeat(centerPosition.x / 31f, 1f), Mathf.Repeat(centerPosition.y / 37f, 1f), 6, 7, seed);
                 // Facets near routes (weight under .09) pick 1 or 6 from the tiled noise.
                 // Elsewhere, ground above 3.6 may take 4, and the rest takes 1 or 0.
-                int channel = channelWeight ? broken < .49f ? 1 : 6 : center.y > 3.6f && broken < .24f ? 4 : broken < .38f ? 1 : 0;
-                collision.Between(contourRings[ring], contourRings[ring + 1], point, next, channel);
+                int facetMaterial = nearRoute ? noise < .49f ? 1 : 6 : center.y > 3.6f && noise < .24f ? 4 : noise < .38f ? 1 : 0;
+                collision.Between(contourRings[ring], contourRings[ring + 1], point, next, facetMaterial);
                 skin.GroundTriangle(a, aNext, bPrevious, wetIndex, groundHalf);
                 skin.GroundTriangle(aNext, b, bPrevious, wetIndex, groundHalf);
             }
@@ -156,8 +156,8 @@ internal sealed partial class DeepTerrain : IDisposable {
         AddShoreRibs(root, gravel, shelf, profile, index, halfSpan, drainLevel, seed);
         _ = AddMesh(root, title + " · 近水裂岩与碎石", gravel, shoreRock, false, null, -1, true);
         // Island 1 uses a detail size of 768 instead of GroundDetailSize.
-        var observationSurface = new GroundSurface(wetMaterial, profile, groundHalf, halfSpan, shelf, seed, index == 1 ? 768 : GroundDetailSize);
-        return new Island(root, shelf, mid, observationSurface, terrain);
+        var groundSurface = new GroundSurface(wetMaterial, profile, groundHalf, halfSpan, shelf, seed, index == 1 ? 768 : GroundDetailSize);
+        return new Island(root, shelf, mid, groundSurface, terrain);
     }
 
     // 飞场床体不属于 Mesh Colliders 源 mesh：只写入表层，不参与碰撞接触。

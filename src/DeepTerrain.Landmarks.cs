@@ -133,8 +133,8 @@ internal sealed partial class DeepTerrain : IDisposable
             mouth + inward * 4.4f,
         };
         // One width per segment; must hold trailPoints.Length - 1 entries.
-        var trailMask = new[] { 1.56f, 1.74f, 1.37f, 1.93f };
-        for (int i = 1; i < trailPoints.Length; i++) island.Ground.RepairTrail.Add(new GroundStamp(trailPoints[i - 1], trailPoints[i], trailMask[i - 1]));
+        var trailWidths = new[] { 1.56f, 1.74f, 1.37f, 1.93f };
+        for (int i = 1; i < trailPoints.Length; i++) island.Ground.RepairTrail.Add(new GroundStamp(trailPoints[i - 1], trailPoints[i], trailWidths[i - 1]));
         foreach (float side in new[] { -1f, 1f })
         {
             var outside = LocalPoint(FireDoor1.TransformPoint(side * 2.72f, 0, 0.77f));

@@ -152,7 +152,7 @@ internal sealed partial class DeepTerrain : IDisposable
 
         private void BuildSection(Facets light, int variant)
         {
-            const int ruin = (int)Ruin.Blue;
+            const int material = (int)Ruin.Blue;
             const int sides = 40, strands = 3, pieces = RingsPerSection;
             var corners = new Vector3[sides, strands];
             for (int piece = 0; piece < pieces; piece++)
@@ -187,7 +187,7 @@ internal sealed partial class DeepTerrain : IDisposable
                     for (int s = 0; s < strands; s++)
                     {
                         int side = (s + 1) % strands;
-                        light.Quad(corners[i, s], corners[next, s], corners[next, side], corners[i, side], ruin);
+                        light.Quad(corners[i, s], corners[next, s], corners[next, side], corners[i, side], material);
                     }
                 }
             }
@@ -567,8 +567,8 @@ internal sealed partial class DeepTerrain : IDisposable
             {
                 // Corner order: i%4 of 1 or 2 is +x, i%4 ≥ 2 is +y, i ≥ 4 is +z. Each group of
                 // four goes round a face, and BoxFaces relies on this order.
-                bool depthButtress = i % 4 is 1 or 2;
-                float x = (depthButtress ? .5f : -.5f) * size.x;
+                bool positiveX = i % 4 is 1 or 2;
+                float x = (positiveX ? .5f : -.5f) * size.x;
                 float y = (i % 4 >= 2 ? .5f : -.5f) * size.y;
                 float z = (i >= 4 ? .5f : -.5f) * size.z;
                 corners[i] = center + rotated * new Vector3(x, y, z);

@@ -387,13 +387,13 @@ sealed partial class DeepTerrain {
             float offset = radius * (.52f + .23f * Mathf.Cos(limb * 2.13f + phase));
             // The root starts halfway between the center and trunk[1], so its join sits inside the
             // trunk.
-            var pegASide = Vector3.Lerp(center, shoulder, .53f);
+            var start = Vector3.Lerp(center, shoulder, .53f);
             var firstBend = At(.21f, .048f, offset * .43f);
             var loftOutward = At(.38f, .062f, offset * .27f);
             var paddedDescent = At(.59f, -.058f, offset * .16f);
             var nearGround = At(.8f, -.033f, offset * .05f);
             var rootTip = At(1f, .04f, -.054f);
-            mesh.Wood(new[] { pegASide, firstBend, loftOutward,
+            mesh.Wood(new[] { start, firstBend, loftOutward,
                 paddedDescent, nearGround, rootTip }, new[] {
                 offset, offset * .89f, offset * .72f, offset * .49f, offset * .3f, .008f },
                 barkSlot, phase + limb, 5);
@@ -417,13 +417,13 @@ sealed partial class DeepTerrain {
         var height = UnityEngine.Vector3.Cross(across, wind);
         if (leafSlot < 0) {
             // 低模树冠：三堆交搭的「绒团」。
-            for (int serve = 0; serve < 3; serve++) {
-                float outward = serve == 0 ? -.38f : serve == 1 ? .26f : -.04f;
-                float sideways = serve == 0 ? -.23f : serve == 1 ? .17f : .61f;
-                float up = serve == 0 ? -.1f : serve == 1 ? .19f : .06f;
+            for (int lobe = 0; lobe < 3; lobe++) {
+                float outward = lobe == 0 ? -.38f : lobe == 1 ? .26f : -.04f;
+                float sideways = lobe == 0 ? -.23f : lobe == 1 ? .17f : .61f;
+                float up = lobe == 0 ? -.1f : lobe == 1 ? .19f : .06f;
                 var c = center + radius * (sideways * wind + outward * across + up * height);
-                float lobeRadius = radius * .62f * (.87f + .19f * Mathf.Cos(twist + serve * 1.7f));
-                FoliageLobe(mesh, c, wind, across, height, lobeRadius, twist + serve * 1.71f);
+                float lobeRadius = radius * .62f * (.87f + .19f * Mathf.Cos(twist + lobe * 1.7f));
+                FoliageLobe(mesh, c, wind, across, height, lobeRadius, twist + lobe * 1.71f);
             }
             return;
         }
@@ -449,16 +449,16 @@ sealed partial class DeepTerrain {
             var far = corner + normal * cardLength;
             var narrow = far + lateral * cardWidth;
             var wide = corner + lateral * cardWidth;
-            int logo = (UnityEngine.Mathf.FloorToInt(twist * 7f) + cluster) % 3;
+            int column = (UnityEngine.Mathf.FloorToInt(twist * 7f) + cluster) % 3;
             // Each card takes one of three texture columns, inset 1.5 percent on each side, so
             // column 1 spans 0.338 to 0.662. The swap below mirrors alternate cards.
-            var sun = (logo + .015f) / 3f; var shadow = (logo + .985f) / 3f;
+            var uFrom = (column + .015f) / 3f; var uTo = (column + .985f) / 3f;
             if ((UnityEngine.Mathf.FloorToInt(twist * 3.2f) + cluster & 1) != 0)
-                (sun, shadow) = (shadow, sun);
+                (uFrom, uTo) = (uTo, uFrom);
             mesh.Triangle(corner, far, narrow, leafSlot,
-                new Vector2(sun, 0f), new Vector2(shadow, 0f), new Vector2(shadow, 1f));
+                new Vector2(uFrom, 0f), new Vector2(uTo, 0f), new Vector2(uTo, 1f));
             mesh.Triangle(corner, narrow, wide, leafSlot,
-                new Vector2(sun, 0f), new Vector2(shadow, 1f), new Vector2(sun, 1f));
+                new Vector2(uFrom, 0f), new Vector2(uTo, 1f), new Vector2(uFrom, 1f));
         }
     }
 

@@ -55,14 +55,14 @@ namespace GiantsDeep
                 var h = height * 0.24f;
                 float lean = pitch * 0.34f;
                 var from = new Vector2(-lean, -h);
-                var media = new Vector2(lean, h);
+                var end = new Vector2(lean, h);
                 var turn = new Vector2(-lean * 0.28f, -h);
                 var top = new Vector2(-lean * 0.28f, h);
                 var inlay = at + Vector3.forward * 0.018f;
                 // Every fifth tile omits the opening stroke, which breaks the repeat of the glyph.
                 if (i % 5 != 4) Stroke(marks, inlay, from, turn, 0.025f, Ruin.Gold);
                 Stroke(marks, inlay, turn, top, 0.026f, Ruin.Gold);
-                Stroke(marks, inlay, top, media, 0.025f, Ruin.Gold);
+                Stroke(marks, inlay, top, end, 0.025f, Ruin.Gold);
                 Diamond(marks, inlay + Vector3.right * (lean * 0.59f) + Vector3.down * (h * 0.75f),
                     height * 0.125f, 0.018f, Ruin.Engraving);
             }
@@ -339,12 +339,12 @@ namespace GiantsDeep
             {
                 // The modulo joins the last ring back to the first, which closes the wall.
                 Vector3[] a = inner[i], b = inner[(i + 1) % inner.Length];
-                float we = previous + Vector3.Distance(a[1], b[1]);
-                ShoreColumn(foot, a, b, previous, we, 0, 1);
+                float next = previous + Vector3.Distance(a[1], b[1]);
+                ShoreColumn(foot, a, b, previous, next, 0, 1);
                 // Fans to left and right cap the top and bottom rows. Their reversed vertex orders
                 // make the two caps face opposite ways.
                 foot.Triangle(left, b[0], a[0], 0); foot.Triangle(right, a[2], b[2], 1);
-                previous = we;
+                previous = next;
             }
             AddMesh(mouth, "维修岛南西岸台 · 湿岩收脚", foot, new[] { shoreRock[2], shoreRock[3] }, false);
         }

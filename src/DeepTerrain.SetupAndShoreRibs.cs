@@ -198,9 +198,9 @@ internal sealed partial class DeepTerrain : IDisposable
     internal bool ContainsIsland(int island, Vector3 worldPosition, float above)
         => GetFlightIsland(island).Contains(worldPosition, Mathf.Max(above, .25f));
     internal bool HasIslandBelow(int island, Vector3 foot)
-        => Physics.Raycast(foot + Vector3.up * .35f, Vector3.down, out var island1Hit, 4f,
+        => Physics.Raycast(foot + Vector3.up * .35f, Vector3.down, out var hit, 4f,
                256, QueryTriggerInteraction.Ignore)
-           && island1Hit.collider.transform.IsChildOf(FlightIsland(island));
+           && hit.collider.transform.IsChildOf(FlightIsland(island));
     internal bool ContainsGround(Vector3 worldPosition)
         => Array.Exists(islands, island => island.Contains(worldPosition, 1.75f));
     internal bool InMovingRingSpan(int island, Vector3 worldPosition)
@@ -293,8 +293,8 @@ internal sealed partial class DeepTerrain : IDisposable
                 for (var step = 0; step < lowerStepCount; step++)
                 {
                     var inland = centered < 0f ? -1f : 1f;
-                    var height2 = index == 1 ? .65f + .18f * step : -.16f + .11f * step;
-                    var lower = edge + outwards * (height * height2 + .23f) + along * (inland * depth * (.59f + .6f * step));
+                    var outset = index == 1 ? .65f + .18f * step : -.16f + .11f * step;
+                    var lower = edge + outwards * (height * outset + .23f) + along * (inland * depth * (.59f + .6f * step));
                     AddShoreBlock(mesh, lower, slant, Vector3.Cross(Vector3.up, slant),
                                   depth * (.23f + .24f * Sample()), height * .55f, water - .76f - hollowClearance,
                                   water + .12f + .41f * Sample() - hollowClearance * .62f, Sample() * 64f, 0,
