@@ -88,9 +88,9 @@ namespace GiantsDeep
 					}
 					for (int j = 0; j < sides; j++)
 					{
-						float angle = (float)j * MathF.PI * 2f / (float)sides;
+						float angle = j * MathF.PI * 2f / sides;
 						// The radius wobbles between 0.83 and 1.05 times the width.
-						float wobble = 0.94f + 0.11f * Mathf.Cos(angle * 3f + phase + (float)i * 0.23f);
+						float wobble = 0.94f + 0.11f * Mathf.Cos(angle * 3f + phase + i * 0.23f);
 						current[j] = spine[i] + (normal * Mathf.Cos(angle) + binormal * Mathf.Sin(angle)) * (width[i] * wobble);
 					}
 					if (i > 0)
@@ -98,8 +98,8 @@ namespace GiantsDeep
 						for (int k = 0; k < sides; k++)
 						{
 							int next = (k + 1) % sides;
-							float u0 = (float)k / (float)sides;
-							float u1 = (float)(k + 1) / (float)sides;
+							float u0 = (float)k / sides;
+							float u1 = (float)(k + 1) / sides;
 							Vector2 uvA = new Vector2(u0, lastDistance);
 							Vector2 uvB = new Vector2(u1, lastDistance);
 							Vector2 uvC = new Vector2(u1, distance);
@@ -127,7 +127,7 @@ namespace GiantsDeep
 				Vector3 around = Vector3.Cross(direction, across);
 				Vector3 Rim(int value)
 				{
-					float angle = (float)value / (float)sides * MathF.PI * 2f;
+					float angle = (float)value / sides * MathF.PI * 2f;
 					return (across * Mathf.Cos(angle) + around * Mathf.Sin(angle)) * radius;
 				}
 				for (int i = 0; i < sides; i++)
@@ -145,7 +145,7 @@ namespace GiantsDeep
 			{
 				Vector3 Ring(int side, float fraction)
 				{
-					float angle = (float)side / 20f * MathF.PI * 2f;
+					float angle = side / 20f * MathF.PI * 2f;
 					// The profile rises as 0.86*fraction², so the rim sits 0.86 above origin and
 					// the underside point 0.28 below it.
 					return origin + tilt * new Vector3(Mathf.Cos(angle) * radius * fraction, 0.86f * fraction * fraction, Mathf.Sin(angle) * radius * fraction);

@@ -169,7 +169,7 @@ internal sealed partial class DeepTerrain : IDisposable {
 
         // Samples past the end of the loop add one full perimeter, so U keeps rising across the
         // seam. With 88 ledge points, sample 90 reads shoreDistance[2] plus the perimeter.
-        float Distance(int sample) => shoreDistance[sample % ledge.Length] + (float)(sample / ledge.Length) * shoreDistance[ledge.Length];
+        float Distance(int sample) => shoreDistance[sample % ledge.Length] + (sample / ledge.Length) * shoreDistance[ledge.Length];
 
         void Strip(Vector3 liftedA, Vector3 liftedB, Vector3 bottomB, Vector3 bottomA, float u0, float u1, float relief) {
             Vector3 lowB = liftedB, bottomOuter = bottomA, bottomInner = bottomB;

@@ -62,13 +62,13 @@ namespace GiantsDeep
             {
                 // The three legs are 120° apart, starting at 0.48 rad. The spreads of 0.51, 0.555
                 // and 0.6 make the tripod slightly uneven.
-                float angle = 0.48f + (float)i * (6.2831855f / (float)feet.Length);
+                float angle = 0.48f + i * (6.2831855f / feet.Length);
                 UnityEngine.Vector3 outward = new UnityEngine.Vector3(UnityEngine.Mathf.Cos(angle), 0f, UnityEngine.Mathf.Sin(angle));
-                UnityEngine.Vector3 foot = stand + outward * (0.51f + 0.045f * (float)i);
+                UnityEngine.Vector3 foot = stand + outward * (0.51f + 0.045f * i);
                 foot.y = Ground(foot) + 0.024f;
                 UnityEngine.Vector3 head = stand + UnityEngine.Vector3.up * 1.2f + outward * 0.076f - UnityEngine.Vector3.up * 0.085f;
                 UnityEngine.Vector3 knee = UnityEngine.Vector3.Lerp(foot, head, 0.5f) + outward * 0.034f;
-                mesh.Wood(new UnityEngine.Vector3[3] { foot, knee, head }, new float[3] { 0.028f, 0.039f, 0.049f }, wood, 0.8f * (float)i, 6);
+                mesh.Wood(new UnityEngine.Vector3[3] { foot, knee, head }, new float[3] { 0.028f, 0.039f, 0.049f }, wood, 0.8f * i, 6);
                 mesh.Tube(foot, UnityEngine.Vector3.Lerp(foot, knee, 0.22f), 0.031f, darkMetal, 6);
                 mesh.Tube(UnityEngine.Vector3.Lerp(knee, head, 0.83f), head, 0.057f, darkMetal, 6);
                 feet[i] = foot;
@@ -93,7 +93,7 @@ namespace GiantsDeep
             {
                 // Each step is 30°, giving 12 segments. Index 12 lands on the same angle as 0, so
                 // the rings close without a modulo.
-                float angle = (float)index * 0.5235988f;
+                float angle = index * 0.5235988f;
                 return Along(length) + radius * (UnityEngine.Mathf.Cos(angle) * across + UnityEngine.Mathf.Sin(angle) * around);
             }
 
@@ -166,9 +166,9 @@ namespace GiantsDeep
                 for (int column = 0; column < 5; column++)
                 {
                     // offset runs -1, -0.5, 0, 0.5, 1, so the five columns span ±halfWidth.
-                    float offset = (float)(column - 2) * 0.5f;
-                    float sideways = halfWidths[row] * offset + 0.014f * UnityEngine.Mathf.Sin((float)row * 1.9f);
-                    float along = stations[row] + 0.024f * UnityEngine.Mathf.Cos((float)row * 1.3f + (float)column * 0.9f);
+                    float offset = (column - 2) * 0.5f;
+                    float sideways = halfWidths[row] * offset + 0.014f * UnityEngine.Mathf.Sin(row * 1.9f);
+                    float along = stations[row] + 0.024f * UnityEngine.Mathf.Cos(row * 1.3f + column * 0.9f);
                     // The loft falls to 20% at the edges. For row 6 the centre sits at 0.131 and
                     // the edges at 0.039.
                     float height = 0.016f + lofts[row] * (1f - 0.8f * UnityEngine.Mathf.Abs(offset));
@@ -390,9 +390,9 @@ namespace GiantsDeep
                 {
                     // cos(j·π/2) repeats every 4 texels (1, 0, -1, 0 gives 1, 0.5, 0, 0.5).
                     // Because 64 is a multiple of 4, the weave tiles without a seam.
-                    float warp = 0.5f + 0.5f * UnityEngine.Mathf.Cos((float)j * 3.1415927f * 0.5f);
-                    float weft = 0.5f + 0.5f * UnityEngine.Mathf.Cos((float)i * 3.1415927f * 0.5f);
-                    float grain = TileNoise((float)j / 64f, (float)i / 64f, 3, 4, 416);
+                    float warp = 0.5f + 0.5f * UnityEngine.Mathf.Cos(j * 3.1415927f * 0.5f);
+                    float weft = 0.5f + 0.5f * UnityEngine.Mathf.Cos(i * 3.1415927f * 0.5f);
+                    float grain = TileNoise(j / 64f, i / 64f, 3, 4, 416);
                     // The byte cast does not clamp, so the sum must stay under 256. With grain and
                     // Hash at most 1 it peaks at 246.
                     byte shade = (byte)(178f + 14f * warp + 13f * weft + 30f * grain + 11f * Hash(j, i, 744));
@@ -437,10 +437,10 @@ namespace GiantsDeep
             {
                 for (int j = 0; j < 6; j++)
                 {
-                    float along0 = (float)i / 14f;
-                    float along1 = (float)(i + 1) / 14f;
-                    float across0 = (float)j / 6f;
-                    float across1 = (float)(j + 1) / 6f;
+                    float along0 = i / 14f;
+                    float along1 = (i + 1) / 14f;
+                    float across0 = j / 6f;
+                    float across1 = (j + 1) / 6f;
                     UnityEngine.Vector3 nearLeft = ClothPoint(along0, 2f * across0 - 1f, ref hammock);
                     UnityEngine.Vector3 nearRight = ClothPoint(along0, 2f * across1 - 1f, ref hammock);
                     UnityEngine.Vector3 farRight = ClothPoint(along1, 2f * across1 - 1f, ref hammock);
@@ -466,7 +466,7 @@ namespace GiantsDeep
                 float[] radii = new float[15];
                 for (int n = 0; n <= 14; n++)
                 {
-                    points[n] = ClothPoint((float)n / 14f, edge, ref hammock);
+                    points[n] = ClothPoint(n / 14f, edge, ref hammock);
                     radii[n] = 0.017f;
                 }
 
@@ -513,8 +513,8 @@ namespace GiantsDeep
                 }
             }
 
-            mean /= (float)luminance.Length;
-            meanSquare /= (float)luminance.Length;
+            mean /= luminance.Length;
+            meanSquare /= luminance.Length;
             // The 0.0004 variance floor keeps the square root at 0.02 or more, so the division
             // cannot blow up on a flat source. A standard deviation of 0.052 gives contrast 1; one
             // of 0.1 gives 0.52, which is clamped up to 0.72.
@@ -623,7 +623,7 @@ namespace GiantsDeep
         private static float GroundLuminance(UnityEngine.Color32 pixel)
         {
             // The weights sum to 1, so the result stays in 0..1. White gives 1.
-            return ((float)(int)pixel.r * 0.24f + (float)(int)pixel.g * 0.66f + (float)(int)pixel.b * 0.1f) / 255f;
+            return (pixel.r * 0.24f + pixel.g * 0.66f + pixel.b * 0.1f) / 255f;
         }
     }
 }
