@@ -390,8 +390,8 @@ namespace GiantsDeep
                 {
                     // cos(j·π/2) repeats every 4 texels (1, 0, -1, 0 gives 1, 0.5, 0, 0.5).
                     // Because 64 is a multiple of 4, the weave tiles without a seam.
-                    float warp = 0.5f + 0.5f * UnityEngine.Mathf.Cos(j * 3.1415927f * 0.5f);
-                    float weft = 0.5f + 0.5f * UnityEngine.Mathf.Cos(i * 3.1415927f * 0.5f);
+                    float warp = 0.5f + 0.5f * UnityEngine.Mathf.Cos(j * UnityEngine.Mathf.PI * 0.5f);
+                    float weft = 0.5f + 0.5f * UnityEngine.Mathf.Cos(i * UnityEngine.Mathf.PI * 0.5f);
                     float grain = TileNoise(j / 64f, i / 64f, 3, 4, 416);
                     // The byte cast does not clamp, so the sum must stay under 256. With grain and
                     // Hash at most 1 it peaks at 246.
