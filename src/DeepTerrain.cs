@@ -519,25 +519,25 @@ namespace GiantsDeep
             // cannot blow up on a flat source. A standard deviation of 0.052 gives contrast 1; one
             // of 0.1 gives 0.52, which is clamped up to 0.72.
             float contrast = UnityEngine.Mathf.Clamp(0.052f / UnityEngine.Mathf.Sqrt(UnityEngine.Mathf.Max(0.0004f, meanSquare - mean * mean)), 0.72f, 1.22f);
-            float[] densityLow = new float[luminance.Length];
-            for (int k = 0; k < 512; k++)
+            float[] seamless = new float[luminance.Length];
+            for (int row = 0; row < 512; row++)
             {
-                for (int l = 0; l < 512; l++)
+                for (int column = 0; column < 512; column++)
                 {
-                    int mirrorX = 511 - l;
-                    int mirrorZ = 511 - k;
+                    int mirrorX = 511 - column;
+                    int mirrorZ = 511 - row;
                     // Near each border the value is mixed with its mirror across the texture. The
                     // weight depends only on the distance to the nearest border, so opposite
                     // borders get the same mix and the Repeat wrap lines up.
-                    float blendX = 0.5f * (1f - Ramp(0f, 24f, UnityEngine.Mathf.Min(l, mirrorX)));
-                    float blendZ = 0.5f * (1f - Ramp(0f, 24f, UnityEngine.Mathf.Min(k, mirrorZ)));
-                    float nearRow = UnityEngine.Mathf.Lerp(luminance[(k * 512) + l], luminance[(k * 512) + mirrorX], blendX);
-                    float farRow = UnityEngine.Mathf.Lerp(luminance[(mirrorZ * 512) + l], luminance[(mirrorZ * 512) + mirrorX], blendX);
-                    densityLow[(k * 512) + l] = UnityEngine.Mathf.Lerp(nearRow, farRow, blendZ);
+                    float blendX = 0.5f * (1f - Ramp(0f, 24f, UnityEngine.Mathf.Min(column, mirrorX)));
+                    float blendZ = 0.5f * (1f - Ramp(0f, 24f, UnityEngine.Mathf.Min(row, mirrorZ)));
+                    float nearRow = UnityEngine.Mathf.Lerp(luminance[(row * 512) + column], luminance[(row * 512) + mirrorX], blendX);
+                    float farRow = UnityEngine.Mathf.Lerp(luminance[(mirrorZ * 512) + column], luminance[(mirrorZ * 512) + mirrorX], blendX);
+                    seamless[(row * 512) + column] = UnityEngine.Mathf.Lerp(nearRow, farRow, blendZ);
                 }
             }
 
-            float[] smoothed = new float[densityLow.Length];
+            float[] smoothed = new float[seamless.Length];
             // Masking with 511 wraps any index into 0..511, so -1 reads 511. This only works
             // because the size is a power of two. The other 512 literals here must stay in step
             // with it.
@@ -552,22 +552,22 @@ namespace GiantsDeep
                 return (At(field, x - radius, z) + At(field, x + radius, z) + At(field, x, z - radius) + At(field, x, z + radius)) * 0.25f;
             }
 
-            for (int m = 0; m < 512; m++)
-            {
-                for (int n = 0; n < 512; n++)
-                {
-                    int index = (m * 512) + n;
-                    smoothed[index] = UnityEngine.Mathf.Lerp(densityLow[index], Around(densityLow, n, m, 2), 0.38f);
-                }
-            }
-
-            UnityEngine.Color32[] colors = new UnityEngine.Color32[densityLow.Length];
             for (int row = 0; row < 512; row++)
             {
                 for (int column = 0; column < 512; column++)
                 {
                     int index = (row * 512) + column;
-                    float fine = densityLow[index];
+                    smoothed[index] = UnityEngine.Mathf.Lerp(seamless[index], Around(seamless, column, row, 2), 0.38f);
+                }
+            }
+
+            UnityEngine.Color32[] colors = new UnityEngine.Color32[seamless.Length];
+            for (int row = 0; row < 512; row++)
+            {
+                for (int column = 0; column < 512; column++)
+                {
+                    int index = (row * 512) + column;
+                    float fine = seamless[index];
                     float soft = smoothed[index];
                     float broad = Around(smoothed, column, row, 13);
                     // The height mixes several bands: broad against the mean, two broad scales
