@@ -205,24 +205,24 @@ internal sealed partial class DeepTerrain : IDisposable {
 
         private static Color SpritePixel(int tile, float u, float v)
         {
-            var seed = Mathf.PerlinNoise(1.4f + 5.2f * u, 2.7f + 8.9f * v);
+            var noise = Mathf.PerlinNoise(1.4f + 5.2f * u, 2.7f + 8.9f * v);
             if (tile >= 2) {
                 var distance = (new Vector2(u, v) - Vector2.one * 0.5f).magnitude;
                 var disk = 1f - Ramp(0.055f, tile == 2 ? 0.49f : 0.34f, distance);
                 return tile == 2
-                    ? new Color(0.245f, 0.181f, 0.128f, disk * 0.29f * seed)
+                    ? new Color(0.245f, 0.181f, 0.128f, disk * 0.29f * noise)
                     : new Color(1f, 0.42f + 0.38f * disk, 0.06f + 0.45f * disk, disk * 0.92f);
             }
             var wind = (0.1f * Mathf.Sin(v * 10.5f) + 0.042f * Mathf.Sin(v * 26f + 1f)) * v;
-            var width = Mathf.Lerp(0.37f, 0.016f, Mathf.Pow(v, 1.85f)) * (0.75f + 0.43f * seed);
+            var width = Mathf.Lerp(0.37f, 0.016f, Mathf.Pow(v, 1.85f)) * (0.75f + 0.43f * noise);
             var wick = Mathf.Abs(u - 0.5f - wind) / Mathf.Max(0.012f, width);
             var shape = 1f - Ramp(0.32f, 1.2f, wick);
             var vertical = Ramp(0.015f, 0.19f, v) * (1f - Ramp(0.78f, 1f, v));
             var temperature = Mathf.Clamp01((1f - wick * 0.82f) *
-                (tile == 1 ? 1.3f : 0.77f) + 0.27f * seed - 0.23f * v);
+                (tile == 1 ? 1.3f : 0.77f) + 0.27f * noise - 0.23f * v);
             var color = Color.Lerp(new Color(1f, 0.17f, 0.025f), new Color(1f, 0.88f, 0.44f),
                 temperature * temperature);
-            color.a = vertical * shape * (0.69f + 0.29f * seed);
+            color.a = vertical * shape * (0.69f + 0.29f * noise);
             return color;
         }
 
@@ -354,14 +354,14 @@ internal sealed partial class DeepTerrain : IDisposable {
                 var axis = stamp.End - stamp.Start;
                 // This is the inverse squared axis length. The floor keeps point stamps from
                 // dividing by zero; for them t stays 0, so distance is measured from the centre.
-                var length = 1f / Mathf.Max(0.0001f, axis.sqrMagnitude);
-                var width = 1f / (stamp.Width * stamp.Width);
+                var inverseLength = 1f / Mathf.Max(0.0001f, axis.sqrMagnitude);
+                var inverseWidth = 1f / (stamp.Width * stamp.Width);
                 for (var y = minY; y <= maxY; y++) for (var x = minX; x <= maxX; x++) {
                     var point = new Vector2((x + 0.5f) / scale.x - Bounds.x,
                         (y + 0.5f) / scale.y - Bounds.y) - stamp.Start;
-                    var t = Mathf.Clamp01(Vector2.Dot(point, axis) * length);
+                    var t = Mathf.Clamp01(Vector2.Dot(point, axis) * inverseLength);
                     // Squared distance over squared width, so the stamp's edge is 1.
-                    var distance = (point - axis * t).sqrMagnitude * width;
+                    var distance = (point - axis * t).sqrMagnitude * inverseWidth;
                     // The stamp is at full strength out to about 0.14 of its width (0.02 squared)
                     // and fades to zero at the width.
                     var pigment = (byte)Mathf.RoundToInt(255f * (1f - Ramp(0.02f, 1f, distance)));

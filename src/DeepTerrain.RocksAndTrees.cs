@@ -81,14 +81,14 @@ sealed partial class DeepTerrain {
                 float centerAngle = Bearing(column + .5f);
                 // This uses the same block index as the vertex pass, so the tones follow the
                 // shelves and clefts that shaped the wall.
-                float groundContact = Shelf(centerAngle, (level - 1) / tiers);
-                float freeOverhang = Cleft(centerAngle, (level - 1) / tiers);
-                float seaChannel = Mathf.Sin(column * .93f + phase + level * .47f)
+                float shelf = Shelf(centerAngle, (level - 1) / tiers);
+                float cleft = Cleft(centerAngle, (level - 1) / tiers);
+                float band = Mathf.Sin(column * .93f + phase + level * .47f)
                     + .31f * Mathf.Sin(column * 2.8f);
-                int tone = freeOverhang > 0.68f && seaChannel < .42f ? 3
-                    : level % 3 == 2 && groundContact > .46f && seaChannel > -.32f ? 5
-                    : level % 3 == 0 && groundContact > .51f && seaChannel > .52f ? 4
-                    : level <= tiers && seaChannel < -.46f ? 0 : 2;
+                int tone = cleft > 0.68f && band < .42f ? 3
+                    : level % 3 == 2 && shelf > .46f && band > -.32f ? 5
+                    : level % 3 == 0 && shelf > .51f && band > .52f ? 4
+                    : level <= tiers && band < -.46f ? 0 : 2;
                 Vector3 upNear = perimeters[level][column], upFar = perimeters[level][nextColumn];
                 Vector3 lowFar = perimeters[level - 1][nextColumn], lowNear = perimeters[level - 1][column];
                 Vector2 stoneUpNear = new Vector2(column * stoneRun, upNear.y * .54f);
