@@ -139,9 +139,9 @@ internal sealed partial class DeepTerrain : IDisposable {
             Skirt(skirt, floor, point, next, point / 5 % 3 == 2 ? rockLower : rockUpper);
             if (underside.Length == 0) {
                 int bed = 3;
-                Vector3 ramp = Vector3.up * (drainLevel - 15f);
-                collision.Triangle(ramp, floor[point], floor[next], bed);
-                if (!flying) skin.Triangle(ramp, floor[point], floor[next], bed);
+                Vector3 apex = Vector3.up * (drainLevel - 15f);
+                collision.Triangle(apex, floor[point], floor[next], bed);
+                if (!flying) skin.Triangle(apex, floor[point], floor[next], bed);
             } else Skirt(floor, underside, point, next, topology > .58f ? rockLower : rockUpper);
         }
         if (underside.Length != 0) CloseRockFoot(collision, underside, rockUpper, rockLower);

@@ -219,13 +219,13 @@ internal sealed partial class DeepTerrain : IDisposable
     void AddShoreRibs(Transform root, Facets mesh, Vector3[] beach, Landscape shape, int index, Vector2 radius,
                       float water, int seed)
     {
-        var protectedSeaward = ShoreCoves[index];
+        var coves = ShoreCoves[index];
         // The seeded stream makes every rib repeatable per island. Every Sample or Next call
         // shifts all later ribs, including the continue below, which skips a rib's remaining
         // draws, so adding or reordering a draw reshapes the whole shore.
         var random = new System.Random(seed + 3081);
         float Sample() => (float)random.NextDouble();
-        for (var cove = 0; cove < protectedSeaward.Length; cove++)
+        for (var cove = 0; cove < coves.Length; cove++)
         {
             var mainHeadland = index == 1 && cove == 1;
             // The largest cove is a six-run arc; normal coves use 4-5 staggered ribs.
@@ -238,7 +238,7 @@ internal sealed partial class DeepTerrain : IDisposable
                 // Bearings are in radians, as ShoreFrame expects. On the main island, spacing
                 // 0.062 puts a four-run cove roughly 0.19 rad wide from the outermost rib to the
                 // opposite one.
-                var bearing = protectedSeaward[cove] + spacing * (centered + .48f * (Sample() - .5f));
+                var bearing = coves[cove] + spacing * (centered + .48f * (Sample() - .5f));
                 var (edge, along, outwards) = ShoreFrame(beach, bearing);
                 if (ProtectedShoreBearing(edge, shape, radius)) continue;
                 // Worked example, runs = 4: centered is -1.5, -0.5, 0.5, 1.5, so near is 0.31 at
@@ -309,7 +309,7 @@ internal sealed partial class DeepTerrain : IDisposable
         {
             // Bands step back from the second cove's bearing by 0.207, 0.253 and 0.299 rad,
             // shrinking by 22% each.
-            var (edge, along, outwards) = ShoreFrame(beach, protectedSeaward[1] - .207f - band * .046f);
+            var (edge, along, outwards) = ShoreFrame(beach, coves[1] - .207f - band * .046f);
             var softness = 1f - band * .22f;
             AddShoreBlock(mesh, edge + outwards * (.25f + band * .21f), along, outwards,
                           1.02f * softness, .93f * softness, water - .89f,
