@@ -154,8 +154,7 @@ sealed partial class DeepTerrain {
         // center. The point found here becomes the fallback for every column search.
         if (!FindRockGround(island, center, Vector2.zero,
             out Vector2 retreat, out float ground)) {
-            string claimant = island.Root.name;
-            throw new InvalidOperationException($"岩脚未找到地形支撑 · {claimant} · {center}");
+            throw new InvalidOperationException($"岩脚未找到地形支撑 · {island.Root.name} · {center}");
         }
         float floor = ground - RockGroundOverlap;
         float maximumExtension = 0f;

@@ -352,7 +352,7 @@ namespace GiantsDeep
             DeepTerrain.Facets facets = new DeepTerrain.Facets(materials.Length);
             DeepTerrain.Landscape landscape = DeepTerrain.Landscape.For(1);
             // With no canopy material, WindTree gets archetype -1 instead of 1.
-            int archetype = ((!(windCanopy != null)) ? (-1) : 1);
+            int archetype = windCanopy == null ? -1 : 1;
             (UnityEngine.Vector3, float) firstTree = WindTree(
                 facets,
                 island,
