@@ -317,12 +317,12 @@ internal sealed partial class DeepTerrain : IDisposable
             float angle = (side < 0 ? 177f : 22f) * Mathf.Deg2Rad;
             var end = yoke + tilt * new Vector3(Mathf.Cos(angle) * 4.02f,
                 Mathf.Sin(angle) * 4.02f, 0f);
-            Vector3 vector = end - post;
+            Vector3 beam = end - post;
             // Turns the stone's local up onto the beam, so the height argument carries the length.
             // The extra .14 lets the beam run into post and ring.
-            Quaternion axis = Quaternion.FromToRotation(Vector3.up, vector.normalized);
+            Quaternion axis = Quaternion.FromToRotation(Vector3.up, beam.normalized);
             CarvedStone(shell, (end + post) * .5f, 0, 0, 0, .55f,
-                vector.magnitude + .14f, .58f, .075f, Ruin.Bedstone, axis);
+                beam.magnitude + .14f, .58f, .075f, Ruin.Bedstone, axis);
             CarvedStone(shell, end, 0, 0, 0, .72f, .30f, .66f, .044f,
                 Ruin.Limestone, axis);
         }
