@@ -242,10 +242,8 @@ sealed partial class DeepTerrain {
                 outsideTop[next], material, sample);
             ArchFace(outsideBottom[sample], outsideBottom[next], insideBottom[next],
                 insideBottom[sample], sample % 4 == 1 ? 4 : 2, sample + 5);
-            var across = insideTop[sample]; var lowAcross = insideBottom[sample];
-            var lowNext = insideBottom[next]; var acrossNext = insideTop[next];
             zone = sample % 7;
-            ArchFace(across, lowAcross, lowNext, acrossNext, zone is 2 or 5 ? 0 : 4, sample + 11);
+            ArchFace(insideTop[sample], insideBottom[sample], insideBottom[next], insideTop[next], zone is 2 or 5 ? 0 : 4, sample + 11);
             ArchFace(outsideBottom[sample], outsideTop[sample], outsideTop[next],
                 outsideBottom[next], sample % 4 == 2 ? 5 : 3, sample + 15);
         }
