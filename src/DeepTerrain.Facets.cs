@@ -221,14 +221,13 @@ namespace GiantsDeep
 						for (int k = j; k < j + 3; k++)
 						{
 							Vector3 key = vertices[triangles[k]];
-							Vector3 existing;
-							sums.TryGetValue(key, out existing);
+							sums.TryGetValue(key, out Vector3 existing);
 							sums[key] = existing + face;
 						}
 					}
-					foreach (int item in triangles)
+					foreach (int vertex in triangles)
 					{
-						normals[item] = sums[vertices[item]].normalized;
+						normals[vertex] = sums[vertices[vertex]].normalized;
 					}
 					mesh.normals = normals;
 				}
