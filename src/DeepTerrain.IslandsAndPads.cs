@@ -178,7 +178,7 @@ internal sealed partial class DeepTerrain : IDisposable {
             Vector3 outward = Vector3.Cross(lowB - liftedA, bottomOuter - liftedA).normalized;
             float U(float down) => Mathf.Lerp(u0, u1, down);
             Vector3 Point(float across, float down, float offset) => Vector3.Lerp(Vector3.Lerp(liftedA, lowB, across), Vector3.Lerp(bottomOuter, bottomInner, across), down) + outward * offset;
-            void Face(Vector3 a, Vector3 b, Vector3 c, float xU, float yU, float zT) => Wall(a, b, c, xU, yU, U(zT));
+            void Face(Vector3 a, Vector3 b, Vector3 c, float aU, float bU, float cDown) => Wall(a, b, c, aU, bU, U(cDown));
             float lipA = .37f + .22f * Mathf.Sin(u0 * .41f + seed);
             float lipB = .5f + .24f * Mathf.Sin(u0 * .53f - seed);
             // Only strips with enough relief and a span over 5.2 get the faceted lip. The rest get
@@ -245,12 +245,12 @@ internal sealed partial class DeepTerrain : IDisposable {
         Vector3 under = new Vector3(island == 2 ? 1.8f : -2.4f, water - 11.6f, island == 3 ? -2.7f : .86f);
         for (int i = 0; i < columns.Count; i++) {
             var a = columns[i]; var b = columns[(i + 1) % columns.Count];
-            int u = a.ledge;
+            int start = a.ledge;
             // The last column closes back to the first one, a full loop later, so the ledge fan
             // wraps over the seam instead of running backwards.
             int end = i + 1 < columns.Count ? b.ledge : firstLedge + ledge.Length;
-            float uA = Distance(u), uB = Distance(end);
-            for (int step = u; step < end; step++) Wall(ledge[step % ledge.Length], ledge[(step + 1) % ledge.Length], a.crown, Distance(step), Distance(step + 1), uA);
+            float uA = Distance(start), uB = Distance(end);
+            for (int step = start; step < end; step++) Wall(ledge[step % ledge.Length], ledge[(step + 1) % ledge.Length], a.crown, Distance(step), Distance(step + 1), uA);
             Wall(ledge[end % ledge.Length], b.crown, a.crown, uB, uB, uA);
             Strip(a.crown, b.crown, b.fracture, a.fracture, uA, uB, .24f);
             Strip(a.fracture, b.fracture, b.low, a.low, uA, uB, .66f);

@@ -109,25 +109,25 @@ sealed partial class DeepTerrain {
         }
     }
 
-    static void AddRockFootStrata(Facets mesh, Vector3[] manyFacetedLip,
+    static void AddRockFootStrata(Facets mesh, Vector3[] lip,
         Vector3[] rockGround, Vector3 seatedFloor, float phase) {
         int sample = rockGround.Length;
-        var rings = new[] { manyFacetedLip, new Vector3[sample], new Vector3[sample], rockGround };
+        var rings = new[] { lip, new Vector3[sample], new Vector3[sample], rockGround };
         for (int column = 0; column < sample; column++) {
             // 唇线的水平位置贴回落脚线；中间两环向内收并错开高度，
             // 相邻两环之间都生成三角面。
-            manyFacetedLip[column].x = rockGround[column].x;
-            manyFacetedLip[column].z = rockGround[column].z;
+            lip[column].x = rockGround[column].x;
+            lip[column].z = rockGround[column].z;
             Vector3 inward = new Vector3(seatedFloor.x - rockGround[column].x, 0f,
                 seatedFloor.z - rockGround[column].z).normalized;
-            float rise = manyFacetedLip[column].y - rockGround[column].y;
+            float rise = lip[column].y - rockGround[column].y;
             // The inset grows with the drop and stops at 0.27; a drop of 1 gives 0.16.
             float inset = Mathf.Min(.27f, rise * .16f);
             float lowerWave = Mathf.Sin(column * 1.73f + phase);
             float upperWave = Mathf.Cos(column * 1.14f - phase);
-            rings[1][column] = Vector3.Lerp(manyFacetedLip[column],
+            rings[1][column] = Vector3.Lerp(lip[column],
                 rockGround[column], .29f + .11f * lowerWave) + inward * inset * (.27f + .19f * upperWave);
-            rings[2][column] = Vector3.Lerp(manyFacetedLip[column],
+            rings[2][column] = Vector3.Lerp(lip[column],
                 rockGround[column], .65f + .12f * upperWave) + inward * inset * (.7f + .28f * lowerWave);
         }
 

@@ -475,14 +475,14 @@ namespace GiantsDeep
                     float lift = 0.17f + 0.08f * Mathf.Sin(seam * 2.91f);
                     var top = Vector3.Lerp(Vector3.Lerp(a, b, a0), Vector3.Lerp(d, c, a0), 0.31f) + normal * lift;
                     var lower = Vector3.Lerp(Vector3.Lerp(a, b, a1), Vector3.Lerp(d, c, a1), 0.74f) - normal * (lift * 0.64f);
-                    var sUv = ShoreRockUv(Mathf.Lerp(u0, u1, a0), top.y);
-                    var tUv = ShoreRockUv(Mathf.Lerp(u0, u1, a1), lower.y);
-                    mesh.Triangle(a, b, top, material, aUv, bUv, sUv);
-                    mesh.Triangle(b, lower, top, material, bUv, tUv, sUv);
-                    mesh.Triangle(b, c, lower, material, bUv, cUv, tUv);
-                    mesh.Triangle(c, d, lower, material, cUv, dUv, tUv);
-                    mesh.Triangle(d, top, lower, material, dUv, sUv, tUv);
-                    mesh.Triangle(d, a, top, material, dUv, aUv, sUv);
+                    var topUv = ShoreRockUv(Mathf.Lerp(u0, u1, a0), top.y);
+                    var lowerUv = ShoreRockUv(Mathf.Lerp(u0, u1, a1), lower.y);
+                    mesh.Triangle(a, b, top, material, aUv, bUv, topUv);
+                    mesh.Triangle(b, lower, top, material, bUv, lowerUv, topUv);
+                    mesh.Triangle(b, c, lower, material, bUv, cUv, lowerUv);
+                    mesh.Triangle(c, d, lower, material, cUv, dUv, lowerUv);
+                    mesh.Triangle(d, top, lower, material, dUv, topUv, lowerUv);
+                    mesh.Triangle(d, a, top, material, dUv, aUv, topUv);
                 }
                 else
                 {
