@@ -113,12 +113,12 @@ internal sealed class DeepMaskedTravel
         switch (reader.Length - reader.Position)
         {
             case 17:
-                reader.ReadValueSafe(out ulong endedSession);
-                if (endedSession != round.Session) return;
-                reader.ReadValueSafe(out ulong endedId);
+                reader.ReadValueSafe(out ulong carrySession);
+                if (carrySession != round.Session) return;
+                reader.ReadValueSafe(out ulong carriedId);
                 reader.ReadValueSafe(out bool active);
-                if (active) transported.Add(endedId);
-                else transported.Remove(endedId);
+                if (active) transported.Add(carriedId);
+                else transported.Remove(carriedId);
                 break;
             case 29:
                 reader.ReadValueSafe(out ulong landedSession);

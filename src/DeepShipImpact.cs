@@ -106,12 +106,12 @@ internal sealed class DeepShipImpact : MonoBehaviour
             {
                 origin = feet[i % feet.Count];
                 // Fan the extra puffs out around each foot's outward direction.
-                var quadrantOffset = (i / feet.Count - (puffs.Length - 1) / feet.Count * .5f) * 27f;
+                var fanAngle = (i / feet.Count - (puffs.Length - 1) / feet.Count * .5f) * 27f;
                 var corner = origin - feetCenter;
                 // A foot sitting on the centre, as with a single foot, keeps the evenly spaced
                 // direction.
                 if (corner.sqrMagnitude > .01f)
-                    direction = Quaternion.AngleAxis(quadrantOffset, Vector3.up) * corner.normalized;
+                    direction = Quaternion.AngleAxis(fanAngle, Vector3.up) * corner.normalized;
                 origin += direction * .55f;
             }
             origins[i] = origin;

@@ -111,7 +111,7 @@ internal sealed partial class DeepTerrain : IDisposable {
         for (int point = 0; point < 88; point++) {
             int next = (point + 1) % 88;
             float edgeAngle = point * Mathf.PI * 2f / 88f;
-            float topology = .64f * Mathf.Sin(5 * edgeAngle + phase) + .36f * Mathf.Sin(13 * edgeAngle - phase * .63f);
+            float edgeNoise = .64f * Mathf.Sin(5 * edgeAngle + phase) + .36f * Mathf.Sin(13 * edgeAngle - phase * .63f);
             collision.Triangle(crown, contourRings[1][next], contourRings[1][point], 0);
             // The visible top uses the wet material everywhere, while collision keeps per-facet
             // indexes. The material picks below therefore only reach the collision mesh.
@@ -129,10 +129,10 @@ internal sealed partial class DeepTerrain : IDisposable {
                 skin.GroundTriangle(a, aNext, bPrevious, wetIndex, groundHalf);
                 skin.GroundTriangle(aNext, b, bPrevious, wetIndex, groundHalf);
             }
-            collision.Between(contourRings[16], shelf, point, next, topology > .53f ? 4 : topology < -.54f ? 0 : 2);
-            collision.Between(shelf, mid, point, next, topology > .43f ? 2 : 5);
-            collision.Between(mid, low, point, next, topology > .32f ? 5 : 2);
-            int rock = index == 2 ? topology > -.24f ? rockUpper : rockLower : topology > .47f ? 2 : 3;
+            collision.Between(contourRings[16], shelf, point, next, edgeNoise > .53f ? 4 : edgeNoise < -.54f ? 0 : 2);
+            collision.Between(shelf, mid, point, next, edgeNoise > .43f ? 2 : 5);
+            collision.Between(mid, low, point, next, edgeNoise > .32f ? 5 : 2);
+            int rock = index == 2 ? edgeNoise > -.24f ? rockUpper : rockLower : edgeNoise > .47f ? 2 : 3;
             Skirt(low, skirt, point, next, rock);
             // Edges are grouped in fives, and every third group (edges 10-14, 25-29, ...) uses the
             // lower rock.
@@ -142,7 +142,7 @@ internal sealed partial class DeepTerrain : IDisposable {
                 Vector3 apex = Vector3.up * (drainLevel - 15f);
                 collision.Triangle(apex, floor[point], floor[next], bed);
                 if (!flying) skin.Triangle(apex, floor[point], floor[next], bed);
-            } else Skirt(floor, underside, point, next, topology > .58f ? rockLower : rockUpper);
+            } else Skirt(floor, underside, point, next, edgeNoise > .58f ? rockLower : rockUpper);
         }
         if (underside.Length != 0) CloseRockFoot(collision, underside, rockUpper, rockLower);
         float[] shoreDistance = new float[shelf.Length + 1];

@@ -218,7 +218,7 @@ sealed partial class DeepTerrain {
         for (int sample = 0; sample <= 15; sample++) {
             float phase = sample * Mathf.PI / 15f;
             float roll = .12f * Mathf.Cos(sample * 2.64f);
-            float scabbling = .33f * Mathf.Cos(sample * 1.71f) + .17f * Mathf.Sin(sample * 4.38f);
+            float wobble = .33f * Mathf.Cos(sample * 1.71f) + .17f * Mathf.Sin(sample * 4.38f);
             // 十六个截面不再共享完美半圆；空腔高度、厚度与侧向错缝各自起伏。
             float splay = .72f * Mathf.Sin(phase) - .31f * Mathf.Sin(phase * 2f);
             float thickness = 1.16f + .27f * Mathf.Cos(phase * 2.4f) + .77f * roll + .19f * Mathf.Sin(sample * 2.2f);
@@ -227,8 +227,8 @@ sealed partial class DeepTerrain {
                 Mathf.Sin(phase) * 4.5f,
                 0f);
             var insideCenter = center + new UnityEngine.Vector3(
-                Mathf.Cos(phase) * (6.28f + scabbling) + splay,
-                Mathf.Sin(phase) * (6.48f + scabbling),
+                Mathf.Cos(phase) * (6.28f + wobble) + splay,
+                Mathf.Sin(phase) * (6.48f + wobble),
                 .35f * Mathf.Sin(sample * 1.43f));
             outsideTop[sample] = outsideCenter + UnityEngine.Vector3.forward * thickness;
             insideTop[sample] = insideCenter + UnityEngine.Vector3.forward * (thickness + .38f);
