@@ -32,8 +32,7 @@ namespace GiantsDeep
 			// before the teleport, for the local owner only.
 			__state = default(Exit);
 			DeepRound round = DeepPlugin.Round;
-			Transform island;
-			if (!__instance.isEntranceToBuilding && round != null && round.TryGetCloudDoor(__instance, out var outside, out island))
+			if (!__instance.isEntranceToBuilding && round != null && round.TryGetCloudDoor(__instance, out var outside, out var island))
 			{
 				PlayerControllerB localPlayerController = GameNetworkManager.Instance?.localPlayerController;
 				if (localPlayerController != null && localPlayerController.IsOwner && localPlayerController.isInsideFactory)
